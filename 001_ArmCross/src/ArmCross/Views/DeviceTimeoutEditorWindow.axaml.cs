@@ -1,0 +1,26 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using System;
+
+namespace ArmCross.Views
+{
+    public partial class DeviceTimeoutEditorWindow : Window
+    {
+        public DeviceTimeoutEditorWindow()
+        {
+            InitializeComponent();
+            this.Closing +=  (sender,e)=>
+            {
+                if(DataContext!=null)(DataContext as IDisposable)!.Dispose();
+            };
+        }
+
+        
+
+        private void InitializeComponent()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

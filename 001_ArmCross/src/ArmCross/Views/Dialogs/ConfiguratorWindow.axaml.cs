@@ -1,0 +1,44 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Platform;
+using Avalonia.VisualTree;
+using ArmCross.ViewModels;
+using static ModuleManager.IModule;
+
+namespace ArmCross.Views;
+
+public partial class ConfiguratorWindow : Window
+{
+    private Grid titleBar;
+    public ConfiguratorWindow()
+    {
+        InitializeComponent();
+        titleBar = this.Get<Grid>("titleBar");
+
+        InitEventsMM();
+    }
+
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    private void TitleBar_PointerPressed(object sender, PointerPressedEventArgs e)
+    {
+        BeginMoveDrag(e);
+    }
+
+    ~ConfiguratorWindow()
+    {
+        DeInitEventsMM();
+    }
+
+    private void SelectingItemsControl_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if ((sender as ComboBox).GetVisualRoot() != null)
+            (DataContext as ConfiguratorViewModel).ColorChanged();
+    }
+}

@@ -1,0 +1,62 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Markup.Xaml;
+using ArmCross.Extensions;
+using ArmCross.Models.Domains;
+using ArmCross.Utils.CustomControls.DomainsTreeComboBoxEx;
+using ArmCross.Utils.CustomControls.DomainsTreeView;
+using ArmCross.ViewModels;
+using System;
+using ArmCross.Interfaces;
+using Avalonia.VisualTree;
+using System.Collections;
+
+namespace ArmCross.Views
+{
+    public partial class DomainsControl : UserControl, ICustomFocus,IWithGrid
+    {
+        public DataGrid? GridInControl { get=> this.FindControl<DataGrid>("DomainsGrid"); }
+        public DomainsControl()
+        {
+            InitializeComponent();
+
+        }
+        private void InitializeComponent()
+        {
+            AvaloniaXamlLoader.Load(this);
+            DataContextChanged+=DomainsControl_DataContextChanged;
+        }
+
+        private void DomainsControl_DataContextChanged(object? sender, EventArgs e)
+        {
+            (DataContext as DomainsControlViewModel)!.UserControl=this;
+            (DataContext as DomainsControlViewModel)!.SetUiEvents();
+        }
+
+        public void CustomFocus()
+        {
+            App.ShellService.AddAction(()=>
+            {
+                DataGrid dataGrid = this.FindControl<DataGrid>("DomainsGrid");
+                if (dataGrid.Items is null) return;
+
+                IEnumerator enumerator = dataGrid.Items.GetEnumerator();
+
+                if (enumerator.MoveNext())
+                {
+                    object? value = enumerator.Current;
+                    if (value is not null)
+                    {
+                        if (dataGrid.SelectedItem is null)
+                            dataGrid.SelectedItem = value;
+                    }
+
+
+                    FocusManager.Instance!.Focus(dataGrid);
+                }
+
+            });
+        }
+    }
+}

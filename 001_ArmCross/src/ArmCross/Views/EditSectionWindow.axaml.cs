@@ -1,0 +1,28 @@
+using Avalonia;
+using ArmCross.Models.Domains;
+using ArmCross.ViewModels;
+using ArmCross.Utils.CustomControls.TreeView;
+using Avalonia.Markup.Xaml;
+using Avalonia.Controls;
+using System;
+
+namespace ArmCross.Views
+{
+    public partial class EditSectionWindow : Window
+    {
+        public EditSectionWindow()
+        {
+            InitializeComponent();
+            this.Closing +=  (sender,e)=>
+            {
+                if(DataContext!=null)(DataContext as IDisposable)!.Dispose();
+            };
+
+        }
+
+        private void InitializeComponent()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

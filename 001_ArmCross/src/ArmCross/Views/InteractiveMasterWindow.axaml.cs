@@ -1,0 +1,28 @@
+using Avalonia;
+using ArmCross.ViewModels;
+using ArmCross.Utils.CustomControls.InteractiveMaster;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using System;
+
+namespace ArmCross.Views
+{
+    public partial class InteractiveMasterWindow : Window
+    {
+        public InteractiveMasterWindow()
+        {
+            InitializeComponent();
+            this.Closing +=  (sender,e)=>
+            {
+                if(DataContext!=null)(DataContext as IDisposable)!.Dispose();
+            };
+        }
+
+        private void InitializeComponent()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+
+
+    }
+}

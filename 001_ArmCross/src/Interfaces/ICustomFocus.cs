@@ -1,0 +1,7 @@
+namespace ArmCross.Interfaces
+{
+    interface ICustomFocus
+    {
+        void CustomFocus();
+    }
+}

@@ -1,0 +1,9 @@
+using ArmCross.Models;
+
+namespace ArmCross
+{
+    public interface IUpdateable
+    {
+        public void Update(IUpdateable updateable);
+    }
+}

@@ -1,0 +1,13 @@
+using ArmCross.ViewModels.ToolsSettings;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace ArmCross.Views.SiteScheme.ToolsSettings;
+
+public partial class BuildingToolSettingsView : UserControl
+{
+    public BuildingToolSettingsView()
+    {
+        InitializeComponent();
+    }
+}

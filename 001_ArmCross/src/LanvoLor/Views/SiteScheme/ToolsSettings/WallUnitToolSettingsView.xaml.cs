@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace ArmCross.Views.SiteScheme.ToolsSettings;
+
+public partial class WallUnitToolSettingsView : UserControl
+{
+    public WallUnitToolSettingsView()
+    {
+        InitializeComponent();
+    }
+}

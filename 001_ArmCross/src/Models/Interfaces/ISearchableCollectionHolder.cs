@@ -1,0 +1,7 @@
+namespace ArmCross.Interfaces
+{
+    public interface ISearchableCollectionHolder
+    {
+        public void SelectFinded(ISearchable finded);
+    }
+}

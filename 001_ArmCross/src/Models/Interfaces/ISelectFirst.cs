@@ -1,0 +1,7 @@
+namespace ArmCross.Interfaces
+{
+    public interface ISelectFirst
+    {
+        public void SelectFirstItem();
+    }
+}

@@ -1,0 +1,9 @@
+using Avalonia.Controls;
+
+namespace ArmCross.Interfaces
+{
+    public interface IWithGrid
+    {
+        DataGrid GridInControl { get; }
+    }
+}

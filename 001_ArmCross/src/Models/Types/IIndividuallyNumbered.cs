@@ -1,0 +1,7 @@
+namespace ArmCross.Models
+{
+    public interface IIndividuallyNumbered
+    {
+        string IndividualNumber { get; }
+    }
+}

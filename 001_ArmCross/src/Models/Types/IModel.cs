@@ -1,0 +1,10 @@
+namespace ArmCross.Models
+{
+    interface IModel<IType>
+    {
+
+        abstract public IType ParseModel(string packet);
+
+
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace ArmCross.Models
+{
+    [Flags]
+    public enum SelectorTypeEnum
+    {
+        Single,
+        Multiple
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Styling;
+
+namespace ArmCross.Styles
+{
+    public class DefaultStyle : Avalonia.Styling.Styles
+    {
+        public DefaultStyle()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ArmCross.Services.LogService
+{
+	public interface ILogService
+	{
+		void Print(String message, String? tag = null,bool canPrint = true);
+	}
+}

@@ -1,0 +1,11 @@
+namespace ArmCross.Services.PreloaderService
+{
+    public enum LoaderItemState
+    {
+        NonSending,
+
+        Sending,
+
+        Finish
+    }
+}

@@ -1,0 +1,7 @@
+namespace ArmCross.Services.ReferenceService
+{
+    public enum ReferenceBackType
+    {
+        Event
+    }
+}

@@ -1,0 +1,11 @@
+namespace ArmCross.Services.ReferenceService
+{
+    public enum ReferenceTaskState
+    {
+        New,
+
+        Requested,
+
+        Finished,
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace ArmCross.Services.ReferenceService
+{
+	public enum ReferenceTaskType
+	{
+		Single,
+
+		Multiple
+	}
+}

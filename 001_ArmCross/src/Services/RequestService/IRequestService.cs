@@ -1,0 +1,9 @@
+using System;
+
+namespace ArmCross.Services.RequestService
+{
+    interface IRequestService
+    {
+        void AnyRequest(String request);
+    }
+}

@@ -1,0 +1,9 @@
+namespace ArmCross.Services.ResponseService
+{
+    public enum ResponcePacketType
+    {
+        Response,
+
+        IPC
+    }
+}

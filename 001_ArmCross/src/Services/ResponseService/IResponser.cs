@@ -1,0 +1,8 @@
+namespace ArmCross.Services.ResponseService.Responsers
+{
+	public interface IResponser
+	{
+		public string Packet { get; }
+
+	}
+}

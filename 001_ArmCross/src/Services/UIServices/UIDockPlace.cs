@@ -1,0 +1,11 @@
+namespace ArmCross.Services.UIService
+{
+    public enum UIDockPlace
+    {
+        LeftTop,
+
+        RightTop,
+
+        Bottom
+    }
+}

@@ -1,0 +1,614 @@
+using System;
+using System.Runtime.InteropServices;
+using ArmCross.Utils.CacheController.Marshalers;
+using ArmCross.Utils.CacheController.Structures;
+using Newtonsoft.Json;
+
+namespace ArmCross.Utils.CacheController{
+    class Linux64: Interfaces.IDllImport{
+
+        #region Properties
+        private const string LIB_PATH = "libCacheLib.so"; 
+        private static Linux64 staticInstance;
+        #endregion
+
+        #region Constructor (protected)
+        protected Linux64() {
+            DeviceUserMarshaler.Init(null, null);
+            LocationMarshaler.Init(null, null);
+            LocaleMarshaler.Init(DoFreeLocale, DoFreeLocalesArray);
+            OrganizationMarshaler.Init(DoFreeOrganization, DoFreeOrganizationsArray);
+            DomainMarshaler.Init(DoFreeDomain, DoFreeDomainsArray);
+            UserMarshaler.Init(DoFreeUser, DoFreeUsersArray);
+            EventMarshaler.Init(DoFreeEvent, DoFreeEventsArray);
+            ContractorMarshaler.Init(DoFreeContractor, DoFreeContractorsArray);
+            ContractMarshaler.Init(DoFreeContract, DoFreeContractsArray);
+            ZoneMarshaler.Init(DoFreeZone, DoFreeZonesArray);
+            SectionMarshaler.Init(DoFreeSection, DoFreeSectionsArray);
+            DeviceMarshaler.Init(DoFreeDevice, DoFreeDevicesArray);
+            SiteMarshaler.Init(DoFreeSite, DoFreeSitesArray);
+        }
+        #endregion
+
+        #region Methods (static public)
+        public static Interfaces.IDllImport GetInstance() {
+            if (staticInstance == null)
+                return staticInstance = new Linux64();
+            else 
+                return staticInstance;
+        }
+        #endregion
+
+        #region Methods (internal)
+        #region DO
+        [DllImport(LIB_PATH, EntryPoint = "launchCache", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoStart();
+
+        [DllImport(LIB_PATH, EntryPoint = "setServerIp", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoSetServerIp([MarshalAs(UnmanagedType.LPWStr)] string ipString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "getServerIp", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetServerIp([MarshalAs(UnmanagedType.LPWStr)] out string ipString);
+        
+        [DllImport(LIB_PATH, EntryPoint = "clearAll", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoClearAll();
+
+        [DllImport(LIB_PATH, EntryPoint = "clearAllExceptEvents", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoClearAllExceptEvents();
+
+        [DllImport(LIB_PATH, EntryPoint = "getState", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Interfaces.ICacheController.State DoGetState();
+
+        [DllImport(LIB_PATH, EntryPoint = "exitCache", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern void DoFinish();
+
+        #region Locales
+        [DllImport(LIB_PATH, EntryPoint = "addLocales", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoAddLocales([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+    
+        [DllImport(LIB_PATH, EntryPoint = "getLocale", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetLocale([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.LocaleMarshaler")] out Locale locale, uint localeId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getLocales", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetLocales(out IntPtr locales, out uint arraySize);
+        
+        [DllImport(LIB_PATH, EntryPoint = "getLocalesWithParams", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetLocales(out IntPtr locales, out uint arraySize, [MarshalAs(UnmanagedType.LPWStr)] string fieldName, uint fieldNameSize, [MarshalAs(UnmanagedType.LPWStr)] string value, uint valueSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeLocale", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeLocale(IntPtr localePtr);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeLocalesArray", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeLocalesArray(IntPtr array, uint arraySize);
+        #endregion Locales
+
+        #region Organizations
+        [DllImport(LIB_PATH, EntryPoint = "addOrganizations", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoAddOrganizations([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+    
+        [DllImport(LIB_PATH, EntryPoint = "getOrganization", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetOrganization([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.OrganizationMarshaler")] out Organization organization, uint organizationId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getOrganizations", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetOrganizations(out IntPtr organizations, out uint arraySize);
+
+        [DllImport(LIB_PATH, EntryPoint = "getOrganizationsWithParams", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetOrganizations(out IntPtr organizations, out uint arraySize, [MarshalAs(UnmanagedType.LPWStr)] string fieldName, uint fieldNameSize, [MarshalAs(UnmanagedType.LPWStr)] string value, uint valueSize);
+        
+        [DllImport(LIB_PATH, EntryPoint = "deleteOrganization", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoDeleteOrganization([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "updateOrganization", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoUpdateOrganization([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.OrganizationMarshaler")] out Organization organization, [MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeOrganization", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeOrganization(IntPtr organizationPtr);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeOrganizationsArray", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeOrganizationsArray(IntPtr array, uint arraySize);
+        #endregion Organizations
+
+        #region Domains
+        [DllImport(LIB_PATH, EntryPoint = "addDomains", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoAddDomains([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+    
+        [DllImport(LIB_PATH, EntryPoint = "getDomain", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetDomain([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.DomainMarshaler")] out Domain domain, uint domainId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getDomains", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetDomains(out IntPtr domains, out uint arraySize);
+
+        [DllImport(LIB_PATH, EntryPoint = "getDomainsWithParams", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetDomains(out IntPtr domains, out uint arraySize, [MarshalAs(UnmanagedType.LPWStr)] string fieldName, uint fieldNameSize, [MarshalAs(UnmanagedType.LPWStr)] string value, uint valueSize);
+        
+        [DllImport(LIB_PATH, EntryPoint = "deleteDomain", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoDeleteDomain([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "updateDomain", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoUpdateDomain([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.DomainMarshaler")] out Domain domain, [MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeDomain", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeDomain(IntPtr domainPtr);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeDomainsArray", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeDomainsArray(IntPtr array, uint arraySize);
+        #endregion Domains
+
+        #region Users
+        [DllImport(LIB_PATH, EntryPoint = "addUsers", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoAddUsers([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+    
+        [DllImport(LIB_PATH, EntryPoint = "getUser", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetUser([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.UserMarshaler")] out User user, uint userId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getUsers", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetUsers(out IntPtr users, out uint arraySize);
+
+        [DllImport(LIB_PATH, EntryPoint = "getUsersWithParams", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetUsers(out IntPtr users, out uint arraySize, [MarshalAs(UnmanagedType.LPWStr)] string fieldName, uint fieldNameSize, [MarshalAs(UnmanagedType.LPWStr)] string value, uint valueSize);
+        
+        [DllImport(LIB_PATH, EntryPoint = "deleteUser", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoDeleteUser([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "updateUser", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoUpdateUser([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.UserMarshaler")] out User user, [MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeUser", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeUser(IntPtr userPtr);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeUsersArray", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeUsersArray(IntPtr array, uint arraySize);
+        #endregion Users
+
+        #region Events
+        [DllImport(LIB_PATH, EntryPoint = "addEvent", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoAddEvent([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.EventMarshaler")] out Event @event, [MarshalAs(UnmanagedType.LPWStr)] string json, uint jsonSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "addEvents", CallingConvention = CallingConvention.Cdecl)]        
+        internal static extern Result DoAddEvents(out IntPtr events, out uint arraySize, [MarshalAs(UnmanagedType.LPWStr)] string json, uint jsonSize);
+    
+        [DllImport(LIB_PATH, EntryPoint = "getEvents", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetEvents(out IntPtr events, out uint arraySize, 
+                                                                        uint startTime, uint endTime);
+
+        [DllImport(LIB_PATH, EntryPoint = "getAffectEvents", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetAffectEvents(out IntPtr events, out uint arraySize);
+
+        [DllImport(LIB_PATH, EntryPoint = "clearEventsBeforeDateExceptAffects", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoClearEventsBeforeDateExceptAffects(uint time);
+
+        [DllImport(LIB_PATH, EntryPoint = "removeAffectFlag", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoRemoveAffectFlag([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.EventMarshaler")] out Event @event, [MarshalAs(UnmanagedType.LPWStr)] string json, uint jsonSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeEvent", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeEvent(IntPtr eventPtr);
+    
+        [DllImport(LIB_PATH, EntryPoint = "freeEventsArray", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeEventsArray(IntPtr array, uint arraySize);
+        #endregion Events
+
+        #region Contractors
+        [DllImport(LIB_PATH, EntryPoint = "addContractors", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoAddContractors([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+    
+        [DllImport(LIB_PATH, EntryPoint = "getContractor", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetContractor([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.ContractorMarshaler")] out Contractor contractor, uint contractorId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getContractors", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetContractors(out IntPtr contractors, out uint arraySize);
+
+        [DllImport(LIB_PATH, EntryPoint = "getContractorsWithParams", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetContractors(out IntPtr contractors, out uint arraySize, [MarshalAs(UnmanagedType.LPWStr)] string fieldName, uint fieldNameSize, [MarshalAs(UnmanagedType.LPWStr)] string value, uint valueSize);
+            
+        [DllImport(LIB_PATH, EntryPoint = "deleteContractor", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoDeleteContractor([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "updateContractor", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoUpdateContractor([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.ContractorMarshaler")] out Contractor contractor, [MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeContractor", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeContractor(IntPtr contractorPtr);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeContractorsArray", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeContractorsArray(IntPtr array, uint arraySize);
+        #endregion Contractors
+
+        #region Contracts
+        [DllImport(LIB_PATH, EntryPoint = "addContracts", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoAddContracts([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+    
+        [DllImport(LIB_PATH, EntryPoint = "getContract", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetContract([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.ContractMarshaler")] out Contract contract, uint ContractId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getContracts", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetContracts(out IntPtr contracts, out uint arraySize);
+
+        [DllImport(LIB_PATH, EntryPoint = "getContractsWithParams", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetContracts(out IntPtr contracts, out uint arraySize, [MarshalAs(UnmanagedType.LPWStr)] string fieldName, uint fieldNameSize, [MarshalAs(UnmanagedType.LPWStr)] string value, uint valueSize);
+            
+        [DllImport(LIB_PATH, EntryPoint = "deleteContract", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoDeleteContract([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "updateContract", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoUpdateContract([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.ContractMarshaler")] out Contract contract, [MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeContract", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeContract(IntPtr contractPtr);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeContractsArray", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeContractsArray(IntPtr array, uint arraySize);
+        #endregion Contracts
+
+        #region Zones
+        [DllImport(LIB_PATH, EntryPoint = "getZone", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetZone([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.ZoneMarshaler")] out Zone zone, uint zoneId, uint deviceId, uint sectionId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getZones", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetZones(out IntPtr zones, out uint arraySize, uint deviceId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getZonesForSection", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetZonesForSection(out IntPtr zones, out uint arraySize, uint deviceId, uint sectionId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getZonesWithParams", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetZones(out IntPtr zones, out uint arraySize, [MarshalAs(UnmanagedType.LPWStr)] string fieldName, uint fieldNameSize, [MarshalAs(UnmanagedType.LPWStr)] string value, uint valueSize, uint deviceId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getZonesForSectionWithParams", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetZonesForSection(out IntPtr zones, out uint arraySize, [MarshalAs(UnmanagedType.LPWStr)] string fieldName, uint fieldNameSize, [MarshalAs(UnmanagedType.LPWStr)] string value, uint valueSize, uint deviceId, uint sectionId);
+
+        [DllImport(LIB_PATH, EntryPoint = "deleteZone", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoDeleteZone([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "updateZone", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoUpdateZone([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.ZoneMarshaler")] out Zone zone, [MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeZone", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeZone(IntPtr zonePtr);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeZonesArray", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeZonesArray(IntPtr array, uint arraySize);
+        #endregion Zones
+
+        #region Sections
+        [DllImport(LIB_PATH, EntryPoint = "getSection", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetSection([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.SectionMarshaler")] out Section section, uint sectionId, uint deviceId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getSections", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetSections(out IntPtr sections, out uint arraySize, uint deviceId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getSectionsWithParams", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetSections(out IntPtr sections, out uint arraySize, [MarshalAs(UnmanagedType.LPWStr)] string fieldName, uint fieldNameSize, [MarshalAs(UnmanagedType.LPWStr)] string value, uint valueSize, uint deviceId);
+
+        [DllImport(LIB_PATH, EntryPoint = "deleteSection", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoDeleteSection([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "updateSection", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoUpdateSection([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.SectionMarshaler")] out Section section, [MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeSection", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeSection(IntPtr SectionPtr);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeSectionsArray", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeSectionsArray(IntPtr array, uint arraySize);
+        #endregion Sections
+
+        #region Devices
+        [DllImport(LIB_PATH, EntryPoint = "addDevices", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoAddDevices([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "addDevice", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoAddDevice([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "getDevice", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetDevice([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.DeviceMarshaler")] out Device device, uint deviceId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getDevices", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetDevices(out IntPtr devices, out uint arraySize);
+
+        [DllImport(LIB_PATH, EntryPoint = "getDevicesWithParams", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetDevices(out IntPtr devices, out uint arraySize, [MarshalAs(UnmanagedType.LPWStr)] string fieldName, uint fieldNameSize, [MarshalAs(UnmanagedType.LPWStr)] string value, uint valueSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "deleteDevice", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoDeleteDevice([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "updateDeviceFw", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoUpdateDeviceFW([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.DeviceMarshaler")] out Device device, [MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeDevice", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeDevice(IntPtr devicePtr);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeDevicesArray", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeDevicesArray(IntPtr array, uint arraySize);
+        #endregion Devices
+
+        #region Sites
+        [DllImport(LIB_PATH, EntryPoint = "addSites", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoAddSites([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "getSite", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetSite([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.SiteMarshaler")] out Site site, uint siteId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getSiteNameAndAddress", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetSiteNameAndAddress(
+			[MarshalAs(UnmanagedType.LPWStr)] out string siteName, 
+			[MarshalAs(UnmanagedType.LPWStr)] out string siteAddress, 
+			uint siteId);
+
+        [DllImport(LIB_PATH, EntryPoint = "getSites", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetSites(out IntPtr sites, out uint arraySize);
+
+        [DllImport(LIB_PATH, EntryPoint = "getSitesWithParams", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoGetSites(out IntPtr sites, out uint arraySize, [MarshalAs(UnmanagedType.LPWStr)] string fieldName, uint fieldNameSize, [MarshalAs(UnmanagedType.LPWStr)] string value, uint valueSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "deleteSite", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoDeleteSite([MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "updateSite", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoUpdateSite([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ArmCross.Utils.CacheController.Marshalers.SiteMarshaler")] out Site site, [MarshalAs(UnmanagedType.LPWStr)] string jsonString, uint stringSize);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeSite", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeSite(IntPtr sitePtr);
+
+        [DllImport(LIB_PATH, EntryPoint = "freeSitesArray", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern Result DoFreeSitesArray(IntPtr array, uint arraySize);
+        #endregion Sites
+        #endregion DO
+        #endregion Methods
+
+        #region Implementation IDllImport
+        public Result Start()
+            { return DoStart(); }
+
+        public Result SetServerIp(string ipString)
+            { return DoSetServerIp(ipString, (uint) ipString.Length); }
+
+        public Result GetServerIp(out string ipString)
+            { return DoGetServerIp(out ipString); }
+
+        public Result ClearAll()
+            { return DoClearAll(); }
+
+        public Result ClearAllExceptEvents()
+            { return DoClearAllExceptEvents(); }
+
+        public void Finish() 
+            { DoFinish(); }
+
+        public Interfaces.ICacheController.State GetState() { return DoGetState(); }
+        #region Locales
+        public Result AddLocales(string json)
+            { return DoAddLocales(json, (uint) json.Length); }
+
+        public Result GetLocale(out Locale locale, uint localeId) {
+            return DoGetLocale(out locale, localeId);
+        }
+
+        public Result GetLocales(out IntPtr locale, out uint arraySize)
+            { return DoGetLocales(out locale, out arraySize); } 
+
+        public Result GetLocales(out IntPtr locale, out uint arraySize, string fieldName, string value)
+            { return DoGetLocales(out locale, out arraySize, fieldName, (uint) fieldName.Length, value, (uint) value.Length); }
+        #endregion Locales
+
+        #region Organizations
+        public Result AddOrganizations(string json)
+            { return DoAddOrganizations(json, (uint) json.Length); }
+
+        public Result GetOrganization(out Organization organization, uint organizationId) {
+            return DoGetOrganization(out organization, organizationId);
+        }
+
+        public Result GetOrganizations(out IntPtr organizations, out uint arraySize)
+            { return DoGetOrganizations(out organizations, out arraySize); } 
+
+        public Result GetOrganizations(out IntPtr organizations, out uint arraySize, string fieldName, string value)
+            { return DoGetOrganizations(out organizations, out arraySize, fieldName, (uint) fieldName.Length, value, (uint) value.Length); }
+
+        public Result DeleteOrganization(string json)
+            { return DoDeleteOrganization(json, (uint) json.Length); }   
+        
+        public Result UpdateOrganization(out Organization organization, string json)
+            { return DoUpdateOrganization(out organization, json, (uint) json.Length); }  
+
+        #endregion Organiazations
+
+        #region Domains
+        public Result AddDomains(string json)
+            { return DoAddDomains(json, (uint) json.Length); }
+
+        public Result GetDomain(out Domain domain, uint domainId) {
+            return DoGetDomain(out domain, domainId);
+        }
+
+        public Result GetDomains(out IntPtr domains, out uint arraySize)
+            { return DoGetDomains(out domains, out arraySize); } 
+
+        public Result GetDomains(out IntPtr domains, out uint arraySize, string fieldName, string value)
+            { return DoGetDomains(out domains, out arraySize, fieldName, (uint) fieldName.Length, value, (uint) value.Length); }
+
+        public Result DeleteDomain(string json)
+            { return DoDeleteDomain(json, (uint) json.Length); }   
+        
+        public Result UpdateDomain(out Domain domain, string json)
+            { return DoUpdateDomain(out domain, json, (uint) json.Length); }  
+        #endregion Domains  
+
+        #region Users
+        public Result AddUsers(string json)
+            { return DoAddUsers(json, (uint) json.Length); }
+
+        public Result GetUser(out User user, uint userId) {
+            return DoGetUser(out user, userId);
+        }
+
+        public Result GetUsers(out IntPtr users, out uint arraySize)
+            { return DoGetUsers(out users, out arraySize); } 
+
+        public Result GetUsers(out IntPtr users, out uint arraySize, string fieldName, string value)
+            { return DoGetUsers(out users, out arraySize, fieldName, (uint) fieldName.Length, value, (uint) value.Length); }
+
+        public Result DeleteUser(string json)
+            { return DoDeleteUser(json, (uint) json.Length); }   
+        
+        public Result UpdateUser(out User user, string json)
+            { return DoUpdateUser(out user, json, (uint) json.Length); }  
+        #endregion Users
+
+        #region Events
+        public Result AddEvent(out Event @event, string json)
+            { return DoAddEvent(out @event, json, (uint) json.Length); }  
+
+        public Result AddEvents(out IntPtr events, out uint arraySize, string json)
+            { return DoAddEvents(out events, out arraySize, json, (uint) json.Length); }
+
+        public Result GetEvents(out IntPtr events, out uint arraySize, 
+                                                    uint startTime, uint endTime) {
+            return DoGetEvents(out events, out arraySize, startTime, endTime);
+        }
+
+        public Result GetAffectEvents(out IntPtr events, out uint arraySize) {
+            return DoGetAffectEvents(out events, out arraySize);
+        }
+
+        public Result ClearEventsBeforeDateExceptAffects(uint time) {
+            return DoClearEventsBeforeDateExceptAffects(time);
+        }
+
+        public Result RemoveAffectFlag(out Event @event, string json)
+            { return DoRemoveAffectFlag(out @event, json, (uint) json.Length); }  
+        #endregion Events
+
+        #region Contractors
+        public Result AddContractors(string json)
+            { return DoAddContractors(json, (uint) json.Length); }
+
+        public Result GetContractor(out Contractor contractor, uint contractorId) {
+            return DoGetContractor(out contractor, contractorId);
+        }
+
+        public Result GetContractors(out IntPtr contractors, out uint arraySize)
+            { return DoGetContractors(out contractors, out arraySize); } 
+
+        public Result GetContractors(out IntPtr contractors, out uint arraySize, string fieldName, string value)
+            { return DoGetContractors(out contractors, out arraySize, fieldName, (uint) fieldName.Length, value, (uint) value.Length); }
+
+        public Result DeleteContractor(string json)
+            { return DoDeleteContractor(json, (uint) json.Length); }   
+        
+        public Result UpdateContractor(out Contractor Contractor, string json)
+            { return DoUpdateContractor(out Contractor, json, (uint) json.Length); }  
+        #endregion Contractors
+
+        #region Contracts
+        public Result AddContracts(string json)
+            { return DoAddContracts(json, (uint) json.Length); }
+
+        public Result GetContract(out Contract contract, uint contractId) {
+            return DoGetContract(out contract, contractId);
+        }
+
+        public Result GetContracts(out IntPtr contracts, out uint arraySize)
+            { return DoGetContracts(out contracts, out arraySize); } 
+
+        public Result GetContracts(out IntPtr contracts, out uint arraySize, string fieldName, string value)
+            { return DoGetContracts(out contracts, out arraySize, fieldName, (uint) fieldName.Length, value, (uint) value.Length); }
+
+        public Result DeleteContract(string json)
+            { return DoDeleteContract(json, (uint) json.Length); }   
+        
+        public Result UpdateContract(out Contract contract, string json)
+            { return DoUpdateContract(out contract, json, (uint) json.Length); } 
+        #endregion Contracts
+
+        #region Zones
+        public Result GetZone(out Zone zone, uint zoneId, uint deviceId, uint sectionId) {
+            return DoGetZone(out zone, zoneId, deviceId, sectionId);
+        }
+
+        public Result GetZones(out IntPtr zones, out uint arraySize, uint deviceId) 
+            { return DoGetZones(out zones, out arraySize, deviceId); }
+
+        public Result GetZones(out IntPtr zones, out uint arraySize, string fieldName, string value, uint deviceId) 
+            { return DoGetZones(out zones, out arraySize, fieldName, (uint) fieldName.Length, value, (uint) value.Length, deviceId); }
+
+        public Result GetZonesForSection(out IntPtr zones, out uint arraySize, uint deviceId, uint sectionId) 
+            { return DoGetZonesForSection(out zones, out arraySize, deviceId, sectionId); }
+
+        public Result GetZonesForSection(out IntPtr zones, out uint arraySize, string fieldName, string value, uint deviceId, uint sectionId) 
+            { return DoGetZonesForSection(out zones, out arraySize, fieldName, (uint) fieldName.Length, value, (uint) value.Length, deviceId, sectionId); }
+
+        public Result DeleteZone(string json)
+            { return DoDeleteZone(json, (uint) json.Length); }   
+        
+        public Result UpdateZone(out Zone zone, string json)
+            { return DoUpdateZone(out zone, json, (uint) json.Length); } 
+        #endregion Zones
+
+        #region Sections
+        public Result GetSection(out Section section, uint sectionId, uint deviceId) {
+            return DoGetSection(out section, sectionId, deviceId);
+        }
+
+        public Result GetSections(out IntPtr sections, out uint arraySize, uint deviceId) 
+            { return DoGetSections(out sections, out arraySize, deviceId); }
+
+        public Result GetSections(out IntPtr sections, out uint arraySize, string fieldName, string value, uint deviceId) 
+            { return DoGetSections(out sections, out arraySize, fieldName, (uint) fieldName.Length, value, (uint) value.Length, deviceId); }
+
+        public Result DeleteSection(string json)
+            { return DoDeleteSection(json, (uint) json.Length); }   
+        
+        public Result UpdateSection(out Section section, string json)
+            { return DoUpdateSection(out section, json, (uint) json.Length); } 
+        #endregion Sections
+
+        #region Devices
+        public Result AddDevices(string json)
+            { return DoAddDevices(json, (uint) json.Length); }
+
+        public Result AddDevice(string json)
+            { return DoAddDevice(json, (uint) json.Length); }
+
+        public Result GetDevice(out Device device, uint deviceId) {
+            return DoGetDevice(out device, deviceId);
+        }
+
+        public Result GetDevices(out IntPtr devices, out uint arraySize)
+            { return DoGetDevices(out devices, out arraySize); } 
+
+        public Result GetDevices(out IntPtr devices, out uint arraySize, string fieldName, string value)
+            { return DoGetDevices(out devices, out arraySize, fieldName, (uint) fieldName.Length, value, (uint) value.Length); }
+
+        public Result DeleteDevice(string json)
+            { return DoDeleteDevice(json, (uint) json.Length); }   
+        
+        public Result UpdateDeviceFw(out Device device, string json)
+            { return DoUpdateDeviceFW(out device, json, (uint) json.Length); }  
+        #endregion Devices
+
+        #region Sites
+        public Result AddSites(string json)
+            { return DoAddSites(json, (uint) json.Length); }
+
+        public Result GetSite(out Site site, uint siteId) {
+            return DoGetSite(out site, siteId);
+        }
+
+        public Result GetSiteNameAndAddress(out string siteName, out string siteAddress, uint siteId) {
+            return DoGetSiteNameAndAddress(out siteName, out siteAddress, siteId);
+        }
+
+        public Result GetSites(out IntPtr sites, out uint arraySize)
+            { return DoGetSites(out sites, out arraySize); } 
+
+        public Result GetSites(out IntPtr sites, out uint arraySize, string fieldName, string value)
+            { return DoGetSites(out sites, out arraySize, fieldName, (uint) fieldName.Length, value, (uint) value.Length); }
+
+        public Result DeleteSite(string json)
+            { return DoDeleteSite(json, (uint) json.Length); }   
+        
+        public Result UpdateSite(out Site site, string json)
+            { return DoUpdateSite(out site, json, (uint) json.Length); }  
+        #endregion Sites
+        #endregion Implementation IDllImport
+    }
+}

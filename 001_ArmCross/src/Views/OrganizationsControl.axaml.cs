@@ -1,0 +1,47 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
+
+using ArmCross.Interfaces;
+using ArmCross.ViewModels;
+using Size = Avalonia.Size;
+
+namespace ArmCross.Views {
+
+  public class OrganizationsControl : UserControl, ICustomFocus, IWithGrid {
+    public DataGrid GridInControl => this.FindControl<DataGrid>("DomainsGrid");
+    public OrganizationsControl() {
+      this.InitializeComponent();
+    }
+
+    void ICustomFocus.CustomFocus() {
+      App.ShellService.AddAction(() => {
+        var grid = this.FindControl<DataGrid>("OrganizationsGrid");
+        if (grid.Items == null)
+          return;
+        var iterator = grid.Items.GetEnumerator();
+        if (iterator.MoveNext()) {
+          var first = iterator.Current;
+          if (first != null && grid.SelectedItem == null) grid.SelectedItem = first;
+          FocusManager.Instance.Focus(grid);
+        }
+      });
+    }
+
+
+    private void InitializeComponent() {
+      AvaloniaXamlLoader.Load(this);
+
+      DataContextChanged += OrganizationsControl_DataContextChanged;
+    }
+
+    private void OrganizationsControl_DataContextChanged(object sender, EventArgs e) {
+      (DataContext as OrganizationsControlViewModel).UserControl = this;
+      (DataContext as OrganizationsControlViewModel).SetUiEvents();
+    }
+  }
+}

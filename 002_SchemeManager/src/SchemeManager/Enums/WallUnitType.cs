@@ -1,0 +1,8 @@
+namespace SchemeManager.Enums
+{
+    public enum WallUnitTypesEnum
+    {
+        Window,
+        Door
+    }
+}

@@ -1,0 +1,9 @@
+namespace SchemeManager.Enums
+{
+    public enum ZoneTypesEnum
+    {
+        Default = 0,
+        SecurityHub = 1,
+        Door = 2
+    }
+}

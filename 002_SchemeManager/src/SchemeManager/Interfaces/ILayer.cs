@@ -1,0 +1,9 @@
+namespace SchemeManager.Interfaces
+{
+    public interface ILayer
+    {
+        string Name { get; set; }
+
+        string ToSvgString();
+    }
+}

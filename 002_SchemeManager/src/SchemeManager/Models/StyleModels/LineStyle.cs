@@ -1,0 +1,6 @@
+namespace SchemeManager.Models.StyleModels
+{
+    public class LineStyle : ModelBase
+    {
+    }
+}
