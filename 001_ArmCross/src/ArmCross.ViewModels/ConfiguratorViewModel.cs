@@ -147,7 +147,7 @@ namespace ArmCross.ViewModels
 
         public void LoadLocalizationInfo()
         {
-            string[] files = Directory.GetFiles("Assets/StringResources/");
+            string[] files = System.IO.Directory.GetFiles("Assets/StringResources/");
 
             foreach (var path in files)
             {

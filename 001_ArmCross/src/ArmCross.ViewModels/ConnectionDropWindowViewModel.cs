@@ -1,6 +1,7 @@
 using ArmCross.Models;
 using ArmCross.Models.DozorResponseModel;
 using ArmCross.Services;
+using NetService = ArmCross.Services.NetService;
 using ReactiveUI;
 using System;
 using System.Diagnostics;

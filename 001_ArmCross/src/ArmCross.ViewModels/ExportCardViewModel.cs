@@ -197,7 +197,7 @@ namespace ArmCross.ViewModels
             }
             catch(Exception e)
             {
-                App.LogService.Print($"Exception on export card: {e}", color: true);
+                App.LogService.Print($"Exception on export card: {e}", canPrint: true);
             }
         }
 
@@ -226,9 +226,9 @@ namespace ArmCross.ViewModels
                 saveDialog.Title = "Сохранить карточку ...";
                 saveDialog.Filters.Add(new FileDialogFilter() { Name = "PDF report file (*.pdf)", Extensions = { "pdf" } });
 
-                string path = Path.Combine(Directory.GetCurrentDirectory(), App.StringResourcesService["card"]);
-                if (!Directory.Exists(path))
-                    Directory.CreateDirectory(path);
+                string path = Path.Combine(System.IO.Directory.GetCurrentDirectory(), App.StringResourcesService["card"]);
+                if (!System.IO.Directory.Exists(path))
+                    System.IO.Directory.CreateDirectory(path);
                 saveDialog.Directory = path;
 
                 saveDialog.InitialFileName = $"{string.Format(App.StringResourcesService["siteXunderscore"], name)}_{DateTime.Now}.pdf";
@@ -250,7 +250,7 @@ namespace ArmCross.ViewModels
             catch(Exception e)
             {
                 _ = MessageBoxControl.MB.Show(App.StringResourcesService["errorWhileCardExport"], App.StringResourcesService["error"], MessageBoxButton.OK, MessageBoxImage.Error, UserControl as ExportCardWindow);
-                App.LogService.Print($"Exception on export card: {e}", color: true);
+                App.LogService.Print($"Exception on export card: {e}", canPrint: true);
             }
         }
 

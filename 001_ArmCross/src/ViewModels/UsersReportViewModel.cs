@@ -36,16 +36,16 @@ namespace ArmCross.ViewModels
         public string UsersCount => FilteredUsers.Count.ToString();
         public ObservableCollection<SelectableItemModel<UserModel>> SelectedUsers { get; set; }
 
-        private ReportFileModel.ReportFileModel selectedFormat;
-        public ReportFileModel.ReportFileModel SelectedFormat
+        private Models.ReportFileModel.ReportFileModel selectedFormat;
+        public Models.ReportFileModel.ReportFileModel SelectedFormat
         {
             get => selectedFormat; 
             set => this.RaiseAndSetIfChanged(ref selectedFormat, value);
         }
-        public ObservableCollection<ReportFileModel.ReportFileModel> Format { get; set; } = new ObservableCollection<ReportFileModel.ReportFileModel>() {
-            new ReportFileModel.ReportFileModel(App.StringResourcesService["htmlFormat"], "html"),
-            new ReportFileModel.ReportFileModel(App.StringResourcesService["xlsFormat"], "xls"),
-            new ReportFileModel.ReportFileModel(App.StringResourcesService["pdfFormat"], "pdf")
+        public ObservableCollection<Models.ReportFileModel.ReportFileModel> Format { get; set; } = new ObservableCollection<Models.ReportFileModel.ReportFileModel>() {
+            new Models.ReportFileModel.ReportFileModel(App.StringResourcesService["htmlFormat"], "html"),
+            new Models.ReportFileModel.ReportFileModel(App.StringResourcesService["xlsFormat"], "xls"),
+            new Models.ReportFileModel.ReportFileModel(App.StringResourcesService["pdfFormat"], "pdf")
         };
 
         private bool isUsersRoleFilterVisible;
@@ -317,8 +317,8 @@ namespace ArmCross.ViewModels
                 if (result != null)
                 {
                     string folderPath = result.Replace(Path.GetFileName(result), "");
-                    if (!Directory.Exists(folderPath))
-                        Directory.CreateDirectory(folderPath);
+                    if (!System.IO.Directory.Exists(folderPath))
+                        System.IO.Directory.CreateDirectory(folderPath);
                     if (SelectedFormat.FormatString == "pdf")
                         CreatePDF(result, text);
                     else

@@ -163,7 +163,7 @@ namespace ArmCross.Views {
       else return "";
     }
 
-    private void ShowConnectionState(NetService.NetStatus status) {
+    private void ShowConnectionState(Services.NetService.NetStatus status) {
       if (status > 0) { // редунданстный коннект может быть прежде основного
         Online = true;
         ConnectionMessage = App.StringResourcesService["serverConnected"];
@@ -171,10 +171,10 @@ namespace ArmCross.Views {
       else {
         Online = false;
         switch (status) {
-          case NetService.NetStatus.ErrorConnectionSocketException:
+          case Services.NetService.NetStatus.ErrorConnectionSocketException:
             ConnectionMessage = App.StringResourcesService["connectionLost"];
             break;
-          case NetService.NetStatus.ErrorConnectionReasonPing:
+          case Services.NetService.NetStatus.ErrorConnectionReasonPing:
             ConnectionMessage = App.StringResourcesService["serverConnectionLost"];
             break;
           default:
@@ -187,7 +187,7 @@ namespace ArmCross.Views {
       this.RaisePropertyChanged(nameof(ConnectionMessage));
     }
 
-    private void NetService_ChangeNetStatus(NetService.NetStatus status, string message = null) {
+    private void NetService_ChangeNetStatus(Services.NetService.NetStatus status, string message = null) {
       ShowConnectionState(status);
       if (App.ConfigurationService.App_ShowConnectedServerInfo) {
         this.RaisePropertyChanged(nameof(ConnectedServer));

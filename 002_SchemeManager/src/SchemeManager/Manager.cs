@@ -442,7 +442,7 @@ namespace SchemeManager
         #region Snap
 
         // x & y must be double#
-        public (double x, double y) Snap(InputArgs args)
+        public (double nx, double ny) Snap(InputArgs args)
         {
             if (CurrentPage.Grid.DrawByGrid)
             {

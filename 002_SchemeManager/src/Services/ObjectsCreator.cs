@@ -36,8 +36,8 @@ namespace SchemeManager.Services{
     public TextObject CreateTextObject(double x, double y, string text, double fontSize = 12, bool sizeByDisplay = true){
       var element = CreateTextObject(x, y, x, y, text, fontSize, sizeByDisplay);
       var bounds = element.GetFormattedText();
-      element.BottomRight.X = element.TopLeft.X + bounds.Bounds.Width;
-      element.BottomRight.Y = element.TopLeft.Y + bounds.Bounds.Height;
+      element.BottomRight.X = element.TopLeft.X + bounds.Width;
+      element.BottomRight.Y = element.TopLeft.Y + bounds.Height;
       return element;
     }
 
@@ -64,7 +64,7 @@ namespace SchemeManager.Services{
       };
       return element;
     }
-    public ImageObject CreateSubstrate(double leftX, double srartY, double rightX, double endY, IBitmap bitmap, string fileName, string path){
+    public ImageObject CreateSubstrate(double leftX, double srartY, double rightX, double endY, Bitmap bitmap, string fileName, string path){
       var style = new StyleBase{Fill = ArgbColorModel.FromUInt32(uint.MaxValue),
                                 Stroke = ArgbColorModel.FromUInt32(0xFFD3D3D3),
                                 Thickness = 1.0};
@@ -166,7 +166,7 @@ namespace SchemeManager.Services{
       };
       return element;
     }
-    public IPathGeometry CreatePathGeometry(ObservableCollection<IPathFigure> figures, FillRule fillRule){
+    public IPathGeometry CreatePathGeometry(ObservableCollection<IPathFigure> figures, FillRule fillRule = FillRule.EvenOdd){
       var element = new PathGeometry()
       {
         Figures = figures,

@@ -20,11 +20,11 @@ namespace ArmCross.Models.ReferencesModel
 
         }
 
-        public ReferencesModel(ReferenceService.ReferenceType type, int[] id)
+        public ReferencesModel(Services.ReferenceService.ReferenceType type, int[] id)
         {
             switch (type)
             {
-                case ReferenceService.ReferenceType.Command:
+                case Services.ReferenceService.ReferenceType.Command:
                     Name = "command";
                     break;
             }

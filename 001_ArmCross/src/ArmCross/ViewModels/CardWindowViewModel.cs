@@ -20,7 +20,7 @@ using Avalonia.Media;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using Newtonsoft.Json;
 using DynamicData;
-using ArmCross.Models.ScheduleEntryModel.ScheduleEntryModel;
+using static ArmCross.Models.ScheduleEntryModel.ScheduleEntryModel;
 using System.Collections.Specialized;
 using ArmCross.Models.ContractModel;
 using System.IO;
@@ -667,7 +667,7 @@ namespace ArmCross.ViewModels
 
         public CardWindowViewModel(SiteModel site, CardWindow card)
         {
-            App.LogService.Print("SiteCard: Start", canLogging: canLoggingSiteCard);
+            App.LogService.Print("SiteCard: Start", canPrint: canLoggingSiteCard);
 
             UserControlChanged += CardWindowViewModel_UserControlChanged;
 
@@ -677,7 +677,7 @@ namespace ArmCross.ViewModels
                 this.SiteLocationExist = this.Site.Location != null;
 
             CalculateUsers();
-            App.LogService.Print("SiteCard: UsersCalculated", canLogging: canLoggingSiteCard);
+            App.LogService.Print("SiteCard: UsersCalculated", canPrint: canLoggingSiteCard);
 
             Events = new ObservableCollection<EventModel>();
 
@@ -689,7 +689,7 @@ namespace ArmCross.ViewModels
                 }
             }
 
-            App.LogService.Print("SiteCard: EventsLoaded", canLogging: canLoggingSiteCard);
+            App.LogService.Print("SiteCard: EventsLoaded", canPrint: canLoggingSiteCard);
 
             this.Entrys = new ObservableCollection<ScheduleEntry>();
 
@@ -700,7 +700,7 @@ namespace ArmCross.ViewModels
             App.ConfigurationService.SavedConfiguration += ConfigurationService_SavedConfiguration;
             LoadSchedules();
 
-            App.LogService.Print("SiteCard: EventsSybscriptions", canLogging: canLoggingSiteCard);
+            App.LogService.Print("SiteCard: EventsSybscriptions", canPrint: canLoggingSiteCard);
 
             InitImages();
             var ic = ((ImagesControl)card.FindControl<ImagesControl>("ImagesCtrl"));
@@ -709,13 +709,13 @@ namespace ArmCross.ViewModels
                 ic.AttachedToVisualTree += Card_Initialized;
             }
 
-            App.LogService.Print("SiteCard Constructor: ImagesInitialised", canLogging: canLoggingSiteCard);
+            App.LogService.Print("SiteCard Constructor: ImagesInitialised", canPrint: canLoggingSiteCard);
 
             AskActions();
-            App.LogService.Print("SiteCard Constructor: AskActions", canLogging: canLoggingSiteCard);
+            App.LogService.Print("SiteCard Constructor: AskActions", canPrint: canLoggingSiteCard);
 
             AskMalfunctionActions();
-            App.LogService.Print("SiteCard Constructor: AskMalfunctionActions", canLogging: canLoggingSiteCard);
+            App.LogService.Print("SiteCard Constructor: AskMalfunctionActions", canPrint: canLoggingSiteCard);
 
             this.AddCommand = ReactiveCommand.Create(AddSchedule);
 
@@ -729,7 +729,7 @@ namespace ArmCross.ViewModels
 
             sitePlanReqId = App.RequestService.GetSiteScheme(site.Id);
 
-            App.LogService.Print("SiteCard Constructor: ctor finish", canLogging: canLoggingSiteCard);
+            App.LogService.Print("SiteCard Constructor: ctor finish", canPrint: canLoggingSiteCard);
 
             App.RequestService.GetFiles(Site.Id);
 
@@ -786,11 +786,11 @@ namespace ArmCross.ViewModels
 
         private void Card_Initialized(object sender, EventArgs e)
         {
-            App.LogService.Print("SiteCard: Card initialized", canLogging: canLoggingSiteCard);
+            App.LogService.Print("SiteCard: Card initialized", canPrint: canLoggingSiteCard);
             if (!imagesInitialized)
             {
                 imagesInitialized = true;
-                App.LogService.Print("SiteCard: Card Initialized load", canLogging: canLoggingSiteCard);
+                App.LogService.Print("SiteCard: Card Initialized load", canPrint: canLoggingSiteCard);
             }
         }
 

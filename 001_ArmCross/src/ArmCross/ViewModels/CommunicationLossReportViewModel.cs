@@ -848,8 +848,8 @@ namespace ArmCross.ViewModels
             if (result != null)
             {
                 string folderPath = result.Replace(Path.GetFileName(result), "");
-                if (!Directory.Exists(folderPath))
-                    Directory.CreateDirectory(folderPath);
+                if (!System.IO.Directory.Exists(folderPath))
+                    System.IO.Directory.CreateDirectory(folderPath);
 
                 if (SelectedFormat.FormatString == "pdf")
                     CreatePDF(result, text);

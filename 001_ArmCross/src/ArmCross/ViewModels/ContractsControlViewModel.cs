@@ -290,9 +290,9 @@ namespace ArmCross.ViewModels
         public List<HotkeyEntry> GetHotkeys()
         {
             List<HotkeyEntry> release = new List<HotkeyEntry>();
-            release.Add(new HotkeyEntry(App.StringResourcesService["createContract"], Create, FButton.F2, FMod.None, onlyActive: true));
-            release.Add(new HotkeyEntry(App.StringResourcesService["deleteContract"], Delete, FButton.F2, FMod.Shift, onlyActive: true));
-            release.Add(new HotkeyEntry(App.StringResourcesService["editContract"], Update, FButton.F2, FMod.Alt, onlyActive: true));
+            release.Add(new HotkeyEntry(App.StringResourcesService["createContract"], Create, FButton.F2, FMod.None, inUse: true));
+            release.Add(new HotkeyEntry(App.StringResourcesService["deleteContract"], Delete, FButton.F2, FMod.Shift, inUse: true));
+            release.Add(new HotkeyEntry(App.StringResourcesService["editContract"], Update, FButton.F2, FMod.Alt, inUse: true));
             return release;
         }
 

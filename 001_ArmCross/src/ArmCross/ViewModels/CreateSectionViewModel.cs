@@ -1,4 +1,5 @@
 using ArmCross.Models;
+using IdEntryModel = ArmCross.Models.IdEntryModel;
 using ArmCross.Services;
 using ArmCross.Services.ClassesService.Models;
 using ArmCross.Utils.CustomControls.MessageBoxControl;

@@ -16,6 +16,7 @@ using ArmCross.Interfaces;
 using ArmCross.Services;
 using ArmCross.Services.HotkeyService;
 using System.Collections.ObjectModel;
+using HotkeyService = ArmCross.Services.HotkeyService;
 
 namespace ArmCross.ViewModels
 {

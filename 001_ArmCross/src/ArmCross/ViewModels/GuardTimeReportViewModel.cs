@@ -3,7 +3,7 @@ using ArmCross.Models.ContractModel;
 using ArmCross.Models.HistoryEvent;
 using ArmCross.Models.ReportFileModel;
 using ArmCross.Models.ScheduleEntryModel;
-using ArmCross.Models.ScheduleEntryModel.ScheduleEntryModel;
+using static ArmCross.Models.ScheduleEntryModel.ScheduleEntryModel;
 using ArmCross.Models.SelectableItemModel;
 using ArmCross.Models.SiteFilterModels;
 using ArmCross.Services.ResponseService;
@@ -879,8 +879,8 @@ namespace ArmCross.ViewModels
                 if (result != null)
                 {
                     string folderPath = result.Replace(Path.GetFileName(result), "");
-                    if (!Directory.Exists(folderPath))
-                        Directory.CreateDirectory(folderPath);
+                    if (!System.IO.Directory.Exists(folderPath))
+                        System.IO.Directory.CreateDirectory(folderPath);
 
                     if (SelectedFormat.FormatString == "pdf")
                     {

@@ -44,7 +44,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media;
 using ArmCross.Views.Common;
 using ArmCross.ViewModels.Common;
-using ArmCross.Services.ImagesService.ImagesService;
+using static ArmCross.Services.ImagesService.ImagesService;
 using Newtonsoft.Json;
 using ArmCross.Services.DozorService;
 using System.Linq;
@@ -103,7 +103,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
     {
         if(Application.Current!=null)
         {
-            Styles globalStyles = Application.Current.Styles;
+            Avalonia.Styling.Styles globalStyles = Application.Current.Styles;
             int colorIndex = App.ConfigurationService.App_Color+4;
             IStyle newStyle = globalStyles[colorIndex];
             for (int i = 0; i < 5; i++)

@@ -268,6 +268,14 @@ namespace ArmCross.Utils.CacheController.Marshalers
 		}
 
 
+    public override IntPtr ArrayToPtr(object[] array)
+    {
+        IntPtr arrayPtr = Marshal.AllocCoTaskMem(dataSize * array.Length);
+        for (int i = 0; i < array.Length; i++)
+            Marshal.StructureToPtr(ToData(array[i]), arrayPtr + i * dataSize, false);
+        return arrayPtr;
+    }
+
     protected override IntPtr ToNextElement (IntPtr current)
     {
 			IntPtr result = (IntPtr)((long)current + dataSize);
@@ -280,7 +288,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
 
 		//[Note]
 		//  This method call by marshaler. DO NOT remove.
-		public static System.Runtime.InteropServices.ICustomMarshaler GetInstance (String cookie)
+		public static System.Runtime.InteropServices.ICustomMarshaler GetInstance (String cookie = "")
 		{
 			if (staticInstance == null)
 			{

@@ -408,7 +408,7 @@ public class SiteSchemeViewModel : ViewModelBase
     {
         if ((SchemeManager.CurrentTool is SelectTool))
         {
-            ((SchemeManager.CurrentTool as SelectTool).RemoveSelectedObject());
+            (SchemeManager.CurrentTool as SelectTool).RemoveSelectedObject();
         }
     }
 
@@ -1390,8 +1390,8 @@ public class SiteSchemeViewModel : ViewModelBase
                                 {
                                     int i = 0;
                                     string dir = $".cache/images/{Site.Id}/";
-                                    if (!Directory.Exists(dir))
-                                        Directory.CreateDirectory(dir);
+                                    if (!System.IO.Directory.Exists(dir))
+                                        System.IO.Directory.CreateDirectory(dir);
                                     string newPath = dir + name;
                                     string newPathNotExist = dir + name;
                                     while (File.Exists(newPathNotExist))

@@ -23,6 +23,7 @@ using ArmCross.Models.AlarmReasonModel;
 using Avalonia.Controls;
 using ArmCross.Interfaces;
 using ArmCross.Utils.TimeUtils;
+using HotkeyService = ArmCross.Services.HotkeyService;
 
 namespace ArmCross.ViewModels;
 

@@ -900,8 +900,8 @@ namespace ArmCross.ViewModels
                 try
                 {
                     string folderPath = result.Replace(Path.GetFileName(result), "");
-                    if (!Directory.Exists(folderPath))
-                        Directory.CreateDirectory(folderPath);
+                    if (!System.IO.Directory.Exists(folderPath))
+                        System.IO.Directory.CreateDirectory(folderPath);
                     if (SelectedFormat.FormatString == "pdf")
                         CreatePDF(result, text);
                     else

@@ -29,6 +29,13 @@ namespace ArmCross.Services.NetService
 
         ErrorConnectionSocketException = -7,
 
-        ErrorConnectionMaxAttempt = -8
+        ErrorConnectionMaxAttempt = -8,
+
+        // names other callers use for the same states
+        ConnectionTimeout = ErrorConnectionReasonPing,
+
+        Disconnected = ErrorConnectionSocketException,
+
+        ReconectError = ErrorConnectionMaxAttempt
     }
 }

@@ -34,7 +34,7 @@ namespace ArmCross.Services.PreloaderService;
             HasLoaded = false;
             CollectInProcess = false;
             lastEvent = 0;
-            App.LogService.Print("Preloader start", logOnly: true);
+            App.LogService.Print("Preloader start", canPrint: true);
             App.ResponseService.AfterResponseHandled += ResponseService_AfterResponseHandled;
             Loaded += App.DataService.PreloaderService_Loaded;
             App.RequestService.RolesQuery();
@@ -150,7 +150,7 @@ namespace ArmCross.Services.PreloaderService;
                                 if (takeEvents)
                                     App.DataService.CollectEvents();
                                 vm.ValueProgress = 14;
-                                App.LogService.Print("Preloader finish", logOnly: true);
+                                App.LogService.Print("Preloader finish", canPrint: true);
                                 Stop();
                                 Loaded?.Invoke(this, EventArgs.Empty);
                                 HasLoaded = true;

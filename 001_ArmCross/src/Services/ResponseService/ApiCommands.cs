@@ -273,7 +273,7 @@ namespace ArmCross.Services.ResponseService
         /// <typeparam name="T"> Тип атрибута </typeparam>
         /// <param name="_name"> Название команды </param>
         /// <returns> Строка с значением атрибута </returns>
-        public static string GetAttribute<T>(string _name) where T : System.Attribute
+        public static string GetAttribute<T>(this string _name) where T : System.Attribute
         {
             var command = typeof(ApiCommands).GetField(_name).GetCustomAttributesData().FirstOrDefault(t2 => t2.AttributeType == typeof(T));
 

@@ -36,7 +36,7 @@ namespace ArmCross.Services.SchedulesService
             return App.RequestService.AddSchedulePeriods(packetData);
         }
 
-        public long SetSchedule(int scheduleId, uint deviceId, uint sectionId, int zoneId)
+        public long SetSchedule(int scheduleId, uint deviceId, uint sectionId, int zoneId = 0)
         {
             Dictionary<string, object> requestData = new Dictionary<string, object>();
                 requestData.Add("device_id", deviceId);

@@ -16,6 +16,7 @@ using ArmCross.Services.LogServices;
 using ArmCross.Services.ConfigurationService;
 using ArmCross.Services.NetService;
 using Avalonia.Logging;
+using DozorResponseModel = ArmCross.Models.DozorResponseModel;
 
 namespace ArmCross.Services.ShellService
 {

@@ -9,6 +9,7 @@ namespace ArmCross.Utils.CacheController
         /// Успешно
         /// </summary>
         Success = 0,
+        Ok = Success,
 
         /// <summary>
         /// Операционная система не поддерживается

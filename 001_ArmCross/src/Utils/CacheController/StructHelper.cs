@@ -14,7 +14,7 @@ using ArmCross.Utils.CacheController.Structures;
 
 namespace ArmCross.Utils.CacheController
 {
-    class StructHelper
+    static class StructHelper
     {
         public static T[] GetArrayFromPtr<T> (IntPtr arrayPtr, uint size, bool isNeedToFree)
         {
@@ -31,6 +31,11 @@ namespace ArmCross.Utils.CacheController
             return structArray;
         }
 
+        public static T? PtrToNullable<T>(IntPtr ptr) where T : struct
+        {
+            return ptr == IntPtr.Zero ? null : Marshal.PtrToStructure<T>(ptr);
+        }
+
         public static PersonModel? ToPersonModel(Person person)
         {
             if (person == null) return null;
@@ -42,7 +47,7 @@ namespace ArmCross.Utils.CacheController
                                         Postal = person.postal};
         }
 
-        public static LocaleModel? ToLocaleModel(Locale locale)
+        public static LocaleModel? ToLocaleModel(this Locale locale)
         {
             if (locale == null) return null;
 
@@ -51,7 +56,7 @@ namespace ArmCross.Utils.CacheController
                                         Description = locale.description};
         }
 
-        public static OrganizationModel? ToOrganizationModel(Organization? organization)
+        public static OrganizationModel? ToOrganizationModel(this Organization? organization)
         {
             if (organization == null) return null;
 
@@ -68,7 +73,7 @@ namespace ArmCross.Utils.CacheController
                                                             };
         }
 
-        public static DomainModel? ToDomainModel(Domain domain)
+        public static DomainModel? ToDomainModel(this Domain domain)
         {
             if (domain == null) return null;
 
@@ -81,7 +86,7 @@ namespace ArmCross.Utils.CacheController
                                                         };
         }
 
-        public static UserModel? ToUserModel(User user)
+        public static UserModel? ToUserModel(this User user)
         {
             if (user == null) return null;
 
@@ -99,7 +104,7 @@ namespace ArmCross.Utils.CacheController
                                                     };
         }
 
-        public static EventModel? ToEventModel(Event? @event)
+        public static EventModel? ToEventModel(this Event? @event)
         {
             if (@event == null) return null;
 
@@ -125,7 +130,7 @@ namespace ArmCross.Utils.CacheController
             return model;
         }
 
-        public static ContragentModel? ToContragentModel(Contractor? contractor)
+        public static ContragentModel? ToContragentModel(this Contractor? contractor)
         {
             if (contractor == null) return null;
 
@@ -138,7 +143,7 @@ namespace ArmCross.Utils.CacheController
                                     };
         }
 
-        public static ContractModel? ToContractModel(Contract? contract)
+        public static ContractModel? ToContractModel(this Contract? contract)
         {
             if (contract == null) return null;
 
@@ -154,7 +159,7 @@ namespace ArmCross.Utils.CacheController
                                         };
         }
 
-        public static ZoneModel? ToZoneModel(Zone? zone)
+        public static ZoneModel? ToZoneModel(this Zone? zone)
         {
             if (zone == null) return null;
 
@@ -170,7 +175,7 @@ namespace ArmCross.Utils.CacheController
                                     };
         }
 
-        public static SectionModel? ToSectionModel(Section? section)
+        public static SectionModel? ToSectionModel(this Section? section)
         {
             if (section == null) return null;
 
@@ -204,7 +209,7 @@ namespace ArmCross.Utils.CacheController
             };
         }
 
-        public static DeviceModel? ToDeviceModel(Device? device)
+        public static DeviceModel? ToDeviceModel(this Device? device)
         {
             if (device == null) return null;
 
@@ -241,7 +246,7 @@ namespace ArmCross.Utils.CacheController
             return new AddressModel() { FullAddress = address };
         }
 
-        public static SiteModel? ToSiteModel(Site? site)
+        public static SiteModel? ToSiteModel(this Site? site)
         {
             if (site == null) return null;
 
@@ -266,9 +271,9 @@ namespace ArmCross.Utils.CacheController
                                   };
         }
 
-        public static ModelType[]? ToModels<StructType,ModelType>(StructType[] array) where StructType : IVisitable<ModelType> where ModelType : class
+        public static ModelType[]? ToModels<StructType,ModelType>(this StructType[] array) where StructType : IVisitable<ModelType> where ModelType : class
         {
-            if (array == null || array.Length == 0) return null;
+            if (array == null || array.Length == 0) return Array.Empty<ModelType>();
             ToModelVisitior<ModelType> visitor = new ToModelVisitior<ModelType>();
             ModelType[] models = Array.ConvertAll<StructType, ModelType>(array, s => { return s.Accept(visitor); });
             return models;

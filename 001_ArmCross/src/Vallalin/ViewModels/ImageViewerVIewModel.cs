@@ -16,7 +16,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Subjects;
 using static ArmCross.Services.ImagesService.ImagesService;
-using static ArmCross.Services.ResponseService;
+using ArmCross.Services.ResponseService;
 using static ArmCross.ViewModels.TaskEditorViewModel_Old;
 
 namespace ArmCross.ViewModels

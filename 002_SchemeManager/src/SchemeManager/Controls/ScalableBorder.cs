@@ -19,7 +19,7 @@ namespace SchemeManager.Controls
 
         double newCellSize;
 
-        IControl element;
+        Control element;
 
         public Action<double,double,double,double> InvalidatedChild { get; set; }
 
@@ -139,7 +139,7 @@ namespace SchemeManager.Controls
 
         public SchemeManager.Enums.ShortcutStates shortcutState { get; set; }
 
-        private void ChildChanged(IControl _element)
+        private void ChildChanged(Control _element)
         {
             if (_element != null && _element != element && element != null)
             {
@@ -152,7 +152,7 @@ namespace SchemeManager.Controls
             }
         }
 
-        private void AttachElement(IControl _element)
+        private void AttachElement(Control _element)
         {
             if (_element != null)
             {
@@ -164,15 +164,15 @@ namespace SchemeManager.Controls
                 this.PointerReleased += ScalableBorder_PointerReleased;
                 this.PointerMoved += ScalableBorder_PointerMoved;
 
-                InputManager.Instance.PreProcess.Subscribe(value =>
+                EventHandler<KeyEventArgs> onKey = (sender, value) =>
                 {
-                    if (value is RawKeyEventArgs KE)
+                    if (value is KeyEventArgs KE)
                     {
                         // Alt
                         if (KE.Key ==Avalonia.Input.Key.LeftAlt
                             || KE.Key == Avalonia.Input.Key.RightAlt)
                         {
-                            if (KE.Type == RawKeyEventType.KeyDown)
+                            if (KE.RoutedEvent == KeyDownEvent)
                             {
                                 shortcutState |= ShortcutStates.Alt;
                             }
@@ -186,7 +186,7 @@ namespace SchemeManager.Controls
                         else if (KE.Key == Avalonia.Input.Key.LeftCtrl
                             || KE.Key == Avalonia.Input.Key.RightCtrl)
                         {
-                            if (KE.Type == RawKeyEventType.KeyDown)
+                            if (KE.RoutedEvent == KeyDownEvent)
                             {
                                 shortcutState |= ShortcutStates.Ctrl;
                             }
@@ -199,7 +199,7 @@ namespace SchemeManager.Controls
                         else if (KE.Key == Avalonia.Input.Key.LeftShift
                             || KE.Key == Avalonia.Input.Key.RightShift)
                         {
-                            if (KE.Type == RawKeyEventType.KeyDown)
+                            if (KE.RoutedEvent == KeyDownEvent)
                             {
                                 shortcutState |= ShortcutStates.Shift;
                             }
@@ -209,7 +209,9 @@ namespace SchemeManager.Controls
                             }
                         }
                     }
-                });
+                };
+                this.KeyDown += onKey;
+                this.KeyUp += onKey;
             }
         }
 

@@ -28,7 +28,7 @@ namespace SchemeManager.Services{
       return Observable.FromEventPattern<EventHandler<Avalonia.Input.PointerPressedEventArgs>, PointerPressedEventArgs>(
         handler=>control.PointerPressed +=handler,
         handler=>control.PointerPressed -=handler
-      ).Where( e=>e.EventArgs.MouseButton == button)
+      ).Where( e=>e.EventArgs.GetCurrentPoint(relative).Properties.PointerUpdateKind.GetMouseButton() == button)
       .Select(e=>new InputArgs(e.EventArgs.GetPosition(relative).X,
                               e.EventArgs.GetPosition(relative).Y,
                               e.EventArgs.KeyModifiers));

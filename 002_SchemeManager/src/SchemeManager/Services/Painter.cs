@@ -43,7 +43,7 @@ namespace SchemeManager.Services
         /// </summary>
         public object PushMatrix(object dc, Matrix matrix)
         {
-            return ((DrawingContext)dc).PushPreTransform(matrix);
+            return ((DrawingContext)dc).PushTransform(matrix);
         }
 
         public void PopMatrix(object dc, object state)
@@ -119,8 +119,8 @@ namespace SchemeManager.Services
             tip.Frame.TopLeft.Y = position.Y;
             tip.Text.TopLeft.X = position.X + padding;
             tip.Text.TopLeft.Y = position.Y + padding;
-            tip.Frame.BottomRight.X = position.X + tip.Text.GetFormattedText().Bounds.Width + padding * 2;
-            tip.Frame.BottomRight.Y = position.Y + tip.Text.GetFormattedText().Bounds.Height + padding * 2;
+            tip.Frame.BottomRight.X = position.X + tip.Text.GetFormattedText().Width + padding * 2;
+            tip.Frame.BottomRight.Y = position.Y + tip.Text.GetFormattedText().Height + padding * 2;
 
             tip.Frame.Draw(dc, this, dx, dy);
             tip.Text.Draw(dc, this, dx, dy);
@@ -598,7 +598,8 @@ namespace SchemeManager.Services
                 }
 
             }
-            _dc.DrawText(foreground, text.TopLeft.ToStruct(), text.GetFormattedText());
+            text.GetFormattedText().SetForegroundBrush(foreground);
+            _dc.DrawText(text.GetFormattedText(), text.TopLeft.ToStruct());
 
 
             if (Manager.CurrentPage.SelectedObject == text)

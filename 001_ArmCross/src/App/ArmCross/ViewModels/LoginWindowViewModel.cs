@@ -211,7 +211,7 @@ namespace ArmCross.ViewModels
 
         public void LoadLocalizationInfo()
         {
-            var files = Directory.GetFiles($"Assets/StringResources/");
+            var files = System.IO.Directory.GetFiles($"Assets/StringResources/");
 
             foreach (var file in files)
             {

@@ -233,7 +233,7 @@ namespace ArmCross.Services.AffectService
                     Affect = 1,
                     Active = 1
                 };
-                App.ClassesService.ProcessingEvent(ref _evCntrlDef, fromFile: false);
+                App.ClassesService.ProcessingEvent(ref _evCntrlDef, modeSingleEvent: false);
 
                 foreach (var section in sections)
                 {
@@ -259,7 +259,7 @@ namespace ArmCross.Services.AffectService
                     Affect = 1,
                     Active = 1
                 };
-                App.ClassesService.ProcessingEvent(ref _evSctAlrm, fromFile: false);
+                App.ClassesService.ProcessingEvent(ref _evSctAlrm, modeSingleEvent: false);
                 foreach (var device in devices)
                 {
                     IAffected _deviceAff = device;
@@ -804,7 +804,7 @@ ev.Detector == i.Detector
                         Affect = 1,
                         Active = 1
                     };
-                    App.ClassesService.ProcessingEvent(ref _evSctAlrm, fromFile: false);
+                    App.ClassesService.ProcessingEvent(ref _evSctAlrm, modeSingleEvent: false);
 
                     IAffected _deviceAff = section;
                     PlaceAffect(ref _deviceAff, _evSctAlrm);
@@ -823,7 +823,7 @@ ev.Detector == i.Detector
                 };
                 IAffected _sectionAff = section;
                 var _parent = section.Parent;
-                App.ClassesService.ProcessingEvent(ref _evCntrlDef, fromFile: false);
+                App.ClassesService.ProcessingEvent(ref _evCntrlDef, modeSingleEvent: false);
 
                 if (!section.Affects.Any(a => a.Class == 99 && a.Reason == 0))
                 {
@@ -851,9 +851,9 @@ ev.Detector == i.Detector
                     Affect = 1,
                     Active = 1
                 };
-                App.ClassesService.ProcessingEvent(ref _evCntrlUstd, fromFile: false);
-                App.ClassesService.ProcessingEvent(ref _evCntrlSum, fromFile: false);
-                App.ClassesService.ProcessingEvent(ref _evCntrlPPU, fromFile: false);
+                App.ClassesService.ProcessingEvent(ref _evCntrlUstd, modeSingleEvent: false);
+                App.ClassesService.ProcessingEvent(ref _evCntrlSum, modeSingleEvent: false);
+                App.ClassesService.ProcessingEvent(ref _evCntrlPPU, modeSingleEvent: false);
                 switch (section.Detector)
                 {
                     case 3:

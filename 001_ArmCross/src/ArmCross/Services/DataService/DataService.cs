@@ -1,6 +1,7 @@
 using ArmCross.Extentions.CollectionExtentions;
 using ArmCross.Keyboard;
 using ArmCross.Models;
+using OperatorLocation = ArmCross.Services.OperatorLocationService.LocationOperator;
 using ArmCross.Models.AlarmGuardModel;
 using ArmCross.Models.AlarmReasonModel;
 using ArmCross.Models.ContractModel;

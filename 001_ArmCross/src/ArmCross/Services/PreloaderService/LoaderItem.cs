@@ -2,7 +2,7 @@ using System;
 
 namespace ArmCross.Services.PreloaderService;
 
-public enum LoaderItemState : int {
+public enum LoaderItemStateCode : int {
     NonSending = 0,
     Sending = 1,
     Sent = 2,

@@ -13,7 +13,7 @@ using Newtonsoft.Json;
 
 namespace ArmCross.Services.ReferenceService;
 
-public enum ReferenceType : int {
+public enum ReferenceTypeCode : int {
     Command = 0,
     ParameterKind = 1,
     ParameterType = 2
@@ -137,17 +137,17 @@ public class ReferenceService : IService {
     }
 }
 
-public enum ReferenceTaskType : int {
+public enum ReferenceTaskTypeCode : int {
     Single = 0,
     Multiple = 1
 }
 
-public enum ReferenceBackType : int {
+public enum ReferenceBackTypeCode : int {
     Default = 0,
     Event = 1
 }
 
-public enum ReferenceTaskState : int {
+public enum ReferenceTaskStateCode : int {
     New = 0,
     Captured = 1,
     Requested = 2,

@@ -166,7 +166,7 @@ namespace ArmCross.ViewModels.MalfunctionsManager
 
         public void CheckMalfunctionsToAlarm()
         {
-            if (App.DataService.Roles.Roles.HasFlag(RolesEnum.Operator) && Malfunctions.Any(m => m.State == MalfunctionState.Open && m.MuteTimeRest == 0))
+            if (App.DataService.Roles.Roles.HasFlag(RolesEnum.Operator) && Malfunctions.Any(m => m.State == MalfunctionStateEnum.New && m.MuteTimeRest == 0))
                 PlayAlarm();
             else
                 StopAlarm();
@@ -174,13 +174,13 @@ namespace ArmCross.ViewModels.MalfunctionsManager
 
         private void StopAlarm()
         {
-            App.SoundService.StopSound(SoundService.SoundType.FaultSound);
+            App.SoundService.StopSound(Services.SoundService.SoundType.FaultSound);
         }
 
         private void PlayAlarm()
         {
             StopAlarm();
-            App.SoundService.PlaySound(SoundService.SoundType.FaultSound, SoundService.PlayingType.RepeatWithGap,6,0);
+            App.SoundService.PlaySound(Services.SoundService.SoundType.FaultSound, Services.SoundService.PlayingType.RepeatWithGap,6,0);
         }
 
         private readonly List<MalfunctionModel> mutedMalfunctions = new List<MalfunctionModel>();

@@ -19,6 +19,7 @@ using Avalonia.Controls.Primitives;
 using ArmCross.Services.DataService;
 using ArmCross.Services;
 using ArmCross.Services.UIService;
+using HotkeyService = ArmCross.Services.HotkeyService;
 
 namespace ArmCross.Views.CustomTreeView
 {
@@ -491,7 +492,7 @@ namespace ArmCross.Views.CustomTreeView
 
         private void TreeItem_OnTreeItemsChanged(TreeItemsChangedEventArgs args)
         {
-            ((UserControl as DevicesTreeViewGrid).AdjustAfterChange(args));
+            (UserControl as DevicesTreeViewGrid).AdjustAfterChange(args);
         }
 
         private void StopFireAlarm()

@@ -11,7 +11,7 @@ using ArmCross.Models.DeviceCommandsModels;
 using ArmCross.Models.RequestModel;
 using ArmCross.Models.VisitingModel;
 using ArmCross.Services.CacheService;
-using ArmCross.Services.DataService.DataService;
+using static ArmCross.Services.DataService.DataService;
 using ArmCross.Services.HotkeyService;
 using ArmCross.Services.UIService;
 using ArmCross.Utils;

@@ -781,10 +781,10 @@ namespace ArmCross.ViewModels
         public List<Services.HotkeyService.HotkeyEntry> GetHotkeys()
         {
             var hke = new List<Services.HotkeyService.HotkeyEntry>();
-            hke.Add(new Services.HotkeyService.HotkeyEntry(App.StringResourcesService["alarmHandling"], HandleAlarm, Services.HotkeyService.FButton.F6, Services.HotkeyService.FMod.None, enabled: true));
-            hke.Add(new Services.HotkeyService.HotkeyEntry(App.StringResourcesService["previousAlarm"], PreviousAlarm, Services.HotkeyService.FButton.F4, enabled: true));
-            hke.Add(new Services.HotkeyService.HotkeyEntry(App.StringResourcesService["nextAlarm"], NextAlarm, Services.HotkeyService.FButton.F5, enabled: true));
-            hke.Add(new Services.HotkeyService.HotkeyEntry(App.StringResourcesService["siteCard"], ShowSiteCard, Services.HotkeyService.FButton.F9, enabled: true));
+            hke.Add(new Services.HotkeyService.HotkeyEntry(App.StringResourcesService["alarmHandling"], HandleAlarm, Services.HotkeyService.FButton.F6, Services.HotkeyService.FMod.None, inUse: true));
+            hke.Add(new Services.HotkeyService.HotkeyEntry(App.StringResourcesService["previousAlarm"], PreviousAlarm, Services.HotkeyService.FButton.F4, inUse: true));
+            hke.Add(new Services.HotkeyService.HotkeyEntry(App.StringResourcesService["nextAlarm"], NextAlarm, Services.HotkeyService.FButton.F5, inUse: true));
+            hke.Add(new Services.HotkeyService.HotkeyEntry(App.StringResourcesService["siteCard"], ShowSiteCard, Services.HotkeyService.FButton.F9, inUse: true));
             return hke;
         }
 

@@ -3,8 +3,13 @@ using ArmCross.Services.ClassesService.Models;
 using ArmCross.Services.ReferenceService;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace ArmCross.Services.ClassesService
 {

@@ -275,7 +275,7 @@ namespace ArmCross.Services.RequestService
             return numberPackets;
         }
 
-        public uint AlarmOpen(int _alarm_id, string _comment, string _extra)
+        public uint AlarmOpen(int _alarm_id, string _comment = "", string _extra = "")
         {
             numberPackets++;
             AlarmOpenSchema schema = new AlarmOpenSchema(_alarm_id, _comment, _extra);
@@ -1714,7 +1714,7 @@ namespace ArmCross.Services.RequestService
             return numberPackets;
         }
 
-        public uint GetRelations(uint deviceId, uint sectionId, uint zoneId)
+        public uint GetRelations(uint deviceId = 0, uint sectionId = 0, uint zoneId = 0)
         {
             numberPackets++;
 

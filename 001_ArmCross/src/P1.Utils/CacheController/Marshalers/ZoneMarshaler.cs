@@ -165,6 +165,14 @@ namespace ArmCross.Utils.CacheController.Marshalers
         {
             return StructToPtr(ManagedObj);
         }
+        public override IntPtr ArrayToPtr(object[] array)
+        {
+            IntPtr arrayPtr = Marshal.AllocCoTaskMem(dataSize * array.Length);
+            for (int i = 0; i < array.Length; i++)
+                Marshal.StructureToPtr(ToData(array[i]), arrayPtr + i * dataSize, false);
+            return arrayPtr;
+        }
+
         protected override IntPtr ToNextElement(IntPtr current)
         {
             IntPtr next = (IntPtr)((Int64)((Int64)current) + ZoneMarshaler.dataSize);
@@ -172,7 +180,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
         }
 
         static ZoneMarshaler staticInstance;
-        public static ICustomMarshaler GetInstance(string cookie)
+        public static ICustomMarshaler GetInstance(string cookie = "")
         {
             if (staticInstance == null)
                 return staticInstance = new ZoneMarshaler();

@@ -31,7 +31,7 @@ using ArmCross.Properties;
 using ArmCross.Interfaces;
 using ArmCross.Services;
 using ArmCross.Utils.CustomControls.SearchableComboBox;
-using static ArmCross.Services.HotkeyService;
+using ArmCross.Services.HotkeyService;
 using ArmCross.Views.Users;
 using ArmCross.Views.SiteCard;
 
@@ -945,9 +945,9 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
 			scrollValue = value;
 		}
 
-		private void NetService_ChangeNetStatus(NetService.NetStatus status, string message = null)
+		private void NetService_ChangeNetStatus(Services.NetService.NetStatus status, string message = null)
 		{
-			if (status <= NetService.NetStatus.Disconnected || status == NetService.NetStatus.Reconnected)
+			if (status <= Services.NetService.NetStatus.Disconnected || status == Services.NetService.NetStatus.Reconnected)
 			{
 				AllEvents.CollectionChanged -= OnApplicationEventsChanged;
 				FilteredEvents.CollectionChanged -= OnFilteredEventsChanged;
@@ -1038,18 +1038,18 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
 				else FilteredEvents.Add(ev);
 			}			
 
-			if (ev.Class == 3 && ev.Active == 1 && App.ConfigurationService.Alarm_UseWarningSound) App.SoundService.PlaySound(SoundService.SoundType.WarningSound, Services.SoundService.PlayingType.Once);
+			if (ev.Class == 3 && ev.Active == 1 && App.ConfigurationService.Alarm_UseWarningSound) App.SoundService.PlaySound(Services.SoundService.SoundType.WarningSound, Services.SoundService.PlayingType.Once);
 			if (ev.Class == 4)
 			{
-				if (ev.Active == 0 && App.ConfigurationService.Alarm_UseDisarmSound) App.SoundService.PlaySound(SoundService.SoundType.DisarmSound, Services.SoundService.PlayingType.Once);
-				if (ev.Active == 1 && App.ConfigurationService.Alarm_UseArmSound) App.SoundService.PlaySound(SoundService.SoundType.ArmSound, Services.SoundService.PlayingType.Once);
+				if (ev.Active == 0 && App.ConfigurationService.Alarm_UseDisarmSound) App.SoundService.PlaySound(Services.SoundService.SoundType.DisarmSound, Services.SoundService.PlayingType.Once);
+				if (ev.Active == 1 && App.ConfigurationService.Alarm_UseArmSound) App.SoundService.PlaySound(Services.SoundService.SoundType.ArmSound, Services.SoundService.PlayingType.Once);
 			}
 
 			if (App.ConfigurationService.Alarm_UseNotReadySound && ev.Class == 5 && ev.Reason == 26 &&
 				ev.Active == 2)
 			{
-				App.SoundService.StopSound(SoundService.SoundType.NotReady);
-				App.SoundService.PlaySound(SoundService.SoundType.NotReady, Services.SoundService.PlayingType.Once);
+				App.SoundService.StopSound(Services.SoundService.SoundType.NotReady);
+				App.SoundService.PlaySound(Services.SoundService.SoundType.NotReady, Services.SoundService.PlayingType.Once);
 			}
 
 			return true;

@@ -166,9 +166,9 @@ class EventsViewerViewModel : ViewModelBase, IHotkeyRoot
         App.NetService.ChangeNetStatus += NetService_ChangeNetStatus;
     }
 
-    private void NetService_ChangeNetStatus(NetService.NetStatus status, string message = null)
+    private void NetService_ChangeNetStatus(Services.NetService.NetStatus status, string message = null)
     {
-        if (status is NetService.NetStatus.Disconnected or NetService.NetStatus.ReconectError or NetService.NetStatus.Reconnected)
+        if (status is Services.NetService.NetStatus.Disconnected or Services.NetService.NetStatus.ReconectError or Services.NetService.NetStatus.Reconnected)
         {
             AllEvents.CollectionChanged -= OnApplicationEventsChanged;
             FilteredEvents.CollectionChanged -= OnFilteredEventsChanged;
@@ -991,7 +991,7 @@ class EventsViewerViewModel : ViewModelBase, IHotkeyRoot
         catch (Exception ex)
         {
 
-            App.LogService.Print("Exception: " + ex.StackTrace, source: "EventsViever", level: true);
+            App.LogService.Print("Exception: " + ex.StackTrace, tag: "EventsViever", canPrint: true);
 
         }
     }
@@ -1013,17 +1013,17 @@ class EventsViewerViewModel : ViewModelBase, IHotkeyRoot
         var site = ev?.Sites.FirstOrDefault();
         if (site != null) ShowCard(site);
     }
-    public List<HotkeyService.HotkeyEntry> GetHotkeys()
+    public List<Services.HotkeyService.HotkeyEntry> GetHotkeys()
     {
-        var entries = new List<HotkeyService.HotkeyEntry>();
+        var entries = new List<Services.HotkeyService.HotkeyEntry>();
 
         entries.Add(new(
-        	description: App.StringResourcesService["siteCard"],
+        	caption: App.StringResourcesService["siteCard"],
         	action: ShowSiteCard,
-        	button1: FButton.F9,
-        	mod1: FMod.None,
-        	button2: null,
-        	hideFromHintList: true
+        	button: FButton.F9,
+        	mod: FMod.None,
+        	canExecute: null,
+        	inUse: true
         ));
         
         return entries;

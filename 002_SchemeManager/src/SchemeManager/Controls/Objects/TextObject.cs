@@ -53,7 +53,7 @@ namespace SchemeManager.Controls.Objects
                 Set(ref text, value);
                 if (formattedText != null)
                 {
-                    formattedText.Text = value;
+                    formattedText = null;
                     UpdateSize();
                 }
 
@@ -87,15 +87,15 @@ namespace SchemeManager.Controls.Objects
             typeface = new Typeface("Arial", style: FontStyle.Normal, weight: FontWeight.Normal);
             if (formattedText != null)
             {
-                formattedText.Typeface = typeface;
-                formattedText.FontSize = realFontSize;
+                formattedText.SetFontTypeface(typeface);
+                formattedText.SetFontSize(realFontSize);
             }
         }
 
         public void UpdateSize()
         {
-            BottomRight.X = TopLeft.X + GetFormattedText().Bounds.Width;
-            BottomRight.Y = TopLeft.Y + GetFormattedText().Bounds.Height;
+            BottomRight.X = TopLeft.X + GetFormattedText().Width;
+            BottomRight.Y = TopLeft.Y + GetFormattedText().Height;
         }
 
         public FormattedText GetFormattedText()
@@ -103,12 +103,9 @@ namespace SchemeManager.Controls.Objects
             if (formattedText == null)
             {
                 var typeface = this.typeface;
-                formattedText = new FormattedText()
+                formattedText = new FormattedText(Text ?? "", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, FontSize, null)
                 {
-                    Typeface = typeface,
-                    Text = Text,
                     TextAlignment = TextAlignment.Left,
-                    FontSize = FontSize
                 };
             }
             return formattedText;

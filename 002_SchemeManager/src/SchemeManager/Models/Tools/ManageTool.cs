@@ -6,10 +6,8 @@ using SchemeManager.Interfaces;
 using SchemeManager.Models.Args;
 using SchemeManager.Models.InfoModels;
 using SchemeManager.Models.StyleModels;
-using SchemeManager.Service;
 using System.Collections.Generic;
 using System.Linq;
-using MouseButton = SchemeManager.Models.Args.MouseButton;
 
 namespace SchemeManager.Models.Tools
 {
@@ -30,7 +28,7 @@ namespace SchemeManager.Models.Tools
             menu = new ContextMenu();
             MenuItem meth = new MenuItem();
 
-            menu.Items = new List<MenuItem>()
+            menu.ItemsSource = new List<MenuItem>()
             {
                 meth
             };

@@ -5,13 +5,11 @@ using SchemeManager.Interfaces;
 using SchemeManager.Models.Args;
 using SchemeManager.Models.InfoModels;
 using SchemeManager.Models.StyleModels;
-using SchemeManager.Service;
 using SchemeManager.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive;
-using MouseButton = SchemeManager.Models.Args.MouseButton;
 
 namespace SchemeManager.Models.Tools
 {

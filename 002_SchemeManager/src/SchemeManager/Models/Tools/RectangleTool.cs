@@ -3,9 +3,7 @@ using SchemeManager.Controls.Objects;
 using SchemeManager.Interfaces;
 using SchemeManager.Models.Args;
 using SchemeManager.Models.StyleModels;
-using SchemeManager.Service;
 using System.Collections.Generic;
-using MouseButton = SchemeManager.Models.Args.MouseButton;
 
 namespace SchemeManager.Models.Tools
 {

@@ -3,11 +3,9 @@ using SchemeManager.Controls.Objects;
 using SchemeManager.Interfaces;
 using SchemeManager.Models.Args;
 using SchemeManager.Models.StyleModels;
-using SchemeManager.Service;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MouseButton = SchemeManager.Models.Args.MouseButton;
 
 namespace SchemeManager.Models.Tools
 {

@@ -8,7 +8,7 @@ using ArmCross.Models.OrganizationModel;
 using ArmCross.Utils.CacheController.Interfaces;
 using ArmCross.Utils.CacheController.Marshalers;
 using ArmCross.Utils.CacheController.Structures;
-using ArmCross.Services.Threads;
+using ArmCross.Services.ThreadService;
 
 namespace ArmCross.Utils.CacheController;
 
@@ -80,7 +80,7 @@ public class CacheController : ICacheController
 
     public M MakeQuery<M>(Func<M> func)
     {
-        mutex.WaitOne(0);
+        mutex.WaitOne();
         M ret = func.Invoke();
         mutex.ReleaseMutex();
         return ret;
@@ -379,7 +379,7 @@ public class CacheController : ICacheController
         return organization.ToOrganizationModel();
     }
 
-    public OrganizationModel[] GetOrganizations(string fieldName, string value)
+    public OrganizationModel[] GetOrganizations(string fieldName = null, string value = null)
     {
         mutex.WaitOne();
         Result res;
@@ -842,7 +842,7 @@ public class CacheController : ICacheController
         return data.ToContractModel();
     }
 
-    public ContractModel[] GetContracts(string fieldName, string value)
+    public ContractModel[] GetContracts(string fieldName = null, string value = null)
     {
         mutex.WaitOne();
         Result res;
@@ -1122,7 +1122,7 @@ public class CacheController : ICacheController
         }
     }
 
-    public SiteModel[] GetSites(string fieldName, string value)
+    public SiteModel[] GetSites(string fieldName = null, string value = null)
     {
         mutex.WaitOne();
         Result res;

@@ -83,9 +83,9 @@ namespace ArmCross.Utils.CacheController.Marshalers
             return Array.ConvertAll(result, dUser => (DeviceUser)dUser);
         }
 
-        public override Cache.Result FreeArray(IntPtr arrayPtr, uint arraySize)
+        public override Result FreeArray(IntPtr arrayPtr, uint arraySize)
         {
-            return Cache.Result.Success;
+            return Result.Success;
         }
 
         public static System.Runtime.InteropServices.ICustomMarshaler GetInstance(string cookie)

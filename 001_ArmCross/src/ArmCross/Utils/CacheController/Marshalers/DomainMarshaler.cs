@@ -151,6 +151,14 @@ namespace ArmCross.Utils.CacheController.Marshalers
         /// </summary>
         /// <param name="current">Указатель на текущий объект</param>
         /// <returns>Указатель на следующий объект</returns>
+        public override IntPtr ArrayToPtr(object[] array)
+        {
+            IntPtr arrayPtr = Marshal.AllocCoTaskMem(dataSize * array.Length);
+            for (int i = 0; i < array.Length; i++)
+                Marshal.StructureToPtr(ToData(array[i]), arrayPtr + i * dataSize, false);
+            return arrayPtr;
+        }
+
         protected override IntPtr ToNextElement(IntPtr current)
         {
             IntPtr next = current + dataSize;
@@ -176,12 +184,12 @@ namespace ArmCross.Utils.CacheController.Marshalers
         /// </summary>
         /// <param name="arrayPtr">Указатель на первый объект в массиве</param>
         /// <param name="arraySize">Размер массива объектов</param>
-        public override Cache.Result FreeArray(IntPtr arrayPtr, uint arraySize)
+        public override Result FreeArray(IntPtr arrayPtr, uint arraySize)
         {
             return freeArrayFunction.Invoke(arrayPtr, arraySize);
         }
 
-        public static System.Runtime.InteropServices.ICustomMarshaler GetInstance(string cookie)
+        public static System.Runtime.InteropServices.ICustomMarshaler GetInstance(string cookie = "")
         {
             if (staticInstance == null)
                 return staticInstance = new DomainMarshaler();

@@ -741,8 +741,8 @@ namespace ArmCross.ViewModels
                         break;
                     }
             }
-            App.LogService.Print(name + ": " + val, writeToDb: true);
-            App.LogService.Print("Parameter set " + name + ": " + val, writeToDb: true);
+            App.LogService.Print(name + ": " + val, canPrint: true);
+            App.LogService.Print("Parameter set " + name + ": " + val, canPrint: true);
             if (string.IsNullOrWhiteSpace(val) && !string.IsNullOrWhiteSpace(parameter.Default))
             {
                 val = parameter.Default;

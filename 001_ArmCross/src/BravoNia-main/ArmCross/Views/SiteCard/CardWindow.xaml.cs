@@ -47,6 +47,14 @@ namespace ArmCross.Views.SiteCard
         {
         }
 
+        public CardWindow(Models.SiteModel site) : this()
+        {
+            InitializeComponent();
+            treeViewer = this.FindControl<TreeSiteStructureControl>("treeViewer");
+            Closing += CardWindow_Closing;
+            bindWindowVM(this, new CardWindowViewModel(site, this));
+        }
+
         #region logJournal
 
         /// <summary>

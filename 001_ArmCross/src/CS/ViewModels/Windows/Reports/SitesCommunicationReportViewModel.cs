@@ -659,8 +659,8 @@ namespace ArmCross.ViewModels
                 if (result != null)
                 {
                     var folderPath = result.Replace(Path.GetFileName(result), "");
-                    if (!Directory.Exists(folderPath))
-                        Directory.CreateDirectory(folderPath);
+                    if (!System.IO.Directory.Exists(folderPath))
+                        System.IO.Directory.CreateDirectory(folderPath);
                     if (SelectedFormat.FormatString == "pdf")
                         CreatePDF(result, text);
                     else

@@ -539,7 +539,7 @@ namespace ArmCross.ViewModels
 			{
 				var siteCreateWindow = new SiteCreatorWindow()
 				{
-					DataContext = new SiteCreatorViewModel(CurrentSite)
+					DataContext = new SiteCreatorViewModel(CurrentSite, false)
 				};
 				((SiteCreatorViewModel)siteCreateWindow.DataContext).UserControl = siteCreateWindow;
 				siteCreateWindow.ShowDialog(App.MainWindow);

@@ -217,7 +217,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
             return StructToPtr(ManagedObj);
         }
 
-        public static ICustomMarshaler GetInstance(string cookie)
+        public static ICustomMarshaler GetInstance(string cookie = "")
         {
             if (staticInstance == null)
             {
@@ -226,6 +226,14 @@ namespace ArmCross.Utils.CacheController.Marshalers
             return staticInstance;
         }
 
+
+        public override IntPtr ArrayToPtr(object[] array)
+        {
+            IntPtr arrayPtr = Marshal.AllocCoTaskMem(dataSize * array.Length);
+            for (int i = 0; i < array.Length; i++)
+                Marshal.StructureToPtr(ToData(array[i]), arrayPtr + i * dataSize, false);
+            return arrayPtr;
+        }
 
         protected override IntPtr ToNextElement(IntPtr current) =>
             current + dataSize;

@@ -51,7 +51,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
         }
 
         //overriden functions
-        public static ICustomMarshaler GetInstance(string cookie)
+        public static ICustomMarshaler GetInstance(string cookie = "")
         {
             if (staticInstance == null)
             {
@@ -95,6 +95,14 @@ namespace ArmCross.Utils.CacheController.Marshalers
         public override object PtrToObject(IntPtr pNativeData)
         {
             return PtrToStruct(pNativeData);
+        }
+
+        public override IntPtr ArrayToPtr(object[] array)
+        {
+            IntPtr arrayPtr = Marshal.AllocCoTaskMem(dataSize * array.Length);
+            for (int i = 0; i < array.Length; i++)
+                Marshal.StructureToPtr(ToData(array[i]), arrayPtr + i * dataSize, false);
+            return arrayPtr;
         }
 
         protected override IntPtr ToNextElement(IntPtr currentElementPtr) =>

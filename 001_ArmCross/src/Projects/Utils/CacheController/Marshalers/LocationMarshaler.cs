@@ -94,6 +94,14 @@ namespace ArmCross.Utils.CacheController.Marshalers
             return staticInstance;
         }
 
+        public override IntPtr ArrayToPtr(object[] array)
+        {
+            IntPtr arrayPtr = Marshal.AllocCoTaskMem(dataSize * array.Length);
+            for (int i = 0; i < array.Length; i++)
+                Marshal.StructureToPtr(ToData(array[i]), arrayPtr + i * dataSize, false);
+            return arrayPtr;
+        }
+
         protected override IntPtr ToNextElement(IntPtr current) =>
             current + dataSize;
 

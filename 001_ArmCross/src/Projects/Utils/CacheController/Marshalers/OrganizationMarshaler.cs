@@ -86,7 +86,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
         {
             return PtrToStruct(pNativeData);
         }
-        public static ICustomMarshaler GetInstance(string cookie)
+        public static ICustomMarshaler GetInstance(string cookie = "")
         {
             if (staticInstance == null)
             {

@@ -221,6 +221,8 @@ namespace SchemeManager.Controls.Objects
             }
         }
 
+        public override object Copy() { throw new NotImplementedException(); }
+
         public override bool CheckContains(PointObject point)
         {
             foreach (WallObject wall in Walls)

@@ -302,6 +302,8 @@ namespace SchemeManager.Controls.Objects
             EndTransform(dc, painter, state);
         }
 
+        public override object Copy() { throw new NotImplementedException(); }
+
         public override IEnumerable<PointObject> GetPoints()
         {
             yield return Position;

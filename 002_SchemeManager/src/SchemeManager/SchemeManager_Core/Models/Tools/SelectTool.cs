@@ -5,7 +5,6 @@ using SchemeManager.Interfaces;
 using SchemeManager.Models.Args;
 using SchemeManager.Models.InfoModels;
 using SchemeManager.Models.StyleModels;
-using SchemeManager.ReduxDatabaseApi.Models;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

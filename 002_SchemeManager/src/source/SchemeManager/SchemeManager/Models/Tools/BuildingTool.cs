@@ -1,7 +1,6 @@
 using SchemeManager.Controls.Objects;
 using SchemeManager.Interfaces;
 using SchemeManager.Models.Args;
-using SchemeManager.Models.Commands;
 using SchemeManager.Models.StyleModels;
 using SchemeManager.Services;
 using System.Collections.ObjectModel;

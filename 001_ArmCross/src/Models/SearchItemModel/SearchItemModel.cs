@@ -1,0 +1,13 @@
+namespace ArmCross.Models.SearchItemModel
+{
+    /// <summary>
+    /// Найденный при поиске объект (площадка, устройство, пользователь...)
+    /// </summary>
+    public class SearchItemModel
+    {
+        public object Object { get; set; }
+        public int ItemId { get; set; }
+        public string ItemLabel { get; set; }
+        public SearchItemTypeEnum Type { get; set; }
+    }
+}

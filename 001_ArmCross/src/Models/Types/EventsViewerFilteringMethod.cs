@@ -1,0 +1,12 @@
+namespace ArmCross.Models
+{
+    /// <summary>
+    /// Способ фильтрации журнала событий
+    /// </summary>
+    public enum EventsViewerFilteringMethod
+    {
+        Separated,
+        Global,
+        Combined
+    }
+}

@@ -1,0 +1,13 @@
+namespace ArmCross.Models
+{
+    /// <summary>
+    /// Область окна с вкладками
+    /// </summary>
+    public enum TabLocation
+    {
+        Left,
+        Top,
+        Right,
+        Bottom
+    }
+}
