@@ -18,7 +18,6 @@ using System.Runtime.InteropServices.ComTypes;
 using Avalonia.Styling;
 using Avalonia.Collections;
 using Dock.Model;
-using Avalonia.Dialogs;
 using System.Linq;
 using ArmCross.ViewModels;
 using ArmCross.Views;
@@ -129,8 +128,7 @@ namespace ArmCross
 		=> AppBuilder.Configure<App>()
 			.UsePlatformDetect()
 			.LogToTrace()
-			.UseReactiveUI()
-			.UseManagedSystemDialogs();
+			.UseReactiveUI();
 		/// <summary>
 		/// пользовательская обработка фильтруемых необработанных исключений
 		/// </summary>

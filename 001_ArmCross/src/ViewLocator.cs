@@ -1,7 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using ArmCross.ViewModels;
-using Dock.Model;
+using Dock.Model.Core;
 using System;
 
 namespace ArmCross;
@@ -12,9 +12,7 @@ public class ViewLocator : IDataTemplate
     {
         System.Console.WriteLine();
     }
-    public bool SupportsRecycling => false;
-
-    public IControl Build(object data)
+    public Control Build(object data)
     {
         var name = data.GetType().FullName!.Replace("ViewModel", "View");
         if (name == null)

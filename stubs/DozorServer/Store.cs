@@ -80,7 +80,6 @@ namespace DozorServer
             lock (this)
             {
                 if (!connections.Contains(c)) connections.Add(c);
-                A("actions").Add(new JsonObject { ["id"] = ++lastAction, ["op_id"] = L(c.User["id"]), ["time"] = Now, ["action"] = query, ["data"] = json });
                 (long, JsonNode) answer;
                 try
                 {
@@ -92,6 +91,11 @@ namespace DozorServer
                     pushes.Clear();
                     answer = (-1, null);
                 }
+                A("actions").Add(new JsonObject
+                {
+                    ["id"] = ++lastAction, ["op_id"] = L(c.User["id"]), ["domain_id"] = L(c.User["domain_id"]), ["time"] = Now, ["action"] = query,
+                    ["result"] = answer.Item1, ["data"] = json
+                });
                 c.Send(Envelope(query, L(request["id"]), answer.Item1, answer.Item2));
                 Flush();
             }
@@ -222,14 +226,14 @@ namespace DozorServer
                 }
         }
 
-        private JsonObject NewEvent(long deviceId, long sectionId, long zoneId, long cls, long reason, long active, long affect, long userId, JsonNode jdata)
+        private JsonObject NewEvent(long deviceId, long sectionId, long zoneId, long cls, long reason, long active, long affect, long userId, JsonNode jdata, long detector = 0)
         {
             var device = Find("devices", "id", deviceId);
             var section = Child(device, "sections", sectionId);
             var e = new JsonObject
             {
                 ["id"] = Next("events", "id"), ["time"] = Now, ["device_id"] = deviceId, ["section_id"] = sectionId, ["zone_id"] = zoneId,
-                ["active"] = active, ["class"] = cls, ["detector"] = L(Child(section, "zones", zoneId)?["detector"]), ["reason"] = reason,
+                ["active"] = active, ["class"] = cls, ["detector"] = detector != 0 ? detector : L(Child(section, "zones", zoneId)?["detector"]), ["reason"] = reason,
                 ["localtime"] = Now, ["channel"] = 1, ["data"] = "", ["review_id"] = 0, ["review_state"] = 0, ["user_id"] = userId,
                 ["is_closed"] = 0, ["affect"] = affect, ["jdata"] = jdata, ["device_account"] = L(device?["account"]),
                 ["section_name"] = S(section?["name"]), ["zone_name"] = S(Child(section, "zones", zoneId)?["name"]),
@@ -274,6 +278,7 @@ namespace DozorServer
         {
             long d = L(device["id"]);
             var sections = device["sections"].AsArray();
+            name = name.ToLowerInvariant();
             if (name.StartsWith("arm") || name.StartsWith("disarm"))
             {
                 bool disarm = name.StartsWith("disarm");
@@ -281,11 +286,12 @@ namespace DozorServer
                 foreach (var old in Items("events").Where(e => L(e["device_id"]) == d && L(e["class"]) == 4 && L(e["affect"]) == 1
                     && ((e["jdata"]?["sections"] as JsonArray)?.Any(s => ids.Contains(L(s))) ?? true)))
                     old["affect"] = 0;
-                NewEvent(d, ids.Length == 1 ? ids[0] : 0, 0, 4, 401, disarm ? 1 : 0, 1, L(u["id"]), new JsonObject { ["sections"] = new JsonArray(ids.Select(i => (JsonNode)i).ToArray()) });
+                NewEvent(d, ids.Length == 1 ? ids[0] : 0, 0, 4, 1, disarm ? 0 : 1, 1, L(u["id"]), new JsonObject { ["sections"] = new JsonArray(ids.Select(i => (JsonNode)i).ToArray()) });
             }
-            else if (name == "zone_set")
+            else if (name == "zone_set" || name == "section_set")
             {
-                long sid = L(args["section"]);
+                bool sectionSet = name == "section_set";
+                long sid = !sectionSet ? L(args["section"]) : args["index"] != null ? L(args["index"]) : sections.Select(s => L(s["id"])).DefaultIfEmpty(0).Max() + 1;
                 var section = Child(device, "sections", sid);
                 if (section == null)
                 {
@@ -296,8 +302,9 @@ namespace DozorServer
                     };
                     sections.Add(section);
                 }
+                if (sectionSet && args["type"] != null) section["detector"] = L(args["type"]);
                 JsonObject zone = null;
-                if (args["index"] == null || L(args["index"]) != 0)
+                if (!sectionSet && (args["index"] == null || L(args["index"]) != 0))
                 {
                     var zones = section["zones"].AsArray();
                     long zid = args["index"] != null ? L(args["index"]) : zones.Select(z => L(z["id"])).DefaultIfEmpty(0).Max() + 1;
@@ -340,6 +347,11 @@ namespace DozorServer
                 device["device_users"].AsArray().Remove(user);
                 Push("DEVICE_USER_RMV", new JsonObject { ["device_id"] = d, ["id"] = L(args["index"]) });
             }
+            // deleted in the device: the section/zone stays in the database (with this state) until ZONE_DEL
+            else if (name == "section_del" || name == "zone_del")
+                NewEvent(d, L(args["section"]), L(args["zone"]), 5, 24, 1, 1, L(u["id"]), null);
+            else if (name == "ussd")
+                NewEvent(d, 0, 0, 7, 8, 1, 0, L(u["id"]), new JsonObject { ["text"] = $"Запрос {S(args["request"])} выполнен" }, 21);
         }
 
         private (long, JsonNode) Run(JsonObject u, string q, JsonObject d)
@@ -450,7 +462,7 @@ namespace DozorServer
                 case "SITE_PLAN_GET":
                 {
                     var s = Find("sites", "id", L(d["site_id"]));
-                    return (s == null ? -1 : 1, s?["plan"]);
+                    return (s == null ? -1 : 1, new JsonObject { ["site_plan"] = s?["site_plan"]?.DeepClone() });
                 }
                 case "FILES":
                     return (1, List(Items("files").Where(f => L(f["site_id"]) == L(d["site_id"]))));
@@ -568,7 +580,7 @@ namespace DozorServer
                         {
                             e["affect"] = 0;
                             e["is_closed"] = 1;
-                            Push("AFFECT_RMV", new JsonObject { ["id"] = L(e["id"]) });
+                            Push("AFFECT_RMV", new JsonObject { ["id"] = L(e["id"]), ["device_id"] = L(e["device_id"]), ["device_section"] = L(e["section_id"]) });
                         }
                         if (guard != null)
                         {
@@ -704,6 +716,9 @@ namespace DozorServer
                     if (section == null) return (-1, null);
                     var zone = Child(section, "zones", L(d["zone"]));
                     Push("SECTION_ZONE_RMV", Row(device, section, zone));
+                    foreach (var e in Items("events").Where(e => L(e["device_id"]) == L(device["id"]) && L(e["class"]) == 5 && L(e["reason"]) == 24
+                        && L(e["section_id"]) == L(section["id"]) && (zone == null || L(e["zone_id"]) == L(zone["id"]))))
+                        e["affect"] = 0;
                     if (zone == null) device["sections"].AsArray().Remove(section);
                     else section["zones"].AsArray().Remove(zone);
                     return (1, null);
@@ -767,7 +782,7 @@ namespace DozorServer
                     var found = Items("iv_relations").Where(r => new[] { "device_id", "section_id", "zone_id" }.All(k => L(d[k]) == 0 || L(r[k]) == L(d[k]))).ToList();
                     if (q == "IV_GET_RELATIONS") return (1, List(found));
                     found.ForEach(r => A("iv_relations").Remove(r));
-                    return (1, null);
+                    return (1, new JsonObject { ["device_id"] = L(d["device_id"]), ["section_id"] = L(d["section_id"]), ["zone_id"] = L(d["zone_id"]) });
                 }
                 case "IV_BIND_CAM":
                 {
@@ -775,7 +790,7 @@ namespace DozorServer
                     var r = Copy(d);
                     r["id"] = id;
                     A("iv_relations").Add(r);
-                    return (id, null);
+                    return (id, Copy(r));
                 }
                 case "DIRECTORY":
                 {

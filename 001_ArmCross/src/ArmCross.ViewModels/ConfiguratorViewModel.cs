@@ -2,8 +2,6 @@ using ArmCross.Extentions.CollectionExtentions;
 using ArmCross.Models;
 using ArmCross.Models.DozorResponseModel;
 using ArmCross.Services;
-using ArmCross.Services.ConfiguratorService;
-using ArmCross.Utils.Codec;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using Avalonia;
 using Avalonia.Controls;
@@ -25,12 +23,9 @@ using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using System.Collections.ObjectModel;
 using Window = Avalonia.Controls.Window;
-using ArmCross.Utils.DozorExceptions;
 using ArmCross.Services.ConfigurationService.ISavers;
 using ArmCross.Utils.StringHelper;
-using ArmCross.Utils.CustomControls.ToastNotificationControl;
 using ArmCross.Views;
-using ArmCross.Services.ConfigurationService.ProductBuilders;
 using System.IO;
 using FastReport;
 using System.Reflection.Emit;
@@ -269,7 +264,7 @@ namespace ArmCross.ViewModels
         }
 
         public Window HideEventsWindow;
-        private void HideEvents()
+        public void HideEvents()
         {
             HideEventsWindow = new HideEventsWindow
             {
@@ -282,7 +277,7 @@ namespace ArmCross.ViewModels
                 HideEventsWindow.ShowDialog(App.MainWindow);
         }
 
-        private void CloseHideEvents()
+        public void CloseHideEvents()
         {
             HideEventsWindow.Close();
         }

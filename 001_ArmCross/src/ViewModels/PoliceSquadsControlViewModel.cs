@@ -13,8 +13,6 @@ using ArmCross.Services;
 using Avalonia.Animation;
 using System.Timers;
 using System.Windows.Input;
-using ArmCross.Models.Enums;
-using ArmCross.Logging;
 using System.Linq;
 using Avalonia.Layout;
 using ArmCross.Models;
@@ -177,6 +175,26 @@ namespace ArmCross.ViewModels
 
 
         private Avalonia.Controls.DataGrid dataGrid;
+
+        public void SetUiEvents()
+        {
+            dataGrid = ui.GridInControl;
+            dataGrid.CellPointerPressed += DataGrid_CellPointerPressed;
+            dataGrid.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
+            CollectionLoaded = true;
+        }
+
+        public void SelectFinded(ISearchable finded)
+        {
+            if (!CollectionLoaded)
+            {
+                toSearch = finded;
+                return;
+            }
+            tempSel = PoliceSquads.FirstOrDefault(ps => ps.OperatorId == (finded as UserModel)?.Id);
+            SelectedSquad = tempSel;
+            dataGrid.LayoutUpdated += DataGrid_LayoutUpdated;
+        }
         private void DataGrid_CellPointerPressed(object sender, DataGridCellPointerPressedEventArgs e)
         {
             dataGrid.SelectedItem = e.Row.DataContext;

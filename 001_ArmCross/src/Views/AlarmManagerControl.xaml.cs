@@ -28,14 +28,14 @@ namespace ArmCross.Views
             App.ShellService.AddAction(() =>
             {
                 var dg = this.FindControl<DataGrid>("dg");
-                if (dg.Items == null) return;
-                var f = dg.Items.GetEnumerator();
+                if (dg.ItemsSource == null) return;
+                var f = dg.ItemsSource.GetEnumerator();
                 if (f.MoveNext())
                 {
                     var first = f.Current;
 
                     if (first != null && dg.SelectedItem == null) dg.SelectedItem = first;
-                    FocusManager.Instance.Focus(dg);
+                    dg.Focus();
                 }
             });
         }

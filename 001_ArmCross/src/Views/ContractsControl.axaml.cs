@@ -1,6 +1,4 @@
-using ArmCross.DataModels;
 using ArmCross.Interfaces;
-using ArmCross.Utils.Extensions;
 using ArmCross.ViewModels;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -43,14 +41,14 @@ namespace ArmCross.Views
             App.ShellService.AddAction(() =>
             {
                 var grid = this.FindControl<DataGrid>("Contracts");
-                if (grid.Items == null) return;
-                var enumer = grid.Items.GetEnumerator();
+                if (grid.ItemsSource == null) return;
+                var enumer = grid.ItemsSource.GetEnumerator();
                 if (enumer.MoveNext())
                 {
                     var item = enumer.Current;
                     if (item != null && grid.SelectedItem == null)
                         grid.SelectedItem = item;
-                    FocusManager.Instance.Focus(grid);
+                    grid.Focus();
                 }
             });
         }

@@ -1,4 +1,3 @@
-using ArmCross.DataModels;
 using ArmCross.Interfaces;
 using ArmCross.ViewModels;
 using Avalonia.Controls;
@@ -34,14 +33,14 @@ namespace ArmCross.Views
             App.ShellService.AddAction(() =>
             {
                 var grid = this.FindControl<DataGrid>("contragents");
-                if (grid.Items == null) return;
-                var enumer = grid.Items.GetEnumerator();
+                if (grid.ItemsSource == null) return;
+                var enumer = grid.ItemsSource.GetEnumerator();
                 if (enumer.MoveNext())
                 {
                     var item = enumer.Current;
                     if (item != null && grid.SelectedItem == null)
                         grid.SelectedItem = item;
-                    FocusManager.Instance.Focus(grid);
+                    grid.Focus();
                 }
             });
         }

@@ -13,7 +13,7 @@ using Size = Avalonia.Size;
 namespace ArmCross.Views {
 
   public class OrganizationsControl : UserControl, ICustomFocus, IWithGrid {
-    public DataGrid GridInControl => this.FindControl<DataGrid>("DomainsGrid");
+    public DataGrid GridInControl => this.FindControl<DataGrid>("OrganizationsGrid");
     public OrganizationsControl() {
       this.InitializeComponent();
     }
@@ -21,13 +21,13 @@ namespace ArmCross.Views {
     void ICustomFocus.CustomFocus() {
       App.ShellService.AddAction(() => {
         var grid = this.FindControl<DataGrid>("OrganizationsGrid");
-        if (grid.Items == null)
+        if (grid.ItemsSource == null)
           return;
-        var iterator = grid.Items.GetEnumerator();
+        var iterator = grid.ItemsSource.GetEnumerator();
         if (iterator.MoveNext()) {
           var first = iterator.Current;
           if (first != null && grid.SelectedItem == null) grid.SelectedItem = first;
-          FocusManager.Instance.Focus(grid);
+          grid.Focus();
         }
       });
     }

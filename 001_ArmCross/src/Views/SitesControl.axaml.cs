@@ -55,9 +55,9 @@ namespace ArmCross.Views {
         if (iterator.MoveNext()){
           var first = iterator.Current;
           if (first != null && tree.SelectedItem == null) tree.SelectedItem = first;
-          IItemContainerGenerator gen = tree.ItemContainerGenerator;
-          IControl container = gen.ContainerFromIndex(0);
-          FocusManager.Instance.Focus(container);
+          ItemsControl gen = tree;
+          Control container = gen.ContainerFromIndex(0);
+          container?.Focus();
         }
       });
     }

@@ -16,6 +16,12 @@ namespace ArmCross.Views {
     private bool sizeInitialized = false;
     private SitesMonitorViewModel vm;
 
+    public SitesMonitorControl() {
+      InitializeComponent();
+      badgesPresenter = this.FindControl<BadgesPresenter>("badgesPresenter");
+      badgesPresenter.GetObservable(BoundsProperty).Subscribe(OnBoundsChanged);
+    }
+
     private void SitesMonitorControl_LayoutUpdated(object sender, EventArgs e) {
       if (DataContext is SitesMonitorViewModel vm && vm.calculateSize && vm.Autosize) vm.BadgesSize = CalculateAutosize();
       if (DataContext is SitesMonitorViewModel vm1) {

@@ -25,13 +25,13 @@ namespace ArmCross.Views {
     void ICustomFocus.CustomFocus() {
       App.ShellService.AddAction(() => {
         var grid = this.FindControl<DataGrid>("UsersGrid");
-        if (grid.Items == null)
+        if (grid.ItemsSource == null)
           return;
-        var iterator = grid.Items.GetEnumerator();
+        var iterator = grid.ItemsSource.GetEnumerator();
         if (iterator.MoveNext()) {
           var first = iterator.Current;
           if (first != null && grid.SelectedItem == null) grid.SelectedItem = first;
-          FocusManager.Instance.Focus(grid);
+          grid.Focus();
         }
       });
     }

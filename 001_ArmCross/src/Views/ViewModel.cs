@@ -11,6 +11,8 @@ namespace ArmCross.ViewModels
         public event EventHandler<ContentControl> UserControlChange;
         public virtual ContentControl UserControl { get => userControl; set { if (userControl == null && value == null) return; UserControlChange?.Invoke(this, value); userControl = value; UserControlChanged?.Invoke(this, EventArgs.Empty); } }
 
+        public void RaisePropertyChanged(string propertyName) => IReactiveObjectExtensions.RaisePropertyChanged(this, propertyName);
+
         public ViewModelBase()
         {
             App.ConfigurationService.SavedConfiguration += ConfigurationService_SavedConfiguration;

@@ -3,7 +3,6 @@ using ArmCross.Models.AddressModel;
 using ArmCross.Models.PersonModel;
 using ArmCross.Models.SearchItemModel;
 using ArmCross.Services;
-using ArmCross.Services.VallalinRequestManager;
 using Newtonsoft.Json;
 using ReactiveUI;
 using System;

@@ -1,4 +1,3 @@
-using ArmCross.Services.VallalinRequestManager;
 using DynamicData;
 using DynamicData.Binding;
 using Newtonsoft.Json;

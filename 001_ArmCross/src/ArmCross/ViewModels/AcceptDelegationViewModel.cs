@@ -1,7 +1,5 @@
 using System;
 using ArmCross.Services;
-using ArmCross.Services.Abstract;
-using ArmCross.Services.ApplicationShellService;
 using ArmCross.Services.RequestService;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.Utils.ErrorHandler;

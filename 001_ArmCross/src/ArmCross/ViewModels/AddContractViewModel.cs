@@ -4,7 +4,6 @@ using System.Linq;
 using ArmCross.Models;
 using ArmCross.Models.ContractModel;
 using ArmCross.Services;
-using ArmCross.Services.Common;
 using ArmCross.Services.RequestService;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.Utils.ErrorHandler;

@@ -1,7 +1,6 @@
 using ArmCross.Models;
 using ArmCross.Models.ContractModel;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
-using ArmCross.Utils.HelpClasses;
 using ArmCross.Views.SiteCard;
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;

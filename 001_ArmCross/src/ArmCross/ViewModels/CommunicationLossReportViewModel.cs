@@ -5,7 +5,7 @@ using ArmCross.Models.ReportFileModel;
 using ArmCross.Models.SelectableItemModel;
 using ArmCross.Models.SiteFilterModels;
 using ArmCross.Services;
-using ArmCross.Utils.Bits;
+using ArmCross.Views.Reports;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.Utils.HtmlUtils;
 using ArmCross.Utils.TimeUtils;
@@ -517,7 +517,7 @@ namespace ArmCross.ViewModels
                             ComunicationLossPeriod elp = null;
                             if (sitesLosses.First().Active == 0)
                             {
-                                elp = new ComunicationLossPeriod() { StartOfLoss = StartDate, EndOfLoss = (item.Key == LossType.OFFLINE ? sitesLosses.First().Time : (sitesLosses.First().Localtime + XPR_TIMEZERO)).UnixTimestampToDateTime(), SiteName = site.Item.Name, SiteId = site.Item.Id, DeviceId = sitesLosses.First().DeviceId, LossType = item.Key, DeviceIndNum = sitesLosses.First().DeviceAccount };
+                                elp = new ComunicationLossPeriod() { StartOfLoss = StartDate, EndOfLoss = (item.Key == LossType.OFFLINE ? sitesLosses.First().Time : (sitesLosses.First().Localtime + XPR_TIMEZERO)).UnixTimestampToDateTime(), SiteName = site.Item.Name, SiteId = site.Item.Id, DeviceId = sitesLosses.First().DeviceId, LossType = item.Key, DeviceIndNum = sitesLosses.First().DeviceAccount.ToString() };
                                 elp.DurationOfLoss = elp.EndOfLoss - elp.StartOfLoss;
                                 lossPeriods.Add(elp);
                                 elp = null;
@@ -528,7 +528,7 @@ namespace ArmCross.ViewModels
                             {
                                 if (device.Active == 1)
                                 {
-                                    elp = new ComunicationLossPeriod() { StartOfLoss = (item.Key == LossType.OFFLINE ? device.Time : (device.Localtime + XPR_TIMEZERO)).UnixTimestampToDateTime(), LossType = item.Key, SiteId = site.Item.Id, DeviceId = device.DeviceId, DeviceIndNum = device.DeviceAccount, SiteName = site.Item.Name };
+                                    elp = new ComunicationLossPeriod() { StartOfLoss = (item.Key == LossType.OFFLINE ? device.Time : (device.Localtime + XPR_TIMEZERO)).UnixTimestampToDateTime(), LossType = item.Key, SiteId = site.Item.Id, DeviceId = device.DeviceId, DeviceIndNum = device.DeviceAccount.ToString(), SiteName = site.Item.Name };
                                 }
                                 else if (device.Active == 0)
                                 {

@@ -14,7 +14,7 @@ using Avalonia.Collections;
 using System.ComponentModel;
 using ArmCross.Models.SearchItemModel;
 using static ArmCross.Services.DataService.DataService;
-using Rectangle = Avalonia.Shapes.Rectangle;
+using Rectangle = Avalonia.Controls.Shapes.Rectangle;
 using Dock.Avalonia.Controls;
 using ArmCross.Interfaces;
 

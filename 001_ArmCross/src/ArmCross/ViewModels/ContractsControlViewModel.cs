@@ -270,6 +270,25 @@ namespace ArmCross.ViewModels
             catch (Exception ex) { App.LogService.Print(ex); }
         }
 
+        public void SetUiEvents()
+        {
+            dataGrid = (UserControl as ContractsControl).GridInControl;
+            dataGrid.CellPointerPressed += DataGrid_CellPointerPressed;
+            dataGrid.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
+        }
+
+        public void SelectFinded(ISearchable finded)
+        {
+            if (!CollectionLoaded)
+            {
+                toSearch = finded;
+                return;
+            }
+            tempSel = Contracts.FirstOrDefault(c => c.Id == (finded as ContractModel)?.Id);
+            SelectedContract = tempSel;
+            dataGrid.LayoutUpdated += DataGrid_LayoutUpdated;
+        }
+
         private void DataGrid_CellPointerPressed(object sender, DataGridCellPointerPressedEventArgs e)
         {
             dataGrid.SelectedItem = e.Row.DataContext;

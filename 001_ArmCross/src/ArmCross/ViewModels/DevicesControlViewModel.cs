@@ -52,7 +52,7 @@ namespace ArmCross.ViewModels
         private Avalonia.Controls.TreeView tree;
         private DeviceModel devToExp;
         private SectionModel secToExp;
-        private ItemContainerGenerator devCont;
+        private TreeViewItem devCont;
 
 
         public DevicesControl ui{get;set;}
@@ -277,25 +277,25 @@ namespace ArmCross.ViewModels
         public void SetUiEvents()
         {
             tree = ui.FindControl<TreeView>("Tree");
-            tree.ContextMenu.ContextMenuOpening += ContextMenu_ContextMenuOpening;
+            tree.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
         }
 
         private void ContextMenu_ContextMenuOpening(object sender, CancelEventArgs e)
         {
-            if (tree?.ItemContainerGenerator?.Containers?.Count() > 0)
+            if (tree?.GetRealizedContainers()?.Count() > 0)
             {
-                CheckChilderen(tree.ItemContainerGenerator.Containers);
+                CheckChilderen(tree.GetRealizedContainers());
             }
         }
 
-        private void CheckChilderen(IEnumerable<ItemContainerInfo> list)
+        private void CheckChilderen(IEnumerable<Control> list)
         {
             foreach (var item in list)
             {
-                if (item.ContainerControl.IsPointerOver)
-                    tree.SelectedItem = item.Item;
-                if ((item.ContainerControl as ItemsControl).ItemContainerGenerator.Containers != null && (item.ContainerControl as ItemsControl).ItemContainerGenerator.Containers.Count() > 0)
-                    CheckChilderen((item.ContainerControl as ItemsControl).ItemContainerGenerator.Containers);
+                if (item.IsPointerOver)
+                    tree.SelectedItem = item.DataContext;
+                if ((item as ItemsControl).GetRealizedContainers() != null && (item as ItemsControl).GetRealizedContainers().Count() > 0)
+                    CheckChilderen((item as ItemsControl).GetRealizedContainers());
             }
 
         }
@@ -1122,21 +1122,21 @@ namespace ArmCross.ViewModels
 
         public void CollapseAll()
         {
-            var treeCont= tree.ItemContainerGenerator.Containers;
+            var treeCont= tree.GetRealizedContainers();
             if (treeCont.Count() > 0)
                 DoCollapse(treeCont);
         }
 
-        public void DoCollapse(IEnumerable<ItemContainerInfo> container)
+        public void DoCollapse(IEnumerable<Control> container)
         {
             foreach (var treeItem in container)
             {
-                var item = treeItem.ContainerControl as TreeViewItem;
+                var item = treeItem as TreeViewItem;
                 if (item != null)
                 {
-                    if (item.ItemContainerGenerator.Containers.Count() > 0)
-                        DoCollapse(item.ItemContainerGenerator.Containers);
-                    (treeItem.ContainerControl as TreeViewItem).IsExpanded = false;
+                    if (item.GetRealizedContainers().Count() > 0)
+                        DoCollapse(item.GetRealizedContainers());
+                    (treeItem as TreeViewItem).IsExpanded = false;
                 }
             }
         }
@@ -1156,11 +1156,11 @@ namespace ArmCross.ViewModels
             }
             if (!(tempSel is DeviceModel))
             {
-                if (tree.ItemContainerGenerator.Containers.Count() == 0)
-                    tree.ItemContainerGenerator.Materialized += Device_Materialized;
+                if (tree.GetRealizedContainers().Count() == 0)
+                    tree.ContainerPrepared += Device_Materialized;
                 else
                 {
-                    var devCont = tree.ItemContainerGenerator.Containers.FirstOrDefault(c => c.Item == devToExp).ContainerControl;
+                    var devCont = tree.ContainerFromItem(devToExp);
                     ExpandDevice(devCont as TreeViewItem);
                 }
             }
@@ -1173,14 +1173,14 @@ namespace ArmCross.ViewModels
             treeItem.IsExpanded = true;
             if (tempSel is ZoneModel)
             {
-                devCont = treeItem.ItemContainerGenerator as ItemContainerGenerator;
-                if (devCont.Containers.Count() == 0)
+                devCont = treeItem;
+                if (devCont.GetRealizedContainers().Count() == 0)
                 {
-                    devCont.Materialized += Section_Materialized;
+                    devCont.ContainerPrepared += Section_Materialized;
                 }
                 else
                 {
-                    var container = treeItem.ItemContainerGenerator.Containers.FirstOrDefault(c => c.Item == secToExp).ContainerControl as TreeViewItem;
+                    var container = treeItem.ContainerFromItem(secToExp) as TreeViewItem;
                     ExpandSection(container);
                 }
             }
@@ -1193,29 +1193,29 @@ namespace ArmCross.ViewModels
             BlinkCounter = 20;
         }
 
-        private void Device_Materialized(object sender, ItemContainerEventArgs e)
+        private void Device_Materialized(object sender, ContainerPreparedEventArgs e)
         {
             
             if (tempSel != null)
             {
-                foreach (var c in e.Containers)
+                var c = e.Container;
                 {
-                    if (c.Item == devToExp)
+                    if (c.DataContext == devToExp)
                     {
-                        ExpandDevice(c.ContainerControl as TreeViewItem);
+                        ExpandDevice(c as TreeViewItem);
                     }
                 }
             }
         }
-        private void Section_Materialized(object sender, ItemContainerEventArgs e)
+        private void Section_Materialized(object sender, ContainerPreparedEventArgs e)
         {
             if (tempSel != null)
             {
-                foreach (var c in e.Containers)
+                var c = e.Container;
                 {
-                    if (c.Item == secToExp)
+                    if (c.DataContext == secToExp)
                     {
-                        ExpandSection(c.ContainerControl as TreeViewItem);
+                        ExpandSection(c as TreeViewItem);
                     }
                 }
             }

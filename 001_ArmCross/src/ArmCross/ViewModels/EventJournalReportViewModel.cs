@@ -5,7 +5,7 @@ using ArmCross.Models.ReportFileModel;
 using ArmCross.Models.SelectableItemModel;
 using ArmCross.Models.SiteFilterModels;
 using ArmCross.Services.ClassesService.Models;
-using ArmCross.Services.RTService;
+using ArmCross.Views.Reports;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.Utils.HtmlUtils;
 using ArmCross.Utils.TimeUtils;

@@ -1,6 +1,5 @@
 using ArmCross.Models;
 using ArmCross.Models.ContractModel;
-using ArmCross.Models.HistoryEvent;
 using ArmCross.Models.ReportFileModel;
 using ArmCross.Models.ScheduleEntryModel;
 using static ArmCross.Models.ScheduleEntryModel.ScheduleEntryModel;
@@ -8,7 +7,6 @@ using ArmCross.Models.SelectableItemModel;
 using ArmCross.Models.SiteFilterModels;
 using ArmCross.Services.ResponseService;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
-using ArmCross.Utils.DateTimeUtils.DateTimeUtils;
 using ArmCross.Utils.ErrorHandler;
 using ArmCross.Utils.HtmlUtils;
 using ArmCross.Utils.TimeUtils;
@@ -446,7 +444,7 @@ namespace ArmCross.ViewModels
                                 {
                                     UserControl.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Arrow);
                                     CanCreateReport = true;
-                                    MB.Show($"{String.Format(App.StringResourcesService["failedToGetEventsFor"], siteName)}. {App.StringResourcesService["error"]}: {ErrorHandler.GetErrorMessage(response.Result)}", App.StringResourcesService["error"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Error, UserControl as Views.GuardTimeReportWindow);
+                                    MB.Show($"{String.Format(App.StringResourcesService["failedToGetEventsFor"], siteName)}. {App.StringResourcesService["error"]}: {ErrorHandler.GetErrorMessage(response.Result)}", App.StringResourcesService["error"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Error, UserControl as Views.Reports.GuardTimeReportWindow);
                                 }));
                             }
 
@@ -496,7 +494,7 @@ namespace ArmCross.ViewModels
                                     {
                                         UserControl.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Arrow);
                                         CanCreateReport = true;
-                                        MB.Show(App.StringResourcesService["noSchedules"], App.StringResourcesService["guardTimeReport"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Information, UserControl as Views.GuardTimeReportWindow);
+                                        MB.Show(App.StringResourcesService["noSchedules"], App.StringResourcesService["guardTimeReport"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Information, UserControl as Views.Reports.GuardTimeReportWindow);
                                     }));
                                 }
                                 else
@@ -595,7 +593,7 @@ namespace ArmCross.ViewModels
                 {
                     UserControl.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Arrow);
                     CanCreateReport = true;
-                    MB.Show(App.StringResourcesService["noSectionsWithSchedule"], App.StringResourcesService["guardTimeReport"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Information, UserControl as Views.GuardTimeReportWindow);
+                    MB.Show(App.StringResourcesService["noSectionsWithSchedule"], App.StringResourcesService["guardTimeReport"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Information, UserControl as Views.Reports.GuardTimeReportWindow);
                 }
                 else
                 {
@@ -606,7 +604,7 @@ namespace ArmCross.ViewModels
             {
                 UserControl.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Arrow);
                 CanCreateReport = true;
-                MB.Show(App.StringResourcesService["selectSites"], App.StringResourcesService["guardTimeReport"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Information, UserControl as Views.GuardTimeReportWindow);
+                MB.Show(App.StringResourcesService["selectSites"], App.StringResourcesService["guardTimeReport"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Information, UserControl as Views.Reports.GuardTimeReportWindow);
             }
         }
 
@@ -866,7 +864,7 @@ namespace ArmCross.ViewModels
                     {
                         UserControl.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Arrow);
                         CanCreateReport = true;
-                        await MB.Show(App.StringResourcesService["cantSaveInWindows"], App.StringResourcesService["error"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Error, UserControl as Views.GuardTimeReportWindow);
+                        await MB.Show(App.StringResourcesService["cantSaveInWindows"], App.StringResourcesService["error"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Error, UserControl as Views.Reports.GuardTimeReportWindow);
                     }
                 }
                 else
@@ -893,7 +891,7 @@ namespace ArmCross.ViewModels
 
                     UserControl.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Arrow);
                     CanCreateReport = true;
-                    await MB.Show(App.StringResourcesService["reportSaved"], App.StringResourcesService["guardTimeReportSaving"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Information, UserControl as Views.GuardTimeReportWindow);
+                    await MB.Show(App.StringResourcesService["reportSaved"], App.StringResourcesService["guardTimeReportSaving"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Information, UserControl as Views.Reports.GuardTimeReportWindow);
                     //Открывает папку, куда был сохранен отчет, и выделяет его
                     if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
                     {
@@ -1044,7 +1042,7 @@ namespace ArmCross.ViewModels
         public void Close()
         {
             Dispose();
-            if(UserControl != null) (UserControl as Views.GuardTimeReportWindow).Close();
+            if(UserControl != null) (UserControl as Views.Reports.GuardTimeReportWindow).Close();
         }
         public void Dispose()
         {

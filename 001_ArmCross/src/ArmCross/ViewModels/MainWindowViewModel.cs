@@ -356,7 +356,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         }
 
         if (tuple.Item1 != null)
-            FocusManager.Instance.Focus(tuple.Item1);
+            tuple.Item1.Focus();
 
     }
 
@@ -384,7 +384,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         var tabs = ui.FindControl<TabControl>(tabName);
         if (tabs == null)
             return false;
-        var listItems = tabs.Items as AvaloniaList<object>;
+        var listItems = tabs.Items as ItemCollection;
         if (listItems == null)
             return false;
         var list = listItems.Where(t => (t as ContentControl)?.Content is NewAlarmHandlingControl)?.Select(t2 => (Content: t2 as ContentControl, Alarm: (t2 as ContentControl).Content as NewAlarmHandlingControl)).ToList();
@@ -398,7 +398,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
             var control = findedItem.Value.Content.Content as UserControl;
             if (control != null)
             {
-                FocusManager.Instance.Focus(control);
+                control.Focus();
                 return true;
             }
         }
@@ -531,7 +531,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         if (location == TabLocation.Right)
             tabName = "rightTab";
         var tabs = ui.FindControl<TabControl>(tabName);
-        if (tabs == null || tabs.Items is not AvaloniaList<object> tabsList)
+        if (tabs == null || tabs.Items is not ItemCollection tabsList)
                                 return 0;
 
         var found = tabsList?.FirstOrDefault(t => (t as ContentControl).Content == (control as TypeTypeControl));
@@ -833,7 +833,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         if (tabs == null)
             return foundedIndexes;
 
-        var tabsList = tabs.Items as AvaloniaList<object>;
+        var tabsList = tabs.Items as ItemCollection;
         if (tabsList == null)
             return foundedIndexes;
         var list = tabsList.Where(t => (t as ContentControl).Content is TypeTypeControl).Select(t => t as ContentControl).ToList();
@@ -879,7 +879,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         var tabs = ui.FindControl<TabControl>(tabNamePanel);
         if (tabs != null)
         {
-            var tabsList = tabs.Items as AvaloniaList<object>;
+            var tabsList = tabs.Items as ItemCollection;
             var list = tabsList.Where(t => ((t as ContentControl).Content as ContentControl).DataContext is IDisposable).ToList();
 
             foreach (var fi in list)
@@ -918,7 +918,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
             {
 
                 tabs.SelectedItem = ti;
-                FocusManager.Instance.Focus(ctrl);
+                ctrl.Focus();
                 return new Tuple<ControlType, ViewModelType>(ctrl, vm);
             }
         }
@@ -954,7 +954,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
             return new Tuple<ControlType, ViewModelType>(cTop, vmTop);
 
 
-        var tabsList = tabs.Items as AvaloniaList<object>;
+        var tabsList = tabs.Items as ItemCollection;
         if (tabsList == null)
             return new Tuple<ControlType, ViewModelType>(default(ControlType), default(ViewModelType));
 
@@ -970,7 +970,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         newTab.Content = (ControlType)control;
         tabsList.Add(newTab);
         tabs.SelectedItem = newTab;
-        FocusManager.Instance.Focus(control);
+        control.Focus();
         return new Tuple<ControlType, ViewModelType>(control, viewModel);
     }
 
@@ -996,11 +996,11 @@ public class MainWindowViewModel : ViewModelBase, IScreen
             if (ti.Content is TypeTypeControl ctrl && (ti.Content as TypeTypeControl).DataContext is TypeViewModel vm)
             {
                 tabs.SelectedItem = ti;
-                FocusManager.Instance.Focus(ctrl);
+                ctrl.Focus();
                 return new Tuple<TypeTypeControl, TypeViewModel>(ctrl, vm);
             }
         }
-        var tabsList = tabs.Items as AvaloniaList<object>;
+        var tabsList = tabs.Items as ItemCollection;
         if (tabsList == null)
             return new Tuple<TypeTypeControl, TypeViewModel>(default(TypeTypeControl), default(TypeViewModel));
 
@@ -1016,7 +1016,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         newTab.Content = (TypeTypeControl)control;
         tabsList.Add(newTab);
         tabs.SelectedItem = newTab;
-        FocusManager.Instance.Focus(control);
+        control.Focus();
 
         return new Tuple<TypeTypeControl, TypeViewModel>(control, viewModel);
     }
@@ -1044,7 +1044,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
                 return new Tuple<TypeTypeControl, TypeViewModel>(ctrl, vm);
             }
         }
-        var tabsList = tabs.Items as AvaloniaList<object>;
+        var tabsList = tabs.Items as ItemCollection;
         if (tabsList == null)
             return new Tuple<TypeTypeControl, TypeViewModel>(default(TypeTypeControl), default(TypeViewModel));
 
@@ -1498,6 +1498,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
     public void GbrListCommandHandler()
     {
         CloseDockControls<AlarmGuardsView>();
+        CreateDockControl<AlarmGuardsView, AlarmGuards.AlarmGuardsViewModel>(UIDockPlace.LeftTop, App.StringResourcesService["policeSquads"]);
         CreateDockControl<Views.PoliceSquadsControl, PoliceSquadsControlViewModel>(UIDockPlace.LeftTop, App.StringResourcesService["policeSquadControl"], null, true);
     }
 
@@ -1733,7 +1734,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         window.ShowDialog(App.MainWindow);
     }
 
-    void DirectoryTypesCommand()
+    public void DirectoryTypesCommand()
     {
         var window = new Views.Directory.DirectoryTypesWindow();
         var vm = new ViewModels.Directory.DirectoryTypesViewModel();
@@ -1742,7 +1743,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         window.ShowDialog(App.MainWindow);
     }
 
-    void DirectoryResourcesCommand()
+    public void DirectoryResourcesCommand()
     {
         var window = new Views.Directory.DirectoryResourcesWindow();
         var vm = new ViewModels.Directory.DirectoryResourcesViewModel();
@@ -1751,7 +1752,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         window.ShowDialog(App.MainWindow);
     }
 
-    void ReasonsListCommand()
+    public void ReasonsListCommand()
     {
         var window = new Views.Directory.AlarmReasonsListWindow();
         var vm = new AlarmReasonsListViewModel();

@@ -22,6 +22,7 @@ using WkHtmlToPdfDotNet.Contracts;
 using System.IO;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using ArmCross.Views.Reports;
 
 namespace ArmCross.ViewModels
 {

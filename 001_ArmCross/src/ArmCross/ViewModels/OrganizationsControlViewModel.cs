@@ -270,6 +270,25 @@ namespace ArmCross.ViewModels
         }
 
         DataGrid dataGrid;
+
+        public void SetUiEvents()
+        {
+            dataGrid = (UserControl as OrganizationsControl).GridInControl;
+            dataGrid.CellPointerPressed += DataGrid_CellPointerPressed;
+            dataGrid.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
+        }
+
+        public void SelectFinded(ISearchable finded)
+        {
+            if (!CollectionLoaded)
+            {
+                toSearch = finded;
+                return;
+            }
+            tempSel = Organizations.FirstOrDefault(o => o.Id == (finded as OrganizationModel)?.Id);
+            SelectedOrganization = tempSel;
+            dataGrid.LayoutUpdated += DataGrid_LayoutUpdated;
+        }
         #endregion
     }
 }

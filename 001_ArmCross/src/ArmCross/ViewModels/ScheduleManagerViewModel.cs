@@ -1,7 +1,6 @@
 using ArmCross.Models;
 using ArmCross.Models.ScheduleEntryModel;
 using ArmCross.Services;
-using ArmCross.Services.Localization;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.Views;
 using Avalonia.Controls;

@@ -21,6 +21,7 @@ using ArmCross.Models.SelectableItemModel;
 using System.Diagnostics;
 using DynamicData;
 using ArmCross.Views;
+using ArmCross.Views.Reports;
 using ArmCross.Models.SiteFilterModels;
 using ArmCross.Models.ReportFileModel;
 using ArmCross.Models.ContractModel;

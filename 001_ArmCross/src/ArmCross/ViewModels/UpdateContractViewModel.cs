@@ -294,6 +294,13 @@ namespace ArmCross.ViewModels
             }
         }
 
+        public void SetUiEvents()
+        {
+            dataGrid = ui.FindControl<DataGrid>("SitesGrid");
+            dataGrid.CellPointerPressed += DataGrid_CellPointerPressed;
+            dataGrid.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
+        }
+
         private void DataGrid_CellPointerPressed(object? sender, Avalonia.Controls.DataGridCellPointerPressedEventArgs e)
         {
             dataGrid.SelectedItem = e.Row.DataContext;

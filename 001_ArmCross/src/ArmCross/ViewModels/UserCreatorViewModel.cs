@@ -617,7 +617,7 @@ namespace ArmCross.ViewModels
             else IsMP = false;
         }
 
-        private void ToggleMP()
+        public void ToggleMP()
         {
             if (IsMP)
             {
@@ -749,7 +749,7 @@ namespace ArmCross.ViewModels
                        App.StringResourcesService["error"], MessageBoxButton.OK, MessageBoxImage.Error, userCreatorView);
         }
 
-        private void Close()
+        public void Close()
         {
             Dispose();
             userCreatorView?.Close();

@@ -1,7 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using ArmCross.Models.Users;
-using ArmCross.Utils.CustomControls.DomainsTreeComboBoxEx;
 using System;
 
 namespace ArmCross.Views

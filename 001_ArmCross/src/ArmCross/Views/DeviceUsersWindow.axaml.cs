@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using ArmCross.ViewModels;
-using ArmCross.Models.Users;
 using System;
 
 namespace ArmCross.Views

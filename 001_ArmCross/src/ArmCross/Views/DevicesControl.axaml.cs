@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using System;
 using ArmCross.ViewModels;
 using Avalonia.Input;
-using ArmCross.Utils.CustomControls.TreeView;
 using Avalonia;
 using Avalonia.Markup.Xaml;
 using ArmCross.Interfaces;
@@ -131,10 +130,10 @@ namespace ArmCross.Views
                             treeControl.SelectedItem = value;
                     }
 
-                    var itemContainerGenerator = treeControl.ItemContainerGenerator;
-                    IControl container = itemContainerGenerator.ContainerFromIndex(0);
+                    var itemContainerGenerator = treeControl;
+                    Control container = itemContainerGenerator.ContainerFromIndex(0);
 
-                    FocusManager.Instance!.Focus(container);
+                    container?.Focus();
                 }
             });
         }

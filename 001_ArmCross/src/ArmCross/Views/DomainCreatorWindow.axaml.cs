@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using ArmCross.Utils.CustomControls.DomainsTreeView;
 using System;
 using ArmCross.Utils;
 

@@ -2,10 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
-using ArmCross.Extensions;
-using ArmCross.Models.Domains;
-using ArmCross.Utils.CustomControls.DomainsTreeComboBoxEx;
-using ArmCross.Utils.CustomControls.DomainsTreeView;
 using ArmCross.ViewModels;
 using System;
 using ArmCross.Interfaces;
@@ -39,9 +35,9 @@ namespace ArmCross.Views
             App.ShellService.AddAction(()=>
             {
                 DataGrid dataGrid = this.FindControl<DataGrid>("DomainsGrid");
-                if (dataGrid.Items is null) return;
+                if (dataGrid.ItemsSource is null) return;
 
-                IEnumerator enumerator = dataGrid.Items.GetEnumerator();
+                IEnumerator enumerator = dataGrid.ItemsSource.GetEnumerator();
 
                 if (enumerator.MoveNext())
                 {
@@ -53,7 +49,7 @@ namespace ArmCross.Views
                     }
 
 
-                    FocusManager.Instance!.Focus(dataGrid);
+                    dataGrid.Focus();
                 }
 
             });

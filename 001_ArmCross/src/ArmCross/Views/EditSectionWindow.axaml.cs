@@ -1,7 +1,5 @@
 using Avalonia;
-using ArmCross.Models.Domains;
 using ArmCross.ViewModels;
-using ArmCross.Utils.CustomControls.TreeView;
 using Avalonia.Markup.Xaml;
 using Avalonia.Controls;
 using System;

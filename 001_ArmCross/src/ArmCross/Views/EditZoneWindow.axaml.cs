@@ -1,7 +1,5 @@
 using Avalonia;
-using ArmCross.Models.Domains;
 using ArmCross.ViewModels;
-using ArmCross.Utils.CustomControls.DomainsTreeView;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using System;

@@ -3,7 +3,6 @@ using ArmCross.ViewModels;
 using ArmCross.Utils.CustomControls.EventsViewer;
 using System;
 using ArmCross.Interfaces;
-using ArmCross.Models.Events;
 using Avalonia;
 using Avalonia.Markup.Xaml;
 using Avalonia.VisualTree;

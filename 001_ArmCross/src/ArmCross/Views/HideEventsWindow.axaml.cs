@@ -4,17 +4,11 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using ArmCross.ViewModels;
 using ArmCross.Models;
-using ArmCross.Models.Events;
 using Avalonia.Input;
-using ArmCross.Forms;
-using ArmCross.Models.Domains;
 using System.Dynamic;
 using ArmCross.Utils;
 using Avalonia.Data;
-using ArmCross.Jobs;
-using ArmCross.Utils.Scheme;
 using Avalonia.LogicalTree;
-using ArmCross.Models.Events.Filters;
 using DynamicData;
 
 

@@ -4,9 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using ArmCross.ViewModels;
 using Avalonia.Input;
-using ArmCross.Forms;
-using ArmCross.Extensions;
-using ArmCross.EventAggregatorLite;
 using System;
 
 namespace ArmCross.Views

@@ -2,9 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using ArmCross.ViewModels;
-using ArmCross.Utils.CustomControls.ImageViewer;
 using Avalonia.Interactivity;
-using ArmCross.Forms;
 using ArmCross.Services;
 using ArmCross.Interfaces;
 

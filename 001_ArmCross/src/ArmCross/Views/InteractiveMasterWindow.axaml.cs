@@ -1,6 +1,5 @@
 using Avalonia;
 using ArmCross.ViewModels;
-using ArmCross.Utils.CustomControls.InteractiveMaster;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using System;

@@ -8,7 +8,7 @@ namespace ArmCross.Views
     public partial class OnlineIndicator : UserControl
     {
         public static readonly StyledProperty<bool> OnlineProperty = AvaloniaProperty.Register<OnlineIndicator, bool>(nameof(Online),
-            inherits: true, notifying: (obj, isNotifying) => { });
+            inherits: true);
         public OnlineIndicator()
         {
             InitializeComponent();
@@ -27,7 +27,6 @@ namespace ArmCross.Views
             {
                 bool oldValue = GetValue(OnlineProperty);
                 SetValue(OnlineProperty, value);
-                RaisePropertyChanged(OnlineProperty, oldValue, value);
             }
         }
 

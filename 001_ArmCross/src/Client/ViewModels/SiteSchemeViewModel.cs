@@ -1,6 +1,5 @@
 using ArmCross.Models;
 using ArmCross.Models.FileModel;
-using ArmCross.Models.IServerModel;
 using ArmCross.Models.SiteSchemeGetModel;
 using ArmCross.Services.ImagesService;
 using ArmCross.Utils;
@@ -19,7 +18,6 @@ using Mapsui.Geometries;
 using Newtonsoft.Json.Linq;
 using SchemeManager;
 using SchemeManager.Controls.Objects;
-using SchemeManager.Handlers;
 using SchemeManager.Interfaces;
 using SchemeManager.Models;
 using SchemeManager.Models.InfoModels;
@@ -31,7 +29,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Reactive.Concurrency;
-using ArmCross.Utils.Logger;
 using ReactiveUI;
 
 namespace ArmCross.ViewModels;

@@ -2,9 +2,7 @@ using Avalonia.Input;
 using ArmCross.Models;
 using ArmCross.Services;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
-using ArmCross.Utils.Reactive;
 using ArmCross.ViewModels;
-using ArmCross.ViewModels.Ex;
 using ArmCross.Views;
 using ArmCross.Views.Map;
 using ArmCross.Views.SiteCard;
@@ -787,7 +785,7 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
     private void Choose()
     {
         ComboBox combo = (UserControl as NewAlarmHandlingControl).FindControl<ComboBox>("UsersCombo");
-        FocusManager.Instance.Focus(combo);
+        combo.Focus();
         combo.IsDropDownOpen = true;
     }
 

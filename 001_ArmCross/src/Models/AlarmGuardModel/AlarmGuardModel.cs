@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using ReactiveUI;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ArmCross.Models.AlarmGuardModel
 {
@@ -31,6 +32,17 @@ namespace ArmCross.Models.AlarmGuardModel
         private UserModel _operator;
         [JsonIgnore]
         public UserModel Operator { get => _operator; set => this.RaiseAndSetIfChanged(ref _operator, value); }
+
+        /// <summary>
+        /// Площадки тревоги, по которой работает ГЗ
+        /// </summary>
+        [JsonIgnore]
+        public string SiteInfo => App.DataService.Alarms.FirstOrDefault(a => a.AlarmId == AlarmId)?.SitesStr;
+
+        /// <summary>
+        /// Обновить SiteInfo после изменения тревог
+        /// </summary>
+        public void UpdeateSiteInfo() => this.RaisePropertyChanged(nameof(SiteInfo));
 
         public static AlarmGuardModel ParseModel(string packet) => DozorResponseModel<AlarmGuardModel>.ParseModel(packet);
 

@@ -16,7 +16,7 @@ namespace ArmCross.Models.CameraModel
     }
 
     /// <summary>
-    /// Привязка камеры к зоне (IV_BIND_CAM, IV_GET_RELATIONS)
+    /// Привязка камеры к зоне (IV_BIND_CAM, IV_GET_RELATIONS), ключи как у запроса IV_BIND_CAM
     /// </summary>
     public class CameraRelationModel
     {
@@ -29,7 +29,7 @@ namespace ArmCross.Models.CameraModel
         [JsonProperty("zone_id")]
         public uint ZoneId { get; set; }
 
-        [JsonProperty("camera_id")]
+        [JsonProperty("camera")]
         public string CameraId { get; set; }
 
         public static CameraRelationModel ParseModel(string packet) => DozorResponseModel<CameraRelationModel>.ParseModel(packet);

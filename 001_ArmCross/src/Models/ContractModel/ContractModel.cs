@@ -19,7 +19,7 @@ namespace ArmCross.Models.ContractModel
         private uint contractorId;
         private string contractor;
         private uint? statusId;
-        private uint dateUnix;
+        private long dateUnix;
         private string description;
         private string extra;
 
@@ -62,7 +62,7 @@ namespace ArmCross.Models.ContractModel
         }
 
         [JsonProperty("date")]
-        public uint DateUnix
+        public long DateUnix
         {
             get => dateUnix;
             set

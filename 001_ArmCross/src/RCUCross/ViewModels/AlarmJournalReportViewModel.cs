@@ -24,7 +24,7 @@ using System.Linq;
 using System.Text;
 using ArmCross.Models.AlarmReportModel;
 using ArmCross.Models.AlarmReasonModel;
-using ArmCross.Utils.LegacyConvertUtils;
+using ArmCross.Views.Reports;
 using WkHtmlToPdfDotNet;
 using WkHtmlToPdfDotNet.Contracts;
 

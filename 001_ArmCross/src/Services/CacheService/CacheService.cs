@@ -36,6 +36,7 @@ namespace ArmCross.Services.CacheService
         /// </summary>
         public void AddPacket(string query, string packet)
         {
+            if (!launched) return; // the cache starts with the session (SetSession)
             CacheController c = CacheController;
             switch (query)
             {

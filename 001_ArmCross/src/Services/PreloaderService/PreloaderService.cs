@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ArmCross.Attributes;
 using ArmCross.Models;
 using ArmCross.Utils.TimeUtils;
 using ArmCross.ViewModels;

@@ -15,8 +15,6 @@ using Dock.Model.Core;
 using System.Net.Http;
 using Newtonsoft.Json;
 using ArmCross.Services.ConfigurationService;
-using ArmCross.Models.RequestModel;
-using ArmCross.Models.ResponseModel.ResponseTreatment;
 using ArmCross.Models.ScheduleEntryModel;
 
 namespace ArmCross.Services.SchedulesService

@@ -1,5 +1,4 @@
 using ArmCross.Models;
-using ArmCross.Services.WorkingDirService;
 using Newtonsoft.Json;
 using System;
 using System.Linq;

@@ -12,7 +12,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ArmCross.Services;
-using ArmCross.Services.LogServices;
 using ArmCross.Services.ConfigurationService;
 using ArmCross.Services.NetService;
 using Avalonia.Logging;
@@ -23,7 +22,7 @@ namespace ArmCross.Services.ShellService
     public class ShellService : IService
     {
         public static Dispatcher UIThread { get; } =
-            new(AvaloniaLocator.Current.GetService<IPlatformThreadingInterface>());
+            Dispatcher.UIThread;
 
         public bool HasReady { get; set; }
         public bool PreloaderLoaded { get; set; } = false;
@@ -257,13 +256,13 @@ namespace ArmCross.Services.ShellService
 
         public Task InvokeAction(Action action)
         {
-            return UIThread.InvokeAsync(action);
+            return UIThread.InvokeAsync(action).GetTask();
         }
 
         public Task<T> InvokeActionResult<T>(Action<T> action)
         {
             Func<T> action2 = () => { T res = default; action.Invoke(res); return res; };
-            return UIThread.InvokeAsync(action2);
+            return UIThread.InvokeAsync(action2).GetTask();
         }
 
         public void KillThread(Thread th)

@@ -14,24 +14,14 @@ using ArmCross.Models;
 using ArmCross.Services.ConfigurationService;
 using ArmCross.Services.LogService;
 using ArmCross.Services.ResponseService;
-using ArmCross.Ui.Maps.VectorLayers.PatrolVehicle;
-using ArmCross.Ui.Surveillance.Monitor;
-using ArmCross.Ui.Surveillance.Monitor.SubPhone;
 using ArmCross.Utils;
-using ArmCross.Utils.Collections;
-using ArmCross.Utils.DateTimeUtils;
-using ArmCross.Utils.FileHelper;
-using ArmCross.Utils.MapsuiHelper;
-using ArmCross.Utils.RegexHelper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using ArmCross.Ui.Maps;
 using Mapsui.UI.Avalonia.Extensions;
-using ArmCross.Utils.OtherHelper;
 
 namespace ArmCross.Services.OperatorLocationService
 {

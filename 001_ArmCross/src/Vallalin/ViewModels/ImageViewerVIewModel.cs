@@ -17,7 +17,6 @@ using System.Linq;
 using System.Reactive.Subjects;
 using static ArmCross.Services.ImagesService.ImagesService;
 using ArmCross.Services.ResponseService;
-using static ArmCross.ViewModels.TaskEditorViewModel_Old;
 
 namespace ArmCross.ViewModels
 {

@@ -1,6 +1,5 @@
 using System.Linq;
 using ArmCross.Interfaces;
-using Dock.Model.ReactiveUI.Controls;
 using System;
 using System.Data;
 using System.Collections;
@@ -10,11 +9,9 @@ using ArmCross.Models;
 using ArmCross.Models.ContractModel;
 using ArmCross.Models.SearchItemModel;
 using ArmCross.Views;
-using ArmCross.Utils.ViewServices;
 using Dock.Model.Controls;
 using Dock.Model.Core;
 using ReactiveUI;
-using ArmCross.Utils.TextCopy;
 
 namespace ArmCross.ViewModels
 {

@@ -2,8 +2,6 @@ using ArmCross.Services.HotkeyService;
 using ArmCross.Interfaces;
 using ArmCross.Models;
 using ArmCross.Views;
-using ArmCross.Utils.ViewServices;
-using ArmCross.Enums;
 using ReactiveUI;
 using System;
 using System.Collections.ObjectModel;
@@ -15,13 +13,9 @@ using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.Utils.CustomControls;
 using ArmCross.Utils.ErrorHandler;
 using Avalonia.Controls;
-using ArmCross.Models.VmodbusModel;
-using ArmCross.Exceptions;
 using ArmCross.Models.ContractModel;
-using ArmCross.Models.ContractsRspModel;
 using System.Data.Common;
 using System.Windows;
-using Dock.Model.ReactiveUI.Controls;
 using System.Timers;
 using ArmCross.Models.ContractorRmvModel;
 using ArmCross.Models.SearchItemModel;
@@ -208,6 +202,25 @@ namespace ArmCross.ViewModels
             {
                 App.LogService.Print(e);
             }
+        }
+
+        public void SetUiEvents()
+        {
+            dataGrid = (UserControl as ContragentsCotrol).GridInControl;
+            dataGrid.CellPointerPressed += DataGrid_CellPointerPressed;
+            dataGrid.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
+        }
+
+        public void SelectFinded(ISearchable finded)
+        {
+            if (!CollectionLoaded)
+            {
+                toSearch = finded;
+                return;
+            }
+            tempSel = Contragents.FirstOrDefault(c => c.Id == (finded as ContragentModel)?.Id);
+            SelectedContragent = tempSel;
+            dataGrid.LayoutUpdated += DataGrid_LayoutUpdated;
         }
 
         private void DataGrid_CellPointerPressed(object sender, DataGridCellPointerPressedEventArgs e)

@@ -220,7 +220,7 @@ namespace ArmCross.ViewModels.Directory
             set => this.RaiseAndSetIfChanged(ref otherLangValue, value);
         }
 
-        private void AddOtherLangValueWindowCommandHandler()
+        public void AddOtherLangValueWindowCommandHandler()
         {
             var window = new DirectoryTypeAddOtherLang();
             window.DataContext = this;
@@ -231,7 +231,7 @@ namespace ArmCross.ViewModels.Directory
         readonly List<Tuple<int, string, string>> addedOtherLangResources = new List<Tuple<int, string, string>>();
         readonly List<Tuple<int, string, string>> removedOtherLangResources = new List<Tuple<int, string, string>>();
 
-        private void AddOtherLangValueCommandHandler()
+        public void AddOtherLangValueCommandHandler()
         {
             if (SelectedLang == null || string.IsNullOrWhiteSpace(OtherLangValue)) return;
 
@@ -247,7 +247,7 @@ namespace ArmCross.ViewModels.Directory
             removedOtherLangResources.RemoveAll(it => it.Item1 == _newLangResVal.Item1);
             addedOtherLangResources.Add(_newLangResVal);
         }
-        private void RemoveOtherLangValue()
+        public void RemoveOtherLangValue()
         {
             if (addedOtherLangResources.Contains(SelectedOtherLangResource))
                 addedOtherLangResources.Remove(SelectedOtherLangResource);

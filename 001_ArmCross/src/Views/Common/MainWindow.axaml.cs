@@ -22,9 +22,7 @@ namespace ArmCross.Views
         {
             var itemsPresenter = new ItemsPresenter { Name = "PART_ItemsPresenter" };
             scope.Register("PART_ItemsPresenter", itemsPresenter);
-            itemsPresenter.Bind(ItemsPresenterBase.ItemsProperty, new TemplateBinding(ItemsControl.ItemsProperty));
-            itemsPresenter.Bind(ItemsPresenterBase.ItemsPanelProperty, new TemplateBinding(ItemsControl.ItemsPanelProperty));
-            itemsPresenter.Bind(ItemsPresenterBase.ItemTemplateProperty, new TemplateBinding(ItemsControl.ItemTemplateProperty));
+            itemsPresenter.Bind(ItemsPresenter.ItemsPanelProperty, new TemplateBinding(ItemsControl.ItemsPanelProperty));
 
             var contentPresenter = new ContentPresenter { Name = "PART_SelectedContentHost" };
             scope.Register("PART_SelectedContentHost", contentPresenter);

@@ -74,7 +74,7 @@ namespace ArmCross.Views
         {
             AvaloniaXamlLoader.Load(this);
 
-            IObservable<bool> IsVisibleObservable = GetObservable(IsVisibleProperty);
+            IObservable<bool> IsVisibleObservable = this.GetObservable(IsVisibleProperty);
 
             IsVisibleObservable.Subscribe(value =>
             {

@@ -1,7 +1,6 @@
 using System.Timers;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using ArmCross.Views.Task;
 using ArmCross.ViewModels.Task;
 using Avalonia.Platform;
 using System.Linq.Expressions;

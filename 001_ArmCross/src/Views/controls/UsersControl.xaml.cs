@@ -1,6 +1,5 @@
 using ArmCross.Interfaces;
 using ArmCross.Models;
-using ArmCross.Services.WebSocketService;
 using ArmCross.Utils.CustomControls;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.Utils.ErrorHandler;
@@ -181,6 +180,25 @@ namespace ArmCross.ViewModels
         public void Dispose()
         {
             App.ResponseService.AfterResponseHandled -= ResponseService_AfterResponseHandled;
+        }
+
+        public void SetUiEvents()
+        {
+            dataGrid = (UserControl as UsersControl).GridInControl;
+            dataGrid.CellPointerPressed += DataGrid_CellPointerPressed;
+            dataGrid.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
+        }
+
+        public void SelectFinded(ISearchable finded)
+        {
+            if (!CollectionLoaded)
+            {
+                toSearch = finded;
+                return;
+            }
+            tempSel = Users.FirstOrDefault(u => u.Id == (finded as UserModel)?.Id);
+            SelectedUser = tempSel;
+            dataGrid.LayoutUpdated += DataGrid_LayoutUpdated;
         }
 
         private void DataGrid_LayoutUpdated(object? sender, EventArgs e)

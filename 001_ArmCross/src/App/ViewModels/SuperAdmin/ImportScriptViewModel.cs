@@ -132,7 +132,7 @@ namespace ArmCross.ViewModels.SuperAdmin
 
         private DataGrid DataGrid
         {
-            get => ((IControl)UserControl).FindControl<DataGrid>("DataGrid");
+            get => ((Control)UserControl).FindControl<DataGrid>("DataGrid");
         }
 
         public bool SendingVisibility
@@ -329,7 +329,7 @@ namespace ArmCross.ViewModels.SuperAdmin
 
         private void ScrollView()
         {
-            var view = new List<object>(DataGrid.Items.OfType<object>());
+            var view = new List<object>(DataGrid.ItemsSource.OfType<object>());
 
             if (view.Count != 0)
                 DataGrid.ScrollIntoView(view.Last(), DataGrid.Columns[1]);

@@ -28,7 +28,6 @@ using ArmCross.Models;
 using Mapsui;
 using IConsole = System.Console;
 using Map = Mapsui.Map;
-using ArmCross.Globals;
 
 namespace ArmCross.ViewModels.Map
 {

@@ -1,5 +1,4 @@
 using ArmCross.Extentions.CollectionExtentions;
-using ArmCross.Keyboard;
 using ArmCross.Models;
 using OperatorLocation = ArmCross.Services.OperatorLocationService.LocationOperator;
 using ArmCross.Models.AlarmGuardModel;
@@ -7,8 +6,6 @@ using ArmCross.Models.AlarmReasonModel;
 using ArmCross.Models.ContractModel;
 using ArmCross.Models.OrganizationModel;
 using ArmCross.Models.PhoneMaskModel;
-using ArmCross.Models.ReducedSectionModel;
-using ArmCross.Models.ReducedZoneModel;
 using ArmCross.Models.ScheduleEntryModel;
 using ArmCross.Services.AffectService;
 using ArmCross.Services.ClassesService;
@@ -200,6 +197,7 @@ namespace ArmCross.Services.DataService
             directoryTypes = new ObservableCollection<DirectoryResourceTypeModel>();
             directory = new ObservableCollection<DirectoryResourceModel>();
             reasons = new ObservableCollection<AlarmReasonModel>();
+            operatorLocations = new ObservableCollection<OperatorLocation>();
             LoadPhoneMasks();
         }
 

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using ArmCross.ViewModels;
 using ArmCross.Views;
 using ArmCross.Views.CustomTreeView;
@@ -41,7 +42,8 @@ namespace ArmCross.Services.HotkeyService
 
         public void Start()
         {
-            InputManager.Instance.PreProcess.Subscribe(OnRawInput);
+            App.MainWindow.AddHandler(InputElement.KeyDownEvent, (s, e) => OnRawInput(e, true), RoutingStrategies.Tunnel);
+            App.MainWindow.AddHandler(InputElement.KeyUpEvent, (s, e) => OnRawInput(e, false), RoutingStrategies.Tunnel);
             App.MainWindow.GotFocus += FocusChanged;
             CurrentHotkeys = new ObservableCollection<HotkeyEntry>(HotkeyCollection.Where(t => t.Mod == currentMod).ToList());
             CurrentHotkeys.OrderBy(t => t.Button);
@@ -50,7 +52,7 @@ namespace ArmCross.Services.HotkeyService
 
         private void FocusChanged(object sender, GotFocusEventArgs e)
         {
-            var c = FindHotkeysRoot(e.Source);
+            var c = FindHotkeysRoot(e.Source as Visual);
             ClearHotkeys();
             currentMod = FMod.None;
             if (e.KeyModifiers.HasFlag(KeyModifiers.Alt))
@@ -78,25 +80,25 @@ namespace ArmCross.Services.HotkeyService
             }
         }
 
-        private IHotkeyRoot FindHotkeysRoot(IInteractive focused)
+        private IHotkeyRoot FindHotkeysRoot(Visual focused)
         {
-            IInteractive e = focused;
+            Visual e = focused;
             IHotkeyRoot controlViewModel = null;
             bool stop = false;
             if (e is TabItem)
             {
-                e = (e as TabItem).Content as IInteractive;
+                e = (e as TabItem).Content as Visual;
             }
-            if (e is IContentControl && (e as IContentControl).DataContext is IHotkeyWrap)
+            if (e is ContentControl && (e as ContentControl).DataContext is IHotkeyWrap)
             {
-                if (e is IContentControl il)
+                if (e is ContentControl il)
                 {
-                    e = il.Content as IInteractive;
+                    e = il.Content as Visual;
                 }
             }
             while (!stop && e is not null)
             {
-                if (e is IContentControl il1)
+                if (e is ContentControl il1)
                 {
                     if (il1.DataContext is IHotkeyRoot hr)
                     {
@@ -106,7 +108,7 @@ namespace ArmCross.Services.HotkeyService
                     }
                 }
 
-                e = e.InteractiveParent;
+                e = e.GetVisualParent();
             }
 
             if (e is ICustomFocus icf)
@@ -265,23 +267,23 @@ namespace ArmCross.Services.HotkeyService
             this.vm = hotkeyBarViewModel;
         }
 
-        private void OnRawInput(Avalonia.Input.Raw.RawInputEventArgs value)
+        private void OnRawInput(KeyEventArgs rke, bool down)
         {
-            if (value is Avalonia.Input.Raw.RawKeyEventArgs rke)
+            if (rke != null)
             {
-                var focused = FocusManager.Instance?.Current?.VisualRoot;
+                var focused = (rke.Source as Visual)?.GetVisualRoot();
                 if (focused is not MainWindow) return;
                 bool change = false;
                 if (rke.Key == Key.LeftAlt) //alt
                 {
-                    if (rke.Type == Avalonia.Input.Raw.RawKeyEventType.KeyDown) currentMod |= FMod.Alt;
+                    if (down) currentMod |= FMod.Alt;
                     else currentMod &= ~FMod.Alt;
                     change = true;
-                    value.Handled = true;
+                    rke.Handled = true;
                 }
                 else if (rke.Key == Key.LeftCtrl)
                 {
-                    if (rke.Type == Avalonia.Input.Raw.RawKeyEventType.KeyDown)
+                    if (down)
                     {
                         currentMod |= FMod.Ctrl;
 
@@ -314,17 +316,17 @@ namespace ArmCross.Services.HotkeyService
                 }
                 else if (rke.Key == Key.LeftShift)
                 {
-                    if (rke.Type == Avalonia.Input.Raw.RawKeyEventType.KeyDown) currentMod |= FMod.Shift;
+                    if (down) currentMod |= FMod.Shift;
                     else currentMod &= ~FMod.Shift;
                     change = true;
                 }
                 else if (rke.Key == Key.LWin || rke.Key == Key.RWin)
                 {
-                    if (rke.Type == Avalonia.Input.Raw.RawKeyEventType.KeyDown) currentMod |= FMod.Windows;
+                    if (down) currentMod |= FMod.Windows;
                     else currentMod &= ~FMod.Windows;
                     change = true;
                 }
-                else if (rke.Type == Avalonia.Input.Raw.RawKeyEventType.KeyUp)
+                else if (!down)
                 {
                     FButton? fb = rke.Key switch
                     {
@@ -346,10 +348,10 @@ namespace ArmCross.Services.HotkeyService
                     if (fb != null)
                     {
                         m = FMod.None;
-                        if (rke.Modifiers.HasFlag(RawInputModifiers.Shift)) m |= FMod.Shift;
-                        if (rke.Modifiers.HasFlag(RawInputModifiers.Control)) m |= FMod.Ctrl;
-                        if (rke.Modifiers.HasFlag(RawInputModifiers.Alt)) m |= FMod.Alt;
-                        if (rke.Modifiers.HasFlag(RawInputModifiers.Meta)) m |= FMod.Windows;
+                        if (rke.KeyModifiers.HasFlag(KeyModifiers.Shift)) m |= FMod.Shift;
+                        if (rke.KeyModifiers.HasFlag(KeyModifiers.Control)) m |= FMod.Ctrl;
+                        if (rke.KeyModifiers.HasFlag(KeyModifiers.Alt)) m |= FMod.Alt;
+                        if (rke.KeyModifiers.HasFlag(KeyModifiers.Meta)) m |= FMod.Windows;
                         InvokeHotkey(m, fb.Value);
                     }
                 }

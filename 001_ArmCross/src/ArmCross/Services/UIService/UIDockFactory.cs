@@ -2,8 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Dock.Model;
+using Dock.Model.Core;
 using Dock.Model.Controls;
+using Dock.Model.Avalonia;
+using Dock.Model.Avalonia.Controls;
 using ArmCross.Services.UIService.DockWrapper;
 using ArmCross.Services.UIService.Models;
 using ArmCross.Utils;
@@ -13,7 +15,6 @@ using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using ArmCross.ViewModels;
 using ArmCross.Utils.CustomControls.EventsViewer;
-using static ArmCross.ViewModels.EventsPage;
 
 namespace ArmCross.Services.UIService
 {
@@ -152,7 +153,7 @@ namespace ArmCross.Services.UIService
                                     IDock deckBottom = FindDockFromCollection(App.UIService.Layout.VisibleDockables, "BottomDocumentDock");
                                     if(deckBottom == null)
                                     {
-                                        var splitterDock = new SplitterDock()
+                                        var splitterDock = new ProportionalDockSplitter()
                                         {
                                             Id = "MiddleSplitter",
                                             Title = "MiddleSplitter",
@@ -280,7 +281,7 @@ namespace ArmCross.Services.UIService
                 anyDockableWrapper = control;
             else
             {
-                parentDockable.VisibleDockables.Add(control);
+                AddDockable(parentDockable, control);
             }
             if(focused)
             {
@@ -304,7 +305,7 @@ namespace ArmCross.Services.UIService
                     Factory = this,
                     Context = context
                 };
-                parentDock.VisibleDockables.Add(control);
+                AddDockable(parentDock, control);
                 if(focused)
                 {
                     parentDock.ActiveDockable = control;
@@ -603,7 +604,7 @@ namespace ArmCross.Services.UIService
             }
             else if(tree.Type == ItemTypeUIModel.Splitter)
             {
-                result = new SplitterDock
+                result = new ProportionalDockSplitter
                 {
                     Proportion = tree.Proportion
                 };
@@ -679,7 +680,7 @@ namespace ArmCross.Services.UIService
                 VisibleDockables = CreateList<IDockable>
                 (
                     CreateTopLeft(),
-                    new SplitterDock()
+                    new ProportionalDockSplitter()
                     {
                         Id = "TopMiddleSplitter",
                         Title = "TopMiddleSplitter",
@@ -699,7 +700,7 @@ namespace ArmCross.Services.UIService
                 VisibleDockables = CreateList<IDockable>
                 (
                     CreateTop(),
-                    new SplitterDock()
+                    new ProportionalDockSplitter()
                     {
                         Id = "MiddleSplitter",
                         Title = "MiddleSplitter",
@@ -708,7 +709,7 @@ namespace ArmCross.Services.UIService
                 )
             };
         }
-        public override IDock CreateLayout()
+        public override IRootDock CreateLayout()
         {
             if(_context is UIConfigSet)
             {
@@ -782,7 +783,7 @@ namespace ArmCross.Services.UIService
                             VisibleDockables = CreateList<IDockable>
                             (
                                 TopLeftDockable,
-                                new SplitterDock()
+                                new ProportionalDockSplitter()
                                 {
                                     Id = "TopMiddleSplitter",
                                     Title = "TopMiddleSplitter",
@@ -790,7 +791,7 @@ namespace ArmCross.Services.UIService
                                 TopRightDockable
                             )
                         },
-                        new SplitterDock()
+                        new ProportionalDockSplitter()
                         {
                             Id = "MiddleSplitter",
                             Title = "MiddleSplitter",

@@ -12,7 +12,6 @@ using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using ArmCross.Models;
 using System.Linq;
-using ArmCross.Services.Interfaces;
 using ArmCross.Services;
 
 namespace ArmCross.ViewModels

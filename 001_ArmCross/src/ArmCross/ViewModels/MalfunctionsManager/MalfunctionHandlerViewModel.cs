@@ -1,6 +1,5 @@
 using ArmCross.Interfaces;
 using ArmCross.Models;
-using ArmCross.Models.ArmMirror;
 using ArmCross.Services;
 using ArmCross.Services.HotkeyService;
 using ArmCross.Utils.CustomControls;

@@ -2,7 +2,6 @@ using ArmCross.Interfaces;
 using ArmCross.Models;
 using ArmCross.Services;
 using ArmCross.Services.HotkeyService;
-using ArmCross.Services.UIService.DockWrapper;
 using ArmCross.Utils.CustomControls;
 using ArmCross.Utils.ErrorHandler;
 using ArmCross.Views;
@@ -145,6 +144,17 @@ namespace ArmCross.ViewModels.MalfunctionsManager
             set { this.RaiseAndSetIfChanged(ref selectedMalfunction, value); }
         }
         private MalfunctionModel selectedMalfunction;
+
+        private DataGrid grid;
+
+        public void SetUiEvents()
+        {
+            if (UserControl is not MalfunctionsManagerControl ctrl || grid != null) return;
+            grid = ctrl.GridInControl;
+            grid.DoubleTapped += GridInControl_DoubleTapped;
+            grid.CellPointerPressed += GridInControl_CellPointerPressed;
+            grid.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
+        }
 
         private void GridInControl_DoubleTapped(object sender, RoutedEventArgs e)
         {

@@ -22,6 +22,12 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
     private ObservableCollection<double> zonesGridColSizes = new();
     private int wheelDirection = 0;
 
+    public DevicesTreeViewGrid()
+    {
+        InitializeComponent();
+        mainDataGrid = GridInControl;
+    }
+
     public DataGrid GridInControl
     {
         get
@@ -41,7 +47,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
 
     private void Tree_CellPointerPressed(object? sender, Avalonia.Controls.DataGridCellPointerPressedEventArgs e)
     {
-        if (e.PointerPressedEventArgs.MouseButton == MouseButton.Right)
+        if (e.PointerPressedEventArgs.GetCurrentPoint(this).Properties.IsRightButtonPressed)
         {
             (sender as DataGrid).SelectedItem = (e.Row.DataContext as TreeViewItemModel);
         }
@@ -187,7 +193,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
             {
                 if (scrollBar.Value == 0)
                 {
-                    List<object> items = new List<object>(mainDataGrid.Items.OfType<object>());
+                    List<object> items = new List<object>(mainDataGrid.ItemsSource.OfType<object>());
                     mainDataGrid.ScrollIntoView(items.Last(), mainDataGrid.Columns[0]);
                 }
             }
@@ -279,6 +285,21 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
         }
     }
 
+    public void AdjustAfterChange(TreeItemsChangedEventArgs args)
+    {
+        for (var item = args.Current; item != null; item = item.Parent)
+            if (item.BindedRow != null)
+                item.BindedRow.LayoutUpdated += Row_LayoutUpdated;
+        mainDataGrid.InvalidateMeasure();
+    }
+
+    private void SetInnerHeightToRow(DataGridRow row, double height)
+    {
+        var grid = GetDataGridFromRow(row);
+        if (grid != null && grid.Bounds.Height < height)
+            grid.InvalidateMeasure();
+    }
+
     private void AdjustHeight(DataGridRow row)
     {
         double height = GetInnerHeight(row);
@@ -312,10 +333,10 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
 
     private DataGridCellsPresenter? GetCellsPresrnter(DataGridRow row)
     {
-        IEnumerator<IVisual> rowEnum = row.GetVisualChildren().GetEnumerator();
+        IEnumerator<Visual> rowEnum = row.GetVisualChildren().GetEnumerator();
         rowEnum.MoveNext();
-        IVisual rowTypeControl = rowEnum.Current;
-        IEnumerator<IVisual> rowTypeEnum = rowTypeControl.GetVisualChildren().GetEnumerator();
+        Visual rowTypeControl = (rowEnum.Current as Border)?.Child ?? rowEnum.Current;
+        IEnumerator<Visual> rowTypeEnum = rowTypeControl.GetVisualChildren().GetEnumerator();
 
         while (rowTypeEnum.MoveNext())
         {
@@ -329,13 +350,13 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
 
     private DataGridDetailsPresenter? GetDetailsPresenter(DataGridRow row)
     {
-        IEnumerator<IVisual> rowEnum = row.GetVisualChildren().GetEnumerator();
+        IEnumerator<Visual> rowEnum = row.GetVisualChildren().GetEnumerator();
         rowEnum.MoveNext();
-        IVisual rowTypeControl = rowEnum.Current;
+        Visual rowTypeControl = (rowEnum.Current as Border)?.Child ?? rowEnum.Current;
 
         if (rowTypeControl != null)
         {
-            IEnumerator<IVisual> rowTypeEnum = rowTypeControl.GetVisualChildren().GetEnumerator();
+            IEnumerator<Visual> rowTypeEnum = rowTypeControl.GetVisualChildren().GetEnumerator();
             while (rowTypeEnum.MoveNext())
             {
                 var control = rowTypeEnum.Current as DataGridDetailsPresenter;
@@ -356,7 +377,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
         {
             Avalonia.Controls.Controls detailPresenterEnum = detailsPresenter.Children;
 
-            foreach (IControl control in detailPresenterEnum)
+            foreach (Control control in detailPresenterEnum)
             {
                 var panel = control as StackPanel;
                 if (panel != null)
@@ -373,13 +394,13 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
         DataGrid? grid = GetDataGridFromRow(row);
         if (grid != null)
         {
-            if (grid.Items != null)
+            if (grid.ItemsSource != null)
             {
-                var items = new List<TreeViewItemModel>((IEnumerable<TreeViewItemModel>)grid.Items);
+                var items = new List<TreeViewItemModel>((IEnumerable<TreeViewItemModel>)grid.ItemsSource);
                 DataGridRowsPresenter? presenter = GetRowsPresenter(grid);
                 if (presenter != null)
                 {
-                    IEnumerator<IVisual> rowPresenterEnum = presenter.GetVisualChildren().GetEnumerator();
+                    IEnumerator<Visual> rowPresenterEnum = presenter.GetVisualChildren().GetEnumerator();
 
                     while (rowPresenterEnum.MoveNext())
                     {
@@ -396,7 +417,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
     private DataGrid? GetDataGridOfRow(DataGridRow row)
     {
 
-        for (IControl control = row; control.Parent is not null; control = control.Parent)
+        for (StyledElement control = row; control.Parent is not null; control = control.Parent)
         {
 
             DataGrid? body = control.Parent as DataGrid;
@@ -413,7 +434,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
     private DataGrid? GetDataGridOfPanel(StackPanel panel)
     {
 
-        for (IControl control = panel; control.Parent is not null; control = control.Parent)
+        for (StyledElement control = panel; control.Parent is not null; control = control.Parent)
         {
 
             DataGrid? body = control.Parent as DataGrid;
@@ -429,7 +450,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
 
     private DataGridRow? GetRowWhereDataGrid(DataGrid dataGrid)
     {
-        for (IControl control = dataGrid; control.Parent is not null; control = control.Parent)
+        for (StyledElement control = dataGrid; control.Parent is not null; control = control.Parent)
         {
 
             DataGridRow? row = control.Parent as DataGridRow;
@@ -445,7 +466,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
 
     private DataGridRow? GetRowOfExpander(Expander expander)
     {
-        for (IControl control = expander; control.Parent is not null; control = control.Parent)
+        for (StyledElement control = expander; control.Parent is not null; control = control.Parent)
         {
 
             DataGridRow? body = control.Parent as DataGridRow;
@@ -464,7 +485,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
         var cellsPresrnter = GetCellsPresrnter(row);
         if (cellsPresrnter != null)
         {
-            IEnumerator<IVisual> cellPresenterAndExpanderEnum = cellsPresrnter.GetVisualChildren().GetEnumerator();
+            IEnumerator<Visual> cellPresenterAndExpanderEnum = cellsPresrnter.GetVisualChildren().GetEnumerator();
 
             if (cellPresenterAndExpanderEnum != null)
             {
@@ -488,7 +509,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
         var panel = GetDetailsPanel(row);
         if (panel != null)
         {
-            IEnumerator<IVisual> panelEnum = panel.GetVisualChildren().GetEnumerator();
+            IEnumerator<Visual> panelEnum = panel.GetVisualChildren().GetEnumerator();
 
             while (panelEnum.MoveNext())
             {
@@ -510,7 +531,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
         if (rootGrid == null)
             return null;
 
-        IEnumerator<IVisual> mainGridEnum = rootGrid.GetVisualChildren().GetEnumerator();
+        IEnumerator<Visual> mainGridEnum = rootGrid.GetVisualChildren().GetEnumerator();
         Grid resultCG = null;
         while (mainGridEnum.MoveNext())
         {
@@ -521,7 +542,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
 
         resultCG.PointerWheelChanged += Grid_PointerWheelChanged;
 
-        IEnumerator<IVisual> cgEnum = resultCG.GetVisualChildren().GetEnumerator();
+        IEnumerator<Visual> cgEnum = resultCG.GetVisualChildren().GetEnumerator();
 
         while (cgEnum.MoveNext())
         {
@@ -540,7 +561,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
         if (rootGrid == null)
             return null;
 
-        IEnumerator<IVisual> mainGridEnum = rootGrid.GetVisualChildren().GetEnumerator();
+        IEnumerator<Visual> mainGridEnum = rootGrid.GetVisualChildren().GetEnumerator();
         Grid resultCG = null;
         while (mainGridEnum.MoveNext())
         {
@@ -551,7 +572,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
 
         resultCG.PointerWheelChanged += Grid_PointerWheelChanged;
 
-        IEnumerator<IVisual> cgEnum = resultCG.GetVisualChildren().GetEnumerator();
+        IEnumerator<Visual> cgEnum = resultCG.GetVisualChildren().GetEnumerator();
 
         while (cgEnum.MoveNext())
         {
@@ -569,7 +590,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
         {
             Avalonia.Controls.Controls rowPresenterEnum = rowsPresenter.Children;
 
-            foreach (IControl row in rowPresenterEnum)
+            foreach (Control row in rowPresenterEnum)
             {
                 height += row.Bounds.Height;
             }

@@ -13,6 +13,7 @@ using ArmCross.Services.HotkeyService;
 using ArmCross.ViewModels;
 using ArmCross.Utils.ErrorHandler;
 
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using Avalonia.Controls.Primitives;
@@ -495,7 +496,7 @@ namespace ArmCross.Views.CustomTreeView
             (UserControl as DevicesTreeViewGrid).AdjustAfterChange(args);
         }
 
-        private void StopFireAlarm()
+        public void StopFireAlarm()
         {
             SectionModel? section = SelectedItem as SectionModel;
             if(section != null)
@@ -1222,12 +1223,12 @@ namespace ArmCross.Views.CustomTreeView
         #region Methods for UI        
         public void CollapseAll()
         {
-            IEnumerable<IVisual> rows = GetRowsPresenter(tree).GetVisualChildren().AsEnumerable();
+            IEnumerable<Visual> rows = GetRowsPresenter(tree).GetVisualChildren().AsEnumerable();
             if (rows.Count() > 0)
                 DoCollapse(rows);
         }
 
-        public void DoCollapse(IEnumerable<IVisual> rows)
+        public void DoCollapse(IEnumerable<Visual> rows)
         {
             foreach (DataGridRow row in rows)
             {
@@ -1252,7 +1253,7 @@ namespace ArmCross.Views.CustomTreeView
         DataGrid tree;
         public void SetUiEvents()
         {
-            this.tree = ((IControl)UserControl).FindControl<DataGrid>("MainDataGrid");
+            this.tree = ((Control)UserControl).FindControl<DataGrid>("MainDataGrid");
         }
         public TreeViewItemModel clickedItem;
         public void ChangeSelection()
@@ -1318,12 +1319,12 @@ namespace ArmCross.Views.CustomTreeView
 
         private DataGridDetailsPresenter GetDetailsPresenter(DataGridRow row)
         {
-            IEnumerator<IVisual> enumer = row.GetVisualChildren().GetEnumerator();
+            IEnumerator<Visual> enumer = row.GetVisualChildren().GetEnumerator();
             enumer.MoveNext();
 
-            IVisual mainGrid = enumer.Current;
+            Visual mainGrid = (enumer.Current as Border)?.Child ?? enumer.Current;
 
-            IEnumerator<IVisual> childrens = mainGrid.GetVisualChildren().GetEnumerator();
+            IEnumerator<Visual> childrens = mainGrid.GetVisualChildren().GetEnumerator();
 
             while (childrens.MoveNext())
             {
@@ -1335,14 +1336,14 @@ namespace ArmCross.Views.CustomTreeView
 
         private DataGridRowsPresenter GetRowsPresenter(DataGrid mainGrid)
         {
-            IEnumerator<IVisual> enumer = mainGrid.GetVisualChildren().GetEnumerator();
+            IEnumerator<Visual> enumer = mainGrid.GetVisualChildren().GetEnumerator();
             enumer.MoveNext();
 
-            IVisual mainDataGridChildren = enumer.Current;
+            Visual mainDataGridChildren = enumer.Current;
 
             if (mainDataGridChildren == null) return null;
 
-            IEnumerator<IVisual> children = mainDataGridChildren.GetVisualChildren().GetEnumerator();
+            IEnumerator<Visual> children = mainDataGridChildren.GetVisualChildren().GetEnumerator();
 
             Grid grid = null;
 
@@ -1354,7 +1355,7 @@ namespace ArmCross.Views.CustomTreeView
 
             if (grid == null) return null;
 
-            IEnumerator<IVisual> childrenOfGrid = grid.GetVisualChildren().GetEnumerator();
+            IEnumerator<Visual> childrenOfGrid = grid.GetVisualChildren().GetEnumerator();
 
             while (childrenOfGrid.MoveNext())
             {
@@ -1370,7 +1371,7 @@ namespace ArmCross.Views.CustomTreeView
             DataGridCellsPresenter cellsPresenter = GetCellsPresrnter(row);
             if (cellsPresenter != null)
             {
-                IEnumerator<IVisual> enumer = cellsPresenter.GetVisualChildren().GetEnumerator();
+                IEnumerator<Visual> enumer = cellsPresenter.GetVisualChildren().GetEnumerator();
                 if (enumer != null)
                 {
                     while (enumer.MoveNext())
@@ -1378,7 +1379,7 @@ namespace ArmCross.Views.CustomTreeView
                         Border brdr = (enumer.Current as DataGridCell).Content as Border;
                         if (brdr != null)
                         {
-                            IEnumerator<IVisual> childs = brdr.GetVisualChildren().GetEnumerator();
+                            IEnumerator<Visual> childs = brdr.GetVisualChildren().GetEnumerator();
                             while (childs.MoveNext())
                             {
                                 if (childs.Current is Expander)
@@ -1396,12 +1397,12 @@ namespace ArmCross.Views.CustomTreeView
 
         private DataGridCellsPresenter GetCellsPresrnter(DataGridRow row)
         {
-            IEnumerator<IVisual> enumer = row.GetVisualChildren().GetEnumerator();
+            IEnumerator<Visual> enumer = row.GetVisualChildren().GetEnumerator();
             enumer.MoveNext();
 
-            IVisual mainGridChildren = enumer.Current;
+            Visual mainGridChildren = (enumer.Current as Border)?.Child ?? enumer.Current;
 
-            IEnumerator<IVisual> childrenOfMain = mainGridChildren.GetVisualChildren().GetEnumerator();
+            IEnumerator<Visual> childrenOfMain = mainGridChildren.GetVisualChildren().GetEnumerator();
             while (childrenOfMain.MoveNext())
             {
                 if (childrenOfMain.Current is DataGridCellsPresenter)
@@ -1539,6 +1540,48 @@ namespace ArmCross.Views.CustomTreeView
         }
 
         DataGrid zonesGrid;
+
+        public void SelectFinded(ISearchable finded)
+        {
+            tempSel = finded;
+            tempTreeItemSel = GetTreeViewItemModel(DevicesTree, finded);
+            if (tempTreeItemSel == null)
+                return;
+            SelectedItem = finded;
+            devToExp = tempTreeItemSel;
+            while (devToExp.Parent != null)
+                devToExp = devToExp.Parent;
+            secToExp = tempTreeItemSel.BindedObject is ZoneModel ? tempTreeItemSel.Parent : null;
+            if (tempTreeItemSel == devToExp)
+                tree.LayoutUpdated += Tree_LayoutUpdated;
+            else
+                tree.LayoutUpdated += Tree_LayoutUpdatedToExpandDevice;
+            tree.ScrollIntoView(devToExp, tree.Columns.FirstOrDefault());
+            tree.InvalidateMeasure();
+        }
+
+        private void ExpandDevice(DataGridRow row)
+        {
+            sectionsGrid = row == null ? null : GetDataGridFromRow(row);
+            if (sectionsGrid == null)
+            {
+                if (row != null)
+                    row.LayoutUpdated += TempRow_LayoutUpdated;
+            }
+            else if (secToExp == null)
+                sectionsGrid.LayoutUpdated += SectionsGrid_LayoutUpdated;
+            else
+                tree.LayoutUpdated += SectionsGrid_LayoutUpdatedToExpandSection;
+        }
+
+        private void ExpandSection(DataGridRow row)
+        {
+            zonesGrid = row == null ? null : GetDataGridFromRow(row);
+            if (zonesGrid == null)
+                tree.LayoutUpdated += SectionsGrid_LayoutUpdatedToExpandSection;
+            else
+                zonesGrid.LayoutUpdated += ZonesGrid_LayoutUpdated;
+        }
 
         #endregion
 

@@ -5,11 +5,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ArmCross.Interfaces;
 using ArmCross.Models;
-using ArmCross.Models.CacheModels;
-using ArmCross.Models.CommandResultModel;
 using ArmCross.Models.DeviceCommandsModels;
-using ArmCross.Models.RequestModel;
-using ArmCross.Models.VisitingModel;
 using ArmCross.Services.CacheService;
 using static ArmCross.Services.DataService.DataService;
 using ArmCross.Services.HotkeyService;
@@ -18,7 +14,6 @@ using ArmCross.Utils;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.Utils.ErrorHandler;
 using ArmCross.ViewModels;
-using ArmCross.ViewModels.SiteMonitoring.SensorsMonitoringModel;
 using ArmCross.ViewModels.VideoMonitoring;
 using ArmCross.Views;
 using ArmCross.Views.Map;
@@ -1430,7 +1425,7 @@ namespace ArmCross.Views.CustomTreeView
             else
                 MessageBoxControl.MB.Show(App.StringResourcesService["selectDevice"], App.StringResourcesService["error"], MessageBoxButton.OK, MessageBoxImage.Error);
         }
-        private void Switch()
+        public void Switch()
         {
             if (SelectedItem is ZoneModel && (SelectedItem as ZoneModel).Detector == 13)
             {
@@ -1522,7 +1517,7 @@ namespace ArmCross.Views.CustomTreeView
 
         public void CollapseAll()
         {
-            var rows = GetRowsPresenter(tree).GetVisualChildren().AsEnumerable<Avalonia.VisualTree.IVisual>();
+            var rows = GetRowsPresenter(tree).GetVisualChildren().AsEnumerable<Avalonia.Visual>();
             if (rows.Count() > 0)
                 DoCollapse(rows);
         }
@@ -1588,7 +1583,7 @@ namespace ArmCross.Views.CustomTreeView
             var border = row.GetVisualChildren().GetEnumerator();
             border.MoveNext();
 
-            Avalonia.VisualTree.IVisual borderContent = border.Current;
+            Avalonia.Visual borderContent = border.Current.GetVisualChildren().First();
 
             var content = borderContent.GetVisualChildren().GetEnumerator();
             while (content.MoveNext())
@@ -1633,7 +1628,7 @@ namespace ArmCross.Views.CustomTreeView
             var border = row.GetVisualChildren().GetEnumerator();
             border.MoveNext();
 
-            Avalonia.VisualTree.IVisual borderContent = border.Current;
+            Avalonia.Visual borderContent = border.Current.GetVisualChildren().First();
 
             var content = borderContent.GetVisualChildren().GetEnumerator();
             while (content.MoveNext())
@@ -1644,7 +1639,7 @@ namespace ArmCross.Views.CustomTreeView
             }
             return null;
         }
-        public void DoCollapse(IEnumerable<Avalonia.VisualTree.IVisual> rows)
+        public void DoCollapse(IEnumerable<Avalonia.Visual> rows)
         {
             foreach (DataGridRow row in rows)
             {
@@ -1660,7 +1655,7 @@ namespace ArmCross.Views.CustomTreeView
                     var device = GetDataGridFromRow(row);
                     if (device != null)
                     {
-                        DoCollapse(GetRowsPresenter(device).GetVisualChildren().AsEnumerable<Avalonia.VisualTree.IVisual>());
+                        DoCollapse(GetRowsPresenter(device).GetVisualChildren().AsEnumerable<Avalonia.Visual>());
                         (row.DataContext as IDetailed).ShowHideDetails();
                     }
                 }
@@ -1782,7 +1777,7 @@ namespace ArmCross.Views.CustomTreeView
                 devToExp.ShowHideDetails();
             tree.ScrollIntoView(siteToExp, tree.Columns.FirstOrDefault());
             Avalonia.Controls.Primitives.DataGridRowsPresenter rowsPresenter = GetRowsPresenter(devicesGrid);
-            bool p(Avalonia.Controls.IControl r) => (r as DataGridRow).DataContext == devToExp;
+            bool p(Avalonia.Controls.Control r) => (r as DataGridRow).DataContext == devToExp;
 
             tempRow = rowsPresenter.Children.FirstOrDefault(p) as DataGridRow;
             ExpandDevice(tempRow);
@@ -1815,7 +1810,7 @@ namespace ArmCross.Views.CustomTreeView
                 secToExp.ShowHideDetails();
 
             Avalonia.Controls.Primitives.DataGridRowsPresenter sectionsRowsPresenter = GetRowsPresenter(sectionsGrid);
-            bool p(Avalonia.Controls.IControl r) => (r as DataGridRow).DataContext == secToExp;
+            bool p(Avalonia.Controls.Control r) => (r as DataGridRow).DataContext == secToExp;
 
             tempRow = sectionsRowsPresenter.Children.FirstOrDefault(p) as DataGridRow;
             ExpandSection(tempRow);

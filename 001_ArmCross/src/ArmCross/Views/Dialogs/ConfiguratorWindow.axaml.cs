@@ -6,7 +6,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Avalonia.VisualTree;
 using ArmCross.ViewModels;
-using static ModuleManager.IModule;
 
 namespace ArmCross.Views;
 
@@ -25,6 +24,11 @@ public partial class ConfiguratorWindow : Window
     {
         AvaloniaXamlLoader.Load(this);
     }
+
+    // перетаскивание окна за заголовок
+    private void InitEventsMM() => titleBar.PointerPressed += TitleBar_PointerPressed;
+
+    private void DeInitEventsMM() => titleBar.PointerPressed -= TitleBar_PointerPressed;
 
     private void TitleBar_PointerPressed(object sender, PointerPressedEventArgs e)
     {

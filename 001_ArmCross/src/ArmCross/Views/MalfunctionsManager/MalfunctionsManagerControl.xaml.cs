@@ -38,9 +38,9 @@ namespace ArmCross.Views.MalfunctionsManager
         {
             App.ShellService.AddAction(
                 () => {
-                    if (GridInControl.Items == null)
+                    if (GridInControl.ItemsSource == null)
                         return;
-                    var e = GridInControl.Items.GetEnumerator();
+                    var e = GridInControl.ItemsSource.GetEnumerator();
                     if (e.MoveNext())
                     {
                         var first = e.Current;
@@ -49,7 +49,7 @@ namespace ArmCross.Views.MalfunctionsManager
                             if (GridInControl.SelectedItem == null)
                                 GridInControl.SelectedItem = first;
                         }
-                        FocusManager.Instance.Focus(GridInControl, NavigationMethod.Unspecified);
+                        GridInControl.Focus(NavigationMethod.Unspecified);
 
                     }
 

@@ -1,4 +1,3 @@
-using ArmCross.ViewModels.SiteCard;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 namespace ArmCross.Views.SiteCard;

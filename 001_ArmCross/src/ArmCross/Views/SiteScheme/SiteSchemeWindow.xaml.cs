@@ -17,7 +17,7 @@ namespace ArmCross.Views.SiteScheme
             DataContextChanged += SiteSchemeWindow_DataContextChanged;
 
             pageControl = this.Find<PageControl>("Tile");
-            pageControl.ContextMenu.ContextMenuOpening += ContextMenu_ContextMenuOpening;
+            pageControl.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
             pageControl.DoubleTapped += PageControl_DoubleTapped;
         }
 

@@ -5,7 +5,6 @@ using ArmCross.Services;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.Views;
 using ArmCross.Views.AlarmMonitor.Manager;
-using ArmCross.Views.ArchiveNoteControls;
 using ArmCross.Views.SiteCard;
 using ArmCross.Views.VideoMonitoring;
 using Avalonia;
@@ -95,6 +94,14 @@ namespace ArmCross.ViewModels
         private void AlarmManagerControlViewModel_UserControlChanged(object sender, System.EventArgs e)
         {
             SetUiEvents();
+        }
+
+        public void SetUiEvents()
+        {
+            if (UserControl is not AlarmManagerControl ctrl || dataGrid != null) return;
+            dataGrid = ctrl.GridInControl;
+            dataGrid.CellPointerPressed += DataGrid_CellPointerPressed;
+            dataGrid.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
         }
 
         private void DataGrid_CellPointerPressed(object sender, DataGridCellPointerPressedEventArgs e)

@@ -1,5 +1,4 @@
-using Dock.Model;
-using Dock.Model.ReactiveUI.Controls;
+using Dock.Model.Core;
 using System;
 
 namespace ArmCross.Services.UIService.Models

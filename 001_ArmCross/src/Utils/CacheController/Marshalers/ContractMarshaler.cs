@@ -36,7 +36,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
                 datePtr = IntPtr.Zero,
                 description = obj.description,
                 extra = obj.extra,
-                userPtr = UserMarshaler.GetInstance("").MarshalManagedToNative(obj.user)
+                userPtr = UserMarshaler.GetInstance().MarshalManagedToNative(obj.user)
             };
             if (obj.status != null)
             {
@@ -70,7 +70,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
                 date = StructHelper.PtrToNullable<uint>(data.datePtr),
                 description = data.description,
                 extra = data.extra,
-                user = (Structures.User)UserMarshaler.GetInstance("").MarshalNativeToManaged(data.userPtr)
+                user = (Structures.User)UserMarshaler.GetInstance().MarshalNativeToManaged(data.userPtr)
             };
             return obj;
         }

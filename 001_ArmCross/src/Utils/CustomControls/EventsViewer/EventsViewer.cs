@@ -1,4 +1,3 @@
-using ArmCross.Enums.AlarmEnums;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -22,17 +21,12 @@ using Avalonia.Markup;
 using Avalonia.Markup.Xaml;
 using Avalonia.Collections;
 using Avalonia.Data.Converters; 
-using ArmCross.Views.SiteList;
-using ArmCross.Services.Models;
 using ArmCross.Extentions.CollectionExtentions;
 using ArmCross.ViewModels;
 using ArmCross.Services.ClassesService.Models;
-using ArmCross.Properties;
 using ArmCross.Interfaces;
 using ArmCross.Services;
-using ArmCross.Utils.CustomControls.SearchableComboBox;
 using ArmCross.Services.HotkeyService;
-using ArmCross.Views.Users;
 using ArmCross.Views.SiteCard;
 
 namespace ArmCross.Utils.CustomControls.EventsViewer
@@ -513,7 +507,7 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
 				CalculateScrollShowEvents(scrollValue);
 				initDeviceTypeFilterItems();
 
-                if (eventsTable != null) eventsTable.Items = FeaturedEvents;
+                if (eventsTable != null) eventsTable.ItemsSource = FeaturedEvents;
 			}
 
 
@@ -880,7 +874,7 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
 			{
 				var grid = this.FindControl<DataGrid>("eventsGrid");
 
-				var items = grid.Items;
+				var items = grid.ItemsSource;
 				if (items == null) return;
 				
 				var en = items.GetEnumerator();
@@ -889,7 +883,7 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
 					var item = en.Current;
 					if(item != null && grid.SelectedItem == null) grid.SelectedItem = item;
 					
-					FocusManager.Instance.Focus(grid);
+					grid.Focus();
 				}
 			});			
 		}
@@ -1758,7 +1752,7 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
             }
 
             initSourceFilterItems();
-            cBox.Items = SourceFilterItems;
+            cBox.ItemsSource = SourceFilterItems;
             cBox.GetObservable(SelectingItemsControl.SelectedItemProperty).Subscribe(v => SourceFilterField = (string)v);
         }
 
@@ -1855,7 +1849,7 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
             }
 
             initDeviceTypeFilterItems();
-            cBox.Items = DeviceTypeFilterItems;
+            cBox.ItemsSource = DeviceTypeFilterItems;
             cBox.GetObservable(SelectingItemsControl.SelectedItemProperty).Subscribe(v => DeviceTypeField = (string)v);
         }
 

@@ -3,7 +3,6 @@ using ArmCross.Interfaces;
 using ArmCross.Models;
 using ArmCross.Services;
 using ArmCross.Services.ClassesService.Models;
-using ArmCross.Services.EventsService.EventsServiceUtils;
 using ArmCross.Services.HotkeyService;
 using ArmCross.ViewModels;
 using ArmCross.Views.SiteCard;

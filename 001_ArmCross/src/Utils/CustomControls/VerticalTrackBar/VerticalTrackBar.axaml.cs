@@ -54,6 +54,20 @@ namespace ArmCross.Utils.CustomControls.VerticalTrackBar
 			remove => RemoveHandler(DragCompletedEvent, value);
 		}
 
+		public VerticalTrackBar()
+		{
+			InitializeComponent();
+			canvas = this.FindControl<Canvas>("canvas");
+			track = this.FindControl<UserControl>("track");
+			this.FindControl<Button>("btnTop").Click += OnBtnTopClick;
+			this.FindControl<Button>("btnBottom").Click += OnBtnBottomClick;
+			canvas.PointerPressed += onCanvasPointerPressed;
+			track.PointerPressed += onPointerPressed;
+			track.PointerReleased += OnPointerReleased;
+			track.PointerMoved += OnPointerMoved;
+			DragDelta += (s, e) => OnDragDelta(e);
+		}
+
 		public void TopStep()
 		{
 			if (Value == 0)

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using Newtonsoft.Json;
-using SchemeManager.Ui;
 using System;
 using System.IO;
 using Avalonia.Logging;

@@ -8,6 +8,7 @@ using ArmCross.Utils.ErrorHandler;
 using ArmCross.Utils.IvideonUtils;
 using ArmCross.Views.VideoMonitoring;
 using Newtonsoft.Json;
+using ReactiveUI;
 using System;
 using System.Collections.ObjectModel;
 

@@ -5,6 +5,7 @@ using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.Utils.ErrorHandler;
 using ArmCross.Utils.IvideonUtils;
 using LibVLCSharp.Shared;
+using ReactiveUI;
 using System;
 using System.Linq;
 using System.Net.Http;

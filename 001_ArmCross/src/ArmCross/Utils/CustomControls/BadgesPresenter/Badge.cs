@@ -10,7 +10,7 @@ using System;
 
 namespace ArmCross.Utils.CustomControls.BadgesPresenter;
 
-public class Badge : UserControl, IVisual
+public class Badge : UserControl
 {
     public static readonly DirectProperty<Badge, double> BadgeSizeProperty =
         AvaloniaProperty.RegisterDirect<Badge, double>(
@@ -49,6 +49,18 @@ public class Badge : UserControl, IVisual
 
     public BadgesPresenter? OwningPresenter { get; set; }
 
+    public Badge()
+    {
+        InitializeComponent();
+        mainBorder = this.FindControl<Border>("mainBorder");
+        content = this.FindControl<Border>("content");
+        innerContent = this.FindControl<Border>("innerContent");
+        siteNameTextBlock = this.FindControl<TextBlock>("siteNameTextBlock");
+        siteIdTextBlock = this.FindControl<TextBlock>("siteIdTextBlock");
+        numTextBlock = this.FindControl<TextBlock>("numTextBlock");
+        siteIdBigTextBlock = this.FindControl<TextBlock>("siteIdBigTextBlock");
+    }
+
     static Badge()
     {
         BadgeSizeProperty.Changed.AddClassHandler<Badge>((x, e) => x.OnBadgeSizeChanged(e));
@@ -74,16 +86,16 @@ public class Badge : UserControl, IVisual
         SetSize((double)e.NewValue);
     }
 
-    protected override void OnPointerEnter(PointerEventArgs e)
+    protected override void OnPointerEntered(PointerEventArgs e)
     {
-        base.OnPointerEnter(e);
+        base.OnPointerEntered(e);
         content.Margin = new Avalonia.Thickness(0);
         innerContent.Margin = new Avalonia.Thickness(3);
     }
 
-    protected override void OnPointerLeave(PointerEventArgs e)
+    protected override void OnPointerExited(PointerEventArgs e)
     {
-        base.OnPointerLeave(e);
+        base.OnPointerExited(e);
         content.Margin = new Avalonia.Thickness(3);
         innerContent.Margin = new Avalonia.Thickness(0);
     }

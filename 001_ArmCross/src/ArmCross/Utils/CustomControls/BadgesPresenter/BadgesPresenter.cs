@@ -58,8 +58,8 @@ AvaloniaProperty.RegisterDirect<BadgesPresenter, object?>(
 
         public BadgesPresenter()
         {
-            ItemsProperty.Changed.AddClassHandler<BadgesPresenter>(x => x.OnItemsChanged);
-            ItemsSizeProperty.Changed.AddClassHandler<BadgesPresenter>(x => x.OnItemsSizeChanged);
+            ItemsProperty.Changed.AddClassHandler<BadgesPresenter>((x, e) => x.OnItemsChanged(e));
+            ItemsSizeProperty.Changed.AddClassHandler<BadgesPresenter>((x, e) => x.OnItemsSizeChanged(e));
 
             InitializeComponent();
         }
@@ -77,14 +77,15 @@ AvaloniaProperty.RegisterDirect<BadgesPresenter, object?>(
             var itemsPresenter = this.badgesControl.GetSelfAndVisualDescendants().OfType<ItemsPresenter>().FirstOrDefault();
             if(itemsPresenter !=null)
             {
-                itemsPresenter.ItemContainerGenerator.Materialized += BagesContainerGenerator_Materialized;
+                this.badgesControl.ContainerPrepared += BagesContainerGenerator_Materialized;
             }
         }
 
-        private void BagesContainerGenerator_Materialized(object? sender, Avalonia.Controls.Generators.ItemContainerEventArgs e)
+        private void BagesContainerGenerator_Materialized(object? sender, ContainerPreparedEventArgs e)
         {
-            var container  = e.Containers.FirstOrDefault();
-            var badge = container.ContainerControl.GetSelfAndVisualDescendants().OfType<Badge>().FirstOrDefault();
+            var container  = e.Container;
+            (container as ContentPresenter)?.UpdateChild();
+            var badge = container.GetSelfAndVisualDescendants().OfType<Badge>().FirstOrDefault();
             if (badge!=null)
             {
                 badge.BadgeSize = this.ItemsSize;
@@ -120,24 +121,24 @@ AvaloniaProperty.RegisterDirect<BadgesPresenter, object?>(
 
         private void OnItemsChanged(AvaloniaPropertyChangedEventArgs e)
         {
-            this.badgesControl.Items =e.NewValue as IEnumerable;
+            this.badgesControl.ItemsSource =e.NewValue as IEnumerable;
         }
 
         protected override void OnPointerPressed(PointerPressedEventArgs e)
         {
             base.OnPointerPressed(e);
 
-            if (e.Source is IVisual visual)
+            if (e.Source is Visual visual)
             {
                 var point = e.GetCurrentPoint(this);
                 if (point.Properties.IsLeftButtonPressed || point.Properties.IsRightButtonPressed)
                 {
-                    e.Handled = UpdateSelectionFromEventSource(e.Source);
+                    e.Handled = UpdateSelectionFromEventSource(e.Source as Interactive);
                 }
             }
         }
 
-        protected bool UpdateSelectionFromEventSource(IInteractive? eventSource)
+        protected bool UpdateSelectionFromEventSource(Interactive? eventSource)
         {
             Badge? badge = GetBadgeFromEventSource(eventSource);
 
@@ -158,12 +159,12 @@ AvaloniaProperty.RegisterDirect<BadgesPresenter, object?>(
         protected override void OnDataContextChanged(EventArgs e)
         {
             if (this.ContextMenu != null)
-                this.ContextMenu.ContextMenuOpening += ContextMenu_ContextMenuOpening;
+                this.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
         }
 
-        protected Badge? GetBadgeFromEventSource(IInteractive? eventSource)
+        protected Badge? GetBadgeFromEventSource(Interactive? eventSource)
         {
-            var badge = ((IVisual)eventSource).GetSelfAndVisualAncestors()
+            var badge = ((Visual)eventSource).GetSelfAndVisualAncestors()
                 .OfType<Badge>()
                 .FirstOrDefault();
 

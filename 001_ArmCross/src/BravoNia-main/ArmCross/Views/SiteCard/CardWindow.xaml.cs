@@ -1,10 +1,4 @@
-using ArmCross.Close;
-using ArmCross.Enums;
 using ArmCross.Utils;
-using ArmCross.ViewModels.SiteCard;
-using ArmCross.ViewModels.SiteCard.ExSiteAccessControl;
-using ArmCross.ViewModels.SiteCard.ExSiteSettings;
-using ArmCross.Models.DTO.SiteDevices;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
@@ -12,7 +6,6 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using ReactiveUI;
-using ArmCross.Services.API.Dependency;
 using System.Net.Sockets;
 using Avalonia.VisualTree;
 using ArmCross.ViewModels;
@@ -25,11 +18,6 @@ using System.Runtime.CompilerServices;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using System.Data;
-using ArmCross.Models.DTO.UsersPermisions;
-using ArmCross.Models.DTO.LogJournal;
-using ArmCross.ViewModels.SiteCard.UsersPermissionsUsers;
-using ArmCross.ViewModels.SiteCard.UsersAccounts;
-using ArmCross.ViewModels.SiteCard.UsersActions;
 using Mapsui;
 using System.ComponentModel.DataAnnotations;
 
@@ -170,15 +158,15 @@ namespace ArmCross.Views.SiteCard
             vm.UserControl = uc;
         }
 
-        private void ItemContainerGenerator_Materialized(object? sender, Avalonia.Controls.Generators.ItemContainerEventArgs e)
+        private void ItemContainerGenerator_Materialized(object? sender, ContainerPreparedEventArgs e)
         {
-            var containerGenerator = sender as Avalonia.Controls.Generators.ItemContainerGenerator<TreeViewItem>;
-            var containers = containerGenerator.Containers.Select(t => t.ContainerControl as TreeViewItem).ToList();
+            var containerGenerator = sender as ItemsControl;
+            var containers = containerGenerator.GetRealizedContainers().Select(t => t as TreeViewItem).ToList();
 
             foreach (var item in containers)
             {
                 item.IsExpanded = true;
-                item.ItemContainerGenerator.Materialized += ItemContainerGenerator_Materialized;
+                item.ContainerPrepared += ItemContainerGenerator_Materialized;
             }
         }
 

@@ -1,5 +1,3 @@
-using ArmCross.Services.API;
-using ArmCross.Services.API.Dependency;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;

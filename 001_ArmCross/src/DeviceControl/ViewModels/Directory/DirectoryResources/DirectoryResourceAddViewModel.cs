@@ -195,7 +195,7 @@ public class DirectoryResourceAddViewModel : ViewModelBase
     public string OtherLangValue { get => otherLangValue; set => this.RaiseAndSetIfChanged(ref otherLangValue, value); }
     public LocaleModel SelectedLang { get => selectedLang; set => this.RaiseAndSetIfChanged(ref selectedLang, value); }
 
-    private void AddOtherLangValueWindowCommandHandler()
+    public void AddOtherLangValueWindowCommandHandler()
     {
         var otherLangValueWindow = new DirectoryTypeAddOtherLang
         {
@@ -206,7 +206,7 @@ public class DirectoryResourceAddViewModel : ViewModelBase
         otherLangValueWindow.ShowDialog(this.UserControl as Window);
     }
 
-    private void AddOtherLangValueCommandHandler()
+    public void AddOtherLangValueCommandHandler()
     {
         if (this.SelectedLang == null || String.IsNullOrWhiteSpace(this.OtherLangValue)) return;
 
@@ -223,7 +223,7 @@ public class DirectoryResourceAddViewModel : ViewModelBase
         this.addedOtherLangResources.Add(_newLangResVal);//Перепривязываем к новому языку
     }
 
-    private void RemoveOtherLangValue()
+    public void RemoveOtherLangValue()
     {
         if (addedOtherLangResources.Contains(SelectedOtherLangResource)) addedOtherLangResources.Remove(SelectedOtherLangResource);
         else removedOtherLangResources.Add(SelectedOtherLangResource);

@@ -2,15 +2,12 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ArmCross.Models;
 using ArmCross.Models.ContractModel;
-using ArmCross.ViewModels.DomainObserver;
 using ArmCross.ViewModels.VideoMonitoring;
 using ArmCross.Views;
-using ArmCross.Views.DomainObserver;
 using ArmCross.Views.VideoMonitoring;
 using FastReport;
 using FastReport.Utils;
 using ReactiveUI;
-using ArmCross.Enums;
 using ArmCross.Interfaces;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.Views.CustomTreeView;
@@ -40,7 +37,6 @@ using Avalonia;
 using ArmCross.Services.DataService;
 using ArmCross.Services.RequestService;
 using ArmCross.Services.HotkeyService;
-using ArmCross.Utils.CustomControls.MessageBoxControl.Buttons;
 using ArmCross.Services.ShellService;
 using ArmCross.Views.SiteCard;
 using ArmCross.Views.SiteScheme;
@@ -1123,17 +1119,17 @@ namespace ArmCross.ViewModels
         public void SetUiEvents()
         {
 			tree = ui.FindControl<TreeView>("Tree");
-			tree.ContextMenu.ContextMenuOpening += ContextMenu_ContextMenuOpening;
+			tree.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
 
 			tree.DoubleTapped += OnGridDoubleTapped;
         }
 
         void ContextMenu_ContextMenuOpening(object sender, CancelEventArgs e)
         {
-             if (tree?.ItemContainerGenerator?.Containers != null &&
-                tree?.ItemContainerGenerator?.Containers?.Count() > 0)
+             if (tree?.GetRealizedContainers() != null &&
+                tree?.GetRealizedContainers()?.Count() > 0)
             {
-                CheckChilderen(tree.ItemContainerGenerator.Containers);
+                CheckChilderen(tree.GetRealizedContainers());
             }
 
             if (!IsContextMenuVisible)
@@ -1142,16 +1138,16 @@ namespace ArmCross.ViewModels
             }
         }
 
-        private void CheckChilderen(IEnumerable<ItemContainerInfo> list)
+        private void CheckChilderen(IEnumerable<Control> list)
         {
             foreach (var item in list)
             {
-                if (item.ContainerControl.IsPointerOver)
-                    tree.SelectedItem = item.Item;
+                if (item.IsPointerOver)
+                    tree.SelectedItem = item.DataContext;
                 else continue;
-                if ((item.ContainerControl as ItemsControl).ItemContainerGenerator.Containers != null &&
-                    (item.ContainerControl as ItemsControl).ItemContainerGenerator.Containers.Count() > 0)
-                    CheckChilderen((item.ContainerControl as ItemsControl).ItemContainerGenerator.Containers);
+                if ((item as ItemsControl).GetRealizedContainers() != null &&
+                    (item as ItemsControl).GetRealizedContainers().Count() > 0)
+                    CheckChilderen((item as ItemsControl).GetRealizedContainers());
             }
         }
 
@@ -1176,21 +1172,21 @@ namespace ArmCross.ViewModels
         public void CollapseAll()
         {
             ItemsControl itemsControl = tree as ItemsControl;
-            var containers = itemsControl.ItemContainerGenerator.Containers;
+            var containers = itemsControl.GetRealizedContainers();
             if (containers.Count() > 0)
                 DoCollapse(containers);
         }
 
-        public void DoCollapse(IEnumerable<ItemContainerInfo> container)
+        public void DoCollapse(IEnumerable<Control> container)
         {
             foreach (var item in container)
             {
-                TreeViewItem child = item.ContainerControl as TreeViewItem;
+                TreeViewItem child = item as TreeViewItem;
                 if (child != null)
                 {
-                    if (child.ItemContainerGenerator.Containers.Count() > 0)
-                        DoCollapse(child.ItemContainerGenerator.Containers);
-                    (item.ContainerControl as TreeViewItem).IsExpanded = false;
+                    if (child.GetRealizedContainers().Count() > 0)
+                        DoCollapse(child.GetRealizedContainers());
+                    (item as TreeViewItem).IsExpanded = false;
                 }
             }
         }
@@ -1198,8 +1194,8 @@ namespace ArmCross.ViewModels
         SiteModel siteToExp;
         DeviceModel devToExp;
         SectionModel secToExp;
-        ItemContainerGenerator siteCont;
-        ItemContainerGenerator devCont;
+        TreeViewItem siteCont;
+        TreeViewItem devCont;
 
         public void SelectFinded(ISearchable finded)
         {
@@ -1233,14 +1229,13 @@ namespace ArmCross.ViewModels
 
             if (!(tempSel is SiteModel))
             {
-                if (tree.ItemContainerGenerator.Containers.Count() == 0)
+                if (tree.GetRealizedContainers().Count() == 0)
                 {
-                    tree.ItemContainerGenerator.Materialized += Site_Materialized;
+                    tree.ContainerPrepared += Site_Materialized;
                 }
                 else
                 {
-                    var parentContainer = tree.ItemContainerGenerator.Containers.FirstOrDefault(c => c.Item == siteToExp)
-                        .ContainerControl;
+                    var parentContainer = tree.ContainerFromItem(siteToExp);
 
                     ExpandSite(parentContainer as TreeViewItem);
                 }
@@ -1248,43 +1243,43 @@ namespace ArmCross.ViewModels
             else BlinkCounter = 20;
         }
         
-        private void Site_Materialized(object sender, ItemContainerEventArgs e)
+        private void Site_Materialized(object sender, ContainerPreparedEventArgs e)
         {
             if (tempSel != null)
             {
-                foreach (var container in e.Containers)
+                var container = e.Container;
                 {
-                    if (container.Item == siteToExp)
+                    if (container.DataContext == siteToExp)
                     {
-                        ExpandSite(container.ContainerControl as TreeViewItem);
+                        ExpandSite(container as TreeViewItem);
                     }
                 }
             }
         }
 
-        private void Device_Materialized(object sender, ItemContainerEventArgs e)
+        private void Device_Materialized(object sender, ContainerPreparedEventArgs e)
         {
             if (tempSel != null)
             {
-                foreach (var container in e.Containers)
+                var container = e.Container;
                 {
-                    if (container.Item == devToExp)
+                    if (container.DataContext == devToExp)
                     {
-                        ExpandDevice(container.ContainerControl as TreeViewItem);
+                        ExpandDevice(container as TreeViewItem);
                     }
                 }
             }
         }
 
-        private void Section_Materialized(object sender, ItemContainerEventArgs e)
+        private void Section_Materialized(object sender, ContainerPreparedEventArgs e)
         {
             if (tempSel != null)
             {
-                foreach (var container in e.Containers)
+                var container = e.Container;
                 {
-                    if (container.Item == secToExp)
+                    if (container.DataContext == secToExp)
                     {
-                        ExpandSection(container.ContainerControl as TreeViewItem);
+                        ExpandSection(container as TreeViewItem);
                     }
                 }
             }
@@ -1295,15 +1290,15 @@ namespace ArmCross.ViewModels
             treeItem.IsExpanded = true;
             if (tempSel is ZoneModel || tempSel is SectionModel)
             {
-                siteCont = treeItem.ItemContainerGenerator as ItemContainerGenerator;
+                siteCont = treeItem;
                 
-                if (siteCont.Containers.Count() == 0)
+                if (siteCont.GetRealizedContainers().Count() == 0)
                 {
-                    siteCont.Materialized += Device_Materialized;
+                    siteCont.ContainerPrepared += Device_Materialized;
                 }
                 else
                 {
-                    TreeViewItem child = treeItem.ItemContainerGenerator.Containers.FirstOrDefault(c => c.Item == devToExp).ContainerControl as TreeViewItem;
+                    TreeViewItem child = treeItem.ContainerFromItem(devToExp) as TreeViewItem;
                     ExpandDevice(child);
                 }
             }
@@ -1315,14 +1310,14 @@ namespace ArmCross.ViewModels
             treeItem.IsExpanded = true;
             if (tempSel is ZoneModel)
             {
-                devCont = treeItem.ItemContainerGenerator as ItemContainerGenerator;
-                if (devCont.Containers.Count() == 0)
+                devCont = treeItem;
+                if (devCont.GetRealizedContainers().Count() == 0)
                 {
-                    devCont.Materialized += Section_Materialized;
+                    devCont.ContainerPrepared += Section_Materialized;
                 }
                 else
                 {
-                    TreeViewItem child = treeItem.ItemContainerGenerator.Containers.FirstOrDefault(c => c.Item == secToExp).ContainerControl as TreeViewItem;
+                    TreeViewItem child = treeItem.ContainerFromItem(secToExp) as TreeViewItem;
                     ExpandSection(child);
                 }
             }

@@ -1,4 +1,3 @@
-using ArmCross.Models.EventsStore.EventTypes;
 using ArmCross.ViewModels;
 using Avalonia.Controls;
 using Avalonia.Input;

@@ -27,7 +27,7 @@ public class SiteSchemeControl : UserControl
         InitializeComponent();
         DataContextChanged += SiteSchemeControl_DataContextChanged;
         pageControl = this.Find<PageControl>("Tile");
-        pageControl.ContextMenu.ContextMenuOpening += ContextMenu_ContextMenuOpening;
+        pageControl.ContextMenu.Opening += ContextMenu_ContextMenuOpening;
         pageControl.DoubleTapped += PageControl_DoubleTapped;
     }
 

@@ -1,4 +1,3 @@
-using ArmCross.ViewModels.ToolsSettings;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 

@@ -1,11 +1,8 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Data.Common;
-using Presentation.DialogWindows;
-using Presentation.Classes;
 using Avalonia.Controls;
 using DynamicData;
-using Presentation.Classes.ComunicationLoss;
 using SchemeManager;
 using ArmCross;
 

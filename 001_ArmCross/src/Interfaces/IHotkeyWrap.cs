@@ -1,0 +1,6 @@
+namespace ArmCross.Interfaces
+{
+    interface IHotkeyWrap
+    {
+    }
+}
