@@ -70,7 +70,7 @@ namespace ArmCross.ViewModels
             }
         }
 
-        private void Revoke()
+        public void Revoke()
         {
             if (SelectedSite != null)
             {

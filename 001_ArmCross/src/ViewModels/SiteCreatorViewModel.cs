@@ -14,6 +14,7 @@ using ArmCross.Views;
 using ArmCross.Views.Map;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using ReactiveUI;
 
 namespace ArmCross.ViewModels;
@@ -424,6 +425,13 @@ public class SiteCreatorViewModel : ViewModelBase, IDisposable
 			Site.Location = Location;
 			this.RaisePropertyChanged("Color");
 		}
+	}
+
+	public void SetUiEvents()
+	{
+		UserControl.LayoutUpdated += SiteCreatorWindow_LayoutUpdated;
+		UserControl.FindControl<NumericUpDown>("LatitudeUpDown").AddHandler(InputElement.TextInputEvent, TextInput, RoutingStrategies.Tunnel);
+		UserControl.FindControl<NumericUpDown>("LongitudeUpDown").AddHandler(InputElement.TextInputEvent, TextInput, RoutingStrategies.Tunnel);
 	}
 
 	private void TextInput(object sender, TextInputEventArgs e)

@@ -116,7 +116,7 @@ namespace ArmCross.ViewModels
             {
                 if(role is RolesEnum roleToEnum)
                 {
-                    if(roleToEnum != RolesEnum.SuperAdmin && roleToEnum != RolesEnum.SuperBKS)
+                    if(roleToEnum != RolesEnum.SuperAdmin && roleToEnum != RolesEnum.SuperIXTEREN)
                     {
                         var roleStr = App.StringResourcesService[roleToEnum.GetEnumDescription()];
                         RolesFilters.Add(new SiteFilterModel { Name =  roleStr, SiteFilterType = SiteFilterTypes.Channel, Value = roleToEnum.GetHashCode() });

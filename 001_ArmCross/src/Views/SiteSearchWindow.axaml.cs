@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
+using Avalonia.Interactivity;
+using ArmCross.Models;
 using ArmCross.ViewModels;
 
 namespace ArmCross.Views {
@@ -17,6 +19,14 @@ namespace ArmCross.Views {
           vm.Search();
         }
       }
+    }
+
+    private void SiteCard_Click(object sender, RoutedEventArgs e) {
+      (DataContext as SiteSearchViewModel)?.SiteCard(this.FindControl<DataGrid>("SitesGrid").SelectedItem as SiteModel);
+    }
+
+    private void ToSiteTree_Click(object sender, RoutedEventArgs e) {
+      (DataContext as SiteSearchViewModel)?.ToSiteTree(this.FindControl<DataGrid>("SitesGrid").SelectedItem as SiteModel);
     }
 
     private void InitializeComponent() {

@@ -18,6 +18,10 @@ namespace ArmCross.Views {
       (DataContext as SwitchViewModel)?.ModeChanged();
     }
 
+    private void Switch_Click(object sender, RoutedEventArgs e) {
+      (DataContext as SwitchViewModel)?.SendSwitch(((sender as Button).DataContext as Models.SwitchItemModel).SwitchValue);
+    }
+
     private void ButtonManual_OnClick(object sender, RoutedEventArgs e) {
       (DataContext as SwitchViewModel)?.ManualToggle();
     }

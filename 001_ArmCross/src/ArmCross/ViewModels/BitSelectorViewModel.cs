@@ -36,7 +36,7 @@ namespace ArmCross.ViewModels
             Mask = new ObservableCollection<BitModel>();
         }
         #region Methods
-        private void MakeChange()
+        public void MakeChange()
         {
             int val = 0;
             foreach (var item in Mask)
@@ -46,11 +46,11 @@ namespace ArmCross.ViewModels
             }
             Value = val.ToString();
         }
-        private void BitSelected(int val)
+        public void BitSelected(int val)
         {
                 Value = val.ToString();
         }
-        private void SelectAll()
+        public void SelectAll()
         {
             if (Type == SelectorTypeEnum.Multiple)
             {
@@ -90,7 +90,7 @@ namespace ArmCross.ViewModels
                     fItem.IsChecked = true;
             }
         }
-        private void RejectAll()
+        public void RejectAll()
         {
             if (Type == SelectorTypeEnum.Multiple)
             {
@@ -102,7 +102,7 @@ namespace ArmCross.ViewModels
 
             MakeChange();
         }
-        private void Save()
+        public void Save()
         {
             if (Value == "0" || Value == null)
             {
@@ -112,7 +112,7 @@ namespace ArmCross.ViewModels
             (UserControl as Views.BitSelectorWindow).Result = true;
             (UserControl as Views.BitSelectorWindow).Close();
         }
-        private void Cancel()
+        public void Cancel()
         {
             (UserControl as Views.BitSelectorWindow).Result = false;
             (UserControl as Views.BitSelectorWindow).Close();

@@ -177,8 +177,8 @@ namespace ArmCross.ViewModels
         public TreeViewItemModel clickedItem;
         public void ChangeSelection()
         {
-            if (SelectedItem != clickedItem)
-                SelectedItem = clickedItem;
+            if (SelectedItem != clickedItem.BindedObject)
+                SelectedItem = clickedItem.BindedObject;
 
             clickedItem = null;
         }
@@ -943,7 +943,7 @@ namespace ArmCross.ViewModels
                                     foreach(var item in sites)
                                     {
                                         var operators = users.Where(it => 
-                                            ((ulong)it.DomainId == item.DelegatedDomainId) &&
+                                            ((ulong)it.DomainId == (ulong)item.DelegatedDomainId) &&
                                             (it.Roles.HasFlag(RolesEnum.HozOrgan))).ToList();
                                         foreach(var oper in operators)
                                         {

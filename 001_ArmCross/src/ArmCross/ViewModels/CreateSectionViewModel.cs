@@ -235,7 +235,7 @@ namespace ArmCross.ViewModels
 		/// <summary>
 		/// Создать новый шлейф
 		/// </summary>
-		private async void Create()
+		public async void Create()
 		{
 			if (CanSend)
 			{
@@ -305,7 +305,7 @@ namespace ArmCross.ViewModels
 		/// <summary>
 		/// Закрыть окно и объект модели вида
 		/// </summary>
-		private void Close()
+		public void Close()
 		{
 			Dispose();
 

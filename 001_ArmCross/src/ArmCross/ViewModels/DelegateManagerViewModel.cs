@@ -251,7 +251,7 @@ namespace ArmCross.ViewModels
 
 									var delegation = Delegations.FirstOrDefault(Item => Item.Id == siteDelegateId);
 									if (delegation != null)
-										Delegations.Remove(delegation);
+										App.ShellService.AddAction(() => Delegations.Remove(delegation));
 								}
 								//неудачно
 								else

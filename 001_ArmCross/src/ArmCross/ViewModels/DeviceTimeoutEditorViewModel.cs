@@ -53,7 +53,7 @@ namespace ArmCross.ViewModels
                                             MessageBoxButton.OK, MessageBoxImage.Information));
 
                                 isSended = false;
-                                Close();
+                                App.ShellService.AddAction(Close);
                             }
                             else
                             {

@@ -15,6 +15,7 @@ using ReactiveUI;
 using ArmCross.Interfaces;
 using ArmCross.Services;
 using ArmCross.Services.HotkeyService;
+using ArmCross.Services.UIService;
 using System.Collections.ObjectModel;
 using HotkeyService = ArmCross.Services.HotkeyService;
 

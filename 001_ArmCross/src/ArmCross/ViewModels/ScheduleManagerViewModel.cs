@@ -109,7 +109,6 @@ namespace ArmCross.ViewModels
         public ScheduleManagerViewModel(uint device, uint section, Window uc, uint? scheduleId = null)
         {            
 
-            App.RequestService.GetSchedules();
             _device = device;
             _section = section;
             if (scheduleId != null) _onLoadId = scheduleId.Value;
@@ -122,6 +121,7 @@ namespace ArmCross.ViewModels
             SaveCommand = ReactiveCommand.Create(Save);
 
             App.ResponseService.AfterResponseHandled += ResponseService_AfterResponseHandled;
+            App.RequestService.GetSchedules();
             uc.Closed += ScheduleManagerViewModel_Closed;
         }
 

@@ -590,7 +590,7 @@ namespace ArmCross.ViewModels
 			return sss;
 		}
 
-		private void RequestEvents()
+		public void RequestEvents()
 		{
 			(UserControl as InputElement).Cursor = new Cursor(StandardCursorType.Wait);
 			CanCreateReport = false;

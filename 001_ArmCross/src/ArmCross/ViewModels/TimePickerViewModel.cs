@@ -37,6 +37,10 @@ namespace ArmCross.ViewModels
 
         public ISolidColorBrush BorderColor { get; set; }
 
+        public TimePickerViewModel(Views.TimePicker timePicker)
+        {
+            timePicker.LostFocus += TimePickerViewModel_LostFocus;
+        }
 
         private void TimePickerViewModel_LostFocus(object? sender, RoutedEventArgs e)
         {

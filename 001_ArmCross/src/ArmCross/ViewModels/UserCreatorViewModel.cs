@@ -58,12 +58,12 @@ namespace ArmCross.ViewModels
         private bool hasSuperBKS;
         public bool HasSuperBKS
         {
-            get => hasSuperBKS = User.Roles.HasFlag(RolesEnum.SuperBKS);
+            get => hasSuperBKS = User.Roles.HasFlag(RolesEnum.SuperIXTEREN);
             set
             {
                 if (value)
-                    User.Roles |= RolesEnum.SuperBKS;
-                else User.Roles ^= RolesEnum.SuperBKS;
+                    User.Roles |= RolesEnum.SuperIXTEREN;
+                else User.Roles ^= RolesEnum.SuperIXTEREN;
                 this.RaiseAndSetIfChanged(ref hasSuperBKS, value);
             }
         }

@@ -414,6 +414,11 @@ public class SiteSchemeViewModel : ViewModelBase
     /// </summary>
     void UntoggleTools()
     {
+        if (SchemeManager.CurrentTool is SelectTool)
+        {
+            selectionToolSelected = false;
+            this.RaisePropertyChanged(nameof(SelectionToolSelected));
+        }
         if (SchemeManager.CurrentTool is BuildingTool)
         {
             buildingToolSelected = false;
@@ -1134,7 +1139,8 @@ public class SiteSchemeViewModel : ViewModelBase
                             App.ShellService.AddAction(() =>
                             {
                                 SiteSchemeGetModel Model = SiteSchemeGetModel.ParseModel(packet);
-                                SchemeManager.LoadFromSvg(Model.SiteSchemeSvg);
+                                if (!string.IsNullOrWhiteSpace(Model.SiteSchemeSvg))
+                                    SchemeManager.LoadFromSvg(Model.SiteSchemeSvg);
                                 this.RaisePropertyChanged(nameof(HavePages));
                                 this.RaisePropertyChanged(nameof(ManageVisible));
                                 if (SchemeManager.Pages.Count > 0)
@@ -1177,7 +1183,11 @@ public class SiteSchemeViewModel : ViewModelBase
                             if(EditMode == false)
                             {
                                 if (GetModel != null)
+                                {
+                                    SchemeManager.Pages.Clear();
                                     SchemeManager.LoadFromSvg(GetModel.SiteSchemeSvg);
+                                    SelectedPage = SchemeManager.CurrentPage;
+                                }
                             }
                         });
                     }
@@ -1256,12 +1266,17 @@ public class SiteSchemeViewModel : ViewModelBase
             selectTool.RemoveSelectedObject();
         }
     }
-    void NewScheme()
+    public void NewScheme()
     {
+        var index = SchemeManager.Pages.IndexOf(SelectedPage);
         SchemeManager.ResetCurrentPage();
+        var page = SchemeManager.CurrentPage;
+        SchemeManager.Pages[index] = page;
+        SelectedPage = page;
+        page.OnSubstrateChanged += Substrate_PropertyChanged;
     }
 
-    void OpenInstruction()
+    public void OpenInstruction()
     {
         SchemeManagerInstructionWindow window = new SchemeManagerInstructionWindow();
         if (UserControl is SiteSchemeWindow)
@@ -1302,9 +1317,9 @@ public class SiteSchemeViewModel : ViewModelBase
         this.RaisePropertyChanged(nameof(IsHaveSubstrateOnEditMode));
     }
 
-    public void RenameCurrentPage(PagePresenter page)
+    public void RenameCurrentPage(object page)
     {
-        RenamePage(page, false);
+        RenamePage(page as PagePresenter, false);
     }
 
     public async void Clear()

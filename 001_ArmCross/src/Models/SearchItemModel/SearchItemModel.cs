@@ -5,7 +5,7 @@ namespace ArmCross.Models.SearchItemModel
     /// </summary>
     public class SearchItemModel
     {
-        public object Object { get; set; }
+        public ArmCross.Interfaces.ISearchable Object { get; set; }
         public int ItemId { get; set; }
         public string ItemLabel { get; set; }
         public SearchItemTypeEnum Type { get; set; }

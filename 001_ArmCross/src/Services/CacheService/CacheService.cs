@@ -22,12 +22,18 @@ namespace ArmCross.Services.CacheService
         /// </summary>
         public void SetSession(string ip)
         {
-            if (!launched)
-            {
-                CacheController.LaunchCache();
-                launched = true;
-            }
+            Launch();
             CacheController.SetServerIp(ip);
+        }
+
+        /// <summary>
+        /// Starts the cache once (the login window may clear it before the first session)
+        /// </summary>
+        public void Launch()
+        {
+            if (launched) return;
+            CacheController.LaunchCache();
+            launched = true;
         }
 
         /// <summary>

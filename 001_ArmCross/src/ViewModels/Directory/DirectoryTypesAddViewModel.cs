@@ -55,7 +55,6 @@ namespace ArmCross.ViewModels.Directory
                 SelectedLang = App.DataService.LocalesAll.FirstOrDefault(i => i.Iso.CompareTo("en") == 0);
 
             UserControlChanged += DirectoryTypesAddViewModel_UserControlChanged;
-            App.ResponseService.AfterResponseHandled += ResponseService_AfterResponseHandled;
         }
 
         private void ResponseService_AfterResponseHandled(DozorEmptyResponseModel response, string packet)
@@ -261,6 +260,8 @@ namespace ArmCross.ViewModels.Directory
 
         public void SaveCommandHandler()
         {
+            // answers are awaited from the save on (as in DirectoryResourceAddViewModel): earlier packets would close the window
+            App.ResponseService.AfterResponseHandled += ResponseService_AfterResponseHandled;
             errorList.Clear();
             if (isAddAction) {
                 waitPacketId = App.RequestService.DirectoryTypeAdd(CodeName, MainLangValue);
@@ -286,7 +287,10 @@ namespace ArmCross.ViewModels.Directory
                     var _itemAdded = waitPackets.TryAdd(_reqId, remRes);
                 }
                 if (waitPackets.Count == 0)
+                {
+                    App.ResponseService.AfterResponseHandled -= ResponseService_AfterResponseHandled;
                     (UserControl as Window)?.Close();
+                }
             }
         }
 

@@ -206,6 +206,7 @@ namespace ArmCross.ViewModels
         public Dictionary<string, string> LangDict { get; set; } = new Dictionary<string, string>();
         public void ClearCache()
         {
+            App.CacheService.Launch();
             App.CacheService.CacheController.ClearAll();
         }
 

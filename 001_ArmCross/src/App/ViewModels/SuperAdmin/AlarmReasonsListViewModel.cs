@@ -53,11 +53,9 @@ namespace ArmCross.ViewModels.SuperAdmin
                     });
                     break;
                 case "ALARM_CLOSE_REASON_DEACTIVATE":
+                    // the list comes again with the reason no longer actual
                     if (response.Result > 0)
-                        App.ShellService.AddAction(() =>
-                        {
-                            FillReasons();
-                        });
+                        App.RequestService.ReasonsRequest();
                     break;
                 case "ALARM_CLOSE_REASON_ADD":
                     if (response.Result > 0)

@@ -246,6 +246,8 @@ namespace ArmCross.ViewModels.Map
 
             ILayer tile_layer = new TileLayer(tile_source) { Name = "OpenStreetMap" };
                 MapContainer.Map.Layers.Add(tile_layer);
+            // the squads' places that came before the map was ready
+            RegenerateOperators(operatorLocationService?.OperatorsLocations);
 
         }
 
@@ -307,6 +309,8 @@ namespace ArmCross.ViewModels.Map
             MapContainer.Navigator.CenterOn(wp);
             focusedOnce = true;
         }
+
+        public void AddNewPointHandler() => MapContainer.PointerReleased += MapContainer_PointerReleased;
 
         private void MapContainer_PointerReleased(object sender, PointerReleasedEventArgs e)
         {

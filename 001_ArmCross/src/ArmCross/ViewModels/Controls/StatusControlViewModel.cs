@@ -90,13 +90,13 @@ namespace ArmCross.ViewModels
             }
             if(GsmOnlineStatuses.Count == 0)
             {
-                GSMColor = GSMImageColor = Brush.Parse("#BB2222") as Brush;                
+                GSMColor = GSMImageColor = SolidColorBrush.Parse("#BB2222") as Brush;                
             } else if(GsmOfflineStatuses.Count == 0) { 
-                GSMColor = GSMImageColor = Brush.Parse("#22BB22") as Brush;                
+                GSMColor = GSMImageColor = SolidColorBrush.Parse("#22BB22") as Brush;                
             } else
             {
-                GSMColor = Brush.Parse("#BB2222") as Brush;
-                GSMImageColor = Brush.Parse("#22BB22") as Brush;
+                GSMColor = SolidColorBrush.Parse("#BB2222") as Brush;
+                GSMImageColor = SolidColorBrush.Parse("#22BB22") as Brush;
             }
         }
         private void BuildEthernetStatuses()
@@ -114,16 +114,16 @@ namespace ArmCross.ViewModels
             }
             if (EthernetOnlineStatuses.Count == 0)
             {
-                EthernetColor = EthernetImageColor = Brush.Parse("#BB2222") as Brush;
+                EthernetColor = EthernetImageColor = SolidColorBrush.Parse("#BB2222") as Brush;
             }
             else if (EthernetOfflineStatuses.Count == 0)
             {
-                EthernetColor = EthernetImageColor = Brush.Parse("#22BB22") as Brush;
+                EthernetColor = EthernetImageColor = SolidColorBrush.Parse("#22BB22") as Brush;
             }
             else
             {
-                EthernetColor = Brush.Parse("#BB2222") as Brush;
-                EthernetImageColor = Brush.Parse("#22BB22") as Brush;
+                EthernetColor = SolidColorBrush.Parse("#BB2222") as Brush;
+                EthernetImageColor = SolidColorBrush.Parse("#22BB22") as Brush;
             }
         }
         public StatusControlViewModel(SiteModel site)

@@ -1022,7 +1022,7 @@ namespace ArmCross.Views.CustomTreeView
             }
         }
 
-        private void OpenSiteScheme()
+        public void OpenSiteScheme()
         {
             if (!App.ConfigurationService.Sites_SiteSchemeOnTab)
             {

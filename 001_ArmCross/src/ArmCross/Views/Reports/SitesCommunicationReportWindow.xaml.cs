@@ -9,6 +9,11 @@ namespace ArmCross.Views.Reports
 {
     public class SitesCommunicationReportWindow : Window
     {
+        public SitesCommunicationReportWindow()
+        {
+            InitializeComponent();
+        }
+
         void OnPointerPressed(object sender, PointerPressedEventArgs e)
         {
              (DataContext as SitesCommunicationReportViewModel).HideAllFilters();

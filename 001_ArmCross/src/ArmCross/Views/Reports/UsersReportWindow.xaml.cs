@@ -9,6 +9,11 @@ namespace ArmCross.Views.Reports
 {
     public class UsersReportWindow : Window
     {
+        public UsersReportWindow()
+        {
+            InitializeComponent();
+        }
+
         void OnPointerPressed(object sender, PointerPressedEventArgs e)
         {
              (DataContext as UsersReportViewModel).HideAllFilters();

@@ -10,6 +10,8 @@ namespace ArmCross.Views.SiteScheme
         public SiteSchemePageNamingWindow()
         {
             InitializeComponent();
+            nameField = this.FindControl<TextBox>("nameField");
+            Opened += (s, e) => SelectAll();
             KeyDown += SiteSchemePageNamingWindow_KeyDown;
         }
 

@@ -16,6 +16,11 @@ namespace ArmCross.Views
             this.Closing += Window_Closing;
         }
 
+        private void SiteCardByIdOpenerWindow_Opened(object? sender, EventArgs e)
+        {
+            this.FindControl<TextBox>("SearchTextBox").Focus();
+        }
+
         private void Window_Closing(object? sender, CancelEventArgs e)
         {
             if (DataContext != null) (DataContext as IDisposable).Dispose();

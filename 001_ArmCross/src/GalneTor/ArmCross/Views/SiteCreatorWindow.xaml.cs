@@ -1,5 +1,6 @@
 using ArmCross.ViewModels;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using System;
 using System.ComponentModel;
@@ -28,6 +29,11 @@ namespace ArmCross.Views
         {
             (DataContext as SiteCreatorViewModel).UserControl = this;
             (DataContext as SiteCreatorViewModel).SetUiEvents();
+        }
+
+        private void DelResponsible_Click(object sender, RoutedEventArgs e)
+        {
+            (DataContext as SiteCreatorViewModel).DelResponsible(responsiblesGrid.SelectedItem as Models.Responsible);
         }
 
         private void Window_Closing(object? sender, CancelEventArgs e)

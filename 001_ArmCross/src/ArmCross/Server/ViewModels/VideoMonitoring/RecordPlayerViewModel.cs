@@ -4,10 +4,12 @@ using ArmCross.Services;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.Utils.ErrorHandler;
 using LibVLCSharp.Shared;
+using ReactiveUI;
 using System;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Runtime.InteropServices;
 
 namespace ArmCross.ViewModels.VideoMonitoring
 {
@@ -45,7 +47,9 @@ namespace ArmCross.ViewModels.VideoMonitoring
 			libVlc = new LibVLC();
 
 			// Логироваие ошибок LibVLC
-			libVlc.Log += (s, e) => App.LogService.Print("LibVLC -> " + e.FormattedLog);
+			// (не на ARM64: там LibVLCSharp падает, разбирая va_list сообщения)
+			if (RuntimeInformation.ProcessArchitecture != Architecture.Arm64)
+				libVlc.Log += (s, e) => App.LogService.Print("LibVLC -> " + e.FormattedLog);
 
 			// Обрезаем ссылку до первой перекодировки и получаем ссылку
 			// создаём конструкцию

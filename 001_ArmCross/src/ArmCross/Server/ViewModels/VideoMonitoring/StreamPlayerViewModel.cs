@@ -9,6 +9,7 @@ using ReactiveUI;
 using System;
 using System.Linq;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 
 namespace ArmCross.ViewModels.VideoMonitoring
 {
@@ -112,9 +113,12 @@ namespace ArmCross.ViewModels.VideoMonitoring
 
             MediaPlayer.Playing += MediaPlayer_Playing;
             MediaPlayer.Opening += MediaPlayer_Opening;
+            MediaPlayer.EncounteredError += (s, e) => App.ShellService.AddAction(new Action(() => Status = App.StringResourcesService["noVideo"]));
 
             // Логироваие ошибок LibVLC
-            libVlc.Log += (s, e) => App.LogService.Print("LibVLC -> " + e.FormattedLog);
+            // (не на ARM64: там LibVLCSharp падает, разбирая va_list сообщения)
+            if (RuntimeInformation.ProcessArchitecture != Architecture.Arm64)
+                libVlc.Log += (s, e) => App.LogService.Print("LibVLC -> " + e.FormattedLog);
 
             this.domainId = domainId;
             CameraId = cameraId;
@@ -255,10 +259,10 @@ namespace ArmCross.ViewModels.VideoMonitoring
                 req.FollowRedirects = false;
 
                 string response = "";
-                var resp = req.SendRequest(out response, HttpMethod.Get);
 
                 try
                 {
+                    var resp = req.SendRequest(out response, HttpMethod.Get);
                     Url = resp.Headers.FirstOrDefault(t => t.Key == "Location").Value?.FirstOrDefault();
                     if (!string.IsNullOrWhiteSpace(Url))
                     {
@@ -282,6 +286,7 @@ namespace ArmCross.ViewModels.VideoMonitoring
                 catch (Exception ex)
                 {
                     App.LogService.Print(ex);
+                    App.ShellService.AddAction(new Action(() => Status = App.StringResourcesService["getStreamLinkFaild"]));
                 }
             }
         }

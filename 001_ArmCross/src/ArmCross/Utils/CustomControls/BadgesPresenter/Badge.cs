@@ -103,7 +103,7 @@ public class Badge : UserControl
     private void SetSize(double size)
     {
         
-        if (size == 0) return;
+        if (size <= 0) return;
         this.mainBorder.Width = size;
         this.mainBorder.Height = size * 0.7d;
         if (size > 60)

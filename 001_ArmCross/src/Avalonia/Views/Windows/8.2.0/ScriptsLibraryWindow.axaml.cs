@@ -238,7 +238,7 @@ namespace ArmCross.ViewModels
             }
             var localZone = TimeZoneInfo.Local;
 
-            SelectedTimeZone = TimeZones.FirstOrDefault(tz => tz.Id == localZone.Id);
+            SelectedTimeZone = TimeZones.FirstOrDefault(tz => tz.Id == localZone.Id) ?? TimeZones.FirstOrDefault(tz => tz.Value == localZone.BaseUtcOffset);
             
             this.Device = device;
             App.ResponseService.AfterResponseHandled += ResponseService_AfterResponseHandled;
@@ -260,7 +260,7 @@ namespace ArmCross.ViewModels
             change = false;
         }
 
-        private void SwitchUidVisible()
+        public void SwitchUidVisible()
         {
             IsUidVisible = !IsUidVisible;
         }
@@ -268,7 +268,7 @@ namespace ArmCross.ViewModels
 
         TextCopy.Clipboard clipboard = new TextCopy.Clipboard();
 
-        private void CopyText(string text)
+        public void CopyText(string text)
         {
             clipboard.SetText(text);
         }
@@ -803,7 +803,7 @@ namespace ArmCross.ViewModels
             pathForMsg = "";
             return true;
         }
-        private async void BindScript()
+        public async void BindScript()
         {
             if (Device.NotArmed)
             {
@@ -946,7 +946,7 @@ namespace ArmCross.ViewModels
             }
         }
 
-        private async void SelectBits(ScriptParameterModel parameter)
+        public async void SelectBits(ScriptParameterModel parameter)
         {
             var bitSelector = new BitSelectorWindow();
             var bitSelectorVM = new BitSelectorViewModel(parameter.Description);

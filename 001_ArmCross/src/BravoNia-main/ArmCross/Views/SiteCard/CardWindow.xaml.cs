@@ -39,6 +39,8 @@ namespace ArmCross.Views.SiteCard
         {
             InitializeComponent();
             treeViewer = this.FindControl<TreeSiteStructureControl>("treeViewer");
+            this.FindControl<StatusControl>("StatusCtrl").DataContext = new StatusControlViewModel(site);
+            this.FindControl<SiteInfoControl>("SiteInfoCtrl").DataContext = new SiteInfoControlViewModel(site);
             Closing += CardWindow_Closing;
             bindWindowVM(this, new CardWindowViewModel(site, this));
         }

@@ -468,7 +468,7 @@ namespace ArmCross.ViewModels
             this.RaisePropertyChanged(nameof(SitesCount));
         }
 
-        private void RequestEvents()
+        public void RequestEvents()
         {
             ((InputElement)UserControl).Cursor = new Cursor(StandardCursorType.Wait);
             CanCreateReport = false;

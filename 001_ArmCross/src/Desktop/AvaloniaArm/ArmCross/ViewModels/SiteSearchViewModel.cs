@@ -152,7 +152,7 @@ namespace ArmCross.ViewModels
         {
             if (site != null)
             {
-                (SiteTreeViewGrid, SiteTreeViewModel) _treeItem;
+                Tuple<SiteTreeViewGrid, SiteTreeViewModel> _treeItem;
                 _treeItem = ((MainWindowViewModel)App.MainWindow.DataContext).FindDock<SiteTreeViewGrid, SiteTreeViewModel>();
 
                 if (_treeItem.Item2 != null)

@@ -1017,8 +1017,8 @@ namespace ArmCross.ViewModels
                     else
                     {
                         var created = (App.MainWindow.DataContext as MainWindowViewModel).CreateDockControl<DevicesTreeViewGrid, DevicesTreeViewModel>(UIService.UIDockPlace.LeftTop, App.StringResourcesService["device"], null,true);
-                        var foundedDevice = created.ViewModel.Devices.FirstOrDefault(d => d.Id == device.Id);
-                        created.ViewModel.SelectedItem = foundedDevice;
+                        var foundedDevice = created.Item2.Devices.FirstOrDefault(d => d.Id == device.Id);
+                        created.Item2.SelectedItem = foundedDevice;
                     }
 
                     if (UserControl is Window selfWindow)
@@ -1048,7 +1048,7 @@ namespace ArmCross.ViewModels
                     else
                     {
                         var created = (App.MainWindow.DataContext as MainWindowViewModel).CreateDockControl<ContractsControl, ContractsControlViewModel>(UIService.UIDockPlace.LeftTop, App.StringResourcesService["contracts"], null,true);
-                        created.ViewModel.SelectFinded(contract);
+                        created.Item2.SelectFinded(contract);
                     }
                 }
             }

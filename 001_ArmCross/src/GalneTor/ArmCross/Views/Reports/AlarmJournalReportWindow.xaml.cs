@@ -9,6 +9,12 @@ namespace ArmCross.Views.Reports
 {
     public class AlarmJournalReportWindow : Window
     {
+        public AlarmJournalReportWindow()
+        {
+            InitializeComponent();
+            Closing += Window_Closing;
+        }
+
         private void AlarmJournalReportWindow_DataContextChanged(object? sender, EventArgs e)
         {
             this.InvalidateVisual();

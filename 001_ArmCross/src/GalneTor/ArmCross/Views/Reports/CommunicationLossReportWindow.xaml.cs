@@ -9,6 +9,12 @@ namespace ArmCross.Views.Reports
 {
     public class CommunicationLossReportWindow : Window
     {
+        public CommunicationLossReportWindow()
+        {
+            InitializeComponent();
+            Closing += Window_Closing;
+        }
+
         private void CommunicationLossReportWindow_DataContextChanged(object? sender, EventArgs e)
         {
             this.InvalidateVisual();

@@ -9,6 +9,12 @@ namespace ArmCross.Views.Reports
 {
     public class EventJournalReportWindow : Window
     {
+        public EventJournalReportWindow()
+        {
+            InitializeComponent();
+            Closing += Window_Closing;
+        }
+
         private void EventJournalReportWindow_DataContextChanged(object? sender, EventArgs e)
         {
             this.InvalidateVisual();

@@ -9,6 +9,12 @@ namespace ArmCross.Views.Reports
 {
     public class GuardTimeReportWindow : Window
     {
+        public GuardTimeReportWindow()
+        {
+            InitializeComponent();
+            Closing += Window_Closing;
+        }
+
         private void GuardTimeReportWindow_DataContextChanged(object? sender, EventArgs e)
         {
             this.InvalidateVisual();

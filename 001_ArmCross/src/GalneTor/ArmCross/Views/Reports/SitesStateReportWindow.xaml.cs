@@ -9,6 +9,12 @@ namespace ArmCross.Views.Reports
 {
     public class SitesStateReportWindow : Window
     {
+        public SitesStateReportWindow()
+        {
+            InitializeComponent();
+            Closing += Window_Closing;
+        }
+
         private Avalonia.Controls.Border siteTypesFilterBorder;
 
         private void SitesStateReportWindow_DataContextChanged(object? sender, EventArgs e)

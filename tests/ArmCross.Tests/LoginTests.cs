@@ -1,0 +1,44 @@
+using System.Linq;
+using System.Threading.Tasks;
+using ArmCross.Models;
+using ArmCross.Services.NetService;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Xunit;
+
+namespace ArmCross.Tests
+{
+    // Login window -> NetService.Auth -> preloader -> main window, against the server stand-in (seed.json, README logins)
+    [Collection("App services")]
+    public class LoginTests
+    {
+        [AvaloniaFact]
+        public async Task Operator_login_loads_the_seeded_sites_and_users()
+        {
+            using var app = await AppHarness.LoginAs("operator");
+
+            Assert.True(App.PreloaderService.HasLoaded);
+            Assert.Equal(RolesEnum.Operator, App.DataService.Roles.Roles);
+            Assert.NotNull(app.Main);
+            Assert.Equal(new[] { "Аптека №5", "Магазин «Берёзка»", "Склад ООО «Вектор»" }, App.DataService.Sites.Select(s => s.Name).OrderBy(n => n));
+            Assert.Equal(3, App.CacheService.CacheController.GetSites().Count(s => s.Id is >= 1 and <= 3));
+            // the users of the operator's domain (1)
+            Assert.Equal(new[] { "blocked", "domainadmin", "engineer", "lawyer", "officer", "operator", "squad" },
+                App.CacheService.CacheController.GetUsers().Where(u => u.Id is >= 3 and <= 9).Select(u => u.Login).OrderBy(l => l));
+        }
+
+        [AvaloniaTheory]
+        [InlineData("operator", "wrong", NetStatus.AuthErrorWrongPassword, "ehInvalidPassword")]
+        [InlineData("blocked", "blocked123", NetStatus.AuthErrorUserNotActive, "userInactive")]
+        [InlineData("nobody", "nobody123", NetStatus.AuthErrorUserNotExist, "ehUserDoesNotExist")]
+        public async Task Refused_login_shows_the_reason_in_the_login_window(string login, string password, NetStatus status, string message)
+        {
+            using var app = await AppHarness.LoginAs(login, password);
+
+            Assert.Equal(status, App.NetService.CurrentNetStatus);
+            Assert.Equal(App.StringResourcesService[message], app.LoginWindow.FindControl<TextBlock>("login_info").Text);
+            Assert.Same(app.LoginWindow, App.MainWindow);
+            Assert.False(App.PreloaderService.HasLoaded);
+        }
+    }
+}
