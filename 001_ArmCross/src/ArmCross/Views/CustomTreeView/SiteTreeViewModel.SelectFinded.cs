@@ -2,6 +2,7 @@ using ArmCross.Interfaces;
 using ArmCross.Models;
 using Avalonia.Controls;
 using Avalonia.Threading;
+using System;
 using System.Linq;
 
 namespace ArmCross.Views.CustomTreeView
@@ -32,15 +33,22 @@ namespace ArmCross.Views.CustomTreeView
             }
             if (!siteToExp.DetailsVisible)
                 siteToExp.ShowHideDetails();
-            tree.UpdateLayout();
-            tempRow = siteToExp.BindedRow;
-            if (tempRow != null)
-                ExpandSite(tempRow);
+            tree.LayoutUpdated += SiteRow_LayoutUpdated;
+            tree.InvalidateMeasure();
+        }
+
+        // the site's row is loaded (scrolled into view) and shows its devices
+        private void SiteRow_LayoutUpdated(object sender, EventArgs e)
+        {
+            if (siteToExp.BindedRow == null || GetDataGridFromRow(siteToExp.BindedRow) == null)
+                return;
+            tree.LayoutUpdated -= SiteRow_LayoutUpdated;
+            ExpandSite(tempRow = siteToExp.BindedRow);
         }
 
         private void ExpandSite(DataGridRow row)
         {
-            devicesGrid = GetDataGridFromRow(row);
+            devicesGrid = row == null ? null : GetDataGridFromRow(row);
             if (devicesGrid == null)
                 return;
             if (tempSel is DeviceModel)
@@ -50,9 +58,10 @@ namespace ArmCross.Views.CustomTreeView
             tree.InvalidateMeasure();
         }
 
-        // called inside a layout pass that has just shown the row's details: their grid is there after it
+        // called from a layout pass that has just shown the row's details: their grid is there after the next one
         private void ExpandDevice(DataGridRow row) => Dispatcher.UIThread.Post(() =>
         {
+            tree.UpdateLayout();
             sectionsGrid = row == null ? null : GetDataGridFromRow(row);
             if (sectionsGrid == null)
                 return;
@@ -65,6 +74,7 @@ namespace ArmCross.Views.CustomTreeView
 
         private void ExpandSection(DataGridRow row) => Dispatcher.UIThread.Post(() =>
         {
+            tree.UpdateLayout();
             zonesGrid = row == null ? null : GetDataGridFromRow(row);
             if (zonesGrid == null)
                 return;

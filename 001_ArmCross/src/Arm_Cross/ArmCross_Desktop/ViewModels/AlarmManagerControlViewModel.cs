@@ -595,7 +595,7 @@ namespace ArmCross.ViewModels
         {
             StopAlarm();
             GetLastAlarmType();
-            if (playedSound != null) App.SoundService.PlaySound((Services.SoundService.SoundType)playedSound, Services.SoundService.PlayingType.RepeatWithGap);
+            if (playedSound != null) App.SoundService.PlaySound((Services.SoundService.SoundType)playedSound, Services.SoundService.PlayingType.RepeatWithGap, 6, 0);
 
         }
         private void GetLastAlarmType ()
