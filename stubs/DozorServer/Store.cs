@@ -41,11 +41,14 @@ namespace DozorServer
 
         private static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
+        // an event's "localtime" counts seconds from 2001-01-01 (the client adds 978307200)
+        private static long LocalNow => Now - 978307200;
+
         private static void Shift(JsonNode node)
         {
             if (node is JsonObject o)
                 foreach (var p in o.ToList())
-                    if ((p.Key == "time" || p.Key == "localtime" || p.Key == "create_time") && p.Value is JsonValue && L(p.Value) <= 0) o[p.Key] = Now + L(p.Value);
+                    if ((p.Key == "time" || p.Key == "localtime" || p.Key == "create_time") && p.Value is JsonValue && L(p.Value) <= 0) o[p.Key] = (p.Key == "localtime" ? LocalNow : Now) + L(p.Value);
                     else Shift(p.Value);
             else if (node is JsonArray a)
                 foreach (var i in a) Shift(i);
@@ -234,7 +237,7 @@ namespace DozorServer
             {
                 ["id"] = Next("events", "id"), ["time"] = Now, ["device_id"] = deviceId, ["section_id"] = sectionId, ["zone_id"] = zoneId,
                 ["active"] = active, ["class"] = cls, ["detector"] = detector != 0 ? detector : L(Child(section, "zones", zoneId)?["detector"]), ["reason"] = reason,
-                ["localtime"] = Now, ["channel"] = 1, ["data"] = "", ["review_id"] = 0, ["review_state"] = 0, ["user_id"] = userId,
+                ["localtime"] = LocalNow, ["channel"] = 1, ["data"] = "", ["review_id"] = 0, ["review_state"] = 0, ["user_id"] = userId,
                 ["is_closed"] = 0, ["affect"] = affect, ["jdata"] = jdata, ["device_account"] = L(device?["account"]),
                 ["section_name"] = S(section?["name"]), ["zone_name"] = S(Child(section, "zones", zoneId)?["name"]),
                 ["domain_name"] = S(Find("domains", "id", L(device?["domain_id"]))?["name"])
