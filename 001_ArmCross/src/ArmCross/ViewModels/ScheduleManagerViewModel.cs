@@ -55,7 +55,7 @@ namespace ArmCross.ViewModels
                     {
                         IsTemplate = true;
                         ScheduleName = SelectedTemplate.Name;
-                        if (SelectedTemplate.IsTemplate && SelectedTemplate.Id > 0) lock (waitRequestsList) waitRequestsList.Add(App.RequestService.GetSchedulePeriods((uint)SelectedTemplate.Id));
+                        if (SelectedTemplate.IsTemplate && SelectedTemplate.Id > 0) waitRequestsList.Add(App.RequestService.GetSchedulePeriods((uint)SelectedTemplate.Id));
                     }
                     else
                     {
@@ -133,8 +133,6 @@ namespace ArmCross.ViewModels
         List<long> waitRequestsList = new List<long>();
         private void ResponseService_AfterResponseHandled(Models.VallalinEmptyResponseModel response, string packet)
         {
-            // the answer can come before its request id is added to the list
-            lock (waitRequestsList)
             try
             {
                 if (response.Query == "SCHEDULE_ADD" && waitRequestsList.Any(t => t == response.Id))
@@ -200,7 +198,7 @@ namespace ArmCross.ViewModels
                            selectedTemplate = null;
                            ScheduleName = s1.Name;
                            IsTemplate = false;
-                           lock (waitRequestsList) waitRequestsList.Add(App.RequestService.GetSchedulePeriods((uint)s1.Id));
+                           waitRequestsList.Add(App.RequestService.GetSchedulePeriods((uint)s1.Id));
                            this.RaisePropertyChanged(nameof(this.SelectedTemplate));
                            this.RaisePropertyChanged(nameof(this.NameReadOnly));
                            this.RaisePropertyChanged(nameof(this.ScheduleName));
@@ -304,7 +302,7 @@ namespace ArmCross.ViewModels
             var res = await MB.Show(App.StringResourcesService["qNeedClearSchedule"], App.StringResourcesService["confirmation"], MessageBoxButton.OKCancel, MessageBoxImage.Question);
             if (res == MessageBoxResult.OK)
             {
-                lock (waitRequestsList) waitRequestsList.Add(App.ScheduleService.SetSchedule(0, _device, _section));
+                waitRequestsList.Add(App.ScheduleService.SetSchedule(0, _device, _section));
             }
         }
         public void Cancel()
@@ -347,14 +345,14 @@ namespace ArmCross.ViewModels
             }
             else
             {
-                lock (waitRequestsList) waitRequestsList.Add(App.ScheduleService.SetSchedule(SelectedTemplate.Id, _device, _section));
+                waitRequestsList.Add(App.ScheduleService.SetSchedule(SelectedTemplate.Id, _device, _section));
                 return;
             }
 
             var dev = App.DataService.Devices.FirstOrDefault(d => d.Id == _device);
             if (dev != null)
             {
-                lock (waitRequestsList) waitRequestsList.Add(App.ScheduleService.AddSchedule(Schedules, ScheduleName, dev.DomainId, isTemplate));
+                waitRequestsList.Add(App.ScheduleService.AddSchedule(Schedules, ScheduleName, dev.DomainId, isTemplate));
             }
         }
     }

@@ -1,0 +1,231 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using ArmCross.Models;
+using ArmCross.Utils.CustomControls.EventsViewer;
+using ArmCross.Utils.CustomControls.MessageBoxControl;
+using ArmCross.ViewModels;
+using ArmCross.ViewModels.AlarmGuards;
+using ArmCross.ViewModels.MalfunctionsManager;
+using ArmCross.Views;
+using ArmCross.Views.AlarmGuards;
+using ArmCross.Views.AlarmMonitor.Manager;
+using ArmCross.Views.MalfunctionsManager;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Xunit;
+
+namespace ArmCross.Tests
+{
+    // Operator / officer jobs (alarm monitor and handling, sites monitor, events journal, malfunctions, police squads) against
+    // the server stand-in (seed.json): open alarm 1 on device 101 (site «Берёзка»), malfunction 1 on device 103, 7 events.
+    [Collection("App services")]
+    public class OperatorTests
+    {
+        private static IEnumerable<Window> Windows() => ((IClassicDesktopStyleApplicationLifetime)Application.Current.ApplicationLifetime).Windows;
+
+        private readonly HashSet<Window> seen = new HashSet<Window>(Windows());
+
+        private static async Task WaitFor(Func<bool> done, int seconds = 10)
+        {
+            for (var until = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < until;)
+                await Task.Delay(20);
+            Assert.True(done());
+        }
+
+        private async Task<T> Opened<T>() where T : Window
+        {
+            await WaitFor(() => Windows().OfType<T>().Any(w => !seen.Contains(w)));
+            var window = Windows().OfType<T>().First(w => !seen.Contains(w));
+            seen.Add(window);
+            return window;
+        }
+
+        // the text of the message box that shows up, answered with OK
+        private async Task<string> Message()
+        {
+            var box = await Opened<MessageBoxWindow>();
+            var text = string.Join(" | ", box.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+            box.GetLogicalDescendants().OfType<Button>().First(b => (string)b.Content == App.StringResourcesService["ok"])
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            return text;
+        }
+
+        // the alarm alert that shows up, closed by a key once it has placed itself
+        private async Task CloseAlert()
+        {
+            var alert = await Opened<AlarmAlertWindow>();
+            await Task.Delay(200);
+            alert.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
+            Assert.DoesNotContain(alert, Windows());
+        }
+
+        private static void Run(object command, object parameter = null) => ((ICommand)command).Execute(parameter);
+
+        private static AlarmManagerControlViewModel Monitor(AppHarness app) => app.Main.FindDock<AlarmManagerControl, AlarmManagerControlViewModel>().Item2;
+
+        private static bool Shown(AlarmManagerControlViewModel monitor, int alarmId) => monitor.Alarms.Any(a => a.AlarmId == alarmId);
+
+        // double-taps the alarm in the monitor and returns its handling tab
+        private static async Task<NewAlarmHandlingControlViewModel> Handle(AppHarness app, AlarmManagerControlViewModel monitor, int alarmId)
+        {
+            monitor.SelectedAlarm = monitor.Alarms.First(a => a.AlarmId == alarmId);
+            var grid = ((AlarmManagerControl)monitor.UserControl).GridInControl;
+            var pointer = new PointerEventArgs(InputElement.PointerPressedEvent, grid, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true),
+                grid, default, 0, new PointerPointProperties(), KeyModifiers.None);
+            grid.RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, pointer));
+            await WaitFor(() => app.Main.FindAlarmControlFromDocking(alarmId) != null);
+            return (NewAlarmHandlingControlViewModel)app.Main.FindAlarmControlFromDocking(alarmId).Item2.DataContext;
+        }
+
+        [AvaloniaFact]
+        public async Task Seeded_and_panic_alarms_reach_the_monitor_with_the_alert()
+        {
+            using var app = await AppHarness.LoginAs("operator");
+            var monitor = Monitor(app);
+            Assert.True(Shown(monitor, 1));
+
+            App.RequestService.SendPanic(102);
+            await WaitFor(() => App.DataService.Alarms.Count == 2 && monitor.Alarms.Count == 2);
+            var panic = monitor.Alarms.First(a => a.AlarmId != 1);
+            Assert.Equal(102, panic.DeviceId);
+            Assert.Contains("Аптека", panic.SitesStr);
+
+            await CloseAlert();
+        }
+
+        [AvaloniaFact]
+        public async Task Alarm_handled_shows_its_events_refuses_closing_without_reason_and_closes_with_one()
+        {
+            using var app = await AppHarness.LoginAs("operator");
+            var monitor = Monitor(app);
+            var handling = await Handle(app, monitor, 1);
+            await WaitFor(() => handling.Events.Count > 0);
+            Assert.All(handling.Events, e => Assert.Equal(101, e.DeviceId));
+            Assert.Equal(ReviewProcessingState.InProcessingByOperator, App.DataService.Alarms.First(a => a.AlarmId == 1).State);
+
+            Run(handling.CloseCommand);
+            Assert.Contains(App.StringResourcesService["selectAlarmCloseReason"], await Message());
+            Assert.True(Shown(monitor, 1));
+
+            handling.SelectedReasonInt = handling.Reasons.IndexOf(handling.Reasons.First(r => r.Id == 11));
+            handling.Comment = "Проверено";
+            Run(handling.CloseCommand);
+            await WaitFor(() => !Shown(monitor, 1) && app.Main.FindAlarmControlFromDocking(1) == null);
+            Assert.DoesNotContain(App.DataService.Alarms, a => a.AlarmId == 1);
+        }
+
+        [AvaloniaFact]
+        public async Task Alarm_handed_over_to_the_officer_leaves_the_monitor_of_an_operator_shown_only_his_alarms()
+        {
+            using var app = await AppHarness.LoginAs("operator");
+            App.ConfigurationService.Alarm_ShowToOperatorOnlyHisAlarms = true;
+            App.ConfigurationService.SaveConfig();
+            var monitor = Monitor(app);
+            var handling = await Handle(app, monitor, 1);
+
+            Run(handling.SendCommand);
+            await WaitFor(() => App.DataService.Alarms.Single(a => a.AlarmId == 1).State == ReviewProcessingState.ForwardedToOfficer);
+            await WaitFor(() => !Shown(monitor, 1) && app.Main.FindAlarmControlFromDocking(1) == null);
+        }
+
+        [AvaloniaFact]
+        public async Task Officer_forwards_an_alarm_to_a_squad_listed_in_the_police_squads_and_alarm_guards()
+        {
+            using var app = await AppHarness.LoginAs("officer");
+            var monitor = Monitor(app);
+            Assert.False(Shown(monitor, 1));
+
+            // what the operator's "hand over" sends: the alarm goes to the officers
+            App.RequestService.AlarmClose(1, 1, "", -1, "");
+            await WaitFor(() => Shown(monitor, 1));
+            await CloseAlert();
+
+            var handling = await Handle(app, monitor, 1);
+            await WaitFor(() => handling.Users?.Count > 0);
+            handling.SelectedUser = handling.Users.First(u => u.Login == "squad");
+            Run(handling.SendCommand);
+            await WaitFor(() => App.DataService.AlarmGuards.Any(g => g.AlarmId == 1));
+
+            app.Main.GbrListCommandHandler();
+            var (squadsView, squads) = app.Main.FindDock<PoliceSquadsControl, PoliceSquadsControlViewModel>();
+            var guards = app.Main.FindDock<AlarmGuardsView, AlarmGuardsViewModel>().Item2;
+            Assert.Equal(1, squads.PoliceSquads.Single().AlarmId);
+            Assert.Same(squads.PoliceSquads, guards.GZList);
+            Assert.Same(squads.PoliceSquads, squadsView.GridInControl.ItemsSource);
+
+            Run(squads.AddUserCommand);
+            (await Opened<UserCreatorView>()).Close();
+        }
+
+        [AvaloniaFact]
+        public async Task Sites_monitor_shows_the_sites_and_arms_one()
+        {
+            using var app = await AppHarness.LoginAs("operator");
+            app.Main.SitesMonitorCommandHandler();
+            var monitor = app.Main.FindDock<SitesMonitorControl, SitesMonitorViewModel>().Item2;
+            Assert.Equal(App.DataService.Sites.Where(s => s.Devices.Count > 0).Select(s => s.Id).OrderBy(i => i), monitor.DisplaySites.Select(s => s.Id).OrderBy(i => i));
+
+            monitor.CurrentSite = monitor.DisplaySites.First(s => s.Devices.Any(d => d.Id == 103));
+            monitor.Arm();
+            await WaitFor(() => App.DataService.Events.Any(e => e.DeviceId == 103 && e.Class == 4 && e.Active == 1));
+        }
+
+        [AvaloniaFact]
+        public async Task Events_journal_shows_preloaded_and_new_events_and_filters_by_class_and_control_number()
+        {
+            using var app = await AppHarness.LoginAs("operator");
+            app.Main.OperatorEventsJournalCommandHandler();
+            var viewer = app.Main.FindDock<EventsControl, EventsControlViewModel>().Item1.FindControl<EventsViewer>("EventsV");
+            Assert.Same(App.DataService.Events, viewer.AllEvents);
+
+            viewer.ClassCleanCommand();
+            Assert.Equal(App.DataService.Events.Count, viewer.FilteredEvents.Count);
+            Assert.NotEmpty(viewer.FeaturedEvents);
+
+            App.RequestService.SendPanic(101);
+            await WaitFor(() => viewer.FilteredEvents.Any(e => e.Class == 1 && e.Reason == 120));
+            await CloseAlert();
+
+            viewer.ClassClickCommand(4);
+            Assert.NotEmpty(viewer.FilteredEvents);
+            Assert.All(viewer.FilteredEvents, e => Assert.Equal(4, e.Class));
+            Assert.Equal(App.DataService.Events.Count(e => e.Class == 4), viewer.FilteredEvents.Count);
+
+            viewer.ControlNumberField = "10002";
+            viewer.FilterControlNumberCommand();
+            Assert.NotEmpty(viewer.FilteredEvents);
+            Assert.All(viewer.FilteredEvents, e => Assert.True(e.Class == 4 && e.ControlNumber.StartsWith("10002")));
+
+            viewer.ClassCleanCommand();
+            viewer.ControlnumberCleanCommand();
+            Assert.Equal(App.DataService.Events.Count, viewer.FilteredEvents.Count);
+        }
+
+        [AvaloniaFact]
+        public async Task Malfunction_opened_shows_its_events_and_written_into_the_log_leaves_the_monitor()
+        {
+            using var app = await AppHarness.LoginAs("operator");
+            var manager = app.Main.FindDock<MalfunctionsManagerControl, MalfunctionsManagerViewModel>().Item2;
+            var malfunction = manager.Malfunctions.Single();
+
+            manager.SelectedMalfunction = malfunction;
+            manager.HandleSelectedMalfunction();
+            await WaitFor(() => app.Main.FindMalfunctionControlFromDocking(malfunction.Id) != null);
+            var handler = (MalfunctionHandlerViewModel)app.Main.FindMalfunctionControlFromDocking(malfunction.Id).Item2.DataContext;
+            await WaitFor(() => handler.MalfEvents.Count > 0);
+            Assert.All(handler.MalfEvents, e => Assert.Equal(103, e.DeviceId));
+
+            handler.Comment = "Связь восстановлена";
+            handler.WriteMalfunctionIntoLog();
+            await WaitFor(() => manager.Malfunctions.Count == 0 && app.Main.FindMalfunctionControlFromDocking(malfunction.Id) == null);
+        }
+    }
+}
