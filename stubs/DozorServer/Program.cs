@@ -66,6 +66,8 @@ namespace DozorServer
                         long length = Read(1)[0];
                         if (length == 0x7E) length = Number(Read(2));
                         else if (length == 0x7F) length = Number(Read(8));
+                        // a network's round trip: the client keeps a request's id only after its Send returns
+                        Thread.Sleep(15);
                         store.Handle(this, Encoding.UTF8.GetString(Read((int)length)));
                     }
                     else break;

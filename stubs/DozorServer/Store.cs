@@ -422,6 +422,15 @@ namespace DozorServer
                     long domain = L(Find("devices", "id", L(d["device_id"]))?["domain_id"]);
                     return (L(d["device_id"]), List(Items("users").Where(x => L(x["domain_id"]) == domain && (L(x["roles"]) & L(d["roles"])) != 0).Select(x => Copy(x, "password"))));
                 }
+                // a squad's last place (seeded); no device reports it here, so a subscription sends no LOCATION_UPD
+                case "LOCATION_GET":
+                {
+                    var place = Find("users", "id", L(d["id"]))?["location"];
+                    if (place == null) return (-3, null);
+                    return (1, new JsonObject { ["operator"] = L(d["id"]), ["time"] = Now, ["lat"] = place["lat"].DeepClone(), ["lon"] = place["lon"].DeepClone() });
+                }
+                case "LOCATION_SUBSCRIBE": case "LOCATION_UNSUBSCRIBE":
+                    return (1, null);
                 case "ACTIONS_LOG":
                     return (1, List(Items("actions").Where(a => L(a["time"]) >= L(d["time_start"]) && (d["time_end"] == null || L(a["time"]) <= L(d["time_end"]))
                         && (d["op_id"] == null || L(a["op_id"]) == L(d["op_id"])))));
@@ -497,14 +506,27 @@ namespace DozorServer
                     Push("SITE_UPD", SiteOut(s));
                     return (L(siteId), null);
                 }
-                case "DELEGATE_REVOKE":
+                // the site's owner hands the site to a domain without a code (client wizard, delegation wizard)
                 case "DELEGATE_FORCE":
+                {
+                    var s = Find("sites", "id", L(d["site_id"]));
+                    if (s == null) return (-1, null);
+                    long id = Next("delegations", "id");
+                    A("delegations").Add(new JsonObject
+                    {
+                        ["id"] = id, ["site_id"] = L(d["site_id"]), ["domain_id"] = L(s["domain_id"]), ["delegated_domain"] = L(d["domain_id"]), ["permissions"] = "",
+                        ["delegated_domain_name"] = S(Find("domains", "id", L(d["domain_id"]))?["name"]), ["domain"] = S(Find("domains", "id", L(s["domain_id"]))?["name"])
+                    });
+                    Push("SITE_UPD", SiteOut(s));
+                    return (id, null);
+                }
+                case "DELEGATE_REVOKE":
                     foreach (var g in Items("delegations").Where(g => L(g["site_id"]) == L(d["site_id"]) && L(g["delegated_domain"]) == L(d["domain_id"])).ToList())
                         A("delegations").Remove(g);
                     Push("SITE_UPD", SiteOut(Find("sites", "id", L(d["site_id"]))));
                     return (1, null);
                 case "SITE_DELEGATES":
-                    return (1, List(Items("delegations").Where(g => L(g["site_id"]) == L(d["site_id"]))));
+                    return (L(d["site_id"]), List(Items("delegations").Where(g => L(g["site_id"]) == L(d["site_id"]))));
                 case "DELEGATED_SITE_USERS":
                 {
                     var domains = Items("delegations").Where(g => L(g["site_id"]) == L(d["site_id"])).Select(g => L(g["delegated_domain"])).ToList();
@@ -601,7 +623,11 @@ namespace DozorServer
                     return (L(d["alarm_id"]), List(a == null ? new JsonObject[0] : EventsSince(L(a["device_id"]), L(a["create_time"]), L(a["close_time"]))));
                 }
                 case "ALARMS_ACTIVITIES":
-                    return (1, List(Items("alarms").SelectMany(a => a["states"].AsArray()).Where(s => L(s["managed_user"]) == L(d["id"]) && L(s["time"]) >= L(d["tmin"]))));
+                    return (1, new JsonObject
+                    {
+                        ["device_id"] = L(d["id"]), ["roles"] = L(d["role"]), ["tmin"] = L(d["tmin"]), ["tmax"] = Now,
+                        ["items"] = List(Items("alarms").Where(a => L(a["device_id"]) == L(d["id"])).SelectMany(a => a["states"].AsArray()).Where(s => L(s["time"]) >= L(d["tmin"])))["items"].DeepClone()
+                    });
                 case "ALARM_CLOSE_REASON_ADD":
                 {
                     long id = Next("alarm_close_reasons", "id");
@@ -658,13 +684,10 @@ namespace DozorServer
                         && (L(d["active"]) == 0 || L(a["close_time"]) == 0) && DeviceMine(u, L(a["device_id"])))));
                 case "DEVICE_ASSIGN_DOMAIN":
                 {
-                    var device = Items("devices").FirstOrDefault(x => L(x["account"]) == L(d["account"]));
-                    if (device == null)
-                        A("devices").Add(device = new JsonObject
-                        {
-                            ["id"] = Next("devices", "id"), ["account"] = L(d["account"]), ["config_version"] = 0,
-                            ["is_parted"] = 0, ["sections"] = new JsonArray(), ["device_users"] = new JsonArray()
-                        });
+                    // a device imported with its pin (DEVICES_IMPORT) and not yet in a domain; a wrong pin is a wrong password
+                    var device = Items("devices").FirstOrDefault(x => L(x["account"]) == L(d["account"]) && L(x["domain_id"]) == 0);
+                    if (device == null) return (-3, null);
+                    if (L(device["pin_code"]) != L(d["pin"])) return (-6, null);
                     device["domain_id"] = d["domain_id"] != null ? L(d["domain_id"]) : dom;
                     device["cluster_id"] = L(d["cluster_id"]);
                     Push("DEVICE_ADD", device);
@@ -701,7 +724,7 @@ namespace DozorServer
                         A("devices").Add(new JsonObject
                         {
                             ["id"] = Next("devices", "id"), ["account"] = L(x["hw_address"]), ["domain_id"] = 0, ["config_version"] = 0,
-                            ["cluster_id"] = L(x["cluster"]), ["is_parted"] = 0, ["sections"] = new JsonArray(), ["device_users"] = new JsonArray()
+                            ["cluster_id"] = L(x["cluster"]), ["pin_code"] = L(x["pin_code"]), ["is_parted"] = 0, ["sections"] = new JsonArray(), ["device_users"] = new JsonArray()
                         });
                     return (d["devices"].AsArray().Count, null);
                 case "COMMAND_SET":
@@ -765,7 +788,7 @@ namespace DozorServer
                 case "VCMK_GET": case "VCMK_SET": case "VCMK_UPDATE": case "VCMK_DEL":
                 {
                     string key = q.Replace("_GET", "").Replace("_SET", "").Replace("_UPDATE", "").Replace("_DEL", "") + "/" + L(d["device_id"] ?? d["device"]);
-                    if (q.EndsWith("_GET")) return (1, settings.GetValueOrDefault(key));
+                    if (q.Contains("_GET")) return settings.TryGetValue(key, out var stored) ? (1, stored) : (0, null);
                     if (q.EndsWith("_DEL")) settings.Remove(key);
                     else settings[key] = d.DeepClone();
                     return (1, null);
@@ -834,6 +857,7 @@ namespace DozorServer
             {
                 if (q.EndsWith("_SET"))
                 {
+                    if (q == "DOMAIN_SET" && d["id"] == null && d["org_id"] == null) d["org_id"] = L(u["org_id"]);
                     var o = Set(t.Name, t.Key, d);
                     Push(t.Ipc, Out(t.Name, o));
                     return (L(o[t.Key]), null);

@@ -86,8 +86,11 @@ namespace ArmCross.Tests
             Environment.CurrentDirectory = AppContext.BaseDirectory;
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
             Dispatcher.UIThread.UnhandledException += OnUIThreadException;
-            Application.Current.Styles.Clear();
-            Application.Current.Styles.AddRange(TestApp.AppStyles);
+            // put back what the last login's SetAppColor took (App_Color 0 keeps Styles[0..4]); each change reaches every live control
+            var styles = Application.Current.Styles;
+            if (!styles.SequenceEqual(TestApp.AppStyles.Take(styles.Count)))
+                styles.Clear();
+            styles.AddRange(TestApp.AppStyles.Skip(styles.Count));
 
             var store = new DozorServer.Store(File.ReadAllText("seed.json"));
             server.Start();

@@ -304,6 +304,9 @@ namespace ArmCross.Tests
             tree.SelectedItem = Site("Склад ООО «Вектор»").Devices[0];
             tree.Surgard();
             var surgard = (SurgardViewModel)(await Opened<SurgardWindow>()).DataContext;
+            // nothing bound yet: the window offers "not used" until the engineer picks "used by"
+            await WaitFor(() => surgard.SelectedStatus.Id == 1);
+            surgard.SelectedStatus = surgard.Statuses.First(s => s.Id == 0);
             (surgard.Ip, surgard.Port, surgard.Account) = ("127.0.0.1", 1025, 3003);
             surgard.Save();
             Assert.Contains(App.StringResourcesService["surgardBindingAdded"], await Message());

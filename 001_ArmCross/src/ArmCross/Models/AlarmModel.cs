@@ -107,7 +107,7 @@ namespace ArmCross.Models
         }
 
         [JsonIgnore]
-        public string TypeStr => Type.GetDescription();
+        public string TypeStr => App.StringResourcesService[Type.GetDescription()];
         [JsonIgnore]
         public string StateStr => App.StringResourcesService[State.GetDescription()];
         [JsonProperty("managed_user")]
