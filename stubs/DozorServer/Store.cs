@@ -289,7 +289,7 @@ namespace DozorServer
                 foreach (var old in Items("events").Where(e => L(e["device_id"]) == d && L(e["class"]) == 4 && L(e["affect"]) == 1
                     && ((e["jdata"]?["sections"] as JsonArray)?.Any(s => ids.Contains(L(s))) ?? true)))
                     old["affect"] = 0;
-                NewEvent(d, ids.Length == 1 ? ids[0] : 0, 0, 4, 1, disarm ? 0 : 1, 1, L(u["id"]), new JsonObject { ["sections"] = new JsonArray(ids.Select(i => (JsonNode)i).ToArray()) });
+                NewEvent(d, ids.Length == 1 ? ids[0] : 0, 0, 4, 1, disarm ? 0 : 1, disarm ? 0 : 1, L(u["id"]), new JsonObject { ["sections"] = new JsonArray(ids.Select(i => (JsonNode)i).ToArray()) });
             }
             else if (name == "zone_set" || name == "section_set")
             {

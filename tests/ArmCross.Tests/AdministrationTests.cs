@@ -434,7 +434,7 @@ namespace ArmCross.Tests
             ((DirectoryTypesAddViewModel)typeWindow.DataContext).SaveCommandHandler();
             Assert.Equal(S("successfullyDone"), await Answer());
             await Until(() => types.DirectoryTypesList.Any(t => t.CodeName == "districts_extra" && t.Value == "Районы"));
-            Assert.False(Windows.Contains(typeWindow));
+            Assert.DoesNotContain(typeWindow, Windows);
             typesWindow.Close();
 
             app.Main.DirectoryResourcesCommand();
@@ -449,7 +449,7 @@ namespace ArmCross.Tests
             Assert.StartsWith("streets_", resource.CodeName);
             resource.SaveCommandHandler();
             await Until(() => resources.Directories.Any(d => d.Value == "ул. Садовая"));
-            Assert.False(Windows.Contains(resourceWindow));
+            Assert.DoesNotContain(resourceWindow, Windows);
 
             resources.SelectedDirectory = resources.Directories.Single(d => d.Value == "ул. Садовая");
             resources.DirectoryResourceRemoveHandler();

@@ -8,7 +8,9 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using ArmCross.Models;
+using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.ViewModels;
 using ArmCross.Views;
 using Avalonia;
@@ -16,10 +18,13 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.ReactiveUI;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Newtonsoft.Json;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(ArmCross.Tests.TestApp))]
 // one Application and UI thread for the run, as in the program (ShellService keeps the UI dispatcher in a static)
@@ -86,6 +91,7 @@ namespace ArmCross.Tests
             Environment.CurrentDirectory = AppContext.BaseDirectory;
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
             Dispatcher.UIThread.UnhandledException += OnUIThreadException;
+            UI.seen = new HashSet<Window>(UI.Windows());
             // put back what the last login's SetAppColor took (App_Color 0 keeps Styles[0..4]); each change reaches every live control
             var styles = Application.Current.Styles;
             if (!styles.SequenceEqual(TestApp.AppStyles.Take(styles.Count)))
@@ -158,5 +164,51 @@ namespace ArmCross.Tests
             if (uiErrors.Count > 0)
                 throw new AggregateException("exceptions on the UI thread", uiErrors);
         }
+    }
+
+    // Helpers the job tests share (using static ArmCross.Tests.UI).
+    public static class UI
+    {
+        public static IEnumerable<Window> Windows() => ((IClassicDesktopStyleApplicationLifetime)Application.Current.ApplicationLifetime).Windows;
+
+        // the windows open when the test logged in (AppHarness.Login) and those Opened gave since
+        internal static HashSet<Window> seen;
+
+        public static async Task WaitFor(Func<bool> done, int seconds = 10)
+        {
+            for (var until = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < until;)
+                await Task.Delay(20);
+            Assert.True(done());
+        }
+
+        // the window of type T that the last command opened
+        public static async Task<T> Opened<T>() where T : Window
+        {
+            await WaitFor(() => Windows().OfType<T>().Any(w => !seen.Contains(w)));
+            var window = Windows().OfType<T>().First(w => !seen.Contains(w));
+            seen.Add(window);
+            return window;
+        }
+
+        // the text of the message box that shows up; answers it with the button of that string key
+        public static async Task<string> Message(string answer = "ok")
+        {
+            var box = await Opened<MessageBoxWindow>();
+            var text = string.Join(" | ", box.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+            box.GetLogicalDescendants().OfType<Button>().First(b => (string)b.Content == App.StringResourcesService[answer])
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            return text;
+        }
+
+        public static void Run(object command, object parameter = null) => ((ICommand)command).Execute(parameter);
+
+        public static void Press(Window window, string key)
+        {
+            var button = window.GetLogicalDescendants().OfType<Button>().First(b => (b.Content as string) == App.StringResourcesService[key]);
+            Assert.True(button.IsEffectivelyEnabled);
+            button.Command.Execute(button.CommandParameter);
+        }
+
+        public static SiteModel Site(string name) => App.DataService.Sites.FirstOrDefault(s => s.Name == name);
     }
 }

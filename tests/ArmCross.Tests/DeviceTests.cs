@@ -3,19 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ArmCross.Models;
-using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.ViewModels;
 using ArmCross.ViewModels.SuperAdmin;
 using ArmCross.Views;
 using ArmCross.Views.CustomTreeView;
 using ArmCross.Views.SuperAdmin;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
 using Xunit;
+using static ArmCross.Tests.UI;
 
 namespace ArmCross.Tests
 {
@@ -25,36 +21,6 @@ namespace ArmCross.Tests
     [Collection("App services")]
     public class DeviceTests
     {
-        private static IEnumerable<Window> Windows() => ((IClassicDesktopStyleApplicationLifetime)Application.Current.ApplicationLifetime).Windows;
-
-        private readonly HashSet<Window> seen = new HashSet<Window>(Windows());
-
-        private static async Task WaitFor(Func<bool> done, int seconds = 10)
-        {
-            for (var until = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < until;)
-                await Task.Delay(20);
-            Assert.True(done());
-        }
-
-        // the window of type T that the last command opened, and its view model
-        private async Task<T> Opened<T>() where T : Window
-        {
-            await WaitFor(() => Windows().OfType<T>().Any(w => !seen.Contains(w)));
-            var window = Windows().OfType<T>().First(w => !seen.Contains(w));
-            seen.Add(window);
-            return window;
-        }
-
-        // the text of the message box that shows up; answers it with the button of that string key
-        private async Task<string> Message(string answer = "ok")
-        {
-            var box = await Opened<MessageBoxWindow>();
-            var text = string.Join(" | ", box.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
-            box.GetLogicalDescendants().OfType<Button>().First(b => (string)b.Content == App.StringResourcesService[answer])
-                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            return text;
-        }
-
         private static void Set(object vm, string property, object value) => vm.GetType().GetProperty(property).SetValue(vm, value);
 
         private static void Call(object vm, string method) => vm.GetType().GetMethod(method).Invoke(vm, null);

@@ -15,6 +15,7 @@ using Avalonia.Headless.XUnit;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static ArmCross.Tests.UI;
 
 namespace ArmCross.Tests
 {
@@ -34,13 +35,6 @@ namespace ArmCross.Tests
             district_id = 1, note = "", deploy_time = 1700000000, devices = new[] { Device } }));
 
         private static bool IsNotArmedMark(EventModel e) => e.Class == 99 && e.Reason == 1 && e.Active == 1;
-
-        private static async Task WaitFor(Func<bool> done)
-        {
-            for (var until = DateTime.Now.AddSeconds(10); !done() && DateTime.Now < until;)
-                await Task.Delay(20);
-            Assert.True(done());
-        }
 
         [Fact]
         public void Site_packet_links_its_devices_down_to_the_zones_and_keeps_an_unreadable_extra_as_sent()

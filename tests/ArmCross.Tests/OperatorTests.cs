@@ -1,11 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows.Input;
 using ArmCross.Models;
 using ArmCross.Utils.CustomControls.EventsViewer;
-using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.ViewModels;
 using ArmCross.ViewModels.AlarmGuards;
 using ArmCross.ViewModels.MalfunctionsManager;
@@ -13,14 +10,11 @@ using ArmCross.Views;
 using ArmCross.Views.AlarmGuards;
 using ArmCross.Views.AlarmMonitor.Manager;
 using ArmCross.Views.MalfunctionsManager;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
 using Xunit;
+using static ArmCross.Tests.UI;
 
 namespace ArmCross.Tests
 {
@@ -29,45 +23,14 @@ namespace ArmCross.Tests
     [Collection("App services")]
     public class OperatorTests
     {
-        private static IEnumerable<Window> Windows() => ((IClassicDesktopStyleApplicationLifetime)Application.Current.ApplicationLifetime).Windows;
-
-        private readonly HashSet<Window> seen = new HashSet<Window>(Windows());
-
-        private static async Task WaitFor(Func<bool> done, int seconds = 10)
-        {
-            for (var until = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < until;)
-                await Task.Delay(20);
-            Assert.True(done());
-        }
-
-        private async Task<T> Opened<T>() where T : Window
-        {
-            await WaitFor(() => Windows().OfType<T>().Any(w => !seen.Contains(w)));
-            var window = Windows().OfType<T>().First(w => !seen.Contains(w));
-            seen.Add(window);
-            return window;
-        }
-
-        // the text of the message box that shows up, answered with OK
-        private async Task<string> Message()
-        {
-            var box = await Opened<MessageBoxWindow>();
-            var text = string.Join(" | ", box.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
-            box.GetLogicalDescendants().OfType<Button>().First(b => (string)b.Content == App.StringResourcesService["ok"])
-                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            return text;
-        }
-
         // the alarm alert that shows up, closed by a key once it has placed itself
         private async Task CloseAlert()
         {
             var alert = await Opened<AlarmAlertWindow>();
             await Task.Delay(200);
             alert.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
-            Assert.DoesNotContain(alert, Windows());
+            Assert.DoesNotContain(alert, UI.Windows());
         }
-
-        private static void Run(object command, object parameter = null) => ((ICommand)command).Execute(parameter);
 
         private static AlarmManagerControlViewModel Monitor(AppHarness app) => app.Main.FindDock<AlarmManagerControl, AlarmManagerControlViewModel>().Item2;
 

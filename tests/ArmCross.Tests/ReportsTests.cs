@@ -10,13 +10,12 @@ using ArmCross.Models.SelectableItemModel;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.ViewModels;
 using ArmCross.Views.Reports;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Xunit;
+using static ArmCross.Tests.UI;
 
 namespace ArmCross.Tests
 {
@@ -25,9 +24,7 @@ namespace ArmCross.Tests
     [Collection("App services")]
     public class ReportsTests
     {
-        private static IEnumerable<Window> Windows() => ((IClassicDesktopStyleApplicationLifetime)Application.Current.ApplicationLifetime).Windows;
-
-        private readonly HashSet<Window> seen = new HashSet<Window>(Windows());
+        private readonly HashSet<Window> seen = new HashSet<Window>(UI.Windows());
 
         private static async Task WaitFor(Func<bool> done, int seconds = 20)
         {
@@ -38,8 +35,8 @@ namespace ArmCross.Tests
 
         private async Task<T> Opened<T>() where T : Window
         {
-            await WaitFor(() => Windows().OfType<T>().Any(w => !seen.Contains(w)));
-            var window = Windows().OfType<T>().First(w => !seen.Contains(w));
+            await WaitFor(() => UI.Windows().OfType<T>().Any(w => !seen.Contains(w)));
+            var window = UI.Windows().OfType<T>().First(w => !seen.Contains(w));
             seen.Add(window);
             return window;
         }
@@ -71,13 +68,6 @@ namespace ArmCross.Tests
                 site.IsSelected = names.Contains(site.Item.Name);
         }
 
-        private static void Press(Window window, string key)
-        {
-            var button = window.GetLogicalDescendants().OfType<Button>().First(b => (b.Content as string) == App.StringResourcesService[key]);
-            Assert.True(button.IsEffectivelyEnabled);
-            button.Command.Execute(button.CommandParameter);
-        }
-
         private static void Check(Window window, string key) =>
             window.GetLogicalDescendants().OfType<CheckBox>().First(b => (b.Content as string) == App.StringResourcesService[key]).IsChecked = true;
 
@@ -89,7 +79,7 @@ namespace ArmCross.Tests
             format.SelectedItem = ((IEnumerable<ReportFileModel>)format.ItemsSource).First(f => f.FormatString == "pdf");
             Press(window, "createReport");
             Assert.Contains(App.StringResourcesService["reportSaved"], await Message());
-            await WaitFor(() => !Windows().Contains(window));
+            await WaitFor(() => !UI.Windows().Contains(window));
             var pdf = Assert.Single(Reports(titleKey).Except(before));
             var text = Process.Start(new ProcessStartInfo("pdftotext", $"\"{pdf}\" -") { RedirectStandardOutput = true }).StandardOutput.ReadToEnd();
             return string.Join(" ", text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using System.Windows.Input;
 using ArmCross.Models;
 using ArmCross.Models.CameraModel;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
@@ -16,7 +15,6 @@ using ArmCross.Views.Map;
 using ArmCross.Views.VideoMonitoring;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -29,6 +27,7 @@ using Mapsui.Providers;
 using Mapsui.UI.Avalonia;
 using ReactiveUI;
 using Xunit;
+using static ArmCross.Tests.UI;
 using TimePicker = ArmCross.Views.TimePicker;
 using ScheduleEntry = ArmCross.Models.ScheduleEntryModel.ScheduleEntryModel.ScheduleEntry;
 
@@ -39,9 +38,7 @@ namespace ArmCross.Tests
     [Collection("App services")]
     public class ScheduleMapVideoTests
     {
-        private static IEnumerable<Window> Windows() => ((IClassicDesktopStyleApplicationLifetime)Application.Current.ApplicationLifetime).Windows;
-
-        private readonly HashSet<Window> seen = new HashSet<Window>(Windows());
+        private readonly HashSet<Window> seen = new HashSet<Window>(UI.Windows());
 
         private static async Task WaitFor(Func<bool> done, int seconds = 20)
         {
@@ -52,8 +49,8 @@ namespace ArmCross.Tests
 
         private async Task<T> Opened<T>() where T : Window
         {
-            await WaitFor(() => Windows().OfType<T>().Any(w => !seen.Contains(w)));
-            var window = Windows().OfType<T>().First(w => !seen.Contains(w));
+            await WaitFor(() => UI.Windows().OfType<T>().Any(w => !seen.Contains(w)));
+            var window = UI.Windows().OfType<T>().First(w => !seen.Contains(w));
             seen.Add(window);
             return window;
         }
@@ -68,19 +65,8 @@ namespace ArmCross.Tests
             return text;
         }
 
-        private static void Press(Window window, string key)
-        {
-            var button = window.GetLogicalDescendants().OfType<Button>().First(b => (b.Content as string) == App.StringResourcesService[key]);
-            Assert.True(button.IsEffectivelyEnabled);
-            button.Command.Execute(button.CommandParameter);
-        }
-
-        private static void Run(object command) => ((ICommand)command).Execute(null);
-
         private static SiteTreeViewModel Tree(AppHarness app) =>
             app.Main.FindDock<SiteTreeViewGrid, SiteTreeViewModel>(true, App.StringResourcesService["sites"]).Item2;
-
-        private static SiteModel Site(string name) => App.DataService.Sites.First(s => s.Name == name);
 
         private static SectionModel Section(string site, uint id) => Site(site).Devices.First().Sections.First(s => s.Id == id);
 
@@ -124,7 +110,7 @@ namespace ArmCross.Tests
             vm.ScheduleName = "Смена";
             Run(vm.SaveCommand);
             Assert.Contains(App.StringResourcesService["scheduleSaved"], await Message());
-            await WaitFor(() => !Windows().Contains(manager) && Section("Магазин «Берёзка»", 1).ScheduleId > 2);
+            await WaitFor(() => !UI.Windows().Contains(manager) && Section("Магазин «Берёзка»", 1).ScheduleId > 2);
 
             tree.SelectedItem = Section("Магазин «Берёзка»", 1);
             Run(tree.SchedulesCommand);
@@ -204,7 +190,7 @@ namespace ArmCross.Tests
             Assert.Contains(Labels(map), l => l == "Новое местоположение");
             Press(map, "ok");
 
-            await WaitFor(() => !Windows().Contains(map));
+            await WaitFor(() => !UI.Windows().Contains(map));
             Assert.Equal(lonLat.Y, creator.Location.Lat, 6);
             Assert.Equal(lonLat.X, creator.Location.Lon, 6);
         }
@@ -251,7 +237,7 @@ namespace ArmCross.Tests
             vm.SelectedCamera = new CameraModel { Id = "cam-7", Name = "Ворота склада" };
             Press(cameras, "bind");
             Assert.Contains(string.Format(App.StringResourcesService["cameraAssigned"], "Ворота склада", "Ворота"), await Message());
-            await WaitFor(() => !Windows().Contains(cameras));
+            await WaitFor(() => !UI.Windows().Contains(cameras));
             Assert.Equal("cam-7", zone.CameraId);
 
             Run(tree.OpenStreamCommand);

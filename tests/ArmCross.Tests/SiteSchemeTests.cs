@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -14,7 +13,6 @@ using ArmCross.Views.SiteScheme.SiteSchemeControl;
 using ArmCross.Views.SiteScheme.ToolsSettings;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -28,6 +26,7 @@ using SchemeManager.Controls;
 using SchemeManager.Controls.Objects;
 using SchemeManager.Interfaces;
 using Xunit;
+using static ArmCross.Tests.UI;
 
 namespace ArmCross.Tests
 {
@@ -37,26 +36,7 @@ namespace ArmCross.Tests
     [Collection("App services")]
     public class SiteSchemeTests
     {
-        private static IEnumerable<Window> Windows() => ((IClassicDesktopStyleApplicationLifetime)Application.Current.ApplicationLifetime).Windows;
-
-        private readonly HashSet<Window> seen = new HashSet<Window>(Windows());
-
         private static SiteModel Site => App.DataService.Sites.First(s => s.Id == 1);
-
-        private static async Task WaitFor(Func<bool> done)
-        {
-            for (var until = DateTime.Now.AddSeconds(10); !done() && DateTime.Now < until;)
-                await Task.Delay(20);
-            Assert.True(done());
-        }
-
-        private async Task<T> Opened<T>() where T : Window
-        {
-            await WaitFor(() => Windows().OfType<T>().Any(w => !seen.Contains(w)));
-            var window = Windows().OfType<T>().First(w => !seen.Contains(w));
-            seen.Add(window);
-            return window;
-        }
 
         // the text of the message box that shows up, answered with the button of that string key
         private async Task<string> Message(string answer = "ok")

@@ -1,21 +1,16 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ArmCross.Models;
-using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.ViewModels;
 using ArmCross.Views;
 using ArmCross.Views.CustomTreeView;
 using ArmCross.Views.SiteCard;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
 using ReactiveUI;
 using Xunit;
+using static ArmCross.Tests.UI;
 
 namespace ArmCross.Tests
 {
@@ -24,40 +19,6 @@ namespace ArmCross.Tests
     [Collection("App services")]
     public class SiteTests
     {
-        private static IEnumerable<Window> Windows() => ((IClassicDesktopStyleApplicationLifetime)Application.Current.ApplicationLifetime).Windows;
-
-        private readonly HashSet<Window> seen = new HashSet<Window>(Windows());
-
-        private static async Task WaitFor(Func<bool> done, int seconds = 10)
-        {
-            for (var until = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < until;)
-                await Task.Delay(20);
-            Assert.True(done());
-        }
-
-        // the window of type T that the last command opened
-        private async Task<T> Opened<T>() where T : Window
-        {
-            await WaitFor(() => Windows().OfType<T>().Any(w => !seen.Contains(w)));
-            var window = Windows().OfType<T>().First(w => !seen.Contains(w));
-            seen.Add(window);
-            return window;
-        }
-
-        // the text of the message box that shows up; answers it with the button of that string key
-        private async Task<string> Message(string answer = "ok")
-        {
-            var box = await Opened<MessageBoxWindow>();
-            var text = string.Join(" | ", box.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
-            box.GetLogicalDescendants().OfType<Button>().First(b => (string)b.Content == App.StringResourcesService[answer])
-                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            return text;
-        }
-
-        private static void Run(IReactiveCommand command) => ((System.Windows.Input.ICommand)command).Execute(null);
-
-        private static SiteModel Site(string name) => App.DataService.Sites.FirstOrDefault(s => s.Name == name);
-
         private static (SiteTreeViewGrid Grid, SiteTreeViewModel Tree) Tree(AppHarness app) =>
             app.Main.FindDock<SiteTreeViewGrid, SiteTreeViewModel>(true, App.StringResourcesService["sites"]).ToValueTuple();
 
@@ -119,7 +80,7 @@ namespace ArmCross.Tests
             box.Text = "7";
             Assert.Null(vm.SiteName);
             vm.OpenSiteCard();
-            Assert.DoesNotContain(Windows().OfType<CardWindow>(), w => !seen.Contains(w));
+            Assert.DoesNotContain(UI.Windows().OfType<CardWindow>(), w => !seen.Contains(w));
             box.Text = "2";
             Assert.Equal("Аптека №5", vm.SiteName);
             box.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
