@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using ArmCross.Models;
 using ArmCross.ViewModels;
@@ -301,6 +302,33 @@ namespace ArmCross.Tests
             Call(window.DataContext, "Send");
 
             Assert.Contains("*100#", await Message());
+        }
+
+        [AvaloniaFact]
+        public async Task Super_admin_imports_a_script_file_and_a_file_without_uid_is_refused()
+        {
+            using var app = await AppHarness.LoginAs("superadmin");
+            app.Main.ImportScriptCommandHandler();
+            var import = (ImportScriptViewModel)(await Opened<ImportScriptWindow>()).DataContext;
+            string File(string json)
+            {
+                var path = System.IO.Path.GetTempFileName();
+                System.IO.File.WriteAllText(path, json);
+                return path;
+            }
+            // what AddScripts does with the files the open dialog gives
+            void Choose(string file)
+            {
+                typeof(ImportScriptViewModel).GetField("errorFiles", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(import, new List<string>());
+                (import.Files, import.FilesCount, import.FileInd) = (new List<string> { file }, 1, 0);
+                typeof(ImportScriptViewModel).GetMethod("CheckFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(import, new object[] { file });
+            }
+
+            Choose(File("{\"name_lang\": {\"ru\": \"Без uid\"}, \"source\": \"heat\"}"));
+            Assert.Contains(App.StringResourcesService["importFileError"], await Message());
+
+            Choose(File("{\"uid\": \"aa11bb22cc33dd44ee55ff6677889900\", \"name_lang\": {\"ru\": \"Отопление\"}, \"category\": \"Климат\", \"source\": \"heat_on_temp\", \"parameters\": []}"));
+            Assert.Contains(App.StringResourcesService["importAllSuccess"], await Message());
         }
 
         [AvaloniaFact]
