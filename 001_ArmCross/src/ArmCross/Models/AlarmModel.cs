@@ -37,7 +37,7 @@ namespace ArmCross.Models
         public AlarmCloseReason Reason { get; set; }
 
         [JsonIgnore]
-        public string ReasonStr => Reason.GetDescription();
+        public string ReasonStr => App.StringResourcesService[Reason.GetDescription()];
 
         [JsonIgnore]
         public DateTime Time => TimeUtils.UnixTimestampToDateTime(TimeUnix);
