@@ -35,7 +35,7 @@ public class DirectoryResourceAddViewModel : ViewModelBase
     private bool isAddAction = true;
 
     private LocaleModel selectedLang;
-    private Tuple<int, string, string> SelectedOtherLangResource { get; set; }
+    public Tuple<int, string, string> SelectedOtherLangResource { get; set; }
     private string otherLangValue = "";
 
     ConcurrentDictionary<uint, Tuple<int, string, string>> waitSendPackets = new ConcurrentDictionary<uint, Tuple<int, string, string>>();
