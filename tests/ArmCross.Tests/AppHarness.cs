@@ -182,18 +182,18 @@ namespace ArmCross.Tests
         }
 
         // the window of type T that the last command opened
-        public static async Task<T> Opened<T>() where T : Window
+        public static async Task<T> Opened<T>(int seconds = 10) where T : Window
         {
-            await WaitFor(() => Windows().OfType<T>().Any(w => !seen.Contains(w)));
+            await WaitFor(() => Windows().OfType<T>().Any(w => !seen.Contains(w)), seconds);
             var window = Windows().OfType<T>().First(w => !seen.Contains(w));
             seen.Add(window);
             return window;
         }
 
         // the text of the message box that shows up; answers it with the button of that string key
-        public static async Task<string> Message(string answer = "ok")
+        public static async Task<string> Message(string answer = "ok", int seconds = 10)
         {
-            var box = await Opened<MessageBoxWindow>();
+            var box = await Opened<MessageBoxWindow>(seconds);
             var text = string.Join(" | ", box.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
             box.GetLogicalDescendants().OfType<Button>().First(b => (string)b.Content == App.StringResourcesService[answer])
                 .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

@@ -24,22 +24,10 @@ namespace ArmCross.Tests
     [Collection("App services")]
     public class ReportsTests
     {
-        private readonly HashSet<Window> seen = new HashSet<Window>(UI.Windows());
+        // twice the shared patience: reports and maps wait on wkhtmltopdf and the map's layers
+        private static Task WaitFor(Func<bool> done) => UI.WaitFor(done, 20);
 
-        private static async Task WaitFor(Func<bool> done, int seconds = 20)
-        {
-            for (var until = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < until;)
-                await Task.Delay(20);
-            Assert.True(done());
-        }
-
-        private async Task<T> Opened<T>() where T : Window
-        {
-            await WaitFor(() => UI.Windows().OfType<T>().Any(w => !seen.Contains(w)));
-            var window = UI.Windows().OfType<T>().First(w => !seen.Contains(w));
-            seen.Add(window);
-            return window;
-        }
+        private static Task<T> Opened<T>() where T : Window => UI.Opened<T>(20);
 
         // the text of the message box that shows up, answered with OK
         private async Task<string> Message()

@@ -38,32 +38,12 @@ namespace ArmCross.Tests
     [Collection("App services")]
     public class ScheduleMapVideoTests
     {
-        private readonly HashSet<Window> seen = new HashSet<Window>(UI.Windows());
+        // twice the shared patience: reports and maps wait on wkhtmltopdf and the map's layers
+        private static Task WaitFor(Func<bool> done) => UI.WaitFor(done, 20);
 
-        private static async Task WaitFor(Func<bool> done, int seconds = 20)
-        {
-            for (var until = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < until;)
-                await Task.Delay(20);
-            Assert.True(done());
-        }
+        private static Task<T> Opened<T>() where T : Window => UI.Opened<T>(20);
 
-        private async Task<T> Opened<T>() where T : Window
-        {
-            await WaitFor(() => UI.Windows().OfType<T>().Any(w => !seen.Contains(w)));
-            var window = UI.Windows().OfType<T>().First(w => !seen.Contains(w));
-            seen.Add(window);
-            return window;
-        }
-
-        // the text of the message box that shows up; answers it with the button of that string key
-        private async Task<string> Message(string answer = "ok")
-        {
-            var box = await Opened<MessageBoxWindow>();
-            var text = string.Join(" | ", box.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
-            box.GetLogicalDescendants().OfType<Button>().First(b => (string)b.Content == App.StringResourcesService[answer])
-                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            return text;
-        }
+        private static Task<string> Message(string answer = "ok") => UI.Message(answer, 20);
 
         private static SiteTreeViewModel Tree(AppHarness app) =>
             app.Main.FindDock<SiteTreeViewGrid, SiteTreeViewModel>(true, App.StringResourcesService["sites"]).Item2;
