@@ -205,7 +205,7 @@ namespace DozorServer
             return row;
         }
 
-        // DEVICE_SITES row of a section (zone == null) or of a zone
+        // row of a section (zone == null) or of a zone (SECTION_ZONE_UPD/_RMV); DEVICE_SITES has the sections' rows only
         private JsonObject Row(JsonObject device, JsonObject section, JsonObject zone)
         {
             long d = L(device["id"]), s = L(section["id"]), z = L(zone?["id"]);
@@ -225,7 +225,6 @@ namespace DozorServer
                 foreach (var s in d["sections"].AsArray().Select(x => x.AsObject()))
                 {
                     yield return Row(d, s, null);
-                    foreach (var z in s["zones"].AsArray()) yield return Row(d, s, z.AsObject());
                 }
         }
 

@@ -199,6 +199,19 @@ namespace ArmCross.Tests
         }
 
         [AvaloniaFact]
+        public async Task Disarm_of_a_site_sends_one_command_per_section()
+        {
+            using var app = await AppHarness.LoginAs("engineer");
+            var (_, tree) = Tree(app);
+            int commands = 0;
+            App.ResponseService.AfterResponseHandled += (response, packet) => commands += response.Query == "COMMAND_SET" ? 1 : 0;
+            tree.SelectedItem = Site("Магазин «Берёзка»"); // device 10001 is parted: sections 1 and 2
+            Run(tree.DisarmCommand);
+            await WaitFor(() => tree.DisarmCommandRes == 1);
+            Assert.Equal(2, commands);
+        }
+
+        [AvaloniaFact]
         public async Task Tree_commands_refuse_what_the_selection_does_not_allow()
         {
             using var app = await AppHarness.LoginAs("engineer");

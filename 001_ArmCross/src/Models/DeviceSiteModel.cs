@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 namespace ArmCross.Models
 {
     /// <summary>
-    /// A row of DEVICE_SITES: a device bound to a site (Section -1), or one of its sections (Zone 0) or zones
+    /// A row of DEVICE_SITES: a device bound to a site (Section -1) or one of its sections (Zone 0); SECTION_ZONE_UPD/_RMV carry zones too
     /// </summary>
     public class DeviceSiteModel
     {
