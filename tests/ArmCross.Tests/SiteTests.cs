@@ -100,6 +100,7 @@ namespace ArmCross.Tests
             creator.Save();
             Assert.Contains(App.StringResourcesService["siteAdded"], await Message());
             await WaitFor(() => tree.SitesTree.Any(i => ((SiteModel)i.BindedObject).Name == "Гараж"));
+            Assert.StartsWith(string.Format(App.StringResourcesService["siteStatesFirstLine"], 4, ""), tree.SitesStatus);
             var search = new SiteSearchViewModel { SearchText = "гараж" };
             search.Search();
             Assert.Equal("ул. Ленина, 12", search.Sites.Single().AddressText);
@@ -121,6 +122,7 @@ namespace ArmCross.Tests
             await Message("yes");
             await WaitFor(() => Site("Гараж №2") == null);
             Assert.Equal(3, tree.SitesTree.Count);
+            Assert.StartsWith(string.Format(App.StringResourcesService["siteStatesFirstLine"], 3, ""), tree.SitesStatus);
         }
 
         [AvaloniaFact]

@@ -568,6 +568,7 @@ namespace ArmCross.Views.CustomTreeView
                 }
             }
             this.RaisePropertyChanged(nameof(SitesTree));
+            FillStatus();
         }
         public void SelectFirstItem()
         {
