@@ -35,12 +35,12 @@ public class SiteTreeViewGrid : UserControl, IWithGrid
 
     private void Tree_CellPointerPressed(object? sender, DataGridCellPointerPressedEventArgs e)
     {
+        (DataContext as SiteTreeViewModel).clickedItem = (e.Row.DataContext as TreeViewItemModel);
         if (e.PointerPressedEventArgs.GetCurrentPoint(this).Properties.IsRightButtonPressed)
         {
             (sender as DataGrid).SelectedItem = (e.Row.DataContext as TreeViewItemModel);
+            (DataContext as SiteTreeViewModel).ChangeSelection();
         }
-
-        (DataContext as SiteTreeViewModel).clickedItem = (e.Row.DataContext as TreeViewItemModel);
     }
 
     /// <summary>
