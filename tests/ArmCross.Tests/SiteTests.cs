@@ -160,6 +160,7 @@ namespace ArmCross.Tests
             (responsible.FIO, responsible.Phone) = ("Петров П.П.", "+79120000009");
             Run(responsible.OkCommand);
             await WaitFor(() => export.Responsibles.Any(r => r.Name == "Петров П.П."));
+            Run(export.OkCommand);
 
             // what OkCommand does after its save dialog (no file dialogs headless): the FastReport stand-in -> PDF
             var ds = (System.Data.DataSet)typeof(ExportCardViewModel).GetField("_DS", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(export);
@@ -172,6 +173,7 @@ namespace ArmCross.Tests
             var text = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"{pdf} -") { RedirectStandardOutput = true }).StandardOutput.ReadToEnd();
             Assert.Contains("Аптека №5", text);
             Assert.Contains("пр. Мира, 25", text);
+            Assert.Contains("Петров П.П.", text);
         }
 
         [AvaloniaFact]

@@ -211,6 +211,8 @@ namespace ArmCross.ViewModels
                     FillDeviceUsers(_DS);
                 if (AddDomainUsers)
                     FillDomainUsers(_DS);
+                foreach (var r in Responsibles)
+                    _DS.Tables["Responsibles"].Rows.Add(r.Name, r.Phone, r.Contacts);
 
                 Report rep = new Report();
                 FillAuthors(_DS);
@@ -234,7 +236,7 @@ namespace ArmCross.ViewModels
                 saveDialog.InitialFileName = $"{string.Format(App.StringResourcesService["siteXunderscore"], name)}_{DateTime.Now}.pdf";
 
                 // Заменяет необходимые символы на пустой символ, чтобы можно было его сохранить.
-                saveDialog.InitialFileName = saveDialog.InitialFileName.Replace(':', '_').Replace("\"", "''")
+                saveDialog.InitialFileName = saveDialog.InitialFileName.Replace(':', '_').Replace('/', '_').Replace("\"", "''")
                     .Replace("*", "").Replace("<", "").Replace(">", "").Replace("|", "").Replace("?", "");
                 var result = await saveDialog.ShowAsync(UserControl as Window);
                 if (result != null)
