@@ -643,6 +643,11 @@ namespace DozorServer
                     if (m == null) return (-1, null);
                     m["state"] = q == "MALFUNCTION_OPEN" ? 1 : 2;
                     m["managed_user"] = uid;
+                    A("malfunction_activities").Add(new JsonObject
+                    {
+                        ["id"] = Next("malfunction_activities", "id"), ["malfunction_id"] = L(m["id"]), ["device_id"] = L(m["device_id"]),
+                        ["state"] = q == "MALFUNCTION_OPEN" ? 0 : L(d["action"]), ["managed_user"] = uid, ["time"] = Now, ["comment"] = S(d["comment"])
+                    });
                     if (q == "MALFUNCTION_OPEN")
                         Push("MALFUNCTION_UPD", m);
                     else
@@ -660,6 +665,8 @@ namespace DozorServer
                     return (id, List(m == null ? new JsonObject[0] : EventsSince(L(m["device_id"]), L(m["create_time"]), 0)));
                 }
                 case "MALFUNCTIONS_ACTIVITIES":
+                    return (1, List(Items("malfunction_activities").Where(a => L(a["device_id"]) == L(d["device_id"])
+                        && L(a["time"]) >= L(d["tmin"]) && (d["tmax"] == null || L(a["time"]) <= L(d["tmax"])))));
                 case "REPORT_MALFUNCTIONS":
                     return (1, List(Items("malfunctions").Where(m => (d["device_id"] == null || L(m["device_id"]) == L(d["device_id"]))
                         && L(m["create_time"]) >= L(d["tmin"]) && (d["tmax"] == null || L(m["create_time"]) <= L(d["tmax"])))));

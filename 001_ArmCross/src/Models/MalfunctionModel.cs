@@ -1,3 +1,4 @@
+using ArmCross.Utils;
 using ArmCross.Utils.TimeUtils;
 using Newtonsoft.Json;
 using ReactiveUI;
@@ -107,5 +108,26 @@ namespace ArmCross.Models
     {
         [JsonProperty("id")]
         public int Id { get; set; }
+
+        [JsonProperty("state")]
+        public MalfunctionActionEnum State { get; set; }
+
+        [JsonIgnore]
+        public string StateStr => App.StringResourcesService[State.GetDescription()];
+
+        [JsonProperty("managed_user")]
+        public int ManagedUser { get; set; }
+
+        [JsonIgnore]
+        public string ManagedUserName => App.CacheService.CacheController.GetUser((uint)ManagedUser)?.Name ?? ManagedUser.ToString();
+
+        [JsonProperty("time")]
+        public uint TimeUnix { get; set; }
+
+        [JsonIgnore]
+        public DateTime Time => TimeUtils.UnixTimestampToDateTime(TimeUnix);
+
+        [JsonProperty("comment")]
+        public string Comment { get; set; }
     }
 }
