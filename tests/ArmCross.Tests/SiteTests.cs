@@ -77,12 +77,13 @@ namespace ArmCross.Tests
             var opener = await Opened<SiteCardByIdOpenerWindow>();
             var vm = (SiteCardByIdOpenerViewModel)opener.DataContext;
             var box = opener.FindControl<TextBox>("SearchTextBox");
+            box.Text = "2";
+            Assert.Equal("Аптека №5", vm.SiteName);
             box.Text = "7";
             Assert.Null(vm.SiteName);
             vm.OpenSiteCard();
             Assert.DoesNotContain(UI.Windows().OfType<CardWindow>(), w => !seen.Contains(w));
             box.Text = "2";
-            Assert.Equal("Аптека №5", vm.SiteName);
             box.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
             Assert.Equal("Аптека №5", ((CardWindowViewModel)(await Opened<CardWindow>()).DataContext).Site.Name);
             Assert.False(opener.IsVisible);

@@ -53,10 +53,7 @@ public class SiteCardByIdOpenerViewModel : ViewModelBase, IDisposable
 		else
 		{
 			findedSite = App.DataService.Sites.FirstOrDefault((SiteModel s) => s.Id.ToString().Contains(text));
-			if (findedSite != null)
-			{
-				SiteName = findedSite.Name;
-			}
+			SiteName = findedSite?.Name;
 		}
 	}
 
