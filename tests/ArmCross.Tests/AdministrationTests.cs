@@ -298,9 +298,11 @@ namespace ArmCross.Tests
         [AvaloniaFact]
         public async Task Delegation_wizard_delegates_a_site_to_a_domain()
         {
-            // the wizard lists the preloaded sites and domains: an operator has both
-            using var app = await AppHarness.LoginAs("operator");
-            app.Main.DelegationWizardHandler();
+            // the org lawyer's menu has the wizard: the lawyer has the preloaded sites and domains it lists
+            using var app = await AppHarness.LoginAs("lawyer");
+            var item = App.MainWindow.GetLogicalDescendants().OfType<MenuItem>().Single(m => (string)m.Header == S("delegationWizard"));
+            Assert.True(((MenuItem)item.Parent).IsVisible);
+            Execute(item.Command);
             var window = await Opened<DelegationWizardWindow>();
             var wizard = (DelegationWizardViewModel)window.DataContext;
             await Until(() => wizard.Domains != null);
