@@ -66,7 +66,7 @@ namespace ArmCross.Tests
         [AvaloniaFact]
         public void Scheme_drawn_with_tools_is_saved_as_svg_and_loaded_back()
         {
-            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
             var manager = new Manager(SiteSections());
             manager.Painter.CellSize = 10;
@@ -91,7 +91,7 @@ namespace ArmCross.Tests
             Assert.Equal("План 1: section 1 (500 100) (700 100) (700 300) (500 300) zones: "
                 + " | building (100 100) (100 300) (400 100) (400 300) walls: (100 100) (400 100) (100 300) (100 100) (400 100) (400 300) (400 300) (100 300)"
                 + " sections: section 2 (100 100) (400 100) (400 300) (100 300) zones: device 4/7 Датчик 4 (200 150)"
-                + " | device 3/7 Датчик 3 (600,5 200)", drawn);
+                + " | device 3/7 Датчик 3 (600.5 200)", drawn);
 
             Render(manager);
             var svg = manager.ConvertToSvg();

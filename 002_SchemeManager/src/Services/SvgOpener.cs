@@ -33,7 +33,7 @@ namespace SchemeManager.Services
         public static StyleBase ParseStyle(string style)
         {
             var props = style.Split(';').Select(p => p.Split(':')).Where(p => p.Length == 2).ToDictionary(p => p[0].Trim(), p => p[1].Trim());
-            double.TryParse(props.GetValueOrDefault("stroke-width", "1").Replace("px", "").Replace(".", ","), out double thickness);
+            double.TryParse(props.GetValueOrDefault("stroke-width", "1").Replace("px", ""), System.Globalization.CultureInfo.InvariantCulture, out double thickness);
             return new StyleBase
             {
                 Fill = ParseColor(props.GetValueOrDefault("fill", "#000000"), props.GetValueOrDefault("fill-opacity", "1")),
@@ -45,7 +45,7 @@ namespace SchemeManager.Services
         private static ArgbColorModel ParseColor(string color, string opacity)
         {
             var result = ArgbColorModel.Parse(color);
-            double.TryParse(opacity.Replace(".", ","), out double o);
+            double.TryParse(opacity, System.Globalization.CultureInfo.InvariantCulture, out double o);
             result.A = (byte)System.Math.Round(o * 255);
             return result;
         }

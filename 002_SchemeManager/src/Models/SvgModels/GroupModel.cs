@@ -187,7 +187,7 @@ namespace SchemeManager.Models.SvgModels
                 device.NameLabel = (textLem.ToObject() as TextObject);
                 device.HideName = this.HideName;
                 float size = 1;
-                if (float.TryParse(Size, out float resSize))
+                if (float.TryParse(Size.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture, out float resSize))
                 {
                     size = resSize;
                 }

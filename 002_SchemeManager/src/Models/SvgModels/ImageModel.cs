@@ -15,10 +15,10 @@ namespace SchemeManager.Models.SvgModels
         public IObject ToObject()
         {
             var rect = new ImageObject();
-            double.TryParse(X.Replace(".", ","), out double resx);
-            double.TryParse(Y.Replace(".", ","), out double resy);
-            double.TryParse(Width.Replace(".", ","), out double resWidth);
-            double.TryParse(Height.Replace(".", ","), out double resHeight);
+            double.TryParse(X.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture, out double resx);
+            double.TryParse(Y.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture, out double resy);
+            double.TryParse(Width.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture, out double resWidth);
+            double.TryParse(Height.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture, out double resHeight);
             rect.Transform = new Matrix(1, 0, 0, 1, 0, 0);
             rect.TopLeft = new PointObject(resx, resy);
             rect.BottomRight = new PointObject(resx + resWidth, resy + resHeight);

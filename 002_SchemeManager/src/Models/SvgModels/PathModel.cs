@@ -26,8 +26,8 @@ namespace SchemeManager.Models.SvgModels
                     {
                         PathFigure figure = new PathFigure();
                         figure.IsClosed = true;
-                        double.TryParse(match.Groups[2].Value.Replace(".", ","), out double x);
-                        double.TryParse(match.Groups[3].Value.Replace(".", ","), out double y);
+                        double.TryParse(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture, out double x);
+                        double.TryParse(match.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture, out double y);
                         figure.StartPoint = new PointObject(x, y);
                         Figures.Add(figure);
                     }
@@ -38,8 +38,8 @@ namespace SchemeManager.Models.SvgModels
                         {
                             figure.Segments = new ObservableCollection<IPathSegment>();
                         }
-                        double.TryParse(match.Groups[2].Value.Replace(".", ","), out double x);
-                        double.TryParse(match.Groups[3].Value.Replace(".", ","), out double y);
+                        double.TryParse(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture, out double x);
+                        double.TryParse(match.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture, out double y);
                         LineSegment lineSegment = new LineSegment(new PointObject(x, y));
                         figure.Segments.Add(lineSegment);
                     }
@@ -50,12 +50,12 @@ namespace SchemeManager.Models.SvgModels
                         {
                             figure.Segments = new ObservableCollection<IPathSegment>();
                         }
-                        double.TryParse(match.Groups[2].Value.Replace(".", ","), out double width);
-                        double.TryParse(match.Groups[3].Value.Replace(".", ","), out double height);
-                        double.TryParse(match.Groups[5].Value.Replace(".", ","), out double angle);
+                        double.TryParse(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture, out double width);
+                        double.TryParse(match.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture, out double height);
+                        double.TryParse(match.Groups[5].Value, System.Globalization.CultureInfo.InvariantCulture, out double angle);
                         bool isLarge = match.Groups[6].Value == "1";
-                        double.TryParse(match.Groups[8].Value.Replace(".", ","), out double x);
-                        double.TryParse(match.Groups[9].Value.Replace(".", ","), out double y);
+                        double.TryParse(match.Groups[8].Value, System.Globalization.CultureInfo.InvariantCulture, out double x);
+                        double.TryParse(match.Groups[9].Value, System.Globalization.CultureInfo.InvariantCulture, out double y);
                         ArcSegment arcSegment = new ArcSegment();
                         arcSegment.Width = width;
                         arcSegment.Height = height;

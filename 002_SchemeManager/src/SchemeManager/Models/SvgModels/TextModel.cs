@@ -21,10 +21,10 @@ namespace SchemeManager.Models.SvgModels
             double y;
             double fSize;
 
-            double.TryParse(X.Replace(".", ","), out x);
-            double.TryParse(Y.Replace(".", ","), out y);
+            double.TryParse(X.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture, out x);
+            double.TryParse(Y.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture, out y);
 
-            double.TryParse(FontSize.Replace(".", ","), out fSize);
+            double.TryParse(FontSize.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture, out fSize);
 
             tObject.Transform = new Matrix(1, 0, 0, 1, 0, 0);
 
