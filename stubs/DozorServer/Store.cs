@@ -796,7 +796,7 @@ namespace DozorServer
                 case "IV_GET_TOKEN":
                 {
                     string key = "iv/" + L(d["domain_id"]);
-                    if (!settings.ContainsKey(key)) settings[key] = Guid.NewGuid().ToString("N");
+                    if (!settings.ContainsKey(key)) settings[key] = Find("iv_accounts", "domain_id", L(d["domain_id"]))?["access_token"]?.DeepClone() ?? Guid.NewGuid().ToString("N");
                     return (1, new JsonObject { ["access_token"] = settings[key].DeepClone() });
                 }
                 case "IV_DEL_USER":

@@ -119,6 +119,7 @@ namespace ArmCross.Models
 
         public string ThirdPartyServices_IvideonClientId { get; set; }
         public string ThirdPartyServices_IvideonHostServer { get; set; }
+        public string ThirdPartyServices_IvideonApiServer { get; set; }
         public bool ThirdPartyServices_UarmSupport { get; set; }
 
         public ObservableCollection<MobileOperatorModel> MobileOperators { get; set; }
@@ -233,6 +234,7 @@ namespace ArmCross.Models
 
             ThirdPartyServices_IvideonClientId = "";
             ThirdPartyServices_IvideonHostServer = "";
+            ThirdPartyServices_IvideonApiServer = "https://openapi-alpha-eu01.ivideon.com";
             ThirdPartyServices_UarmSupport = true;
 
             MobileOperators = new ObservableCollection<MobileOperatorModel>();

@@ -31,7 +31,18 @@ namespace ArmCross.Utils.IvideonUtils
         {
             string url = BaseUrl.TrimEnd('/') + "/" + string.Join("/", nodes) + (fields.Count > 0 ? "?" + string.Join("&", fields) : "");
             using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = FollowRedirects });
-            var result = client.Send(new HttpRequestMessage(method ?? HttpMethod.Get, url));
+            HttpResponseMessage result;
+            try
+            {
+                result = client.Send(new HttpRequestMessage(method ?? HttpMethod.Get, url));
+            }
+            catch (Exception ex)
+            {
+                // сервис недоступен: пустой ответ, вызывающий код показывает свой статус
+                App.LogService.Print(ex);
+                response = "";
+                return new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable);
+            }
             using var reader = new StreamReader(result.Content.ReadAsStream());
             response = reader.ReadToEnd();
             return result;

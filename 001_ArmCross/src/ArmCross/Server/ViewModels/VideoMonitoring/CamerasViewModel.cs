@@ -156,7 +156,7 @@ namespace ArmCross.ViewModels.VideoMonitoring
 			if (AccessToken != null && !string.IsNullOrWhiteSpace(AccessToken.AccessToken))
 			{
 				IvideonRestRequest req = new IvideonRestRequest();
-				req.BaseUrl = "https://openapi-alpha-eu01.ivideon.com/";
+				req.BaseUrl = App.ConfigurationService.ThirdPartyServices_IvideonApiServer;
 				req.AddTailUrlNode("cameras");
 				req.AddGetField("op", "FIND");
 				req.AddGetField("access_token", AccessToken.AccessToken);

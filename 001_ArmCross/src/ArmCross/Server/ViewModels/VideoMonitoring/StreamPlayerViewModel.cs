@@ -248,7 +248,7 @@ namespace ArmCross.ViewModels.VideoMonitoring
             if (!string.IsNullOrWhiteSpace(CameraId) && string.IsNullOrWhiteSpace(RTSP))
             {
                 IvideonRestRequest req = new IvideonRestRequest();
-                req.BaseUrl = "https://openapi-alpha-eu01.ivideon.com";
+                req.BaseUrl = App.ConfigurationService.ThirdPartyServices_IvideonApiServer;
                 req.AddTailUrlNode("cameras");
                 req.AddTailUrlNode(CameraId);
                 req.AddTailUrlNode("live_stream");
