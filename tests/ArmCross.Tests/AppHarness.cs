@@ -70,9 +70,12 @@ namespace ArmCross.Tests
 
         public MainWindowViewModel Main => (App.MainWindow as MainWindow)?.ViewModel;
 
-        public static async Task<AppHarness> LoginAs(string login, string password = null)
+        // the server's data of an earlier login (its Store) to log in again to
+        public DozorServer.Store Store { get; private set; }
+
+        public static async Task<AppHarness> LoginAs(string login, string password = null, DozorServer.Store store = null)
         {
-            var harness = new AppHarness();
+            var harness = new AppHarness { Store = store };
             try
             {
                 await harness.Login(login, password ?? login + "123");
@@ -98,7 +101,7 @@ namespace ArmCross.Tests
                 styles.Clear();
             styles.AddRange(TestApp.AppStyles.Skip(styles.Count));
 
-            var store = new DozorServer.Store(File.ReadAllText("seed.json"));
+            var store = Store ??= new DozorServer.Store(File.ReadAllText("seed.json"));
             server.Start();
             new Thread(() => Serve(store)) { IsBackground = true }.Start();
 

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Tasks;
 using ArmCross.Models;
-using ArmCross.Models.CameraModel;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.ViewModels;
 using ArmCross.ViewModels.Map;
@@ -203,27 +205,62 @@ namespace ArmCross.Tests
             map.Close();
         }
 
-        [AvaloniaFact]
-        public async Task Camera_bound_to_a_zone_is_revoked_and_its_stream_window_shows_the_players_state()
+        // the Ivideon stand-in on a free port of this process (cameras of seed.json's iv_accounts); the client's requests go to it
+        private static IvideonServer.Api Ivideon()
         {
-            using var app = await AppHarness.LoginAs("engineer");
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            App.ConfigurationService.ThirdPartyServices_IvideonApiServer = $"http://127.0.0.1:{port}";
+            return new IvideonServer.Api(File.ReadAllText("seed.json"), port);
+        }
+
+        [AvaloniaFact]
+        public async Task Camera_listed_by_Ivideon_is_bound_to_a_zone_kept_at_the_next_login_revoked_and_its_stream_window_shows_the_players_state()
+        {
+            DozorServer.Store store;
+            string ivideonAddress;
+            using (var first = await AppHarness.LoginAs("engineer"))
+            {
+                var ivideon = Ivideon();
+                ivideonAddress = App.ConfigurationService.ThirdPartyServices_IvideonApiServer;
+                var firstTree = Tree(first);
+                firstTree.SelectedItem = Section("Склад ООО «Вектор»", 1).Zones.First(z => z.Name == "Ворота");
+                Run(firstTree.BindCameraCommand);
+                var cameras = await Opened<CamerasWindow>();
+                var vm = (CamerasViewModel)cameras.DataContext;
+                // the cameras of the token the server gives for the zone's domain (IV_GET_TOKEN)
+                await WaitFor(() => vm.Cameras.Count > 0);
+                Assert.Equal(new[] { "Ворота склада", "Торговый зал" }, vm.Cameras.Select(c => c.Name));
+                Assert.Equal(App.StringResourcesService["cameraListReceived"], vm.Status);
+
+                // the service stopped: the refresh shows its status and the window goes on
+                ivideon.Dispose();
+                Press(cameras, "updateList");
+                Assert.Equal(App.StringResourcesService["cameraListReceiving"], vm.Status);
+
+                vm.SelectedCamera = vm.Cameras[0];
+                Press(cameras, "bind");
+                Assert.Contains(string.Format(App.StringResourcesService["cameraAssigned"], "Ворота склада", "Ворота"), await Message());
+                await WaitFor(() => !UI.Windows().Contains(cameras));
+                store = first.Store;
+            }
+
+            // the next login gets the binding with IV_GET_RELATIONS
+            using var app = await AppHarness.LoginAs("engineer", null, store);
+            App.ConfigurationService.ThirdPartyServices_IvideonApiServer = ivideonAddress;
             var tree = Tree(app);
             var zone = Section("Склад ООО «Вектор»", 1).Zones.First(z => z.Name == "Ворота");
             tree.SelectedItem = zone;
-            Run(tree.BindCameraCommand);
-            var cameras = await Opened<CamerasWindow>();
-            var vm = (CamerasViewModel)cameras.DataContext;
-            await WaitFor(() => vm.AccessToken != null);
-            vm.SelectedCamera = new CameraModel { Id = "cam-7", Name = "Ворота склада" };
-            Press(cameras, "bind");
-            Assert.Contains(string.Format(App.StringResourcesService["cameraAssigned"], "Ворота склада", "Ворота"), await Message());
-            await WaitFor(() => !UI.Windows().Contains(cameras));
-            Assert.Equal("cam-7", zone.CameraId);
+            Assert.Equal("100-4f1c2d9e:0", zone.CameraId);
+            Assert.True(tree.CanRevokeCamera);
 
+            // the stream window with the Ivideon service stopped: no stream link
             Run(tree.OpenStreamCommand);
             var player = await Opened<StreamPlayerWindow>();
             var stream = (StreamPlayerViewModel)player.DataContext;
-            Assert.Equal("cam-7", stream.CameraId);
+            Assert.Equal("100-4f1c2d9e:0", stream.CameraId);
             await WaitFor(() => stream.Status == App.StringResourcesService["getStreamLinkFaild"]);
             Assert.False(stream.IsStreamVisible);
             player.Close();

@@ -1,5 +1,6 @@
 using System.Linq;
 using ArmCross.Models;
+using ArmCross.Models.CameraModel;
 
 namespace ArmCross.Services.ResponseService.Responsers.SiteResponser
 {
@@ -31,6 +32,21 @@ namespace ArmCross.Services.ResponseService.Responsers.SiteResponser
         public void UpdateSite()
         {
             if (EmptyResponse.Result > 0) App.DataService.SiteUpdateHandler(SiteModel.ParseModel(Packet));
+        }
+
+        // the cameras bound to the sites' zones (CamerasViewModel binds them with IV_BIND_CAM)
+        [Response("IV_GET_RELATIONS")]
+        public void GetCameraRelations()
+        {
+            var relations = CameraRelationModel.ParseModels(Packet);
+            if (EmptyResponse.Result <= 0 || relations == null) return;
+            OnUI(() =>
+            {
+                foreach (var relation in relations)
+                    foreach (var zone in App.DataService.Sites.SelectMany(s => s.Devices).Where(d => d.Id == relation.DeviceId)
+                        .SelectMany(d => d.Sections).Where(s => s.Id == relation.SectionId).SelectMany(s => s.Zones).Where(z => z.Id == relation.ZoneId))
+                        zone.CameraId = relation.CameraId;
+            });
         }
 
         [Response("SITE_RMV")]
