@@ -207,11 +207,8 @@ namespace ArmCross.Tests
         public async Task Library_script_with_parameters_bound_to_a_relay_edited_and_deleted()
         {
             using var app = await AppHarness.LoginAs("engineer");
-            var device = Device(10003);
-            // a relay (scenario output, detector 13) in the device's system section 0
-            App.RequestService.DeviceCommand(device.Id, new DeviceCommand("zone_set", new Dictionary<string, object> { { "section", 0 }, { "index", 1 }, { "name", "Реле 1" }, { "detector", 13 } }));
-            await WaitFor(() => Device(10003).Sections.FirstOrDefault(s => s.Id == 0)?.Zones.Any(z => z.Detector == 13) == true);
-            Tree(app).SelectedItem = device;
+            // the seeded relay (scenario output, detector 13) in the device's system section 0
+            Tree(app).SelectedItem = Device(10003);
             Tree(app).DeviceScripts();
             var scripts = (DeviceScriptsViewModel)(await Opened<DeviceScriptsWindow>()).DataContext;
             await WaitFor(() => scripts.Scripts != null);
@@ -225,23 +222,23 @@ namespace ArmCross.Tests
             library.SelectedScript.Parameters.First(p => p.Name == "time_on").Value = "19:30";
             library.BindScript();
             Assert.Contains(App.StringResourcesService["scriptBinded"], await Message());
-            await WaitFor(() => scripts.Scripts.Any(s => s.ZoneId == 1));
-            Assert.Equal("19:30", scripts.Scripts.First(s => s.ZoneId == 1).Parameters.First(p => p.Name == "time_on").Value);
+            await WaitFor(() => scripts.Scripts.Any(s => s.ZoneId == 4));
+            Assert.Equal("19:30", scripts.Scripts.First(s => s.ZoneId == 4).Parameters.First(p => p.Name == "time_on").Value);
 
-            scripts.SelectedDeviceScript = scripts.Scripts.First(s => s.ZoneId == 1);
+            scripts.SelectedDeviceScript = scripts.Scripts.First(s => s.ZoneId == 4);
             scripts.EditScript();
             library = (ScriptsLibraryViewModel)(await Opened<ScriptsLibraryWindow>()).DataContext;
             await WaitFor(() => library.SelectedScript?.Parameters.First(p => p.Name == "time_on").Value == "19:30");
             library.SelectedScript.Parameters.First(p => p.Name == "time_on").Value = "20:00";
             library.BindScript();
             Assert.Contains(App.StringResourcesService["scriptEdited"], await Message());
-            await WaitFor(() => scripts.Scripts.FirstOrDefault(s => s.ZoneId == 1)?.Parameters.First(p => p.Name == "time_on").Value == "20:00");
+            await WaitFor(() => scripts.Scripts.FirstOrDefault(s => s.ZoneId == 4)?.Parameters.First(p => p.Name == "time_on").Value == "20:00");
 
-            scripts.SelectedDeviceScript = scripts.Scripts.First(s => s.ZoneId == 1);
+            scripts.SelectedDeviceScript = scripts.Scripts.First(s => s.ZoneId == 4);
             scripts.RemoveScript();
             await Message("yes");
             Assert.Contains(App.StringResourcesService["scriptDeleted"], await Message());
-            await WaitFor(() => !scripts.Scripts.Any(s => s.ZoneId == 1));
+            await WaitFor(() => !scripts.Scripts.Any(s => s.ZoneId == 4));
         }
 
         [AvaloniaFact]
