@@ -292,8 +292,9 @@ namespace ArmCross.Tests
         public async Task Ussd_request_answer_is_shown()
         {
             using var app = await AppHarness.LoginAs("engineer");
-            var window = new USSDSenderWindow { DataContext = Activator.CreateInstance(typeof(App).Assembly.GetType("ArmCross.ViewModels.USSDSenderViewModel"), Device(10003).Id) };
-            ((ViewModelBase)window.DataContext).UserControl = window;
+            Tree(app).SelectedItem = Device(10003);
+            Tree(app).OpenUSSDSender();
+            var window = await Opened<USSDSenderWindow>();
             Set(window.DataContext, "USSDRequest", "*100#");
 
             Call(window.DataContext, "Send");
