@@ -355,6 +355,9 @@ namespace DozorServer
                 NewEvent(d, L(args["section"]), L(args["zone"]), 5, 24, 1, 1, L(u["id"]), null);
             else if (name == "ussd")
                 NewEvent(d, 0, 0, 7, 8, 1, 0, L(u["id"]), new JsonObject { ["text"] = $"Запрос {S(args["request"])} выполнен" }, 21);
+            // the panel took the firmware: its state "update loaded" waits for update_apply
+            else if (name == "update")
+                NewEvent(d, 0, 0, 8, 7, 1, 1, L(u["id"]), null, 8);
         }
 
         private (long, JsonNode) Run(JsonObject u, string q, JsonObject d)

@@ -263,10 +263,16 @@ namespace ArmCross.Tests
         {
             using var app = await AppHarness.LoginAs("engineer");
             var results = App.CommandService.CommandRs.Count;
-            Tree(app).SelectedItem = Device(10004);
+            var (grid, tree) = app.Main.FindDock<DevicesTreeViewGrid, DevicesTreeViewModel>();
+            tree.SelectedItem = Device(10004);
+            grid.GridInControl.ContextMenu.Open(grid.GridInControl);
+            var apply = grid.GridInControl.ContextMenu.Items.OfType<MenuItem>().SelectMany(m => m.Items.OfType<MenuItem>().Prepend(m))
+                .First(m => (string)m.Header == App.StringResourcesService["applyUpdate"]);
+            Assert.False(apply.IsVisible);
 
-            Tree(app).UpdateDevice();
-            Tree(app).UpdateDeviceApply();
+            tree.UpdateDevice();
+            await WaitFor(() => apply.IsVisible);
+            apply.Command.Execute(null);
 
             await WaitFor(() => App.CommandService.CommandRs.Count == results + 2);
             Assert.All(App.CommandService.CommandRs.Skip(results), r => Assert.Equal(1, r.Result));

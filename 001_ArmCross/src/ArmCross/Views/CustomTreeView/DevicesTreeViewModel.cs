@@ -153,6 +153,7 @@ namespace ArmCross.Views.CustomTreeView
                 RaisePropertyChanged(nameof(IsManualRelay));
                 RaisePropertyChanged(nameof(CanJumpToSite));
                 RaisePropertyChanged(nameof(DeviceAssignedToSite));
+                RaisePropertyChanged(nameof(CanApplyUpdate));
                 UpdateSelection();
             }
         }
@@ -606,7 +607,8 @@ namespace ArmCross.Views.CustomTreeView
                         break;
                     case "EVENT":
                         RaisePropertyChanged(nameof(CanUpdateDevice));
-                        RaisePropertyChanged(nameof(CanApplyUpdate));
+                        // once AffectService has put the event's state on the device (it queues that on the UI thread as well)
+                        App.ShellService.AddAction(() => RaisePropertyChanged(nameof(CanApplyUpdate)));
                         EventModel model = EventModel.ParseModel(packet);
                         if(model.Class == 5 && model.Reason == 1 && model.Active == 2 && model.Detector == 19)
                         {
