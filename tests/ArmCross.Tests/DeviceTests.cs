@@ -11,6 +11,7 @@ using ArmCross.Views.CustomTreeView;
 using ArmCross.Views.SuperAdmin;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Xunit;
 using static ArmCross.Tests.UI;
 
@@ -93,10 +94,13 @@ namespace ArmCross.Tests
             using var app = await AppHarness.LoginAs("engineer");
             Tree(app).SelectedItem = Device(10004);
             Tree(app).AssignToSite();
-            var assign = (AssignDeviceToSiteViewModel)(await Opened<AssignDeviceToSiteWindow>()).DataContext;
+            var window = await Opened<AssignDeviceToSiteWindow>();
+            var assign = (AssignDeviceToSiteViewModel)window.DataContext;
+            // no site chosen: the button that would read SelectedSite.Id is not offered
+            Assert.False(window.GetLogicalDescendants().OfType<Button>().First(b => (string)b.Content == App.StringResourcesService["assign"]).IsEffectivelyEnabled);
 
             assign.SelectedSite = assign.Sites.First(s => s.Id == 3);
-            assign.Assing();
+            Press(window, "assign");
             Assert.Contains(App.StringResourcesService["deviceAssigned"], await Message());
             await WaitFor(() => Device(10004).Sites.Any(s => s.Id == 3));
             Assert.True(Tree(app).DeviceAssignedToSite);
