@@ -168,6 +168,7 @@ namespace ArmCross.Tests
             edit.Save();
             Assert.Contains(App.StringResourcesService["sectionEdited"], await Message());
             await WaitFor(() => device.Sections.First(s => s.Id == 2).Name == "Склад 2");
+            Assert.Equal(1u, device.Sections.First(s => s.Id == 2).Detector);   // the type sent with the new name (CreateSection's default)
 
             Tree(app).DeleteSection();
             Call((await Opened<DeleteSectionWindow>()).DataContext, "Delete");

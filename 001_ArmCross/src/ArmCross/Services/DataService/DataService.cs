@@ -973,6 +973,7 @@ namespace ArmCross.Services.DataService
                         {
                             //если зона 0 то указываем имя секции потому что именно его будем выбирать при получениии событий
                             newSection.Name = deviceSite.Name;
+                            newSection.Detector = deviceSite.Detector;
                         }
 
                         dev.Sections.Add(newSection);
