@@ -11,6 +11,7 @@ using ArmCross.Views.CustomTreeView;
 using ArmCross.Views.SuperAdmin;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Xunit;
 using static ArmCross.Tests.UI;
 
@@ -93,10 +94,13 @@ namespace ArmCross.Tests
             using var app = await AppHarness.LoginAs("engineer");
             Tree(app).SelectedItem = Device(10004);
             Tree(app).AssignToSite();
-            var assign = (AssignDeviceToSiteViewModel)(await Opened<AssignDeviceToSiteWindow>()).DataContext;
+            var window = await Opened<AssignDeviceToSiteWindow>();
+            var assign = (AssignDeviceToSiteViewModel)window.DataContext;
+            // no site chosen: the button that would read SelectedSite.Id is not offered
+            Assert.False(window.GetLogicalDescendants().OfType<Button>().First(b => (string)b.Content == App.StringResourcesService["assign"]).IsEffectivelyEnabled);
 
             assign.SelectedSite = assign.Sites.First(s => s.Id == 3);
-            assign.Assing();
+            Press(window, "assign");
             Assert.Contains(App.StringResourcesService["deviceAssigned"], await Message());
             await WaitFor(() => Device(10004).Sites.Any(s => s.Id == 3));
             Assert.True(Tree(app).DeviceAssignedToSite);
@@ -164,6 +168,7 @@ namespace ArmCross.Tests
             edit.Save();
             Assert.Contains(App.StringResourcesService["sectionEdited"], await Message());
             await WaitFor(() => device.Sections.First(s => s.Id == 2).Name == "Склад 2");
+            Assert.Equal(1u, device.Sections.First(s => s.Id == 2).Detector);   // the type sent with the new name (CreateSection's default)
 
             Tree(app).DeleteSection();
             Call((await Opened<DeleteSectionWindow>()).DataContext, "Delete");
@@ -207,11 +212,8 @@ namespace ArmCross.Tests
         public async Task Library_script_with_parameters_bound_to_a_relay_edited_and_deleted()
         {
             using var app = await AppHarness.LoginAs("engineer");
-            var device = Device(10003);
-            // a relay (scenario output, detector 13) in the device's system section 0
-            App.RequestService.DeviceCommand(device.Id, new DeviceCommand("zone_set", new Dictionary<string, object> { { "section", 0 }, { "index", 1 }, { "name", "Реле 1" }, { "detector", 13 } }));
-            await WaitFor(() => Device(10003).Sections.FirstOrDefault(s => s.Id == 0)?.Zones.Any(z => z.Detector == 13) == true);
-            Tree(app).SelectedItem = device;
+            // the seeded relay (scenario output, detector 13) in the device's system section 0
+            Tree(app).SelectedItem = Device(10003);
             Tree(app).DeviceScripts();
             var scripts = (DeviceScriptsViewModel)(await Opened<DeviceScriptsWindow>()).DataContext;
             await WaitFor(() => scripts.Scripts != null);
@@ -225,23 +227,23 @@ namespace ArmCross.Tests
             library.SelectedScript.Parameters.First(p => p.Name == "time_on").Value = "19:30";
             library.BindScript();
             Assert.Contains(App.StringResourcesService["scriptBinded"], await Message());
-            await WaitFor(() => scripts.Scripts.Any(s => s.ZoneId == 1));
-            Assert.Equal("19:30", scripts.Scripts.First(s => s.ZoneId == 1).Parameters.First(p => p.Name == "time_on").Value);
+            await WaitFor(() => scripts.Scripts.Any(s => s.ZoneId == 4));
+            Assert.Equal("19:30", scripts.Scripts.First(s => s.ZoneId == 4).Parameters.First(p => p.Name == "time_on").Value);
 
-            scripts.SelectedDeviceScript = scripts.Scripts.First(s => s.ZoneId == 1);
+            scripts.SelectedDeviceScript = scripts.Scripts.First(s => s.ZoneId == 4);
             scripts.EditScript();
             library = (ScriptsLibraryViewModel)(await Opened<ScriptsLibraryWindow>()).DataContext;
             await WaitFor(() => library.SelectedScript?.Parameters.First(p => p.Name == "time_on").Value == "19:30");
             library.SelectedScript.Parameters.First(p => p.Name == "time_on").Value = "20:00";
             library.BindScript();
             Assert.Contains(App.StringResourcesService["scriptEdited"], await Message());
-            await WaitFor(() => scripts.Scripts.FirstOrDefault(s => s.ZoneId == 1)?.Parameters.First(p => p.Name == "time_on").Value == "20:00");
+            await WaitFor(() => scripts.Scripts.FirstOrDefault(s => s.ZoneId == 4)?.Parameters.First(p => p.Name == "time_on").Value == "20:00");
 
-            scripts.SelectedDeviceScript = scripts.Scripts.First(s => s.ZoneId == 1);
+            scripts.SelectedDeviceScript = scripts.Scripts.First(s => s.ZoneId == 4);
             scripts.RemoveScript();
             await Message("yes");
             Assert.Contains(App.StringResourcesService["scriptDeleted"], await Message());
-            await WaitFor(() => !scripts.Scripts.Any(s => s.ZoneId == 1));
+            await WaitFor(() => !scripts.Scripts.Any(s => s.ZoneId == 4));
         }
 
         [AvaloniaFact]
@@ -266,10 +268,16 @@ namespace ArmCross.Tests
         {
             using var app = await AppHarness.LoginAs("engineer");
             var results = App.CommandService.CommandRs.Count;
-            Tree(app).SelectedItem = Device(10004);
+            var (grid, tree) = app.Main.FindDock<DevicesTreeViewGrid, DevicesTreeViewModel>();
+            tree.SelectedItem = Device(10004);
+            grid.GridInControl.ContextMenu.Open(grid.GridInControl);
+            var apply = grid.GridInControl.ContextMenu.Items.OfType<MenuItem>().SelectMany(m => m.Items.OfType<MenuItem>().Prepend(m))
+                .First(m => (string)m.Header == App.StringResourcesService["applyUpdate"]);
+            Assert.False(apply.IsVisible);
 
-            Tree(app).UpdateDevice();
-            Tree(app).UpdateDeviceApply();
+            tree.UpdateDevice();
+            await WaitFor(() => apply.IsVisible);
+            apply.Command.Execute(null);
 
             await WaitFor(() => App.CommandService.CommandRs.Count == results + 2);
             Assert.All(App.CommandService.CommandRs.Skip(results), r => Assert.Equal(1, r.Result));
@@ -295,8 +303,9 @@ namespace ArmCross.Tests
         public async Task Ussd_request_answer_is_shown()
         {
             using var app = await AppHarness.LoginAs("engineer");
-            var window = new USSDSenderWindow { DataContext = Activator.CreateInstance(typeof(App).Assembly.GetType("ArmCross.ViewModels.USSDSenderViewModel"), Device(10003).Id) };
-            ((ViewModelBase)window.DataContext).UserControl = window;
+            Tree(app).SelectedItem = Device(10003);
+            Tree(app).OpenUSSDSender();
+            var window = await Opened<USSDSenderWindow>();
             Set(window.DataContext, "USSDRequest", "*100#");
 
             Call(window.DataContext, "Send");
