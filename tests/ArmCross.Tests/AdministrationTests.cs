@@ -154,8 +154,10 @@ namespace ArmCross.Tests
         public async Task Super_admin_creates_edits_and_deletes_an_organization()
         {
             using var app = await AppHarness.LoginAs("superadmin");
-            var orgs = app.Main.FindDock<OrganizationsControl, OrganizationsControlViewModel>().Item2;
+            var (control, orgs) = app.Main.FindDock<OrganizationsControl, OrganizationsControlViewModel>();
             await Until(() => orgs.CollectionLoaded);
+            // the count the tab shows ("всего: N")
+            var count = control.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text == string.Format(S("totalX"), orgs.Organizations.Count));
 
             orgs.AddOrganization();
             var window = await Opened<OrganizationCreatorWindow>();
@@ -186,6 +188,7 @@ namespace ArmCross.Tests
             Assert.Equal(string.Format(S("qDeleteOrg"), "ООО «Южный щит»"), await Answer("yes"));
             Assert.Equal(S("orgDeleted"), await Answer());
             await Until(() => orgs.Organizations.All(o => o.ShortName != "Южный щит-2"));
+            await Until(() => count.Text == string.Format(S("totalX"), orgs.Organizations.Count));
         }
 
         [AvaloniaFact]

@@ -158,6 +158,7 @@ namespace ArmCross.ViewModels
                             var item = Organizations.FirstOrDefault(d => d.Id == orgRmv.Id);
                             if (item is not null)
                                 Organizations.Remove(item);
+                            this.RaisePropertyChanged("OrganizationsCount");
                         });
                         break;
                 }
