@@ -192,7 +192,7 @@ namespace ArmCross.Tests
         }
 
         [AvaloniaFact]
-        public async Task Org_admin_creates_a_domain_from_the_domains_tab()
+        public async Task Org_admin_creates_and_renames_a_domain_from_the_domains_tab()
         {
             using var app = await AppHarness.LoginAs("orgadmin");
             var domains = app.Main.FindDock<DomainsControl, DomainsControlViewModel>().Item2;
@@ -208,6 +208,15 @@ namespace ArmCross.Tests
             creator.Save();
             Assert.Equal(S("successfullyDone"), await Answer());
             await Until(() => domains.Domains.Any(d => d.Name == "Южный пульт") && !Windows.Contains(window));
+
+            domains.SelectedDomain = domains.Domains.Single(d => d.Name == "Южный пульт");
+            domains.EditDomain();
+            window = await Opened<DomainCreatorWindow>();
+            Assert.Equal("Южный пульт", window.FindControl<TextBox>("domainName").Text);
+            window.FindControl<TextBox>("domainName").Text = "Южный пульт-2";
+            ((DomainCreatorViewModel)window.DataContext).Save();
+            Assert.Equal(S("successfullyDone"), await Answer());
+            await Until(() => domains.Domains.Any(d => d.Name == "Южный пульт-2") && domains.Domains.All(d => d.Name != "Южный пульт") && !Windows.Contains(window));
         }
 
         [AvaloniaFact]

@@ -63,6 +63,16 @@ namespace ArmCross.ViewModels
             w.ShowDialog(App.MainWindow);
         }
 
+        public void EditDomain()
+        {
+            if (SelectedDomain == null) return;
+            var w = new DomainCreatorWindow();
+            var vm = new DomainCreatorViewModel(SelectedDomain);
+            w.DataContext = vm;
+            vm.UserControl = w;
+            w.ShowDialog(App.MainWindow);
+        }
+
         public void SelectFirstItem() => SelectedDomain = Domains.First();
 
         public void SetUiEvents()
@@ -90,7 +100,7 @@ namespace ArmCross.ViewModels
     }
 
     /// <summary>
-    /// Создание домена (окно DomainCreatorWindow)
+    /// Создание и изменение домена (окно DomainCreatorWindow)
     /// </summary>
     public class DomainCreatorViewModel : ViewModelBase, IDisposable
     {
@@ -98,10 +108,20 @@ namespace ArmCross.ViewModels
         public string Name { get => name; set => this.RaiseAndSetIfChanged(ref name, value); }
 
         private uint reqId;
+        private readonly DomainModel domain;
+
+        public string Title => App.StringResourcesService[domain == null ? "creationDomain" : "editDomain"];
+        public string SaveCaption => App.StringResourcesService[domain == null ? "add" : "save"];
 
         public DomainCreatorViewModel()
         {
             App.ResponseService.AfterResponseHandled += ResponseService_AfterResponseHandled;
+        }
+
+        public DomainCreatorViewModel(DomainModel domain) : this()
+        {
+            this.domain = domain;
+            Name = domain.Name;
         }
 
         public void Save()
@@ -116,7 +136,7 @@ namespace ArmCross.ViewModels
                 MB.Show(error, App.StringResourcesService["error"], MessageBoxButton.OK, MessageBoxImage.Error, UserControl as Window);
                 return;
             }
-            reqId = App.RequestService.AddDomain(Name.Trim());
+            reqId = domain == null ? App.RequestService.AddDomain(Name.Trim()) : App.RequestService.UpdateDomain(domain.Id, Name.Trim(), domain.OrgId, domain.LocaleId);
         }
 
         private void ResponseService_AfterResponseHandled(DozorEmptyResponseModel response, string packet)
@@ -126,7 +146,7 @@ namespace ArmCross.ViewModels
             {
                 if (response.Result > 0)
                 {
-                    await MB.Show(App.StringResourcesService["successfullyDone"], App.StringResourcesService["creationDomain"],
+                    await MB.Show(App.StringResourcesService["successfullyDone"], Title,
                         MessageBoxButton.OK, MessageBoxImage.Information, UserControl as Window);
                     Close();
                 }
