@@ -146,6 +146,10 @@ namespace DozorServer
 
         private JsonObject Find(string name, string key, long id) => Items(name).FirstOrDefault(o => L(o[key]) == id);
 
+        // LANG_RESOURCE_SET/_DEL of a directory type's code: its name in that language, a row of directory_types
+        private string Table(string q, JsonObject d) =>
+            q.StartsWith("LANG_") && Items("directory_types").Any(t => S(t["code_name"]) == S(d["code"])) ? "directory_types" : "directory";
+
         private long Next(string name, string key) => Items(name).Select(o => L(o[key])).DefaultIfEmpty(0).Max() + 1;
 
         private static JsonObject List(IEnumerable<JsonNode> items)
@@ -832,23 +836,25 @@ namespace DozorServer
                     return (id, null);
                 }
                 case "DIRECTORY_TYPE_DEL":
-                    A("directory_types").Remove(Items("directory_types").FirstOrDefault(t => S(t["code_name"]) == S(d["code"])));
+                    foreach (var r in Items("directory_types").Where(t => S(t["code_name"]) == S(d["code"])).ToList())
+                        A("directory_types").Remove(r);
                     return (1, null);
                 case "DIRECTORY_RES_SET":
                 case "LANG_RESOURCE_SET":
                 {
                     long lang = L(d["lang"] ?? d["lang_id"]);
-                    var r = Items("directory").FirstOrDefault(x => S(x["code_name"]) == S(d["code"]) && L(x["lang"]) == lang);
-                    if (r == null) A("directory").Add(r = new JsonObject { ["id"] = Next("directory", "id"), ["code_name"] = S(d["code"]), ["lang"] = lang });
+                    var table = Table(q, d);
+                    var r = Items(table).FirstOrDefault(x => S(x["code_name"]) == S(d["code"]) && L(x["lang"]) == lang);
+                    if (r == null) A(table).Add(r = new JsonObject { ["id"] = Next(table, "id"), ["code_name"] = S(d["code"]), ["lang"] = lang });
                     r["value"] = S(d["value"] ?? d["val"]);
                     r["type"] = d["type"] != null ? L(d["type"]) : L(r["type"]);
                     return (L(r["id"]), null);
                 }
                 case "DIRECTORY_RES_DEL":
                 case "LANG_RESOURCE_DEL":
-                    foreach (var r in Items("directory").Where(x => S(x["code_name"]) == S(d["code"]) && (d["type"] == null || L(x["type"]) == L(d["type"]))
+                    foreach (var r in Items(Table(q, d)).Where(x => S(x["code_name"]) == S(d["code"]) && (d["type"] == null || L(x["type"]) == L(d["type"]))
                         && (d["lang_id"] == null || L(x["lang"]) == L(d["lang_id"]))).ToList())
-                        A("directory").Remove(r);
+                        A(Table(q, d)).Remove(r);
                     return (1, null);
                 case "LANG_RESOURCE_GET":
                     return (1, Items("directory").FirstOrDefault(x => S(x["code_name"]) == S(d["code"]) && L(x["lang"]) == L(d["lang_id"])));

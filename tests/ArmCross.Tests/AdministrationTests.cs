@@ -443,9 +443,16 @@ namespace ArmCross.Tests
             var typeWindow = await Opened<DirectoryResourceAddWindow>();
             typeWindow.FindControl<TextBox>("input_codeName").Text = "districts_extra";
             typeWindow.FindControl<TextBox>("input_mainLangValue").Text = "Районы";
-            ((DirectoryTypesAddViewModel)typeWindow.DataContext).SaveCommandHandler();
+            var newType = (DirectoryTypesAddViewModel)typeWindow.DataContext;
+            newType.AddOtherLangValueWindowCommandHandler();
+            var langWindow = await Opened<DirectoryTypeAddOtherLang>();
+            langWindow.FindControl<ComboBox>("lang").SelectedItem = newType.Langs.Single(l => l.Iso == "en");
+            langWindow.FindControl<TextBox>("value").Text = "Districts";
+            newType.AddOtherLangValueCommandHandler();
+            newType.SaveCommandHandler();
             Assert.Equal(S("successfullyDone"), await Answer());
             await Until(() => types.DirectoryTypesList.Any(t => t.CodeName == "districts_extra" && t.Value == "Районы"));
+            Assert.Contains(App.DataService.DirectoryTypes, t => t.CodeName == "districts_extra" && t.Lang == 2 && t.Value == "Districts");
             Assert.DoesNotContain(typeWindow, Windows);
             typesWindow.Close();
 

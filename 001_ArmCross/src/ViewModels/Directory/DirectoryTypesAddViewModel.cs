@@ -92,8 +92,10 @@ namespace ArmCross.ViewModels.Directory
             else if (response.Query.CompareTo("DIRECTORY_TYPE_ADD") == 0) {
                 if(response.Id == waitPacketId) {
                     if (response.Result > 0) {
-                        foreach (var _w in waitPackets) { 
-                            App.RequestService.LangResourceSetRequest(_w.Value.Item1, CodeName, _w.Value.Item3);
+                        var _pending = waitPackets.Values.ToArray();
+                        waitPackets.Clear();
+                        foreach (var _w in _pending) { 
+                            waitPackets.TryAdd(App.RequestService.LangResourceSetRequest(_w.Item1, CodeName, _w.Item3), _w);
                         }
                     } else {
                         waitPackets.Clear();
