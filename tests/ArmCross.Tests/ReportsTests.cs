@@ -146,12 +146,6 @@ namespace ArmCross.Tests
         public async Task Guard_time_report_counts_the_scheduled_section()
         {
             using var app = await AppHarness.LoginAs("operator");
-            // the hourly tariff of the site's contract (as the lawyer sets it in the contract editor)
-            var contract = App.CacheService.CacheController.GetContract(1);
-            contract.TariffType = 0;
-            contract.StandartCost = 100;
-            App.RequestService.SetContract(contract);
-            await WaitFor(() => App.CacheService.CacheController.GetContract(1).StandartCost == 100);
             app.Main.GuardTimeReportCommandHandler();
             var window = await Opened<GuardTimeReportWindow>();
             await Select(window, "Магазин «Берёзка»");
@@ -159,6 +153,10 @@ namespace ArmCross.Tests
 
             Assert.Contains("Магазин «Берёзка»", text);
             Assert.Contains("Подсобка", text);
+            // the seeded contract's hourly tariff (150) prices the hours of the section's schedule
+            var cost = Assert.Single(((GuardTimeReportViewModel)window.DataContext).Costs);
+            Assert.True(cost.ContractTime > 0);
+            Assert.Contains($"Подсобка {cost.ContractTime} {cost.RealTime} {cost.GuardTimeOverflow} {App.StringResourcesService["hourly"]} 150 {cost.ContractTime * 150}", text);
         }
 
         [AvaloniaFact]
