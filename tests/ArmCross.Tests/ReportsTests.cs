@@ -140,6 +140,9 @@ namespace ArmCross.Tests
 
             Assert.Contains("Оператор Иванова", text);
             Assert.DoesNotContain("Инженер Сидоров", text);
+            // the "Команда" column describes the login's ROLES_GET (Assets/Commands/ru.json), not its raw name
+            Assert.Contains("Получение прав пользователя", text);
+            Assert.DoesNotContain("ROLES_GET", text);
         }
 
         [AvaloniaFact]
