@@ -185,11 +185,14 @@ namespace ArmCross.Tests
             vm.SearchString = "10002";
             Assert.Equal("1", vm.SitesCount);
             vm.CheckAllSites();
+            vm.SearchString = "10003";
+            vm.CheckAllSites();
+            vm.SearchString = "";
             var text = await Build(window, "channelStatusReport");
 
-            Assert.Contains("Аптека №5", text);
-            Assert.Contains(App.StringResourcesService["gsmOnline"], text);
-            Assert.Contains(App.StringResourcesService["lanOnline"], text);
+            Assert.Contains($"Аптека №5 10002 {App.StringResourcesService["gsmOnline"]} {App.StringResourcesService["lanOnline"]}", text);
+            // the seeded GSM loss of 10003 is part of its state
+            Assert.Contains($"Склад ООО «Вектор» 10003 {App.StringResourcesService["gsmOffline"]} {App.StringResourcesService["lanOnline"]}", text);
             Assert.DoesNotContain("Берёзка", text);
         }
 
