@@ -154,8 +154,10 @@ namespace ArmCross.Tests
         public async Task Super_admin_creates_edits_and_deletes_an_organization()
         {
             using var app = await AppHarness.LoginAs("superadmin");
-            var orgs = app.Main.FindDock<OrganizationsControl, OrganizationsControlViewModel>().Item2;
+            var (control, orgs) = app.Main.FindDock<OrganizationsControl, OrganizationsControlViewModel>();
             await Until(() => orgs.CollectionLoaded);
+            // the count the tab shows ("всего: N")
+            var count = control.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text == string.Format(S("totalX"), orgs.Organizations.Count));
 
             orgs.AddOrganization();
             var window = await Opened<OrganizationCreatorWindow>();
@@ -186,10 +188,11 @@ namespace ArmCross.Tests
             Assert.Equal(string.Format(S("qDeleteOrg"), "ООО «Южный щит»"), await Answer("yes"));
             Assert.Equal(S("orgDeleted"), await Answer());
             await Until(() => orgs.Organizations.All(o => o.ShortName != "Южный щит-2"));
+            await Until(() => count.Text == string.Format(S("totalX"), orgs.Organizations.Count));
         }
 
         [AvaloniaFact]
-        public async Task Org_admin_creates_a_domain_from_the_domains_tab()
+        public async Task Org_admin_creates_and_renames_a_domain_from_the_domains_tab()
         {
             using var app = await AppHarness.LoginAs("orgadmin");
             var domains = app.Main.FindDock<DomainsControl, DomainsControlViewModel>().Item2;
@@ -205,6 +208,15 @@ namespace ArmCross.Tests
             creator.Save();
             Assert.Equal(S("successfullyDone"), await Answer());
             await Until(() => domains.Domains.Any(d => d.Name == "Южный пульт") && !Windows.Contains(window));
+
+            domains.SelectedDomain = domains.Domains.Single(d => d.Name == "Южный пульт");
+            domains.EditDomain();
+            window = await Opened<DomainCreatorWindow>();
+            Assert.Equal("Южный пульт", window.FindControl<TextBox>("domainName").Text);
+            window.FindControl<TextBox>("domainName").Text = "Южный пульт-2";
+            ((DomainCreatorViewModel)window.DataContext).Save();
+            Assert.Equal(S("successfullyDone"), await Answer());
+            await Until(() => domains.Domains.Any(d => d.Name == "Южный пульт-2") && domains.Domains.All(d => d.Name != "Южный пульт") && !Windows.Contains(window));
         }
 
         [AvaloniaFact]
@@ -433,9 +445,16 @@ namespace ArmCross.Tests
             var typeWindow = await Opened<DirectoryResourceAddWindow>();
             typeWindow.FindControl<TextBox>("input_codeName").Text = "districts_extra";
             typeWindow.FindControl<TextBox>("input_mainLangValue").Text = "Районы";
-            ((DirectoryTypesAddViewModel)typeWindow.DataContext).SaveCommandHandler();
+            var newType = (DirectoryTypesAddViewModel)typeWindow.DataContext;
+            newType.AddOtherLangValueWindowCommandHandler();
+            var langWindow = await Opened<DirectoryTypeAddOtherLang>();
+            langWindow.FindControl<ComboBox>("lang").SelectedItem = newType.Langs.Single(l => l.Iso == "en");
+            langWindow.FindControl<TextBox>("value").Text = "Districts";
+            newType.AddOtherLangValueCommandHandler();
+            newType.SaveCommandHandler();
             Assert.Equal(S("successfullyDone"), await Answer());
             await Until(() => types.DirectoryTypesList.Any(t => t.CodeName == "districts_extra" && t.Value == "Районы"));
+            Assert.Contains(App.DataService.DirectoryTypes, t => t.CodeName == "districts_extra" && t.Lang == 2 && t.Value == "Districts");
             Assert.DoesNotContain(typeWindow, Windows);
             typesWindow.Close();
 

@@ -140,18 +140,15 @@ namespace ArmCross.Tests
 
             Assert.Contains("Оператор Иванова", text);
             Assert.DoesNotContain("Инженер Сидоров", text);
+            // the "Команда" column describes the login's ROLES_GET (Assets/Commands/ru.json), not its raw name
+            Assert.Contains("Получение прав пользователя", text);
+            Assert.DoesNotContain("ROLES_GET", text);
         }
 
         [AvaloniaFact]
         public async Task Guard_time_report_counts_the_scheduled_section()
         {
             using var app = await AppHarness.LoginAs("operator");
-            // the hourly tariff of the site's contract (as the lawyer sets it in the contract editor)
-            var contract = App.CacheService.CacheController.GetContract(1);
-            contract.TariffType = 0;
-            contract.StandartCost = 100;
-            App.RequestService.SetContract(contract);
-            await WaitFor(() => App.CacheService.CacheController.GetContract(1).StandartCost == 100);
             app.Main.GuardTimeReportCommandHandler();
             var window = await Opened<GuardTimeReportWindow>();
             await Select(window, "Магазин «Берёзка»");
@@ -159,6 +156,10 @@ namespace ArmCross.Tests
 
             Assert.Contains("Магазин «Берёзка»", text);
             Assert.Contains("Подсобка", text);
+            // the seeded contract's hourly tariff (150) prices the hours of the section's schedule
+            var cost = Assert.Single(((GuardTimeReportViewModel)window.DataContext).Costs);
+            Assert.True(cost.ContractTime > 0);
+            Assert.Contains($"Подсобка {cost.ContractTime} {cost.RealTime} {cost.GuardTimeOverflow} {App.StringResourcesService["hourly"]} 150 {cost.ContractTime * 150}", text);
         }
 
         [AvaloniaFact]
@@ -184,11 +185,14 @@ namespace ArmCross.Tests
             vm.SearchString = "10002";
             Assert.Equal("1", vm.SitesCount);
             vm.CheckAllSites();
+            vm.SearchString = "10003";
+            vm.CheckAllSites();
+            vm.SearchString = "";
             var text = await Build(window, "channelStatusReport");
 
-            Assert.Contains("Аптека №5", text);
-            Assert.Contains(App.StringResourcesService["gsmOnline"], text);
-            Assert.Contains(App.StringResourcesService["lanOnline"], text);
+            Assert.Contains($"Аптека №5 10002 {App.StringResourcesService["gsmOnline"]} {App.StringResourcesService["lanOnline"]}", text);
+            // the seeded GSM loss of 10003 is part of its state
+            Assert.Contains($"Склад ООО «Вектор» 10003 {App.StringResourcesService["gsmOffline"]} {App.StringResourcesService["lanOnline"]}", text);
             Assert.DoesNotContain("Берёзка", text);
         }
 
