@@ -535,7 +535,7 @@ namespace DozorServer
                 case "SEND_PANIC":
                 {
                     long deviceId = L(d["device_id"]);
-                    var e = NewEvent(deviceId, 0, 0, 1, 120, 1, 1, uid, null);
+                    var e = NewEvent(deviceId, 0, 0, 0, 120, 1, 1, uid, null);
                     long id = Next("alarms", "alarm_id");
                     var alarm = new JsonObject
                     {

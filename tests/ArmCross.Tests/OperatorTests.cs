@@ -154,8 +154,13 @@ namespace ArmCross.Tests
             Assert.NotEmpty(viewer.FeaturedEvents);
 
             App.RequestService.SendPanic(101);
-            await WaitFor(() => viewer.FilteredEvents.Any(e => e.Class == 1 && e.Reason == 120));
+            await WaitFor(() => viewer.FilteredEvents.Any(e => e.Reason == 120));
             await CloseAlert();
+
+            // the «Тревога» button (class 0) shows the alarms' events, named so by the classes file
+            viewer.ClassClickCommand(0);
+            Assert.All(App.DataService.Alarms, a => Assert.Contains(viewer.FilteredEvents, e => e.Id == a.EventStarter.Id && e.ClassName == App.StringResourcesService["evClassAlarm"]));
+            viewer.ClassClickCommand(0);
 
             viewer.ClassClickCommand(4);
             Assert.NotEmpty(viewer.FilteredEvents);
