@@ -492,7 +492,7 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
         }
     }
 
-    async void OpenSiteCard()
+    public async void OpenSiteCard()
     {
         if (Sites != null && Sites.Count == 1)
         {
@@ -506,7 +506,7 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
         }
     }
 
-    async void ShowSituationalMap()
+    public async void ShowSituationalMap()
     {
         var alarmGuard = App.DataService.AlarmGuards.FirstOrDefault(t => t.AlarmId == Alarm?.AlarmId);
         var site = Alarm.Sites.FirstOrDefault();
