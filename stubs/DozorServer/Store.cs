@@ -247,6 +247,10 @@ namespace DozorServer
             return e;
         }
 
+        // a squad (PoliceSquad user) without a guard record of an alarm is free (AlarmGuardEnum.Free)
+        private JsonObject Guard(long operatorId) => Find("alarm_guards", "operator_id", operatorId)
+            ?? new JsonObject { ["alarm_id"] = 0, ["operator_id"] = operatorId, ["state"] = 0, ["send_time"] = 0, ["arrive_time"] = 0 };
+
         private IEnumerable<JsonObject> Events(JsonObject u) => Items("events").Where(e => DeviceMine(u, L(e["device_id"])));
 
         private IEnumerable<JsonObject> EventsSince(long deviceId, long from, long to) =>
@@ -383,9 +387,11 @@ namespace DozorServer
                 case "OPERATOR_DATA_ALL":
                     return (1, List(Items("operator_data").Where(o => L(o["op_id"]) == uid)));
                 case "CLUSTERS": case "LOCALES": case "LOCALES_ALL": case "DISTRICTS": case "DIRECTORY_TYPES": case "ALARM_CLOSE_REASONS":
-                case "ORGS": case "CONTRACTORS": case "CONTRACTS": case "LIBRARY_SCRIPTS": case "ALARM_GUARDS": case "MALFUNCTIONS":
+                case "ORGS": case "CONTRACTORS": case "CONTRACTS": case "LIBRARY_SCRIPTS": case "MALFUNCTIONS":
                     return (1, List(A(q == "ALARM_CLOSE_REASONS" ? "alarm_close_reasons" : q == "LIBRARY_SCRIPTS" ? "library_scripts"
-                        : q == "ALARM_GUARDS" ? "alarm_guards" : q == "LOCALES_ALL" ? "locales" : q.ToLowerInvariant())));
+                        : q == "LOCALES_ALL" ? "locales" : q.ToLowerInvariant())));
+                case "ALARM_GUARDS":
+                    return (1, List(Items("users").Where(x => (L(x["roles"]) & 131072) != 0 && L(x["active"]) != 0 && Mine(u, x)).Select(x => Guard(L(x["id"])))));
                 case "SCHEDULES":
                     return (1, List(Items("schedules").Where(s => Mine(u, s)).Select(s => Copy(s, "periods"))));
                 case "SCHEDULE_PERIODS":
@@ -581,7 +587,7 @@ namespace DozorServer
                     {
                         AlarmState(a, 4, u, d);
                         a["managed_user"] = L(d["to_pass"]);
-                        guard = new JsonObject { ["alarm_id"] = id, ["operator_id"] = L(d["to_pass"]), ["state"] = 4, ["send_time"] = Now, ["arrive_time"] = 0 };
+                        guard = new JsonObject { ["alarm_id"] = id, ["operator_id"] = L(d["to_pass"]), ["state"] = 1, ["send_time"] = Now, ["arrive_time"] = 0 };
                         A("alarm_guards").Add(guard);
                         Push("ALARM_GUARD_ADD", guard);
                     }
@@ -592,7 +598,7 @@ namespace DozorServer
                         AlarmState(a, 6, u, d);
                         if (guard != null)
                         {
-                            guard["state"] = 6;
+                            guard["state"] = 3;
                             guard["arrive_time"] = Now;
                             Push("ALARM_GUARD_UPD", guard);
                         }
@@ -610,7 +616,7 @@ namespace DozorServer
                         if (guard != null)
                         {
                             A("alarm_guards").Remove(guard);
-                            Push("ALARM_GUARD_RMV", guard);
+                            Push("ALARM_GUARD_UPD", Guard(L(guard["operator_id"])));
                         }
                     }
                     Push("ALARM_UPD", a);
@@ -860,6 +866,7 @@ namespace DozorServer
                     if (q == "DOMAIN_SET" && d["id"] == null && d["org_id"] == null) d["org_id"] = L(u["org_id"]);
                     var o = Set(t.Name, t.Key, d);
                     Push(t.Ipc, Out(t.Name, o));
+                    if (q == "OPERATOR_SET" && (L(o["roles"]) & 131072) != 0) Push(L(o["active"]) != 0 ? "ALARM_GUARD_ADD" : "ALARM_GUARD_RMV", Guard(L(o["id"])));
                     return (L(o[t.Key]), null);
                 }
                 var gone = Find(t.Name, t.Key, L(d[t.Key]));

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using ArmCross.Models;
+using ArmCross.Models.AlarmGuardModel;
 using ArmCross.Utils.CustomControls.EventsViewer;
 using ArmCross.ViewModels;
 using ArmCross.ViewModels.AlarmGuards;
@@ -121,11 +122,35 @@ namespace ArmCross.Tests
             var (squadsView, squads) = app.Main.FindDock<PoliceSquadsControl, PoliceSquadsControlViewModel>();
             var guards = app.Main.FindDock<AlarmGuardsView, AlarmGuardsViewModel>().Item2;
             Assert.Equal(1, squads.PoliceSquads.Single().AlarmId);
+            Assert.Equal(App.StringResourcesService["agOnWay"], squads.PoliceSquads.Single().StateStr);
             Assert.Same(squads.PoliceSquads, guards.GZList);
             Assert.Same(squads.PoliceSquads, squadsView.GridInControl.ItemsSource);
+        }
+
+        [AvaloniaFact]
+        public async Task Officer_creates_a_squad_listed_free_in_the_police_squads_and_edits_it()
+        {
+            using var app = await AppHarness.LoginAs("officer");
+            app.Main.GbrListCommandHandler();
+            var squads = app.Main.FindDock<PoliceSquadsControl, PoliceSquadsControlViewModel>().Item2;
 
             Run(squads.AddUserCommand);
-            (await Opened<UserCreatorView>()).Close();
+            var view = await Opened<UserCreatorView>();
+            view.FindControl<TextBox>("login").Text = "squad2";
+            view.FindControl<TextBox>("name").Text = "ГБР-2";
+            view.FindControl<TextBox>("password").Text = "squad2123";
+            view.FindControl<TextBox>("phone").Text = "79000000009";
+            ((UserCreatorViewModel)view.DataContext).Save();
+            Assert.Contains(App.StringResourcesService["userAdded"], await Message());
+            await WaitFor(() => squads.PoliceSquads.Any(g => g.Operator?.Login == "squad2" && g.State == AlarmGuardEnum.Free));
+
+            var squad = squads.SelectedSquad = squads.PoliceSquads.Single(g => g.Operator?.Login == "squad2");
+            Run(squads.EditUserCommand);
+            view = await Opened<UserCreatorView>();
+            view.FindControl<TextBox>("name").Text = "ГБР-2 (резерв)";
+            ((UserCreatorViewModel)view.DataContext).Save();
+            Assert.Contains(App.StringResourcesService["userEdited"], await Message());
+            await WaitFor(() => squad.Operator?.Name == "ГБР-2 (резерв)");
         }
 
         [AvaloniaFact]

@@ -728,7 +728,7 @@ namespace ArmCross.ViewModels
 
             if (IsDomainUser)
             {
-                if (!IsDomainAdmin)
+                if (!IsDomainAdmin && !IsGbrManager)
                 {
                     if (SelectedDomain == null)
                     {

@@ -1,3 +1,4 @@
+using ArmCross.Utils;
 using Newtonsoft.Json;
 using ReactiveUI;
 using System.Collections.Generic;
@@ -19,7 +20,10 @@ namespace ArmCross.Models.AlarmGuardModel
 
         private AlarmGuardEnum state;
         [JsonProperty("state")]
-        public AlarmGuardEnum State { get => state; set => this.RaiseAndSetIfChanged(ref state, value); }
+        public AlarmGuardEnum State { get => state; set { this.RaiseAndSetIfChanged(ref state, value); this.RaisePropertyChanged(nameof(StateStr)); } }
+
+        [JsonIgnore]
+        public string StateStr => App.StringResourcesService[State.GetDescription()];
 
         private uint sendTime;
         [JsonProperty("send_time")]
