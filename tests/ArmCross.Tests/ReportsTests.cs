@@ -130,6 +130,8 @@ namespace ArmCross.Tests
         public async Task Operators_activity_report_lists_the_operators_commands()
         {
             using var app = await AppHarness.LoginAs("operator");
+            // a command ApiCommands holds under another field name (LANG_RES_GET) is described too, not the end of the report
+            App.RequestService.LangResourceGetRequest(1, "x");
             app.Main.OperatorsActivityReportCommandHandler();
             var window = await Opened<OperatorsActivityReportWindow>();
             var vm = (OperatorsActivityReportViewModel)window.DataContext;
@@ -143,6 +145,7 @@ namespace ArmCross.Tests
             // the "Команда" column describes the login's ROLES_GET (Assets/Commands/ru.json), not its raw name
             Assert.Contains("Получение прав пользователя", text);
             Assert.DoesNotContain("ROLES_GET", text);
+            Assert.Contains("Получение значения на другом языке", text);
         }
 
         [AvaloniaFact]

@@ -275,7 +275,7 @@ namespace ArmCross.Services.ResponseService
         /// <returns> Строка с значением атрибута </returns>
         public static string GetAttribute<T>(this string _name) where T : System.Attribute
         {
-            var command = typeof(ApiCommands).GetField(_name).GetCustomAttributesData().FirstOrDefault(t2 => t2.AttributeType == typeof(T));
+            var command = typeof(ApiCommands).GetField(_name)?.GetCustomAttributesData().FirstOrDefault(t2 => t2.AttributeType == typeof(T));
 
             return command != null ? command.ConstructorArguments.FirstOrDefault().Value?.ToString() : null;
         }
