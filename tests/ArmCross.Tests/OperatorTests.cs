@@ -9,10 +9,12 @@ using ArmCross.ViewModels.MalfunctionsManager;
 using ArmCross.Views;
 using ArmCross.Views.AlarmGuards;
 using ArmCross.Views.AlarmMonitor.Manager;
+using ArmCross.Views.CustomTreeView;
 using ArmCross.Views.MalfunctionsManager;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.VisualTree;
 using Xunit;
 using static ArmCross.Tests.UI;
 
@@ -126,6 +128,15 @@ namespace ArmCross.Tests
 
             Run(squads.AddUserCommand);
             (await Opened<UserCreatorView>()).Close();
+        }
+
+        [AvaloniaFact]
+        public async Task Sites_item_of_the_operator_menu_shows_the_site_tree_again_in_a_dock()
+        {
+            using var app = await AppHarness.LoginAs("operator");
+            app.Main.OperatorSitesCommandHandler();
+            var tree = app.Main.FindDock<SiteTreeViewGrid, SiteTreeViewModel>().Item1;
+            await WaitFor(() => tree.GetVisualRoot() == App.MainWindow);
         }
 
         [AvaloniaFact]

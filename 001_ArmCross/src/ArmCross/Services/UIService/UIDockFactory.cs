@@ -493,7 +493,7 @@ namespace ArmCross.Services.UIService
                 result.VisibleDockables.Any(i => i is DockItemWrapperViewModel))
                     run = false;
                 else
-                    result = result.VisibleDockables.FirstOrDefault(i => i is IDock) as IDock;
+                    result = result.VisibleDockables.FirstOrDefault(i => i is IDock && i is not ProportionalDockSplitter) as IDock;
             }
 
             return result;
