@@ -146,7 +146,7 @@ namespace ArmCross.Services.HotkeyService
             //bind Ctrl
             BindFreeCtrlKey(caption, () => { (App.MainWindow.DataContext as MainWindowViewModel).FindAndSelectFirst<T1, T2>(true, caption); });
             //bind win and open
-            BindFreeWinKey(caption, () => { (App.MainWindow.DataContext as MainWindowViewModel).FindControl<T1, T2>(loc, caption); });
+            BindFreeWinKey(caption, () => { (App.MainWindow.DataContext as MainWindowViewModel).FindDock<T1, T2>(true, caption); });
         }
 
         public void BindPersistKeys()
