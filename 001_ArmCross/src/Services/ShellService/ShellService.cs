@@ -175,6 +175,7 @@ namespace ArmCross.Services.ShellService
                 Process.Start(processPath);
 
                 App.ShellService.Stop();
+                stopAllServices();
 
                 App.ControlledLifetime.Shutdown(1);
             }
