@@ -514,6 +514,7 @@ namespace ArmCross.Services.NetService
                 {
                     App.LogService.Print("FAIL RECONNECT", "NetService");
                     ConnectedServer = 0;
+                    Thread.Sleep(App.ConfigurationService.Net_WorkerRestartTimeout);
                 }
                 catch (Exception ex)
                 {
