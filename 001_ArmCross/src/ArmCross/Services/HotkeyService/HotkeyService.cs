@@ -111,7 +111,7 @@ namespace ArmCross.Services.HotkeyService
                 e = e.GetVisualParent();
             }
 
-            if (e is ICustomFocus icf)
+            if (e is ICustomFocus icf && !e.IsVisualAncestorOf(focused))
             {
                 icf.CustomFocus();
             }
