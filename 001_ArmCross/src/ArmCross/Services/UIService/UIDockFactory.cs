@@ -326,6 +326,7 @@ namespace ArmCross.Services.UIService
                     if(anyControl != null)
                     {
                         document.VisibleDockables.Remove(anyControl);
+                        ((anyControl as DockItemWrapperViewModel).Control.DataContext as IDisposable)?.Dispose();
                         if(document.VisibleDockables.Count == 0)
                         {
                             var proportion = document.Owner as ProportionalDock;
