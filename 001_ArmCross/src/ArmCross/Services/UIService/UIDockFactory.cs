@@ -326,6 +326,7 @@ namespace ArmCross.Services.UIService
                     if(anyControl != null)
                     {
                         document.VisibleDockables.Remove(anyControl);
+                        ((anyControl as DockItemWrapperViewModel).Control.DataContext as IDisposable)?.Dispose();
                         if(document.VisibleDockables.Count == 0)
                         {
                             var proportion = document.Owner as ProportionalDock;
@@ -493,7 +494,7 @@ namespace ArmCross.Services.UIService
                 result.VisibleDockables.Any(i => i is DockItemWrapperViewModel))
                     run = false;
                 else
-                    result = result.VisibleDockables.FirstOrDefault(i => i is IDock) as IDock;
+                    result = result.VisibleDockables.FirstOrDefault(i => i is IDock && i is not ProportionalDockSplitter) as IDock;
             }
 
             return result;
