@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using ArmCross.Models;
 using ArmCross.ViewModels;
+using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.ViewModels.SuperAdmin;
 using ArmCross.Views;
 using ArmCross.Views.CustomTreeView;
@@ -287,6 +288,8 @@ namespace ArmCross.Tests
         public async Task Uarm_set_get_and_delete()
         {
             using var app = await AppHarness.LoginAs("engineer");
+            // Инженер › Устройства replaces the start layout's devices tab: the removed tree answers no more (one message a reply)
+            app.Main.EngineerDevicesCommandHandler();
             Tree(app).SelectedItem = Device(10003);
 
             Tree(app).UarmSet();
@@ -297,6 +300,8 @@ namespace ArmCross.Tests
             Assert.Contains(App.StringResourcesService["deviceUnassignedFromVcmk"], await Message());
             Tree(app).UarmGet();
             Assert.Contains(App.StringResourcesService["deviceNotAssignedToVcmk"], await Message());
+            await Task.Delay(300);
+            Assert.DoesNotContain(UI.Windows().OfType<MessageBoxWindow>(), w => !seen.Contains(w));
         }
 
         [AvaloniaFact]
