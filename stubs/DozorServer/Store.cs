@@ -872,7 +872,7 @@ namespace DozorServer
                         A(Table(q, d)).Remove(r);
                     return (1, null);
                 case "LANG_RESOURCE_GET":
-                    return (1, Items("directory").FirstOrDefault(x => S(x["code_name"]) == S(d["code"]) && L(x["lang"]) == L(d["lang_id"])));
+                    return (1, Items(Table(q, d)).FirstOrDefault(x => S(x["code_name"]) == S(d["code"]) && L(x["lang"]) == L(d["lang_id"])));
             }
             if (Tables.TryGetValue(q, out var t))
             {
