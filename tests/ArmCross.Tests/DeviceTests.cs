@@ -151,16 +151,21 @@ namespace ArmCross.Tests
         public async Task Section_created_renamed_and_deleted_in_the_tree()
         {
             using var app = await AppHarness.LoginAs("engineer");
-            var device = Device(10004);
+            var device = Device(10003);   // on Склад ООО «Вектор»
             var deviceItem = Tree(app).DevicesTree.First(i => i.BindedObject == device);
             Tree(app).SelectedItem = device;
             Tree(app).CreateSection();
             var create = (await Opened<CreateSectionWindow>()).DataContext;
-            Set(create, "SectionName", "Кладовая");
+            Set(create, "SectionName", "Котельная");
+            Set(create, "SelectedType", ((IEnumerable<Models.IdEntryModel.IdListEntryModel>)create.GetType().GetProperty("SectionTypes").GetValue(create)).First(t => t.Id == 3));
 
             Call(create, "Create");
             Assert.Contains(App.StringResourcesService["sectionCreated"], await Message());
             await WaitFor(() => deviceItem.Children.Any(i => ((SectionModel)i.BindedObject).Id == 2));
+            // the site's copy of the new fire section keeps its type: the sites tree offers the fire alarm reset
+            var sites = app.Main.FindDock<SiteTreeViewGrid, SiteTreeViewModel>(true, App.StringResourcesService["sites"]).Item2;
+            sites.SelectedItem = App.DataService.Sites.Single(s => s.Id == 3).Devices.Single().Sections.Single(s => s.Id == 2);
+            Assert.True(sites.StopFireAlarmVisible);
 
             Tree(app).SelectedItem = device.Sections.First(s => s.Id == 2);
             Tree(app).RenameSection();
@@ -169,7 +174,7 @@ namespace ArmCross.Tests
             edit.Save();
             Assert.Contains(App.StringResourcesService["sectionEdited"], await Message());
             await WaitFor(() => device.Sections.First(s => s.Id == 2).Name == "Склад 2");
-            Assert.Equal(1u, device.Sections.First(s => s.Id == 2).Detector);   // the type sent with the new name (CreateSection's default)
+            Assert.Equal(3u, device.Sections.First(s => s.Id == 2).Detector);   // the type sent with the new name
 
             Tree(app).DeleteSection();
             Call((await Opened<DeleteSectionWindow>()).DataContext, "Delete");

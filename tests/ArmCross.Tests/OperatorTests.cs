@@ -74,7 +74,8 @@ namespace ArmCross.Tests
             var monitor = Monitor(app);
             var handling = await Handle(app, monitor, 1);
             await WaitFor(() => handling.Events.Count > 0);
-            Assert.All(handling.Events, e => Assert.Equal(101, e.DeviceId));
+            Assert.All(handling.Events, e => Assert.Equal((101, "10001", "Магазин «Берёзка»"), (e.DeviceId, e.ControlNumber, e.SiteName)));
+            Assert.Equal(handling.Reasons.Count, handling.Reasons.Select(r => r.Id).Distinct().Count());
             Assert.Equal(ReviewProcessingState.InProcessingByOperator, App.DataService.Alarms.First(a => a.AlarmId == 1).State);
 
             Run(handling.CloseCommand);
@@ -225,7 +226,7 @@ namespace ArmCross.Tests
             await WaitFor(() => app.Main.FindMalfunctionControlFromDocking(malfunction.Id) != null);
             var handler = (MalfunctionHandlerViewModel)app.Main.FindMalfunctionControlFromDocking(malfunction.Id).Item2.DataContext;
             await WaitFor(() => handler.MalfEvents.Count > 0);
-            Assert.All(handler.MalfEvents, e => Assert.Equal(103, e.DeviceId));
+            Assert.All(handler.MalfEvents, e => Assert.Equal((103, "10003", "Склад ООО «Вектор»"), (e.DeviceId, e.ControlNumber, e.SiteName)));
 
             handler.Comment = "Связь восстановлена";
             handler.WriteMalfunctionIntoLog();

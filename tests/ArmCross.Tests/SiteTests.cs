@@ -189,9 +189,12 @@ namespace ArmCross.Tests
             tree.SelectedItem = site;
             Run(tree.ArmCommand);
             await WaitFor(() => !device.NotArmed && tree.ArmCommandRes == 1);
+            await WaitFor(() => tree.SitesStatus.StartsWith(string.Format(App.StringResourcesService["siteStatesFirstLine"], 3, 3)));
             tree.SelectedItem = device;
             Run(tree.DisarmCommand);
             await WaitFor(() => device.NotArmed && tree.DisarmCommandRes == 1);
+            // as after a new login: the disarmed site has the "not armed" mark (grey)
+            await WaitFor(() => site.Affects.Any(a => a.Class == 99 && a.Reason == 1 && a.Active == 1));
 
             var section = device.Sections[0];
             var control = new SwitchViewModel(device, section, section.Zones[0]);

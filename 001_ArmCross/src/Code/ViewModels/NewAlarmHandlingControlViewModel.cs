@@ -562,8 +562,10 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
                 App.ShellService.AddAction(() =>
                 {
                     Events.Clear();
+                    var domainsCheckIn = new List<DomainModel>();
                     foreach (var @event in models)
                     {
+                        @event.SetFields(ref domainsCheckIn);
                         var zoneName = App.DataService.Devices?
                             .FirstOrDefault(t => (long)t.Id == @event.DeviceId)?
                             .Sections?.FirstOrDefault(t => t.Id == @event.SectionId)?

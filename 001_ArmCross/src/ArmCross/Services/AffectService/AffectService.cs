@@ -137,6 +137,7 @@ namespace ArmCross.Services.AffectService
                                     }
                                 }
                             }
+                            _device.DeviceDisarmLogic();
                     }
                     App.DataService.RiseOnSitesStatusChanged();
                 });

@@ -997,6 +997,7 @@ namespace ArmCross.Services.DataService
                                     AffectColorMemory = unitedSection.AffectColorMemory,
 
                                     Name = deviceSite.Name,
+                                    Detector = unitedSection.Detector,
                                     ScheduleId = deviceSite.ScheduleId,
                                     Tracert = deviceSite.Tracert,
                                     Zones = new ObservableCollection<ZoneModel>(),

@@ -170,8 +170,10 @@ namespace ArmCross.ViewModels.MalfunctionsManager
                     {
                         MalfEvents.Clear();
 
+                        var domainsCheckIn = new List<DomainModel>();
                         foreach (var e in models)
                         {
+                            e.SetFields(ref domainsCheckIn);
                             var device = App.DataService.Devices?.FirstOrDefault(t => (long)t.Id == e.DeviceId);
                             var section = device?.Sections?.FirstOrDefault(t => t.Id == e.SectionId);
                             var zone = section?.Zones?.FirstOrDefault(t => t.Id == e.ZoneId);

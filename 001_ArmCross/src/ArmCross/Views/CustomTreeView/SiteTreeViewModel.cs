@@ -661,7 +661,7 @@ namespace ArmCross.Views.CustomTreeView
         }
         private void DataService_OnSitesStatusChanged()
         {
-            this.RaisePropertyChanged(nameof(SitesStatus));
+            App.ShellService.AddAction(FillStatus);
         }
         private void ResponseService_AfterResponseHandled(DozorEmptyResponseModel response, string packet)
         {
