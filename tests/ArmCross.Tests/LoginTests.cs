@@ -5,6 +5,7 @@ using ArmCross.Services.NetService;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Xunit;
+using static ArmCross.Tests.UI;
 
 namespace ArmCross.Tests
 {
@@ -25,6 +26,12 @@ namespace ArmCross.Tests
             // the users of the operator's domain (1)
             Assert.Equal(new[] { "blocked", "domainadmin", "engineer", "lawyer", "officer", "operator", "squad" },
                 App.CacheService.CacheController.GetUsers().Where(u => u.Id is >= 3 and <= 9).Select(u => u.Login).OrderBy(l => l));
+
+            // the preloader's affects request is known by its id before its reply can come (handled on the network thread):
+            // otherwise the reply passes for journal events and the preload stops at the affects kept in the cache
+            App.DataService.tempAffects = null;
+            App.RequestService.AffectsRequest();
+            await WaitFor(() => App.DataService.tempAffects != null);
         }
 
         [AvaloniaTheory]

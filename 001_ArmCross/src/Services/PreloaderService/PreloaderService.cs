@@ -193,7 +193,7 @@ namespace ArmCross.Services.PreloaderService;
                                 Name = "EVENTS",
                                 State = LoaderItemState.NonSending,
                                 TypeName = "AFFECTS",
-                                Action = () => App.ShellService.requestingAffects = App.RequestService.AffectsRequest()
+                                Action = () => App.RequestService.AffectsRequest()
                             });
                         }
 
@@ -607,7 +607,7 @@ namespace ArmCross.Services.PreloaderService;
                     Name = "EVENTS",
                     State = LoaderItemState.NonSending,
                     TypeName = "AFFECTS",
-                    Action = () => App.ShellService.requestingAffects = App.RequestService.AffectsRequest()
+                    Action = () => App.RequestService.AffectsRequest()
                 });
             }
 

@@ -259,6 +259,7 @@ namespace ArmCross.Services.RequestService
                 new DozorRequestModel.DozorDataRequestModel(schema, this.numberPackets, "EVENTS");
 
             string outString = Newtonsoft.Json.JsonConvert.SerializeObject(dozorModel);
+            App.ShellService.requestingAffects = numberPackets; // known before its reply can come (the NetService thread handles it)
             App.NetService.Send(outString);
             return numberPackets;
         }
