@@ -1,6 +1,7 @@
 using Avalonia.Input;
 using ArmCross.Models;
 using ArmCross.Services;
+using ArmCross.Services.ResponseService.Responsers.EventResponser;
 using ArmCross.Utils.CustomControls.MessageBoxControl;
 using ArmCross.ViewModels;
 using ArmCross.Views;
@@ -559,13 +560,12 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
                 if (models.Count == 0) return;
 
                 App.ClassesService.ProcessingEvents(ref models);
+                EventResponser.SetFields(models);
                 App.ShellService.AddAction(() =>
                 {
                     Events.Clear();
-                    var domainsCheckIn = new List<DomainModel>();
                     foreach (var @event in models)
                     {
-                        @event.SetFields(ref domainsCheckIn);
                         var zoneName = App.DataService.Devices?
                             .FirstOrDefault(t => (long)t.Id == @event.DeviceId)?
                             .Sections?.FirstOrDefault(t => t.Id == @event.SectionId)?

@@ -1,6 +1,7 @@
 using ArmCross.Interfaces;
 using ArmCross.Models;
 using ArmCross.Services;
+using ArmCross.Services.ResponseService.Responsers.EventResponser;
 using ArmCross.Services.HotkeyService;
 using ArmCross.Utils.CustomControls;
 using ArmCross.Utils.ErrorHandler;
@@ -166,14 +167,13 @@ namespace ArmCross.ViewModels.MalfunctionsManager
                     var models = EventModel.ParseModels(packet);
                     if (models.Count == 0) return;
                     App.ClassesService.ProcessingEvents(ref models);
+                    EventResponser.SetFields(models);
                     App.ShellService.AddAction(() =>
                     {
                         MalfEvents.Clear();
 
-                        var domainsCheckIn = new List<DomainModel>();
                         foreach (var e in models)
                         {
-                            e.SetFields(ref domainsCheckIn);
                             var device = App.DataService.Devices?.FirstOrDefault(t => (long)t.Id == e.DeviceId);
                             var section = device?.Sections?.FirstOrDefault(t => t.Id == e.SectionId);
                             var zone = section?.Zones?.FirstOrDefault(t => t.Id == e.ZoneId);

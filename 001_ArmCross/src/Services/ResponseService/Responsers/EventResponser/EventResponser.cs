@@ -17,7 +17,7 @@ namespace ArmCross.Services.ResponseService.Responsers.EventResponser
             App.AffectService.ProcessingAffects(events);
         }
 
-        private static void SetFields(List<EventModel> events)
+        internal static void SetFields(List<EventModel> events)
         {
             var domainsCheckIn = new List<DomainModel>();
             foreach (var ev in events)
