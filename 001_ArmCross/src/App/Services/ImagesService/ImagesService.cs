@@ -84,6 +84,7 @@ public class ImagesService
 	private string getFileName(string? url)
 	{
 		var r = "";
+		if (url is null) return r;
 		var f = url.LastIndexOf("/", StringComparison.Ordinal);
 		var s = url.LastIndexOf(".", StringComparison.Ordinal);
 		if (f > 0 && s > 0 && f + 1 < s) r = url.Substring(f + 1, s - f - 1);
