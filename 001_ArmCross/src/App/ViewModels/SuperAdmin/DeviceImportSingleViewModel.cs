@@ -42,8 +42,11 @@ namespace ArmCross.ViewModels.SuperAdmin
                     });
                 }
                 else
+                {
+                    waitingResponseId = 0;
                     App.ShellService.AddAction(() => MB.ShowAsync(App.StringResourcesService["importError"], App.StringResourcesService["error"],
                                    MessageBoxButton.OK, MessageBoxImage.Error));
+                }
             }
         }
 
@@ -78,7 +81,7 @@ namespace ArmCross.ViewModels.SuperAdmin
 
         public void ImportCommandHandler()
         {
-            if (waitingResponseId == 0)
+            if (waitingResponseId == 0 && SelectedCluster != null)
                 waitingResponseId = App.RequestService.ImportSingleDevice((byte)SelectedCluster.Id, Account, PinCode);
         }
 
