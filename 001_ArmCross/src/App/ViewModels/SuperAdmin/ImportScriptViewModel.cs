@@ -60,6 +60,8 @@ namespace ArmCross.ViewModels.SuperAdmin
                 case "LIBRARY_SCRIPT_IMPORT":
                     App.ShellService.AddAction(() =>
                     {
+                        if (errorFiles == null || FileInd >= FilesCount)
+                            return;
                         if (response.Result < 0)
                         {
                             errorFiles.Add(Files[FileInd] + " - " + ErrorHandler.GetErrorMessage(response.Result));
@@ -231,15 +233,14 @@ namespace ArmCross.ViewModels.SuperAdmin
         {
             string json = string.Empty;
             string actual = App.StringResourcesService["isComplete"];
-            using (FileStream fs = File.Open(@file, FileMode.Open))
-                using (StreamReader sr = new StreamReader(fs))
-                {
-                    json = sr.ReadToEnd();
-                }
-
             JObject o = new JObject();
             try
             {
+                using (FileStream fs = File.Open(@file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (StreamReader sr = new StreamReader(fs))
+                    {
+                        json = sr.ReadToEnd();
+                    }
                 o = JObject.Parse(json);
             }
             catch(Exception ex)
