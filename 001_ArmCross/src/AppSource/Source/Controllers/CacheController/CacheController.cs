@@ -73,9 +73,12 @@ public class CacheController : ICacheController
 
     public async Task InvokeAction(Action action)
     {
-        mutex.WaitOne();
-        await Task.Run(action);
-        mutex.ReleaseMutex();
+        await Task.Run(() =>
+        {
+            mutex.WaitOne();
+            action();
+            mutex.ReleaseMutex();
+        });
     }
 
     public M MakeQuery<M>(Func<M> func)
@@ -510,6 +513,7 @@ public class CacheController : ICacheController
         if (res != Result.Ok)
         {
             App.LogService.Print("Error while adding/updating domain in cache: " + res);
+            return null;
         }
 
         return organization.ToDomainModel();
@@ -751,6 +755,7 @@ public class CacheController : ICacheController
         if (res != Result.Ok)
         {
             App.LogService.Print($"Error while getting contractor with id = {contractorId} from cache: {res}");
+            return null;
         }
 
         return data.ToContragentModel();
@@ -797,6 +802,7 @@ public class CacheController : ICacheController
         if (res != Result.Ok)
         {
             App.LogService.Print("Error while adding/updating contractor in cache: " + res);
+            return null;
         }
 
         return eventData.ToContragentModel();
@@ -837,6 +843,7 @@ public class CacheController : ICacheController
         if (res != Result.Ok)
         {
             App.LogService.Print($"Error while getting contract with id = {contractId} from cache: {res}");
+            return null;
         }
 
         return data.ToContractModel();
@@ -884,6 +891,7 @@ public class CacheController : ICacheController
         if (res != Result.Ok)
         {
             App.LogService.Print("Error while adding/updating contract in cache: " + res);
+            return null;
         }
 
         return data.ToContractModel();
@@ -1035,6 +1043,7 @@ public class CacheController : ICacheController
         {
             string addition = fieldName == null ? "" : $" with parameter {fieldName} = {value}";
             App.LogService.Print($"Error while getting sections{addition} for device {deviceId} from cache: {res}");
+            return Array.Empty<SectionModel>();
         }
 
         SectionMarshaler marshaler = (SectionMarshaler)SectionMarshaler.GetInstance();
