@@ -19,7 +19,7 @@ namespace ArmCross.ViewModels
                 var startInfo = new ProcessStartInfo();
                 try
                 {
-                    startInfo = Process.GetCurrentProcess().StartInfo;
+                    startInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName);
                 }
                 catch (Exception)
                 {
