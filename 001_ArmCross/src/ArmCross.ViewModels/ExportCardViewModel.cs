@@ -22,6 +22,7 @@ namespace ArmCross.ViewModels
     public class ExportCardViewModel : ViewModelBase
     {
         private DataSet _DS;
+        private DataSet _DSSource;
         private string name;
 
         private string _BottomString1;
@@ -207,6 +208,8 @@ namespace ArmCross.ViewModels
             {
                 SaveAuthors();
 
+                _DSSource ??= _DS.Copy();
+                _DS = _DSSource.Copy();
                 if (AddDeviceUsers)
                     FillDeviceUsers(_DS);
                 if (AddDomainUsers)
