@@ -128,7 +128,7 @@ namespace ArmCross.ViewModels.Map
 
         private void RegenerateArrow(LocationContainer gz_cont, LocationContainer site_cont)
         {
-            if(gz_cont == null || site_cont == null) return;
+            if(gz_cont == null || site_cont == null || MapContainer == null) return;
             if (arrowsLayer != null && MapContainer?.Map?.Layers != null)
                 MapContainer.Map.Layers.Remove(arrowsLayer);
             this.arrowsLayer = this.GenerateArrowsLayer(gz_cont, site_cont);
