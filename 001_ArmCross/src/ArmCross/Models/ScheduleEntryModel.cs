@@ -26,7 +26,7 @@ namespace ArmCross.Models.ScheduleEntryModel
 
             public int CheckBusy(int minuteStart, int minuteEnd)
             {
-                var timeSpan = ScheduleTimeSpan.FirstOrDefault(Item => Item.MinuteStart > minuteEnd || Item.MinuteEnd < minuteStart);
+                var timeSpan = ScheduleTimeSpan.FirstOrDefault(Item => Item.MinuteStart <= minuteEnd && Item.MinuteEnd >= minuteStart);
                 if (timeSpan != null)
                 {
                     return ScheduleTimeSpan.IndexOf(timeSpan);
@@ -82,7 +82,7 @@ namespace ArmCross.Models.ScheduleEntryModel
             public DateTime DateTime { get; private set; } = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day); //дадим какое-то разумное значение по умолчанию
             public void Set(int minutes)
             {
-                DateTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Day, 0, 0, 0);
+                DateTime = new DateTime(DateTime.Year, DateTime.Month, DateTime.Day, 0, 0, 0);
                 DateTime = DateTime.AddMinutes(minutes);
                 Time = minutes;
             }
@@ -247,7 +247,8 @@ namespace ArmCross.Models.ScheduleEntryModel
                                 var t = otherSchedule.SelectedDays;
                                 var t2 = SelectedDays;
                                 if (t == null && t2 == null) return true;
-                                else if (t.All(t => t2.Any(t2 => t2 == t))) return true;
+                                else if (t == null || t2 == null) return false;
+                                else if (t.All(a => t2.Contains(a)) && t2.All(b => t.Contains(b))) return true;
 
                             }
                         }
