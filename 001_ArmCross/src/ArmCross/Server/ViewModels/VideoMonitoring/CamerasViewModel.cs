@@ -186,9 +186,16 @@ namespace ArmCross.ViewModels.VideoMonitoring
 						Wait = false;
 					}));
 				}
+				else
+				{
+					Wait = false;
+				}
 			}
 			else
+			{
 				Status = App.StringResourcesService["ividAccessNotReceived"];
+				Wait = false;
+			}
 		}
 
 		public void Close()
