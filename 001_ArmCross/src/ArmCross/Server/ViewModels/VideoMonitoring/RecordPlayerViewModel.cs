@@ -119,16 +119,25 @@ namespace ArmCross.ViewModels.VideoMonitoring
 
 		private async void RequestRecord()
         {
-			httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken.AccessToken);
-			HttpRequestMessage httpRequest = new HttpRequestMessage(HttpMethod.Get, RecordURL);
-			HttpResponseMessage response = await httpClient.SendAsync(httpRequest);
-			byte[] video = await response.Content.ReadAsByteArrayAsync();
+			try
+			{
+				httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken.AccessToken);
+				HttpRequestMessage httpRequest = new HttpRequestMessage(HttpMethod.Get, RecordURL);
+				HttpResponseMessage response = await httpClient.SendAsync(httpRequest);
+				response.EnsureSuccessStatusCode();
+				byte[] video = await response.Content.ReadAsByteArrayAsync();
 
-			// Читка данных видео
-			MemoryStream memoryStream = new MemoryStream(video);
-			MediaPlayer.Media = new Media(libVlc, new StreamMediaInput(memoryStream));
+				// Читка данных видео
+				MemoryStream memoryStream = new MemoryStream(video);
+				MediaPlayer.Media = new Media(libVlc, new StreamMediaInput(memoryStream));
 
-			App.LogService.Print(video.ToString());
+				App.LogService.Print(video.ToString());
+			}
+			catch (Exception ex)
+			{
+				Message = App.StringResourcesService["noVideo"];
+				App.LogService.Print(ex);
+			}
 		}
 
 		private void MediaPlayer_Playing(object sender, EventArgs e)
@@ -206,6 +215,9 @@ namespace ArmCross.ViewModels.VideoMonitoring
 			App.ResponseService.AfterResponseHandled -= ResponseService_AfterResponseHandled;
 			MediaPlayer.Stop();
 			MediaPlayer.Media?.Dispose();
+			MediaPlayer.Dispose();
+			libVlc.Dispose();
+			httpClient.Dispose();
         }
     }
 }
