@@ -299,6 +299,8 @@ namespace ArmCross.ViewModels.VideoMonitoring
         {
             MediaPlayer.Stop();
             MediaPlayer.Media?.Dispose();
+            MediaPlayer.Dispose();
+            libVlc.Dispose();
         }
 
     }
