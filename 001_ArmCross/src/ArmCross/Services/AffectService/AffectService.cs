@@ -406,7 +406,11 @@ namespace ArmCross.Services.AffectService
         public void PlaceAffect(ref IAffected affected, EventModel ev)
         {
             var aff = affected;
-            affectMutex.WaitOne(1000);
+            if (!affectMutex.WaitOne(1000))
+            {
+                App.LogService.Print("Place affect skipped: affect lock not acquired", "AffectService", true);
+                return;
+            }
             try
             {
                 if (aff.Affects.Any(it => it.Id == ev.Id && ev.Id != 0))
@@ -506,7 +510,11 @@ ev.Detector == i.Detector
         public void PlaceAffectOnSite(ref IAffected affected, EventModel ev)
         {
             var aff = affected;
-            affectMutex.WaitOne(1000);
+            if (!affectMutex.WaitOne(1000))
+            {
+                App.LogService.Print("Place affect skipped: affect lock not acquired", "AffectService", true);
+                return;
+            }
             try
             {
                 if (ev.Class != 99 || ev.Class == 99 && ev.Reason == 0)
@@ -641,7 +649,11 @@ ev.Detector == i.Detector
         public void RemoveAffect(ref IAffected affected, EventModel ev)
         {
             var aff = affected;
-            affectMutex.WaitOne(1000);
+            if (!affectMutex.WaitOne(1000))
+            {
+                App.LogService.Print("Remove affect skipped: affect lock not acquired", "AffectService", true);
+                return;
+            }
             try
             {
                 if (ev != null)
