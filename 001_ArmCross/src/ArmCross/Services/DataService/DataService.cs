@@ -1118,11 +1118,14 @@ namespace ArmCross.Services.DataService
                         }
                     }
 
-                    sectionZoneMutex.ReleaseMutex();
                 }
                 catch (Exception ex)
                 {
                     App.LogService.Print(ex.Message, "SectionZoneUpdate");
+                }
+                finally
+                {
+                    sectionZoneMutex.ReleaseMutex();
                 }
 
             });
@@ -1203,7 +1206,7 @@ namespace ArmCross.Services.DataService
                 {
                     DeviceSiteModel localDeviceSite = DeviceSites.FirstOrDefault(ds => ds.Site != 0
                                                                                         && ds.DeviceId == deviceSite.DeviceId
-                                                                                        && deviceSite.Delegated == 0);
+                                                                                        && ds.Delegated == 0);
                     if (localDeviceSite != null)
                     {
                         DeviceSites.Remove(localDeviceSite);
@@ -1218,7 +1221,7 @@ namespace ArmCross.Services.DataService
 
                     // Указали что устройства нет, очистить список событий на объекте
                     var site = Sites.FirstOrDefault(s => s.Id == deviceSite.Site);
-                    site.Affects.Clear();
+                    site?.Affects.Clear();
                 }
                 else if (deviceSite.DeviceId != 0 && deviceSite.Site != 0)
                 {
@@ -1269,7 +1272,7 @@ namespace ArmCross.Services.DataService
                 else if (deviceSite.Site != 0 && deviceSite.Section == -1)
                 {
                     SiteModel site = Sites.FirstOrDefault(t => t.Id == deviceSite.Site);
-                    site.DomainId = deviceSite.DomainId;
+                    if (site != null) site.DomainId = deviceSite.DomainId;
                 }
             }
             else
@@ -1291,7 +1294,7 @@ namespace ArmCross.Services.DataService
                         }
                         else
                         {
-                            SectionModel section = oldDevice.Sections.FirstOrDefault(s => s.Id == oldDeviceSite.Section);
+                            SectionModel section = oldDevice?.Sections.FirstOrDefault(s => s.Id == oldDeviceSite.Section);
                             oldDeviceSite.Site = 0;
                             oldDeviceSite.Section = -1;
                         }
@@ -1305,13 +1308,13 @@ namespace ArmCross.Services.DataService
                         SectionModel section = null;
 
                         if (deviceSite.Section != -1) // Если устройство назначено не непосредственно на объект
-                            section = device.Sections.FirstOrDefault(s => s.Id == deviceSite.Section);
+                            section = device?.Sections.FirstOrDefault(s => s.Id == deviceSite.Section);
 
                         else if (deviceSite.Site != 0 && deviceSite.Section == -1) // Иначе Site это объект sites
                         {
                             SiteModel site = Sites.FirstOrDefault(t => t.Id == deviceSite.Site);
-                            device.DomainId = deviceSite.DomainId;
-                            site.DomainId = deviceSite.DomainId;
+                            if (device != null) device.DomainId = deviceSite.DomainId;
+                            if (site != null) site.DomainId = deviceSite.DomainId;
                         }
                         if (device != null) App.ShellService.AddAction(() => device.UpdateProperty("SiteNames"));
                     }
@@ -1325,7 +1328,7 @@ namespace ArmCross.Services.DataService
             DeviceSites.Remove(deviceSite);
             DeviceModel device = Devices.FirstOrDefault(d => d.Id == deviceSite.DeviceId); // Устройство, где раздел удаляется
 
-            if (Roles.DomainId != 0 && Roles.DomainId != device.DomainId)
+            if (device != null && Roles.DomainId != 0 && Roles.DomainId != device.DomainId)
             {
                 Alarms.RemoveAll(a => a.DeviceId == deviceSite.DeviceId);
                 Malfunctions.RemoveAll(m => m.DeviceId == deviceSite.DeviceId);
@@ -1337,7 +1340,7 @@ namespace ArmCross.Services.DataService
             App.ShellService.AddAction(() =>
             {
                 App.DataService.SiteUpdateHandler(site);
-                device.UpdateProperty("SiteNames");
+                device?.UpdateProperty("SiteNames");
             });
         }
 
