@@ -278,7 +278,11 @@ namespace ArmCross.Services.UIService
                 (i as DockItemWrapperViewModel).Control.GetType() == _ui.GetType());
             
             if(anyDockableWrapper != null)
-                anyDockableWrapper = control;
+            {
+                int wrapperIndex = parentDockable.VisibleDockables.IndexOf(anyDockableWrapper);
+                parentDockable.VisibleDockables[wrapperIndex] = control;
+                control.Owner = parentDockable;
+            }
             else
             {
                 AddDockable(parentDockable, control);
