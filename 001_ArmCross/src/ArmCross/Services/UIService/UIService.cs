@@ -144,7 +144,7 @@ namespace ArmCross.Services.UIService
                 : dockable is IProportionalDockSplitter ? ItemTypeUIModel.Splitter
                 : dockable is IProportionalDock ? ItemTypeUIModel.Proportional : ItemTypeUIModel.Document;
             item.Orientation = (dockable as IProportionalDock)?.Orientation ?? Orientation.Horizontal;
-            item.Items = (dockable as IDock).VisibleDockables?.Select(ToModel).ToList();
+            item.Items = (dockable as IDock)?.VisibleDockables?.Select(ToModel).ToList();
             return item;
         }
     }
