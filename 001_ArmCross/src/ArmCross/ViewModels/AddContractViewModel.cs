@@ -144,26 +144,26 @@ public class AddContractViewModel : ViewModelBase
         FilteredContragents = new ObservableCollection<ContragentModel>();
         if (string.IsNullOrWhiteSpace(searchLine))
         {
-            foreach (var contragent in Contragents)
+            foreach (var contragent in Contragents ?? Enumerable.Empty<ContragentModel>())
                 FilteredContragents.Add(contragent);
         }
         else
         {
             // Теперь не только сначала, а по всей длине строки
             var searchLower = searchLine.ToLower();
-            foreach (var contragent in Contragents)
+            foreach (var contragent in Contragents ?? Enumerable.Empty<ContragentModel>())
             {
                 if (contragent.ShortName.ToLower().Contains(searchLower) || contragent.OffName.ToLower().Contains(searchLower))
                     FilteredContragents.Add(contragent);
             }
 
-            if (FilteredContragents.Count == 0)
+            if (FilteredContragents.Count == 0 && Contragents?.Count > 0)
             {
                 FilteredContragents.Add(Contragents.First());
             }
         }
         
-        SelectedContragent = FilteredContragents.First();
+        SelectedContragent = FilteredContragents.FirstOrDefault();
     }
     public void Add()
     {
