@@ -141,6 +141,12 @@ namespace ArmCross.ViewModels
         {
             FilteredDomains = new ObservableCollection<DomainModel>();       
             
+            if (Domains == null || Domains.Count == 0)
+            {
+                SelectedDomain = null;
+                return;
+            }
+
             if (string.IsNullOrWhiteSpace(searchLine))
             {
                 foreach (var cl in Domains)
