@@ -106,6 +106,8 @@ namespace ArmCross.ViewModels
         }
         public void Assing()
         {
+            if (SelectedSite == null || SelectedDevice == null)
+                return;
             if (App.DataService.Roles.Roles.HasFlag(RolesEnum.NotDomainEngineer) && (SelectedSite != null) && (SelectedDevice != null))
                 App.RequestService.AssignDeviceToSite(SelectedDevice.Id, SelectedSite.Id, SelectedSite.DomainId);
             else
