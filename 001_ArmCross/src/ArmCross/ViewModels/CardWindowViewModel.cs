@@ -898,7 +898,7 @@ namespace ArmCross.ViewModels
                 case "SITE_UPD":
                     {
                         var resp = JsonConvert.DeserializeObject<DozorResponseModel<SiteModel>>(packet);
-                        if (resp?.Data.Id == Site.Id)
+                        if (resp?.Data?.Id == Site.Id)
                         {
                             Load();
                         }
@@ -1211,6 +1211,9 @@ namespace ArmCross.ViewModels
         {
             App.ResponseService.AfterResponseHandled -= OnLoadActions;
             App.ConfigurationService.SavedConfiguration -= ConfigurationService_SavedConfiguration;
+            App.ResponseService.BeforeResponseHandled -= OnLoadSchedules;
+            App.DataService.Events.CollectionChanged -= Events_CollectionChanged;
+            App.ImagesService.WebTokenReceived -= ImagesService_WebTokenReceived;
         }
 
         public string AdditionalInfo
