@@ -880,6 +880,8 @@ namespace ArmCross.ViewModels
 
                 Close();
             }
+            else
+                CanCreateReport = true;
         }
         public void CreatePDF(string result, string text)
         {
