@@ -143,8 +143,8 @@ namespace ArmCross.ViewModels
             if (ContractDateChecked) Contracts = new ObservableCollection<ContractModel>(AvailableContracts.Where(c => c.DateStr.ToString().Contains(SearchText.ToLower())));
             if (ContractDescriptionChecked) Contracts = new ObservableCollection<ContractModel>(AvailableContracts.Where(c => c.Description.ToString().ToLower().Contains(SearchText.ToLower())));
             if (ContractContragentChecked) Contracts = new ObservableCollection<ContractModel>(AvailableContracts.Where(c => c.Contractor.ToLower().Contains(SearchText.ToLower())));
-            if (SiteNameChecked) Contracts = new ObservableCollection<ContractModel>(AvailableContracts.Where(c => c.Sites.Any(s => s.Name.ToLower().Contains(SearchText.ToLower()))));
-            if (SiteNumberChecked) Contracts = new ObservableCollection<ContractModel>(AvailableContracts.Where(c => c.Sites.Any(s => s.Id.ToString().Contains(SearchText.ToLower()))));
+            if (SiteNameChecked) Contracts = new ObservableCollection<ContractModel>(AvailableContracts.Where(c => c.Sites?.Any(s => s.Name.ToLower().Contains(SearchText.ToLower())) == true));
+            if (SiteNumberChecked) Contracts = new ObservableCollection<ContractModel>(AvailableContracts.Where(c => c.Sites?.Any(s => s.Id.ToString().Contains(SearchText.ToLower())) == true));
 
 
             if (Contracts != null && Contracts.Count > 0)
