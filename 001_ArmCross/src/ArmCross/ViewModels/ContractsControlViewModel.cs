@@ -176,7 +176,7 @@ namespace ArmCross.ViewModels
             }
         }
 
-        private void Timer_Elapsed(object sender, ElapsedEventArgs e) => BlinkCounter--;
+        private void Timer_Elapsed(object sender, ElapsedEventArgs e) => App.ShellService.AddAction(() => BlinkCounter--);
 
         public void Create()
         {
