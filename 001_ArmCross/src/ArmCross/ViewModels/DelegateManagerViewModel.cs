@@ -193,7 +193,7 @@ namespace ArmCross.ViewModels
 				 App.StringResourcesService["confirmation"], MessageBoxButton.YesNo, MessageBoxImage.Question, UserControl as Window);
 				if (_result == MessageBoxResult.Yes)
 				{
-					_reqId = App.RequestService.RequestSiteDelegationRevoke(SelectedSite.Id, SelectedDelegation.DelegationDomainId);
+					_reqId = App.RequestService.RequestSiteDelegationRevoke(SelectedSite.Id, SelectedDelegation?.DelegationDomainId ?? App.DataService.Roles.DomainId);
 				}
 			}
 
