@@ -113,6 +113,7 @@ UserControl as Window);
 					//с ошибкой
 					else
 					{
+						_isRequested = false;//обнуляем флаг, что код запрашивается
 						switch (response.Result)
 						{
 							case -5:
