@@ -161,6 +161,7 @@ namespace ArmCross.ViewModels
                             }
                             else
                             {
+                                Scripts = new ObservableCollection<DeviceScriptModel>();
                                 App.ShellService.AddAction(() =>
                                 {
                                     if ((UserControl != null) && (UserControl is DeviceScriptsWindow))
