@@ -76,6 +76,7 @@ namespace ArmCross.ViewModels
             if (SearchText == null)
                 SearchText = "";
             GridVisible = false;
+            Devices = new ObservableCollection<DeviceModel>();
             if (ObjectNameChecked)
                 Devices = new ObservableCollection<DeviceModel>(App.DataService.Devices.Where(d => d.SiteNames.ToLower().Contains(SearchText.ToLower())));
             if (DevicePnChecked)
