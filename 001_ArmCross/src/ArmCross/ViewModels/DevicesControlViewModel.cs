@@ -241,7 +241,7 @@ namespace ArmCross.ViewModels
         }
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            BlinkCounter--;
+            App.ShellService.AddAction(() => BlinkCounter--);
         }
 
         /// <summary>
