@@ -161,7 +161,7 @@ namespace ArmCross.ViewModels
             {
                 if (value)
                 {
-                    foreach (var @class in Classes)
+                    foreach (var @class in Classes.Where(c => !c.IsSelected))
                     {
                         @class.IsSelected = true;
                         foreach (var reason in @class.Item.Reasons.Where(r => r.Description != null))
@@ -981,7 +981,10 @@ namespace ArmCross.ViewModels
                                         }
                                     }
                                     else
+                                    {
                                         UserControl.Cursor = new Cursor(StandardCursorType.Arrow);
+                                        RequestSended = false;
+                                    }
 
                                 });
                             }
@@ -1066,7 +1069,9 @@ namespace ArmCross.ViewModels
                     if (site != eve.Sites.Last())
                         name += ", ";
                     id += site.Id;
-                    DeviceModel device = site.Devices.FirstOrDefault(s => s.Id == eve.DeviceId)!;
+                    DeviceModel? device = site.Devices.FirstOrDefault(s => s.Id == eve.DeviceId);
+                    if (device == null)
+                        continue;
                     id += $"-{device.Account}";
                     SectionModel section = device.Sections.FirstOrDefault(s => s.Id == eve.SectionId)!;
                     if (section != null)
