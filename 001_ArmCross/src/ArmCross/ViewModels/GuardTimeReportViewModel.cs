@@ -477,7 +477,8 @@ namespace ArmCross.ViewModels
                             {
                                 var elements = ScheduleEntry.ParseModels(packet);
                                 if (elements.Count > 0)
-                                    Schedules.Add(scheduleRequest.Item2.Item2, new ObservableCollection<ScheduleEntry>(elements));
+                                    foreach (var cost in Costs.Where(c => (c.Target as SectionModel).ScheduleId == scheduleRequest.Item1))
+                                        Schedules[cost.Target as SectionModel] = new ObservableCollection<ScheduleEntry>(elements);
                             }
                             else
                             {
@@ -549,6 +550,9 @@ namespace ArmCross.ViewModels
         {
             UserControl.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Wait);
             CanCreateReport = false;
+            isEventsLoaded = false;
+            isSchedulesLoaded = false;
+            Costs.Clear();
             sitesEventsToRequest = new List<SiteModel>();
             schedulesToRequest = new Dictionary<uint, Tuple<SiteModel, SectionModel>>();
 
@@ -583,7 +587,8 @@ namespace ArmCross.ViewModels
                                 HourCost = contract.StandartCost.Value,
                                 TariffType = (GuardCostEntryModel.TariffTypeEnum)contract.TariffType.Value
                             });
-                            schedulesToRequest.Add(section.ScheduleId, new Tuple<SiteModel, SectionModel>(site.Item, section));
+                            if (!schedulesToRequest.ContainsKey(section.ScheduleId))
+                                schedulesToRequest.Add(section.ScheduleId, new Tuple<SiteModel, SectionModel>(site.Item, section));
                         }
                     }
                     else
@@ -910,6 +915,11 @@ namespace ArmCross.ViewModels
                         }
                     }
                     Close();
+                }
+                else
+                {
+                    UserControl.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Arrow);
+                    CanCreateReport = true;
                 }
             }));
         }
