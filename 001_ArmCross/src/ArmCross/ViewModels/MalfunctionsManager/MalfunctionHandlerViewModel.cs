@@ -83,6 +83,9 @@ namespace ArmCross.ViewModels.MalfunctionsManager
         public void Dispose()
         {
             malfunctionTimer.Elapsed -= MalfunctionTimer_Elapsed;
+            App.ResponseService.AfterResponseHandled -= ResponseService_AfterResponseHandled;
+            malfunctionTimer.Stop();
+            malfunctionTimer.Dispose();
         }
 
         public MalfunctionModel Malfunction { get; set; }
