@@ -197,7 +197,7 @@ namespace ArmCross.ViewModels.MalfunctionsManager
 
         public void TemporarilyMuteSelected()
         {
-            if (!mutedMalfunctions.Contains(SelectedMalfunction))
+            if (SelectedMalfunction != null && !mutedMalfunctions.Contains(SelectedMalfunction))
             {
                 mutedMalfunctions.Add(SelectedMalfunction);
                 SelectedMalfunction.MuteTimeRest = App.ConfigurationService.Alarm_AlarmMuteTime;
