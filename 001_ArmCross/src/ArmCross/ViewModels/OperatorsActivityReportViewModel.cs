@@ -185,8 +185,7 @@ namespace ArmCross.ViewModels
                             {
                                 if (_ref.Type == ReferenceType.Command)
                                 {
-                                    var cmdValue = commands.FirstOrDefault(t => t.Value.Item1 == _ref.Id);
-                                    commands.Remove(cmdValue);
+                                    commands.RemoveAll(t => t.Value.Item1 == _ref.Id);
                                     commands.Add((_ref.Id, _ref.Data));
                                 }
                             }
@@ -436,13 +435,13 @@ namespace ArmCross.ViewModels
                             list.Add(operat);
                     }
                     FilteredOperators = list;
-                    if (FilteredOperators.Count == 0)
+                    if (FilteredOperators.Count == 0 && Operators.Count > 0)
                     {
                         FilteredOperators.Add(Operators.First());
                     }
                 }
 
-                SelectedOperator = FilteredOperators.First();
+                SelectedOperator = FilteredOperators.FirstOrDefault();
             });
         }
 
