@@ -131,6 +131,7 @@ namespace ArmCross.ViewModels
         public ScheduleAddViewModel(ScheduleEntryModel.ScheduleEntry schedule)
         {
             IsEdit = true;
+            Schedule = schedule;
 
             AddCommand = ReactiveCommand.Create(Add);
             CancelCommand = ReactiveCommand.Create(Cancel);
@@ -168,6 +169,24 @@ namespace ArmCross.ViewModels
             });
 
             SelectedDayType = DayTypes.FirstOrDefault(d => d.Id == schedule.DayType);
+            UserControlChanged += (s, e) => showSchedule();
+        }
+
+        private void showSchedule()
+        {
+            var ucView = UserControl as ScheduleAddView;
+            if (ucView == null)
+                return;
+            (ucView.FindControl<TimePicker>("StartPick").DataContext as TimePickerViewModel).TimeText = Schedule.TimeStart.DateTime.ToString("HH:mm");
+            (ucView.FindControl<TimePicker>("EndPick").DataContext as TimePickerViewModel).TimeText = Schedule.TimeEnd.DateTime.ToString("HH:mm");
+            var week = (int)Schedule.WeekDays;
+            ucView.FindControl<CheckBox>("CheckboxPn").IsChecked = (week & 1) != 0;
+            ucView.FindControl<CheckBox>("CheckboxVt").IsChecked = (week & 2) != 0;
+            ucView.FindControl<CheckBox>("CheckboxSr").IsChecked = (week & 4) != 0;
+            ucView.FindControl<CheckBox>("CheckboxCht").IsChecked = (week & 8) != 0;
+            ucView.FindControl<CheckBox>("CheckboxPt").IsChecked = (week & 16) != 0;
+            ucView.FindControl<CheckBox>("CheckboxSb").IsChecked = (week & 32) != 0;
+            ucView.FindControl<CheckBox>("CheckboxVs").IsChecked = (week & 64) != 0;
         }
 
         private ScheduleEntryModel.WeekDays calculateWeekDays()
