@@ -262,6 +262,13 @@ namespace ArmCross.ViewModels
 
         public async Task Edit()
         {
+            if (SelectedSchedule != null && SelectedTemplate != null && SelectedTemplate.Id != -1)
+            {
+                MessageBoxResult res = await MB.Show(App.StringResourcesService["cantEditScheduleTemplate"], App.StringResourcesService["confirmation"], MessageBoxButton.OKCancel, MessageBoxImage.Question);
+                if (res == MessageBoxResult.Cancel) return;
+                NewSchedule();
+            }
+
             if (SelectedSchedule != null)
             {
                 var oldSchedule = SelectedSchedule;
@@ -321,7 +328,12 @@ namespace ArmCross.ViewModels
                 return;
             }
 
-            if (SelectedTemplate == null) NewSchedule();
+            if (SelectedTemplate == null)
+            {
+                var loadedName = ScheduleName;
+                NewSchedule();
+                ScheduleName = loadedName;
+            }
 
             if (SelectedTemplate.Id == -1)
             {
