@@ -138,7 +138,7 @@ namespace ArmCross.ViewModels
 		private DateTime? LastAffectTime(SiteModel site)
 		{
 			ObservableCollection<EventModel> affects = new ObservableCollection<EventModel>();
-			foreach (DeviceModel device in site.Devices)
+			foreach (DeviceModel device in site.Devices ?? Enumerable.Empty<DeviceModel>())
 			{
 				affects.AddRange(device.Affects);
 			}
