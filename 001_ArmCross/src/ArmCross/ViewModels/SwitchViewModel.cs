@@ -93,8 +93,11 @@ namespace ArmCross.ViewModels
                     waiting = false;
                 }
                 else
+                {
+                    waiting = false;
                     App.ShellService.AddAction(async () => await MB.Show($"{App.StringResourcesService["commandNotSended"]}. {App.StringResourcesService["error"]}: {App.ClassesService.DictionaryValue("status", value)}", 
                         App.StringResourcesService["error"], MessageBoxButton.OK, MessageBoxImage.Error, UserControl as Views.SwitchWindow));
+                }
             }
         }
         #endregion
@@ -112,8 +115,11 @@ namespace ArmCross.ViewModels
                             App.CommandService.GetCommandResult(response.Result, t => CommandRes = t.Result);
                         }
                         else
+                        {
+                            waiting = false;
                             App.ShellService.AddAction(async () => await MB.Show($"{App.StringResourcesService["commandNotSended"]}. {App.StringResourcesService["error"]}: {Utils.ErrorHandler.ErrorHandler.GetErrorMessage(response.Result)}", 
                                 App.StringResourcesService["error"], MessageBoxButton.OK, MessageBoxImage.Error, UserControl as Views.SwitchWindow));
+                        }
                     }
                     break;
                 default: break;
