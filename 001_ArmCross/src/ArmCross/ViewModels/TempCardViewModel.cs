@@ -158,6 +158,7 @@ namespace ArmCross.ViewModels
                 {
                     var o = param as DeviceModel;
                     var firstSect = o.Sections.FirstOrDefault(Item => Item.Id == 0);
+                    thisSection = firstSect;
                     Title = " " + o.Name;
                 }
                 else if(param is SectionModel)
