@@ -179,13 +179,13 @@ namespace ArmCross.ViewModels
                         FilteredContragents.Add(contragent);
                 }
 
-                if (FilteredContragents.Count == 0)
+                if (FilteredContragents.Count == 0 && Contragents.Count > 0)
                 {
                     FilteredContragents.Add(Contragents.First());
                 }
             }
 
-            SelectedContragent = FilteredContragents.First();
+            SelectedContragent = FilteredContragents.FirstOrDefault();
         }
 
         private void ResponseService_AfterResponseHandled(DozorEmptyResponseModel response, string packet)
