@@ -368,7 +368,8 @@ namespace ArmCross.ViewModels
         public bool Edit { get; set; }
         public bool RolesEdit { get; set; }
 
-        public bool CanSave { get; private set; }
+        private bool canSave;
+        public bool CanSave { get => canSave; private set => this.RaiseAndSetIfChanged(ref canSave, value); }
 
         public bool NotEdit { get; set; } = false;
         public bool Self { get; set; } = false;
