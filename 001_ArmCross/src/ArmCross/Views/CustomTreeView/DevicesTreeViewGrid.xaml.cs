@@ -63,8 +63,11 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
 
     private void DevicesTreeViewGrid_DataContextChanged(object? sender, System.EventArgs e)
     {
-        (DataContext as DevicesTreeViewModel).UserControl = this;
-        (DataContext as DevicesTreeViewModel).SetUiEvents();
+        if (DataContext is DevicesTreeViewModel viewModel)
+        {
+            viewModel.UserControl = this;
+            viewModel.SetUiEvents();
+        }
     }
 
     private void MainDataGrid_PointerWheelChanged(object? sender, PointerWheelEventArgs e)
@@ -570,6 +573,7 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
         if (resultCG == null)
             return null;
 
+        resultCG.PointerWheelChanged -= Grid_PointerWheelChanged;
         resultCG.PointerWheelChanged += Grid_PointerWheelChanged;
 
         IEnumerator<Visual> cgEnum = resultCG.GetVisualChildren().GetEnumerator();
