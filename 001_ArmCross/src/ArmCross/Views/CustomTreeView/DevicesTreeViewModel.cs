@@ -42,6 +42,12 @@ namespace ArmCross.Views.CustomTreeView
         public void Filter()
         {
             Devices = string.IsNullOrEmpty(_filterText) ? _notFilteredDevices : new ObservableCollection<DeviceModel>(_notFilteredDevices.Where(t => t.Name.Contains(_filterText)).ToList());
+            foreach (TreeViewItemModel oldItem in DevicesTree)
+                oldItem.OnTreeItemsChanged -= TreeItem_OnTreeItemsChanged;
+            DevicesTree.Clear();
+            BuildDeviceTree();
+            RaisePropertyChanged(nameof(Devices));
+            RaisePropertyChanged(nameof(DevicesCount));
         }
 
         public ObservableCollection<DeviceModel> Devices { get; set; }
@@ -437,7 +443,7 @@ namespace ArmCross.Views.CustomTreeView
 
         private void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            BlinkCounter--;
+            App.ShellService.AddAction(() => BlinkCounter--);
         }
 
         public DevicesTreeViewModel() : base()
@@ -465,7 +471,8 @@ namespace ArmCross.Views.CustomTreeView
                 foreach (DeviceModel deletedDev in e.OldItems)
                 {
                     TreeViewItemModel item = DevicesTree.FirstOrDefault(s => s.BindedObject == deletedDev);
-                    item.OnTreeItemsChanged -= TreeItem_OnTreeItemsChanged;
+                    if (item != null)
+                        item.OnTreeItemsChanged -= TreeItem_OnTreeItemsChanged;
 
                     DevicesTree.Remove(item);                    
                 }
