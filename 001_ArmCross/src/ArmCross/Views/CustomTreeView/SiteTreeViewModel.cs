@@ -591,7 +591,7 @@ namespace ArmCross.Views.CustomTreeView
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            BlinkCounter--;
+            App.ShellService.AddAction(() => BlinkCounter--);
         }
 
         public void ChangeStatus()
