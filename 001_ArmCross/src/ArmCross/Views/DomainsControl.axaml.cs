@@ -26,8 +26,9 @@ namespace ArmCross.Views
 
         private void DomainsControl_DataContextChanged(object? sender, EventArgs e)
         {
-            (DataContext as DomainsControlViewModel)!.UserControl=this;
-            (DataContext as DomainsControlViewModel)!.SetUiEvents();
+            if (DataContext is not DomainsControlViewModel viewModel) return;
+            viewModel.UserControl=this;
+            viewModel.SetUiEvents();
         }
 
         public void CustomFocus()
