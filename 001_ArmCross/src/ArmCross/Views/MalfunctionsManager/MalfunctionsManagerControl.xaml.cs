@@ -20,7 +20,7 @@ namespace ArmCross.Views.MalfunctionsManager
 
         private void MalfunctionsManagerControl_DataContextChanged(object sender, System.EventArgs e)
         {
-            (DataContext as MalfunctionsManagerViewModel).SetUiEvents();
+            (DataContext as MalfunctionsManagerViewModel)?.SetUiEvents();
         }
 
 
