@@ -294,7 +294,8 @@ namespace ArmCross.ViewModels
                             {
                                 var _alarmModel = NewAlarmModel.ParseModel(packet);
                                 if (_alarmModel == null) return;
-                                if (Alarms.Any(a => a.AlarmId == _alarmModel.AlarmId))
+                                bool wasListed = Alarms.Any(a => a.AlarmId == _alarmModel.AlarmId);
+                                if (wasListed)
                                 {
                                     if (!(_alarmModel != null && hasVisibleOnState(_alarmModel.State))) Alarms.RemoveAll(a => a.AlarmId == _alarmModel.AlarmId);
                                 }
@@ -315,11 +316,11 @@ namespace ArmCross.ViewModels
 
                                 if (UserControl is AlarmManagerControl ctrl)
                                 {
-                                    if (response.Query == "ALARM")
+                                    if (response.Query == "ALARM" && wasListed)
                                     {
                                         Alarms.RemoveAll(a => a.AlarmId == _alarmModel.AlarmId);
                                         NewAlarmModel alarm = App.DataService.Alarms.FirstOrDefault(a => a.AlarmId == _alarmModel.AlarmId);
-                                        if (hasVisibleOnState(alarm.State))
+                                        if (alarm != null && hasVisibleOnState(alarm.State))
                                         {
                                             Alarms.Add(alarm);
                                             App.AlarmService.GetArlarmEventsForIgnore(alarm);
@@ -419,6 +420,8 @@ namespace ArmCross.ViewModels
         private List<NewAlarmModel> mutedAlarms = new List<NewAlarmModel>();
         private void MuteTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            App.ShellService.AddAction(() =>
+            {
             var ml = new List<NewAlarmModel>();
             foreach (var it in mutedAlarms)
             {
@@ -439,6 +442,7 @@ namespace ArmCross.ViewModels
             }
             if (mutedAlarms.Count == 0)
                 muteTimer.Stop();
+            });
         }
 
         public bool hasVisibleOnState (ReviewProcessingState state)
@@ -483,7 +487,7 @@ namespace ArmCross.ViewModels
             if (App.ConfigurationService.Alarm_AlarmAlert)
             {
                 AlarmAlertWindow alarmWindow = new AlarmAlertWindow();
-                var aamodel = new AlarmAlertViewModel(alarm.EventStarter.ClassName, alarm.Color);
+                var aamodel = new AlarmAlertViewModel(alarm.EventStarter?.ClassName, alarm.Color);
                 alarmWindow.DataContext = aamodel;
                 aamodel.UserControl = alarmWindow;
                 alarmWindow.ShowDialog(App.MainWindow);
@@ -600,7 +604,7 @@ namespace ArmCross.ViewModels
         }
         private void GetLastAlarmType ()
         {
-            var lastAlarm = App.DataService.Alarms.FirstOrDefault(a => !mutedAlarms.Contains(a));
+            var lastAlarm = App.DataService.Alarms.FirstOrDefault(a => !mutedAlarms.Contains(a) && (a.State == ReviewProcessingState.New || a.State == ReviewProcessingState.ForwardedToOfficer || a.State == ReviewProcessingState.ReturnedToOfficer || a.State == ReviewProcessingState.ForwerdedToPoliceTroop) && a.MuteTimeRest == 0);
             if (lastAlarm is not null)
             {
                 var lastAlarmTime = lastAlarm.CreateTimeUnix;
