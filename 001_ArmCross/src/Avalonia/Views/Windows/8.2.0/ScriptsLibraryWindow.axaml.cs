@@ -12,6 +12,7 @@ using ReactiveUI;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -404,7 +405,7 @@ namespace ArmCross.ViewModels
                                                     bool paramFails = false;
                                                     if ((ScriptToEdit.Parameters != null && ScriptToEdit.Parameters?.Count != 0) || (SelectedScript.Parameters != null && (!(SelectedScript.Parameters?.Count == 0))))
                                                     {
-                                                        int p = ParamCount(SelectedScript.Parameters);
+                                                        int p = SelectedScript.Parameters != null ? ParamCount(SelectedScript.Parameters) : 0;
                                                         if (p != ScriptToEdit.Parameters?.Count)
                                                             paramFails = true;
                                                         else
@@ -622,7 +623,7 @@ namespace ArmCross.ViewModels
         {
             foreach (var item in branch)
             {
-                if (item is LibraryScriptModel && ((item as LibraryScriptModel).Uid.ToLower().Contains(SearchString?.ToLower()) || (item as LibraryScriptModel).Name.ToLower().Contains(SearchString?.ToLower())))
+                if (item is LibraryScriptModel && ((item as LibraryScriptModel).Uid.ToLower().Contains(SearchString?.ToLower() ?? "") || (item as LibraryScriptModel).Name.ToLower().Contains(SearchString?.ToLower() ?? "")))
                 {
                     ScriptsTreeItemModel due = item;
                     findedItems.Add(due);
@@ -710,8 +711,8 @@ namespace ArmCross.ViewModels
 
                         else
                         {
-                            parameter.Value = parameter.Value.Replace(".", ",");
-                            if (float.TryParse(parameter.Value, out float value))
+                            parameter.Value = parameter.Value.Replace(",", ".");
+                            if (float.TryParse(parameter.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
                             {
                                 value = value * 100;
                                 val = System.Math.Truncate(value).ToString();
