@@ -153,11 +153,21 @@ namespace ArmCross.ViewModels
                 if (result != null)
                 {
                     var folderPath = result.Replace(Path.GetFileName(result), "");
-                    System.IO.Directory.CreateDirectory(folderPath);
-                    if (SelectedFormat.FormatString == "pdf")
-                        CreatePDF(result, text);
-                    else
-                        File.WriteAllText(result, text);
+                    try
+                    {
+                        System.IO.Directory.CreateDirectory(folderPath);
+                        if (SelectedFormat.FormatString == "pdf")
+                            CreatePDF(result, text);
+                        else
+                            File.WriteAllText(result, text);
+                    }
+                    catch (Exception ex)
+                    {
+                        App.LogService.Print(ex);
+                        MessageBoxControl.MB.ShowAsync(ex.Message, App.StringResourcesService["error"],
+                            MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
                     MessageBoxControl.MB.ShowAsync(App.StringResourcesService["reportSaved"], App.StringResourcesService["channelStatusReport"],
                         MessageBoxButton.OK, MessageBoxImage.Information);
                     try
