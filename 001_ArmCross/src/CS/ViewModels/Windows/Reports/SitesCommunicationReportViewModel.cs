@@ -659,12 +659,24 @@ namespace ArmCross.ViewModels
                 if (result != null)
                 {
                     var folderPath = result.Replace(Path.GetFileName(result), "");
-                    if (!System.IO.Directory.Exists(folderPath))
-                        System.IO.Directory.CreateDirectory(folderPath);
-                    if (SelectedFormat.FormatString == "pdf")
-                        CreatePDF(result, text);
-                    else
-                        File.WriteAllText(result, text);
+                    try
+                    {
+                        if (!System.IO.Directory.Exists(folderPath))
+                            System.IO.Directory.CreateDirectory(folderPath);
+                        if (SelectedFormat.FormatString == "pdf")
+                            CreatePDF(result, text);
+                        else
+                            File.WriteAllText(result, text);
+                    }
+                    catch (Exception ex)
+                    {
+                        App.LogService.Print(ex);
+                        ((InputElement)UserControl).Cursor = new Cursor(StandardCursorType.Arrow);
+                        CanCreateReport = true;
+                        MessageBoxControl.MB.ShowAsync(ex.Message, App.StringResourcesService["error"],
+                            MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
                     ((InputElement)UserControl).Cursor = new Cursor(StandardCursorType.Arrow);
                     CanCreateReport = true;
                     MessageBoxControl.MB.ShowAsync(App.StringResourcesService["reportSaved"], App.StringResourcesService["sitesCommunicationReport"],
@@ -686,6 +698,11 @@ namespace ArmCross.ViewModels
                         }
                     }
                     Close();
+                }
+                else
+                {
+                    ((InputElement)UserControl).Cursor = new Cursor(StandardCursorType.Arrow);
+                    CanCreateReport = true;
                 }
             }));
         }
