@@ -374,7 +374,7 @@ public class SiteSchemeViewModel : ViewModelBase
     {
         get
         {
-            if (SchemeManager.ObjectToManage != null)
+            if (SchemeManager.ObjectToManage is PathObject)
             {
                 var psched = (SchemeManager.ObjectToManage as PathObject);
                 var text = "";
