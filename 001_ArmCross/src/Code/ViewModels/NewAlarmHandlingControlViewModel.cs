@@ -820,6 +820,13 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
 
     public void Dispose()
     {
+        App.ResponseService.AfterResponseHandled -= ResponseService_AfterResponseHandled;
+        App.ConfigurationService.SavedConfiguration -= ConfigurationService_SavedConfiguration;
+        if (alarmTimeTimer != null)
+        {
+            alarmTimeTimer.Elapsed -= OnAlarmTimerTick;
+            alarmTimeTimer.Dispose();
+        }
         if (useProcessingTimer)
         {
             processingTimer.Elapsed -= ProcessingTimer_Elapsed;
