@@ -279,7 +279,13 @@ namespace ArmCross.ViewModels
 			this.RaisePropertyChanged(nameof(PageInfo));
 
 			if (Autosize)
-				BadgesSize = (UserControl as SitesMonitorControl).CalculateAutosize();
+			{
+				SitesMonitorControl smc = UserControl as SitesMonitorControl;
+				if (smc != null)
+					BadgesSize = smc.CalculateAutosize();
+				else
+					calculateSize = true;
+			}
 		}
 		public void UpdateCurrentPage()
         {
