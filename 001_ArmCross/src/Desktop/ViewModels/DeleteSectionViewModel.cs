@@ -104,13 +104,16 @@ namespace ArmCross.ViewModels
                             }
                             else
                             {
-                                MB.Show($"{App.StringResourcesService["sectionDelRequestNotSended"]}. {App.StringResourcesService["error"]}: {ErrorHandler.GetErrorMessage(response.Result)}",
-                                    App.StringResourcesService["error"],
-                                    MessageBoxButton.OK,
-                                    MessageBoxImage.Error,
-                                    (DeleteSectionWindow)UserControl);
                                 commandId = -1;
-                                Deleting = false;
+                                App.ShellService.AddAction(new Action(() =>
+                                {
+                                    MB.Show($"{App.StringResourcesService["sectionDelRequestNotSended"]}. {App.StringResourcesService["error"]}: {ErrorHandler.GetErrorMessage(response.Result)}",
+                                        App.StringResourcesService["error"],
+                                        MessageBoxButton.OK,
+                                        MessageBoxImage.Error,
+                                        (DeleteSectionWindow)UserControl);
+                                    Deleting = false;
+                                }));
                             }
                         }
                         break;
@@ -148,12 +151,15 @@ namespace ArmCross.ViewModels
                             }
                             else
                             {
-                                MB.Show($"{App.StringResourcesService["sectionUnassignedNotDeleted"]}. {App.StringResourcesService["error"]}: {ErrorHandler.GetErrorMessage(response.Result)}",
-                                    App.StringResourcesService["error"],
-                                    MessageBoxButton.OK,
-                                    MessageBoxImage.Error,
-                                    (DeleteSectionWindow)UserControl);
-                                Deleting = false;
+                                App.ShellService.AddAction(new Action(() =>
+                                {
+                                    MB.Show($"{App.StringResourcesService["sectionUnassignedNotDeleted"]}. {App.StringResourcesService["error"]}: {ErrorHandler.GetErrorMessage(response.Result)}",
+                                        App.StringResourcesService["error"],
+                                        MessageBoxButton.OK,
+                                        MessageBoxImage.Error,
+                                        (DeleteSectionWindow)UserControl);
+                                    Deleting = false;
+                                }));
                             }
                         }
                         break;
