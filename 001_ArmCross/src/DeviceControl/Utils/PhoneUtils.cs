@@ -51,7 +51,7 @@ namespace ArmCross.Utils
                             }
                             else if (Char.IsDigit(format[i]))
                             {
-                                if (format[i] == tel[0])
+                                if (tel != "" && format[i] == tel[0])
                                 {
                                     maskPhone += tel[0];
                                     tel = tel.Remove(0, 1);
