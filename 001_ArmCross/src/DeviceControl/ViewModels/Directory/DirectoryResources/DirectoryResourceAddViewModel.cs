@@ -58,6 +58,7 @@ public class DirectoryResourceAddViewModel : ViewModelBase
 
     private void ResponseService_AfterResponseHandled(VallalinEmptyResponseModel response, string packet)
     {
+        lock (erroList) {
         if (response.Query.CompareTo("DIRECTORY_RES_SET") == 0)
         {
             if(response.Id == waitPacketId)//Если текущий ответ - ответ на добавление в LANG_GDB
@@ -75,6 +76,7 @@ public class DirectoryResourceAddViewModel : ViewModelBase
                 else
                 {
                     waitSendPackets.Clear();
+                    waitPacketId = 0;
                     erroList.Add(string.Format(App.StringResourcesService["errorWhileCreation"], MainLangValue));
                 }
             }
@@ -82,16 +84,18 @@ public class DirectoryResourceAddViewModel : ViewModelBase
             {
                 var waitResponse = this.waitReceivePackets.FirstOrDefault(rp => rp.Item1 == response.Id);
                 if (waitResponse != null) this.waitReceivePackets.Remove(waitResponse);
+                if (waitResponse != null && response.Result <= 0) erroList.Add(string.Format(App.StringResourcesService["errorWhileCreation"], waitResponse.Item3));
             }
         }
         else if (response.Query.CompareTo("LANG_RESOURCE_DEL") == 0)
         {
             var waitResponse = this.waitReceivePackets.FirstOrDefault(p => p.Item1 == response.Id);
             if (waitResponse != null) this.waitReceivePackets.Remove(waitResponse);
+            if (waitResponse != null && response.Result <= 0) erroList.Add(string.Format(App.StringResourcesService["errorWhileCreation"], waitResponse.Item3));
         }
 
 
-        if (waitSendPackets.Count == 0 && waitReceivePackets.Count == 0)//Если мы наконец-то дождались и передачи и получения всех сообщений или наоборот
+        if (waitPacketId == 0 && waitSendPackets.Count == 0 && waitReceivePackets.Count == 0)//Если мы наконец-то дождались и передачи и получения всех сообщений или наоборот
         {
             if (erroList.Count > 0)//Возникли ошибки
             {
@@ -113,6 +117,7 @@ public class DirectoryResourceAddViewModel : ViewModelBase
                 (UserControl as Window)?.Close());
             }
             App.ResponseService.AfterResponseHandled -= ResponseService_AfterResponseHandled;
+        }
         }
     }
 
@@ -213,7 +218,7 @@ public class DirectoryResourceAddViewModel : ViewModelBase
         this.openedDialogAddOtherLangValue?.Close();
         this.openedDialogAddOtherLangValue = null;
 
-        var _drop = OtherLangResources.FirstOrDefault(i => i.Item1 == SelectedLang.Id);//Удаляем из коллекции привязанных значений те, что относятся к выбранному языку
+        var _drop = OtherLangResources.FirstOrDefault(i => i.Item2 == SelectedLang.Description);//Удаляем из коллекции привязанных значений те, что относятся к выбранному языку
         OtherLangResources.Remove(_drop);
 
         var _newLangResVal = new Tuple<int, string, string>(SelectedLang.Id, SelectedLang.Description, OtherLangValue);//Создаем новый набор привязанных значений, который относится к выбранному языку
@@ -233,6 +238,7 @@ public class DirectoryResourceAddViewModel : ViewModelBase
 
     public void SaveCommandHandler()
     {
+        lock (erroList) {
         this.waitSendPackets.Clear();
         waitReceivePackets?.Clear();
         erroList.Clear();
@@ -274,6 +280,7 @@ public class DirectoryResourceAddViewModel : ViewModelBase
                     waitReceivePackets.Add(new Tuple<int, string, string>((int)id, getLangString(_it.Item1), _it.Item3));
                 }
             }
+        }
         }
     }
 
