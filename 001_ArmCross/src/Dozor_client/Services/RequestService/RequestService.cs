@@ -1399,6 +1399,8 @@ namespace ArmCross.Services.RequestService
                 schema.Add("limit", limit);
             if (delegated != -1)
                 schema.Add("delegated", delegated);
+            if (device_id != -1)
+                schema.Add("device_id", device_id);
             schema.Add("active", active);
             if (type != 0)
                 schema.Add("type", type);
