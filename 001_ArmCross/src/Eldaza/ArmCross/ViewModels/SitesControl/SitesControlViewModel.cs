@@ -343,7 +343,7 @@ namespace ArmCross.ViewModels
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            BlinkCounter--;
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => BlinkCounter--);
         }
 
         private List<uint> armCommandsIds = new List<uint>();
