@@ -45,7 +45,7 @@ namespace ArmCross.Models
             {
                 this.RaiseAndSetIfChanged(ref zones, value);
                 this.RaisePropertyChanged(nameof(Childrens));
-                foreach (ZoneModel zone in zones)
+                foreach (ZoneModel zone in zones ?? Enumerable.Empty<ZoneModel>())
                     zone.Parent = this;
             }
         }
