@@ -296,7 +296,7 @@ namespace ArmCross.Models
         {
             SiteModel site = new SiteModel { Id = Id, Devices = new ObservableCollection<DeviceModel>(Devices) };
             UpdateModel(ref site, this);
-            site.ExtraModel = ExtraModel;
+            site.ExtraModel = ExtraModel == null ? null : JsonConvert.DeserializeObject<SiteExtraModel>(JsonConvert.SerializeObject(ExtraModel));
             site.Location = Location == null ? null : new LocationModel { Lat = Location.Lat, Lon = Location.Lon };
             site.SitePlan = SitePlan;
             return site;

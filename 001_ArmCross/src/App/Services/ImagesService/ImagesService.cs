@@ -116,7 +116,7 @@ public class ImagesService
 	{
 		var site = App.DataService.Sites.FirstOrDefault(t => t.Id == siteId);
 		var tempResultSite = site.Clone() as SiteModel;
-		tempResultSite.ExtraModel.Images.Remove(site.ExtraModel.Images.FirstOrDefault(t => t.URL == imageUid));
+		tempResultSite.ExtraModel.Images.Remove(tempResultSite.ExtraModel.Images.FirstOrDefault(t => t.URL == imageUid));
 		App.RequestService.SetSite(tempResultSite);
 	}
 
@@ -124,7 +124,7 @@ public class ImagesService
 	{
 		var site = App.DataService.Sites.FirstOrDefault(t => t.Id == siteId);
 		var tempResultSite = site.Clone() as SiteModel;
-		tempResultSite.ExtraModel.Plans.Remove(site.ExtraModel.Plans.FirstOrDefault(t => t.URL == planUid));
+		tempResultSite.ExtraModel.Plans.Remove(tempResultSite.ExtraModel.Plans.FirstOrDefault(t => t.URL == planUid));
 		App.RequestService.SetSite(tempResultSite);
 	}
 
