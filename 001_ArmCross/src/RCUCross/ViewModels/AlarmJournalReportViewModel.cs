@@ -537,8 +537,8 @@ namespace ArmCross.ViewModels
 
             var timeZone = TimeZoneInfo.Local;
             requestId = App.RequestService!.GetReportAlarms(
-                StartDate.AddMinutes(timeZone.BaseUtcOffset.TotalMinutes * (-1)),
-                EndDate.AddMinutes(timeZone.BaseUtcOffset.TotalMinutes * (-1)),
+                StartDate.AddMinutes(timeZone.GetUtcOffset(StartDate).TotalMinutes * (-1)),
+                EndDate.AddMinutes(timeZone.GetUtcOffset(EndDate).TotalMinutes * (-1)),
                 -1,
                 -1,
                 delegationTypeInt, 
@@ -913,12 +913,21 @@ namespace ArmCross.ViewModels
                     }
                     else
                     {
-                        Process.Start(folderPath);
+                        try
+                        {
+                            Process.Start(folderPath);
+                        }
+                        catch (Exception e)
+                        {
+                            App.LogService!.Print(e);
+                        }
                     }
                 }
                 catch (Exception ex)
                 {
                     App.LogService!.Print(ex);
+                    await MB.Show(App.StringResourcesService["error"] + ": " + ex.Message, App.StringResourcesService["error"], MessageBoxButton.OK, MessageBoxImage.Error, ui);
+                    return;
                 }
                 await MB.Show(App.StringResourcesService["reportSaved"], App.StringResourcesService["success"], MessageBoxButton.OK, MessageBoxImage.Information, ui);
                 Close();
