@@ -86,9 +86,10 @@ namespace ArmCross.Services.NetService
             authTimer = new System.Timers.Timer()
             {
                 AutoReset = false,
-                Enabled = true,
+                Enabled = false,
                 Interval = App.ConfigurationService.Net_AuthTimeout
             };
+            authTimer.Elapsed += (s, e) => authFailTimeoutCallback(null);
 
             flag_connection = true;
 
@@ -190,6 +191,7 @@ namespace ArmCross.Services.NetService
                 try
                 {
                     socket.Send(data);
+                    pingCounter++;
                 }
                 catch (Exception e)
                 {
@@ -300,21 +302,21 @@ namespace ArmCross.Services.NetService
                         {
                             case -6:
                                 SetNetStatus(NetStatus.AuthErrorWrongPassword);
-                                break;
+                                return false;
                             case -5:
                                 SetNetStatus(NetStatus.AuthErrorUserRight);
-                                break;
+                                return false;
                             case -4:
                             case -1:
                             case 0:
                                 SetNetStatus(NetStatus.AuthErrorGeneric);
-                                break;
+                                return false;
                             case -3:
                                 SetNetStatus(NetStatus.AuthErrorUserNotExist);
-                                break;
+                                return false;
                             case -2:
                                 SetNetStatus(NetStatus.AuthErrorUserNotActive);
-                                break;
+                                return false;
                             case 1:
                                 SetNetStatus(NetStatus.AuthSuccess);
                                 return true;
@@ -407,6 +409,7 @@ namespace ArmCross.Services.NetService
                     SetNetStatus(NetStatus.AuthSuccess);
                     socket.ReceiveTimeout = 0;
                     socket.SendTimeout = 0;
+                    pingCounter = 0;
                     pingTimer.Start();
                     flag_live = true;
                     flag_connection = true;
@@ -478,7 +481,7 @@ namespace ArmCross.Services.NetService
 
             if(flag_live == false) return -1;
             //try reconnect
-            while (!socket.Connected)
+            while (!socket.Connected && flag_live && !flag_stop_reconnecting)
             {
                 try
                 {
@@ -521,6 +524,7 @@ namespace ArmCross.Services.NetService
                     App.LogService.Print("Error in try reconnect: " + ex.Message, "NetService");
                 }
             }
+            if (!socket.Connected) return -1;
             return result;
         }
 
@@ -670,6 +674,7 @@ namespace ArmCross.Services.NetService
                 try
                 {
                     int resLength = socket.Receive(buff, cnt, len - cnt, SocketFlags.None);
+                    if (resLength == 0) return false;
                     int found = 0;
                     int offset = 0;
                     if ((found = searchPingResponse(buff)) > 0)
