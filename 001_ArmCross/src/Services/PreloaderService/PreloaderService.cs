@@ -136,6 +136,16 @@ namespace ArmCross.Services.PreloaderService;
                             {
                                 lastEvent = lastEventId.Value;
                                 lastEventId = null;
+                                var dt = DateTime.Now.AddHours(-1 * App.ConfigurationService.Events_HoursLimit);
+                                loadList.Add(new LoaderItem
+                                {
+                                    Id = 0,
+                                    Name = "EVENTS",
+                                    State = LoaderItemState.NonSending,
+                                    TypeName = "EVENTS",
+                                    Action = () => App.RequestService.EventsRequest(dt, lastEvent)
+                                });
+                                return;
                             }
                         }
 
