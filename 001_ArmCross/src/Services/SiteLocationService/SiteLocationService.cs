@@ -133,7 +133,7 @@ namespace ArmCross.Services.SiteLocationService
 						var alarm = App.DataService.Alarms.FirstOrDefault(t => t.AlarmId == alarm_gz.AlarmId);
 						if (alarm != null)
 						{
-							Sites = alarm.Sites;
+							Sites = new List<SiteModel>(alarm.Sites);
 							var site_cont = Sites.Where(t => t.Location != null && t.Location.Lat != 0 && t.Location.Lon != 0).Select(t => new LocationContainer() { Name = t.Name, ParentId = t.Id, Lat = t.Location.Lat, Lon = t.Location.Lon }).FirstOrDefault();
 							var site = Sites.Where(t => t.Location != null && t.Location.Lat != 0 && t.Location.Lon != 0).FirstOrDefault();
 							SitesLocations.Clear();
