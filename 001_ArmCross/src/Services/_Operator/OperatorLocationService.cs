@@ -192,6 +192,8 @@ namespace ArmCross.Services.OperatorLocationService
             if(newAlarm.ManagedUser == 0 && oldAlarm.ManagedUser != 0)
             {
                 _MutedGZs.RemoveAll(t=>t == oldAlarm.ManagedUser);
+                App.RequestService.GetLocation((uint)oldAlarm.ManagedUser);
+                App.RequestService.AddOperatorSubscription((uint)oldAlarm.ManagedUser);
             }
         }
 
