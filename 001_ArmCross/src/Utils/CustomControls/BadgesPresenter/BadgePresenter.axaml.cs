@@ -23,7 +23,7 @@ public class BadgePresenter : TemplatedControl
     /// Defines the <see cref="Header"/> property.
     /// </summary>
     public static readonly StyledProperty<object?> HeaderProperty =
-        AvaloniaProperty.Register<ContentControl, object?>(nameof(Header));
+        AvaloniaProperty.Register<BadgePresenter, object?>(nameof(Header));
 
     /// <summary>
     /// Gets or sets the content to display in the badge.
