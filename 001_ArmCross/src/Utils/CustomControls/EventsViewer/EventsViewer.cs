@@ -486,6 +486,31 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
 			App.ConfigurationService.SavedConfiguration -= ConfigurationService_SavedConfiguration;			
         }
 
+		protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+		{
+			base.OnAttachedToVisualTree(e);
+			App.NetService.ChangeNetStatus -= NetService_ChangeNetStatus;
+			App.NetService.ChangeNetStatus += NetService_ChangeNetStatus;
+			App.ConfigurationService.SavedConfiguration -= ConfigurationService_SavedConfiguration;
+			App.ConfigurationService.SavedConfiguration += ConfigurationService_SavedConfiguration;
+			App.ResponseService.AfterResponseHandled -= ResponseService_AfterResponseHandled;
+			App.ResponseService.AfterResponseHandled += ResponseService_AfterResponseHandled;
+			if (!SiteCardMode)
+			{
+				App.ShellService.UIConstructed -= ShellService_UIConstructed;
+				App.ShellService.UIConstructed += ShellService_UIConstructed;
+			}
+		}
+
+		protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+		{
+			base.OnDetachedFromVisualTree(e);
+			App.NetService.ChangeNetStatus -= NetService_ChangeNetStatus;
+			App.ConfigurationService.SavedConfiguration -= ConfigurationService_SavedConfiguration;
+			App.ResponseService.AfterResponseHandled -= ResponseService_AfterResponseHandled;
+			App.ShellService.UIConstructed -= ShellService_UIConstructed;
+		}
+
 		private void InitEvents()
 		{
 			if (EventsInited)
@@ -701,7 +726,11 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
             set 
             { 
                 SetValue(SiteCardModeProperty, value);
-                if (!value) App.ShellService.UIConstructed += ShellService_UIConstructed;
+                if (!value)
+                {
+                    App.ShellService.UIConstructed -= ShellService_UIConstructed;
+                    App.ShellService.UIConstructed += ShellService_UIConstructed;
+                }
                 else SetClassFilters();
             }
         }
@@ -893,8 +922,9 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
 			if (events == null) return; 
 			if (Events != null) Events.CollectionChanged -= OnApplicationEventsChanged;						
 
+			if (AllEvents != null) AllEvents.CollectionChanged -= OnApplicationEventsChanged;
 			AllEvents = events;
-			Events.CollectionChanged += OnApplicationEventsChanged;
+			AllEvents.CollectionChanged += OnApplicationEventsChanged;
 
 			UpdateUIHandler();
 		}
@@ -943,7 +973,7 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
 		{
 			if (status <= Services.NetService.NetStatus.Disconnected || status == Services.NetService.NetStatus.Reconnected)
 			{
-				AllEvents.CollectionChanged -= OnApplicationEventsChanged;
+				if (AllEvents != null) AllEvents.CollectionChanged -= OnApplicationEventsChanged;
 				FilteredEvents.CollectionChanged -= OnFilteredEventsChanged;
 				if (VerticalTrackBar != null) VerticalTrackBar.TrackChanged -= OnScrollChanged;				
 			}
@@ -982,7 +1012,8 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
 				if (FilteredEvents == null) FilteredEvents = new ObservableCollection<EventModel>();
 				FilteredEvents.Clear();
 
-				return mode_update;
+				mode_update = true;
+				return false;
 			}
 			else
 			{
@@ -1405,6 +1436,7 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
             else
             {
                 ControlNumberFilter = null;
+                FilterItems();
                 checkControlnumberButtonBorder(false);
             }
             CalculateFilterEvents();
@@ -1497,6 +1529,7 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
             else
             {
                 DomainFilter = null;
+                FilterItems();
                 checkDomainButtonBorder(false);
             }
             CalculateFilterEvents();
@@ -1588,6 +1621,7 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
             else
             {
                 SiteFilter = null;
+                FilterItems();
                 checkSiteButtonBorder(false);
             }
             CalculateFilterEvents();
@@ -1679,6 +1713,7 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
             else
             {
                 DeviceFilter = null;
+                FilterItems();
                 checkDeviceButtonBorder(false);
             }
             CalculateFilterEvents();
@@ -1783,6 +1818,7 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
             else
             {
                 SourceFilter = null;
+                FilterItems();
                 checkSourceButtonBorder(false);
             }
             CalculateFilterEvents();
@@ -1876,6 +1912,7 @@ namespace ArmCross.Utils.CustomControls.EventsViewer
             else
             {
                 DeviceTypeFilter = null;
+                FilterItems();
                 checkDeviceTypeButtonBorder(false);
             }
             CalculateFilterEvents();
