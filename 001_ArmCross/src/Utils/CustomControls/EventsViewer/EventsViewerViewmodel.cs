@@ -242,12 +242,13 @@ class EventsViewerViewModel : ViewModelBase, IHotkeyRoot
     {
         if (!string.IsNullOrWhiteSpace(filterString))
         {
-            foreach (var ev in FilteredEvents)
+            foreach (var ev in FilteredEvents.ToList())
             {
-                if (ev.ControlNumber.Contains(filterString) || ev.SiteName.ToLower().Contains(filterString.ToLower()) || ev.SectionName.ToLower().Contains(filterString.ToLower())
-                    || ev.ZoneName.ToLower().Contains(filterString.ToLower()) || ev.SiteAddress.ToLower().Contains(filterString.ToLower()) || ev.DomainName.ToLower().Contains(filterString.ToLower()))
-                    FilteredEvents.Add(ev);
+                if (!(ev.ControlNumber.Contains(filterString) || ev.SiteName.ToLower().Contains(filterString.ToLower()) || ev.SectionName.ToLower().Contains(filterString.ToLower())
+                    || ev.ZoneName.ToLower().Contains(filterString.ToLower()) || ev.SiteAddress.ToLower().Contains(filterString.ToLower()) || ev.DomainName.ToLower().Contains(filterString.ToLower())))
+                    FilteredEvents.Remove(ev);
             }
+            CalculateFilterEvents();
         }
 
     }
@@ -264,8 +265,8 @@ class EventsViewerViewModel : ViewModelBase, IHotkeyRoot
 
     private bool FilterItems(bool hasAddFilter = false)
     {
+        if (AllEvents == null || AllEvents.Count == 0) return false;
         mode_update = false;
-        if (AllEvents == null || AllEvents.Count == 0) return mode_update;
         if (!hasAddFilter)
         {
             FilteredEvents.Clear();
@@ -476,6 +477,7 @@ class EventsViewerViewModel : ViewModelBase, IHotkeyRoot
         else
         {
             ControlNumberFilter = null;
+            FilterItems();
             checkControlnumberButtonBorder();
         }
         CalculateFilterEvents();
@@ -567,6 +569,7 @@ class EventsViewerViewModel : ViewModelBase, IHotkeyRoot
         else
         {
             DomainFilter = null;
+            FilterItems();
             checkDomainButtonBorder();
         }
         CalculateFilterEvents();
@@ -647,6 +650,7 @@ class EventsViewerViewModel : ViewModelBase, IHotkeyRoot
         else
         {
             SiteFilter = null;
+            FilterItems();
             checkSiteButtonBorder();
         }
         CalculateFilterEvents();
@@ -724,6 +728,7 @@ class EventsViewerViewModel : ViewModelBase, IHotkeyRoot
         else
         {
             DeviceFilter = null;
+            FilterItems();
             checkDeviceButtonBorder();
         }
         CalculateFilterEvents();
@@ -809,6 +814,7 @@ class EventsViewerViewModel : ViewModelBase, IHotkeyRoot
         else
         {
             SourceFilter = null;
+            FilterItems();
             checkSourceButtonBorder();
         }
         CalculateFilterEvents();
@@ -882,6 +888,7 @@ class EventsViewerViewModel : ViewModelBase, IHotkeyRoot
         else
         {
             DeviceTypeFilter = null;
+            FilterItems();
             checkDeviceTypeButtonBorder();
         }
         CalculateFilterEvents();
