@@ -62,6 +62,12 @@ namespace ArmCross.Utils.CustomControls.VerticalTrackBar
 			this.FindControl<Button>("btnTop").Click += OnBtnTopClick;
 			this.FindControl<Button>("btnBottom").Click += OnBtnBottomClick;
 			canvas.PointerPressed += onCanvasPointerPressed;
+			canvas.PropertyChanged += (s, e) =>
+			{
+				if (e.Property == BoundsProperty)
+					foreach (var b in hotPoints.GroupBy(h => h.Color.Color.ToUint32()).Select(g => g.First().Color).ToList())
+						RedrawHotPoints(b);
+			};
 			track.PointerPressed += onPointerPressed;
 			track.PointerReleased += OnPointerReleased;
 			track.PointerMoved += OnPointerMoved;
