@@ -441,6 +441,7 @@ namespace ArmCross.ViewModels
                 App.ShellService.AddAction(async () =>
                 {
                     if (_site!.ExtraModel == null) { Loading = false; return; }
+                    if (urlMode) Images.Clear();
                     List<SiteImage>? images;
                     if (_plans) images = _site?.ExtraModel?.Plans;
                     else images = _site?.ExtraModel?.Images;
