@@ -70,6 +70,7 @@ namespace ArmCross.ViewModels
             GridVisible = false;
 
             if (SearchText == null) SearchText = "";
+            if (AvailableContragets == null) return;
 
             if (ContragentNameChecked) Contragents = new ObservableCollection<ContragentModel>(AvailableContragets.Where(c => c.ShortName.ToLower().Contains(SearchText.ToLower()) || c.OffName.ToLower().Contains(SearchText.ToLower())));
             if (ContragentInnChecked) Contragents = new ObservableCollection<ContragentModel>(AvailableContragets.Where(c => c.Inn.Contains(SearchText.ToLower())));
