@@ -66,7 +66,7 @@ namespace ArmCross.ViewModels
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            BlinkCounter--;
+            App.ShellService.AddAction(() => BlinkCounter--);
         }
 
         ContragentModel tempSel;
@@ -156,6 +156,8 @@ namespace ArmCross.ViewModels
 
         public async void Delete()
         {
+            if (SelectedContragent == null)
+                return;
             var quest = await MB.Show(App.StringResourcesService["qRealyDeleteContragent"], App.StringResourcesService["qDelete"], MessageBoxButton.YesNo, MessageBoxImage.Question, UserControl as Avalonia.Controls.Window);
             if (quest == MessageBoxResult.Yes)
             {
