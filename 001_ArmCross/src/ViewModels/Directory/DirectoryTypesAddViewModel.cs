@@ -26,6 +26,7 @@ namespace ArmCross.ViewModels.Directory
 
         private bool isEditedValue = false;
         private uint waitPacketId = 0;
+        private bool awaitingTypeAdd = false;
 
 
         public ObservableCollection<Tuple<int, string, string>> OtherLangResources { get; set; } =
@@ -91,6 +92,7 @@ namespace ArmCross.ViewModels.Directory
             }
             else if (response.Query.CompareTo("DIRECTORY_TYPE_ADD") == 0) {
                 if(response.Id == waitPacketId) {
+                    awaitingTypeAdd = false;
                     if (response.Result > 0) {
                         var _pending = waitPackets.Values.ToArray();
                         waitPackets.Clear();
@@ -112,7 +114,7 @@ namespace ArmCross.ViewModels.Directory
             
 
 
-            if (waitPackets.Count == 0) {
+            if (waitPackets.Count == 0 && !awaitingTypeAdd) {
                 App.ShellService.AddAction(() => {
                     App.ResponseService.AfterResponseHandled -= ResponseService_AfterResponseHandled;
 
@@ -266,6 +268,7 @@ namespace ArmCross.ViewModels.Directory
             App.ResponseService.AfterResponseHandled += ResponseService_AfterResponseHandled;
             errorList.Clear();
             if (isAddAction) {
+                awaitingTypeAdd = true;
                 waitPacketId = App.RequestService.DirectoryTypeAdd(CodeName, MainLangValue);
 
                 var _resVals = addedOtherLangResources.Except(removedOtherLangResources);
