@@ -226,7 +226,7 @@ namespace ArmCross.ViewModels
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            BlinkCounter--;
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => BlinkCounter--);
         }
 
 
@@ -285,6 +285,7 @@ namespace ArmCross.ViewModels
         public void Dispose()
         {
             App.ConfigurationService.SavedConfiguration -= ConfigurationService_SavedConfiguration;
+            App.ResponseService.AfterResponseHandled -= ResponseService_AfterResponseHandled;
         }
     }
 }
