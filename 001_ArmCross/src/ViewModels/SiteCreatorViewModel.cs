@@ -559,13 +559,13 @@ public class SiteCreatorViewModel : ViewModelBase, IDisposable
 				}
 			}
 
-			if (FilteredContracts.Count == 0)
+			if (FilteredContracts.Count == 0 && Contracts.Count > 0)
 			{
 				FilteredContracts.Add(Contracts.First());
 			}
 		}
 		if (SelectedContract == null && string.IsNullOrWhiteSpace(searchLine)) SelectedContract = null;
-        else SelectedContract = FilteredContracts.First();
+        else SelectedContract = FilteredContracts.FirstOrDefault();
     }
 
 	public void AddResponsible()
@@ -642,11 +642,11 @@ public class SiteCreatorViewModel : ViewModelBase, IDisposable
         {
 			if (Site.ExtraModel == null) Site.ExtraModel = new SiteExtraModel();
 
-			if (!string.IsNullOrWhiteSpace(AdditionalInfo)) Site.ExtraModel.AdditionalInfo = AdditionalInfo;
+			Site.ExtraModel.AdditionalInfo = AdditionalInfo;
 
-			if (!string.IsNullOrWhiteSpace(CardHeader)) Site.ExtraModel.CardHeader = CardHeader;
+			Site.ExtraModel.CardHeader = CardHeader;
 
-			if (!string.IsNullOrWhiteSpace(OwnerPhone)) Site.ExtraModel.OwnerPhone = OwnerPhone;
+			Site.ExtraModel.OwnerPhone = OwnerPhone;
 
 			if (Responsibles != null) Site.ExtraModel.Responsibles = Responsibles;
 
