@@ -317,12 +317,23 @@ namespace ArmCross.ViewModels
                 if (result != null)
                 {
                     string folderPath = result.Replace(Path.GetFileName(result), "");
-                    if (!System.IO.Directory.Exists(folderPath))
-                        System.IO.Directory.CreateDirectory(folderPath);
-                    if (SelectedFormat.FormatString == "pdf")
-                        CreatePDF(result, text);
-                    else
-                        File.WriteAllText(result, text);
+                    try
+                    {
+                        if (!System.IO.Directory.Exists(folderPath))
+                            System.IO.Directory.CreateDirectory(folderPath);
+                        if (SelectedFormat.FormatString == "pdf")
+                            CreatePDF(result, text);
+                        else
+                            File.WriteAllText(result, text);
+                    }
+                    catch (Exception ex)
+                    {
+                        App.LogService.Print(ex);
+                        UserControl.Cursor = new Cursor(StandardCursorType.Arrow);
+                        CanCreateReport = true;
+                        MB.ShowAsync(ex.Message, App.StringResourcesService["error"], MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
                     UserControl.Cursor = new Cursor(StandardCursorType.Arrow);
                     CanCreateReport = true;
                     MB.ShowAsync(App.StringResourcesService["reportSaved"], App.StringResourcesService["usersReport"], MessageBoxButton.OK, MessageBoxImage.Information);
