@@ -25,7 +25,7 @@ namespace SchemeManager.Models.SvgModels
                     if (match.Groups[1].Value == "M")
                     {
                         PathFigure figure = new PathFigure();
-                        figure.IsClosed = true;
+                        figure.IsClosed = false;
                         double.TryParse(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture, out double x);
                         double.TryParse(match.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture, out double y);
                         figure.StartPoint = new PointObject(x, y);
@@ -63,6 +63,10 @@ namespace SchemeManager.Models.SvgModels
                         arcSegment.IsLargeArc = isLarge;
                         arcSegment.Point = new PointObject(x, y);
                         figure.Segments.Add(arcSegment);
+                    }
+                    if (match.Groups[10].Value == "z" && Figures.LastOrDefault() is PathFigure closedFigure)
+                    {
+                        closedFigure.IsClosed = true;
                     }
                 }
             }
