@@ -49,7 +49,7 @@ namespace SchemeManager.Controls.Objects
 				this.Set(ref absolutePosition, value);
 				if (Parent != null)
 				{
-                    Vector vvv = new Vector(value.X - Parent.StartPoint.X, value.Y - Parent.StartPoint.Y);
+                    Vector vvv = new Vector(value.X - Parent.EndPoint.X, value.Y - Parent.EndPoint.Y);
 					PositionOnWall = vvv.Length / Parent.Length;
 				}
 			}
