@@ -84,7 +84,7 @@ namespace SchemeManager.Controls.Objects
             string svgMarkup = "";
             if (IsSubstrate)
                 svgMarkup += "<g class=\"substrate\">";
-            svgMarkup += $"<image href=\"{FileName}\" x=\"{TopLeft.X}\" y=\"{TopLeft.Y}\" height=\"{(BottomRight.Y - TopLeft.Y)}\" width=\"{(BottomRight.X - TopLeft.X)}\"/>";
+            svgMarkup += FormattableString.Invariant($"<image href=\"{FileName}\" x=\"{TopLeft.X}\" y=\"{TopLeft.Y}\" height=\"{(BottomRight.Y - TopLeft.Y)}\" width=\"{(BottomRight.X - TopLeft.X)}\"/>");
             if (IsSubstrate)
                 svgMarkup += "</g>";
             return svgMarkup;
@@ -95,7 +95,7 @@ namespace SchemeManager.Controls.Objects
             string svgMarkup = "";
             if (IsSubstrate)
                 svgMarkup += "<g class=\"substrate\">";
-            svgMarkup += $"<image href=\"{path}\" x=\"{TopLeft.X}\" y=\"{TopLeft.Y}\" height=\"{(BottomRight.Y - TopLeft.Y)}\" width=\"{(BottomRight.X - TopLeft.X)}\"/>";
+            svgMarkup += FormattableString.Invariant($"<image href=\"{path}\" x=\"{TopLeft.X}\" y=\"{TopLeft.Y}\" height=\"{(BottomRight.Y - TopLeft.Y)}\" width=\"{(BottomRight.X - TopLeft.X)}\"/>");
             if (IsSubstrate)
                 svgMarkup += "</g>";
             return svgMarkup;
