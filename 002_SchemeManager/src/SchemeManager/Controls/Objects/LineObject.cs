@@ -63,7 +63,7 @@ namespace SchemeManager.Controls.Objects
                 angle = angle + ang;
             }
             angle = Math.Round(angle);
-            return angle == 0d;
+            return angle != 0d;
         }
 
 
