@@ -33,6 +33,7 @@ namespace SchemeManager.Controls.Objects
                 {
                     if (value == null)
                     {
+                        DetachAll();
                         models.Clear();
                     }
                     models.CollectionChanged -= Models_CollectionChanged;
@@ -49,7 +50,16 @@ namespace SchemeManager.Controls.Objects
         {
             get => manager?.Sections;
         }
-        public SectionModel Model { get => Models.FirstOrDefault(); set { this.Models.Clear(); this.Models.Add(value); Notify("Model"); } }
+        public SectionModel Model { get => Models.FirstOrDefault(); set { DetachAll(); this.Models.Clear(); this.Models.Add(value); Notify("Model"); } }
+
+        private void DetachAll()
+        {
+            foreach (var item in models)
+            {
+                item.OnColorChanged -= ColorChanged;
+                item.OnStateChanged -= StateChanged;
+            }
+        }
         public List<ZoneModel> ShowedZones { get; set; }
         public ArgbColorModel DefaultColor { get; set; }
 
@@ -199,10 +209,12 @@ namespace SchemeManager.Controls.Objects
                     l.Add(pnt);
                 }
             }
-            for (int i = 1; i < l.Count(); i++)
+            var lastPnt = GetPoints().LastOrDefault();
+            int n = l.Count > 2 && Math.Abs(lastPnt.X - l[0].X) < 0.01 && Math.Abs(lastPnt.Y - l[0].Y) < 0.01 ? l.Count + 1 : l.Count;
+            for (int i = 1; i < n; i++)
             {
                 Vector a = new Vector(l[i - 1].X - point.X, l[i - 1].Y - point.Y);
-                Vector b = new Vector(l[i].X - point.X, l[i].Y - point.Y);
+                Vector b = new Vector(l[i % l.Count].X - point.X, l[i % l.Count].Y - point.Y);
                 var eee = new Matrix(a.X, a.Y, b.X, b.Y, 0, 0);
                 var ant = eee.GetDeterminant();
 
