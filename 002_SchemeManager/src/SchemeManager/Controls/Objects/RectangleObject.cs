@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Avalonia;
 using Avalonia.Media;
 using SchemeManager.Enums;
@@ -120,19 +121,19 @@ namespace SchemeManager.Controls.Objects
         public override string ToSvgString()
         {
             return $"<rect " +
-                $"x=\"{Math.Round(TopLeft.X, 2)}\" " +
-                $"y=\"{Math.Round(TopLeft.Y, 2)}\" " +
-                $"height=\"{Math.Round(BottomRight.Y - TopLeft.Y)}\" " +
-                $"width=\"{Math.Round(BottomRight.X - TopLeft.X)}\" " +
+                $"x=\"{Math.Round(TopLeft.X, 2).ToString(CultureInfo.InvariantCulture)}\" " +
+                $"y=\"{Math.Round(TopLeft.Y, 2).ToString(CultureInfo.InvariantCulture)}\" " +
+                $"height=\"{Math.Round(BottomRight.Y - TopLeft.Y).ToString(CultureInfo.InvariantCulture)}\" " +
+                $"width=\"{Math.Round(BottomRight.X - TopLeft.X).ToString(CultureInfo.InvariantCulture)}\" " +
                 $"{Style.ToSvgString()}/>";
         }
         public string ToSvgString(StyleBase styleToSave)
         {
             return $"<rect " +
-                $"x=\"{Math.Round(TopLeft.X, 2)}\" " +
-                $"y=\"{Math.Round(TopLeft.Y, 2)}\" " +
-                $"height=\"{Math.Round(BottomRight.Y - TopLeft.Y)}\" " +
-                $"width=\"{Math.Round(BottomRight.X - TopLeft.X)}\" " +
+                $"x=\"{Math.Round(TopLeft.X, 2).ToString(CultureInfo.InvariantCulture)}\" " +
+                $"y=\"{Math.Round(TopLeft.Y, 2).ToString(CultureInfo.InvariantCulture)}\" " +
+                $"height=\"{Math.Round(BottomRight.Y - TopLeft.Y).ToString(CultureInfo.InvariantCulture)}\" " +
+                $"width=\"{Math.Round(BottomRight.X - TopLeft.X).ToString(CultureInfo.InvariantCulture)}\" " +
                 $"{styleToSave.ToSvgString()}/>";
         }
     }
