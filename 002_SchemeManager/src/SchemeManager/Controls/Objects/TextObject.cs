@@ -7,6 +7,7 @@ using SchemeManager.Models.StyleModels;
 using SchemeManager.Services;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace SchemeManager.Controls.Objects
 {
@@ -153,9 +154,9 @@ namespace SchemeManager.Controls.Objects
             string style = "";
             if (FontSize != 14)
             {
-                style = $" font-size=\"{FontSize.ToString()}px\"";
+                style = $" font-size=\"{FontSize.ToString(CultureInfo.InvariantCulture)}px\"";
             }
-            return $"<text x=\"{TopLeft.X}\" y=\"{TopLeft.Y}\"{style}>{Text}</text>";
+            return $"<text x=\"{TopLeft.X.ToString(CultureInfo.InvariantCulture)}\" y=\"{TopLeft.Y.ToString(CultureInfo.InvariantCulture)}\"{style}>{Text}</text>";
         }
     }
 }
