@@ -52,7 +52,7 @@ namespace SchemeManager.Controls.Objects
                 Set(ref absolutePosition, value);
                 if (Parent != null)
                 {
-                    var vector = new Avalonia.Vector(value.X - Parent.StartPoint.X, value.Y - Parent.StartPoint.Y);
+                    var vector = new Avalonia.Vector(value.X - Parent.EndPoint.X, value.Y - Parent.EndPoint.Y);
                     PositionOnWall = vector.Length / Parent.Length;
                 }
             }
