@@ -21,6 +21,8 @@ namespace SchemeManager.Controls
 
         Control element;
 
+        EventHandler<KeyEventArgs> onKey;
+
         public Action<double,double,double,double> InvalidatedChild { get; set; }
 
         public bool zoomingBlocked;
@@ -164,7 +166,7 @@ namespace SchemeManager.Controls
                 this.PointerReleased += ScalableBorder_PointerReleased;
                 this.PointerMoved += ScalableBorder_PointerMoved;
 
-                EventHandler<KeyEventArgs> onKey = (sender, value) =>
+                onKey = (sender, value) =>
                 {
                     if (value is KeyEventArgs KE)
                     {
@@ -282,6 +284,10 @@ namespace SchemeManager.Controls
             {
                 this.PointerWheelChanged -= ZoomBorder_PointerWheelChanged;
                 this.PointerPressed -= ScalableBorder_PointerPressed;
+                this.PointerReleased -= ScalableBorder_PointerReleased;
+                this.PointerMoved -= ScalableBorder_PointerMoved;
+                this.KeyDown -= onKey;
+                this.KeyUp -= onKey;
 
                 element.RenderTransform = null;
                 element = null;
