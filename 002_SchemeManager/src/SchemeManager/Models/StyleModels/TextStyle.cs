@@ -124,7 +124,7 @@ namespace SchemeManager.Models.StyleModels
                 return "";
             }
 
-            return tmp;
+            return tmp + "\"";
         }
     }
 }
