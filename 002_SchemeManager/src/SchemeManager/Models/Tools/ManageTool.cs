@@ -205,6 +205,8 @@ namespace SchemeManager.Models.Tools
             List<IObject> visibleObjects = new List<IObject>();
             manager.ObjectToManage = null;
 
+            if (manager.CurrentPage == null) return;
+
             visibleObjects.Add(manager.CurrentPage.Substrate);
 
             clickedObject = null;
