@@ -117,9 +117,9 @@ namespace SchemeManager.Controls.Objects
 
             if (sectionsContainsWall == null || (sectionsContainsWall != null && sectionsContainsWall.Count() == 0))
             {
-                PointObject pointToDelete = Vertices.FirstOrDefault(v => wall.GetPoints().Contains(v) && !Sections.Any(s => s.GetPoints().Contains(v)));
                 Walls.Remove(wall);
-                Vertices.Remove(pointToDelete);
+                foreach (PointObject pointToDelete in wall.GetPoints().Where(v => !Sections.Any(s => s.GetPoints().Contains(v)) && !Walls.Any(w => w.GetPoints().Contains(v))).ToList())
+                    Vertices.Remove(pointToDelete);
             }
 
             if (sectionsContainsWall != null && sectionsContainsWall.Count() == 1)
