@@ -332,7 +332,7 @@ namespace SchemeManager.Controls.Objects
                 string result = String.Format("<g class=\"zone\" id=\"{0}\" device_id=\"{1}\" name=\"{2}\" hide_name=\"{3}\" type=\"{4}\" size=\"{5}\">",
                     Model.Id,
                     Model.DeviceId,
-                    Model.Name, 
+                    System.Security.SecurityElement.Escape(Model.Name),
                     HideName,
                     (int)DeviceType,
                     Size);
