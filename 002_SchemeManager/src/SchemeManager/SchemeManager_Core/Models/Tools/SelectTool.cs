@@ -545,9 +545,9 @@ namespace SchemeManager.Models.Tools
                                         if(element.Parent != wallObj)
                                         {
                                             //убираем родителя
-                                            if (wall != null)
+                                            if (element.Parent != null)
                                             {
-                                                wall.Children.Remove(element);
+                                                element.Parent.Children.Remove(element);
                                             }
 
                                             element.Parent = wallObj;
@@ -677,7 +677,8 @@ namespace SchemeManager.Models.Tools
 
         public void RightDown(InputArgs args)
         {
-            manager.CurrentPage.SelectedObject = null;
+            if (manager.CurrentPage != null)
+                manager.CurrentPage.SelectedObject = null;
             manager.Invalidate.Invoke();
         }
 
