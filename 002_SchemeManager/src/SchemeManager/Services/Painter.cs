@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using SchemeManager.Controls.Objects;
 using SchemeManager.Interfaces;
 using Avalonia;
@@ -15,6 +16,7 @@ namespace SchemeManager.Services
     public class Painter
     {
         private readonly Func<double, float> _scaleToPage;
+        private readonly ConditionalWeakTable<TextObject, Tuple<double, double, FormattedText>> _typefaceState = new ConditionalWeakTable<TextObject, Tuple<double, double, FormattedText>>();
 
         public Painter()
         {
@@ -592,9 +594,12 @@ namespace SchemeManager.Services
             var foreground = new SolidColorBrush(Colors.Black);
             if (text.SizeByDisplay)
             {
-                if (text.FontSize != text.FontSize / Zoom)
+                var formattedText = text.GetFormattedText();
+                if (!_typefaceState.TryGetValue(text, out var state) || state.Item1 != Zoom || state.Item2 != text.FontSize || state.Item3 != formattedText)
                 {
                     text.CreateTypeface(Zoom);
+                    _typefaceState.Remove(text);
+                    _typefaceState.Add(text, Tuple.Create(Zoom, text.FontSize, formattedText));
                 }
 
             }
