@@ -178,6 +178,22 @@ namespace ArmCross.Tests
         }
 
         [AvaloniaFact]
+        public async Task Card_exported_again_after_a_cancelled_save_lists_each_responsible_once()
+        {
+            using var app = await AppHarness.LoginAs("operator");
+            var card = new CardWindow(Site("Аптека №5"));
+            card.Show();
+            ((CardWindowViewModel)card.DataContext).Print();
+            var export = (ExportCardViewModel)(await Opened<ExportCardWindow>()).DataContext;
+            export.Responsibles.Add(new Responsible { Name = "Петров П.П.", Phone = "+79120000009", Contacts = "" });
+            // OK, the save dialog cancelled, OK again in the same window
+            Run(export.OkCommand);
+            Run(export.OkCommand);
+            var ds = (System.Data.DataSet)typeof(ExportCardViewModel).GetField("_DS", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(export);
+            Assert.Single(ds.Tables["Responsibles"].Rows.Cast<System.Data.DataRow>(), r => (string)r["Name"] == "Петров П.П.");
+        }
+
+        [AvaloniaFact]
         public async Task Tree_commands_arm_and_disarm_a_site_switch_an_output_and_send_a_manual_panic()
         {
             using var app = await AppHarness.LoginAs("engineer");
