@@ -348,6 +348,14 @@ namespace ArmCross.Tests
 
             Choose(File("{\"uid\": \"aa11bb22cc33dd44ee55ff6677889900\", \"name_lang\": {\"ru\": \"Отопление\"}, \"category\": \"Климат\", \"source\": \"heat_on_temp\", \"parameters\": []}"));
             Assert.Contains(App.StringResourcesService["importAllSuccess"], await Message());
+
+            // a script file another program holds open
+            var held = File("{\"uid\": \"bb22cc33dd44ee55ff66778899001122\", \"name_lang\": {\"ru\": \"Полив\"}, \"category\": \"Климат\", \"source\": \"water_on\", \"parameters\": []}");
+            using (new System.IO.FileStream(held, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+            {
+                Choose(held);
+                Assert.Contains(App.StringResourcesService["importAllSuccess"], await Message());
+            }
         }
 
         [AvaloniaFact]
