@@ -89,6 +89,13 @@ namespace ArmCross.Tests
             Type(add, "EndPick", "2030");
             Press(add, "ok");
             await WaitFor(() => vm.Schedules.Count == 1);
+            // the edit form opens with the period's days and times, so OK keeps the period as it was
+            vm.SelectedSchedule = vm.Schedules[0];
+            Run(vm.EditCommand);
+            var edit = await Opened<ScheduleAddView>();
+            Press(edit, "ok");
+            await WaitFor(() => !UI.Windows().Contains(edit));
+            Assert.Equal("Пн, Ср 08:00 20:30", $"{vm.Schedules[0].DayTypeName} {vm.Schedules[0].TimeStartStr} {vm.Schedules[0].TimeEndStr}");
             vm.ScheduleName = "Смена";
             Run(vm.SaveCommand);
             Assert.Contains(App.StringResourcesService["scheduleSaved"], await Message());
