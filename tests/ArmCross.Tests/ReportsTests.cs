@@ -166,6 +166,22 @@ namespace ArmCross.Tests
         }
 
         [AvaloniaFact]
+        public async Task Guard_time_report_counts_two_sections_on_the_same_schedule()
+        {
+            using var app = await AppHarness.LoginAs("operator");
+            // the sales hall gets the back room's schedule (1)
+            Site("Магазин «Берёзка»").Devices.First().Sections.First(s => s.Id == 1).ScheduleId = 1;
+            app.Main.GuardTimeReportCommandHandler();
+            var window = await Opened<GuardTimeReportWindow>();
+            await Select(window, "Магазин «Берёзка»");
+            await Build(window, "guardTimeReport");
+
+            var costs = ((GuardTimeReportViewModel)window.DataContext).Costs;
+            Assert.Equal(new[] { "Торговый зал", "Подсобка" }, costs.Select(c => c.SectionName));
+            Assert.All(costs, c => Assert.True(c.ContractTime > 0));
+        }
+
+        [AvaloniaFact]
         public async Task Communication_loss_report_lists_the_chosen_sites()
         {
             using var app = await AppHarness.LoginAs("operator");
