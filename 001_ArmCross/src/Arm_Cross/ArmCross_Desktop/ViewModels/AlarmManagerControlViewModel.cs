@@ -405,7 +405,7 @@ namespace ArmCross.ViewModels
 
         public void TemporarilyMuteSelected()
         {
-            if (!mutedAlarms.Contains(SelectedAlarm))
+            if (SelectedAlarm != null && !mutedAlarms.Contains(SelectedAlarm))
             {
                 mutedAlarms.Add(SelectedAlarm);
                 SelectedAlarm.TempMute(App.ConfigurationService.Alarm_AlarmMuteTime);
