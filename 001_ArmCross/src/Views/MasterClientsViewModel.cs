@@ -900,10 +900,10 @@ namespace ArmCross.ViewModels {
                     if (item.BindedItem is DomainModel domain && (domain.Name.ToLower().Contains(lowSearchLine) || domain.Id.ToString().Contains(lowSearchLine)))
                         FilteredPcoDomains.Add(item);
                 }
-                if (FilteredPcoDomains.Count == 0)
+                if (FilteredPcoDomains.Count == 0 && PcoDomains.Count > 0)
                     FilteredPcoDomains.Add(PcoDomains.First());
             }
-            SelectedPcoDomain = FilteredPcoDomains.First();
+            SelectedPcoDomain = FilteredPcoDomains.FirstOrDefault();
         }
 
         private void SearchDomain(string searchLine) {
@@ -918,10 +918,10 @@ namespace ArmCross.ViewModels {
                     if (item.BindedItem is DomainModel domain && (domain.Name.ToLower().Contains(lowSearchLine) || domain.Id.ToString().Contains(lowSearchLine)))
                         FilteredDomains.Add(item);
                 }
-                if (FilteredDomains.Count == 0)
+                if (FilteredDomains.Count == 0 && Domains.Count > 0)
                     FilteredDomains.Add(Domains.First());
             }
-            SelectedAssignDomain = FilteredDomains.First();
+            SelectedAssignDomain = FilteredDomains.FirstOrDefault();
         }
 
 
