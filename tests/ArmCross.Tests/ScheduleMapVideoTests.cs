@@ -107,6 +107,18 @@ namespace ArmCross.Tests
             await WaitFor(() => vm.Schedules.Count == 1);
             Assert.Equal("Смена", vm.ScheduleName);
             Assert.Equal("Пн, Ср 08:00 20:30", $"{vm.Schedules[0].DayTypeName} {vm.Schedules[0].TimeStartStr} {vm.Schedules[0].TimeEndStr}");
+
+            // the loaded schedule saved again keeps its name
+            var assigned = Section("Магазин «Берёзка»", 1).ScheduleId;
+            manager = UI.Windows().OfType<ScheduleManager>().Single(w => w.DataContext == vm);
+            Run(vm.SaveCommand);
+            Assert.Contains(App.StringResourcesService["scheduleSaved"], await Message());
+            await WaitFor(() => !UI.Windows().Contains(manager) && Section("Магазин «Берёзка»", 1).ScheduleId > assigned);
+            tree.SelectedItem = Section("Магазин «Берёзка»", 1);
+            Run(tree.SchedulesCommand);
+            vm = (ScheduleManagerViewModel)(await Opened<ScheduleManager>()).DataContext;
+            await WaitFor(() => vm.Schedules.Count == 1);
+            Assert.Equal("Смена", vm.ScheduleName);
             Run(vm.CancelCommand);
         }
 
