@@ -106,6 +106,7 @@ namespace ArmCross.Views
 
         private void DevicesControl_DataContextChanged(object? sender, EventArgs e)
         {
+            if (DataContext is not DevicesControlViewModel) return;
             (DataContext as DevicesControlViewModel)!.ui = this;
             (DataContext as DevicesControlViewModel)!.SetUiEvents();
         }
