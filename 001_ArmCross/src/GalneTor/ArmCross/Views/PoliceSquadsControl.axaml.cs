@@ -28,6 +28,7 @@ namespace ArmCross.Views
 
         private void UsersControl_DataContextChanged(object sender, EventArgs e)
         {
+            if (DataContext is not PoliceSquadsControlViewModel) return;
             (DataContext as PoliceSquadsControlViewModel).ui = this;
             (DataContext as PoliceSquadsControlViewModel).SetUiEvents();
         }
