@@ -33,6 +33,7 @@ namespace ArmCross.Views
 
         private void ScriptsLibraryWindow_DataContextChanged(object sender, EventArgs e)
         {
+            if (DataContext is not ScriptsLibraryViewModel) return;
             (DataContext as ScriptsLibraryViewModel).UserControl = this;
             (DataContext as ScriptsLibraryViewModel).SetUiEvents();
         }
