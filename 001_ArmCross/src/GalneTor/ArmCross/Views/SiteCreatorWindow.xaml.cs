@@ -27,6 +27,7 @@ namespace ArmCross.Views
 
         private void SiteCreatorWindow_DataContextChanged(object sender, EventArgs e)
         {
+            if (DataContext is not SiteCreatorViewModel) return;
             (DataContext as SiteCreatorViewModel).UserControl = this;
             (DataContext as SiteCreatorViewModel).SetUiEvents();
         }
