@@ -48,7 +48,7 @@ namespace ArmCross.Views
 
         private void AlarmManagerControl_DataContextChanged(object sender, EventArgs e)
         {
-            (DataContext as AlarmManagerControlViewModel).SetUiEvents();
+            (DataContext as AlarmManagerControlViewModel)?.SetUiEvents();
         }
     }
 }
