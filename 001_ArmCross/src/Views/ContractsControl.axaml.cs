@@ -32,6 +32,7 @@ namespace ArmCross.Views
 
         private void ContractsControl_DataContextChanged(object? sender, EventArgs e)
         {
+            if (DataContext is not ContractsControlViewModel) return;
             (DataContext as ContractsControlViewModel).UserControl = this;
             (DataContext as ContractsControlViewModel).SetUiEvents();
         }
