@@ -24,6 +24,7 @@ namespace ArmCross.Views
 
         private void ContragentsControl_DataContextChanged(object? sender, EventArgs e)
         {
+            if (DataContext is not ContragentsControlViewModel) return;
             (DataContext as ContragentsControlViewModel).UserControl = this;
             (DataContext as ContragentsControlViewModel).SetUiEvents();
         }
