@@ -40,6 +40,7 @@ namespace ArmCross.Views {
     }
 
     private void OrganizationsControl_DataContextChanged(object sender, EventArgs e) {
+      if (DataContext is not OrganizationsControlViewModel) return;
       (DataContext as OrganizationsControlViewModel).UserControl = this;
       (DataContext as OrganizationsControlViewModel).SetUiEvents();
     }
