@@ -69,6 +69,7 @@ namespace ArmCross.Views {
     }
 
     private void SitesControl_DataContextChanged(object sender, EventArgs e) {
+      if (DataContext is not SitesControlViewModel) return;
       (DataContext as SitesControlViewModel).ui = this;
       (DataContext as SitesControlViewModel).SetUiEvents();
     }
