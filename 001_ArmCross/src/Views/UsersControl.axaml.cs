@@ -43,6 +43,7 @@ namespace ArmCross.Views {
     }
 
     private void UsersControl_DataContextChanged(object sender, EventArgs e) {
+      if (DataContext is not UsersControlViewModel) return;
       (DataContext as UsersControlViewModel).UserControl = this;
       (DataContext as UsersControlViewModel).SetUiEvents();
     }
