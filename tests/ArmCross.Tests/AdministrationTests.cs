@@ -468,9 +468,27 @@ namespace ArmCross.Tests
             var resource = (DirectoryResourceAddViewModel)resourceWindow.DataContext;
             resource.MainLangValue = "ул. Садовая";
             Assert.StartsWith("streets_", resource.CodeName);
+            resource.SelectedLang = resource.Langs.Single(l => l.Iso == "en");
+            resource.OtherLangValue = "Sadovaya st.";
+            resource.AddOtherLangValueCommandHandler();
             resource.SaveCommandHandler();
             await Until(() => resources.Directories.Any(d => d.Value == "ул. Садовая"));
             Assert.DoesNotContain(resourceWindow, Windows);
+            await Until(() => App.DataService.Directories.Any(d => d.Lang == 2 && d.Value == "Sadovaya st."));
+
+            // a new value for a language the resource already has replaces the loaded one
+            resources.SelectedDirectory = resources.Directories.Single(d => d.Value == "ул. Садовая");
+            resources.DirectoryResourceEditHandler();
+            var editWindow = await Opened<DirectoryResourceAddWindow>();
+            var edit = (DirectoryResourceAddViewModel)editWindow.DataContext;
+            Assert.Equal(new[] { "Sadovaya st." }, edit.OtherLangResources.Select(r => r.Item3));
+            edit.SelectedLang = edit.Langs.Single(l => l.Iso == "en");
+            edit.OtherLangValue = "Sadovaya street";
+            edit.AddOtherLangValueCommandHandler();
+            Assert.Equal(new[] { "Sadovaya street" }, edit.OtherLangResources.Select(r => r.Item3));
+            edit.SaveCommandHandler();
+            await Until(() => App.DataService.Directories.Any(d => d.Lang == 2 && d.Value == "Sadovaya street"));
+            Assert.DoesNotContain(editWindow, Windows);
 
             resources.SelectedDirectory = resources.Directories.Single(d => d.Value == "ул. Садовая");
             resources.DirectoryResourceRemoveHandler();
