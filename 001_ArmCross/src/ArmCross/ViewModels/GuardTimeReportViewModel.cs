@@ -882,16 +882,27 @@ namespace ArmCross.ViewModels
                 if (result != null)
                 {
                     string folderPath = result.Replace(Path.GetFileName(result), "");
-                    if (!System.IO.Directory.Exists(folderPath))
-                        System.IO.Directory.CreateDirectory(folderPath);
+                    try
+                    {
+                        if (!System.IO.Directory.Exists(folderPath))
+                            System.IO.Directory.CreateDirectory(folderPath);
 
-                    if (SelectedFormat.FormatString == "pdf")
-                    {
-                        CreatePDF(result, text);
+                        if (SelectedFormat.FormatString == "pdf")
+                        {
+                            CreatePDF(result, text);
+                        }
+                        else
+                        {
+                            File.WriteAllText(result, text);
+                        }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        File.WriteAllText(result, text);
+                        App.LogService.Print(ex);
+                        UserControl.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Arrow);
+                        CanCreateReport = true;
+                        await MB.Show(ex.Message, App.StringResourcesService["error"], Utils.CustomControls.MessageBoxControl.MessageBoxButton.OK, Utils.CustomControls.MessageBoxControl.MessageBoxImage.Error, UserControl as Views.Reports.GuardTimeReportWindow);
+                        return;
                     }
 
                     UserControl.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Arrow);
