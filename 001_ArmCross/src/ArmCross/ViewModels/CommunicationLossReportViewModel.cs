@@ -848,13 +848,23 @@ namespace ArmCross.ViewModels
             if (result != null)
             {
                 string folderPath = result.Replace(Path.GetFileName(result), "");
-                if (!System.IO.Directory.Exists(folderPath))
-                    System.IO.Directory.CreateDirectory(folderPath);
+                try
+                {
+                    if (!System.IO.Directory.Exists(folderPath))
+                        System.IO.Directory.CreateDirectory(folderPath);
 
-                if (SelectedFormat.FormatString == "pdf")
-                    CreatePDF(result, text);
-                else
-                    File.WriteAllText(result, text);
+                    if (SelectedFormat.FormatString == "pdf")
+                        CreatePDF(result, text);
+                    else
+                        File.WriteAllText(result, text);
+                }
+                catch (Exception ex)
+                {
+                    App.LogService.Print(ex);
+                    CanCreateReport = true;
+                    MB.ShowAsync(ex.Message, App.StringResourcesService[StringResources.ERROR], MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
 
                 MB.ShowAsync(App.StringResourcesService[StringResources.REPORT_SAVED],
                          App.StringResourcesService[StringResources.SUCCESSFULLY],
