@@ -1169,12 +1169,22 @@ namespace ArmCross.ViewModels
             if (result != null)
             {
                 var folderPath = result.Replace(System.IO.Path.GetFileName(result), "");
-                if (!System.IO.Directory.Exists(folderPath))
-                    System.IO.Directory.CreateDirectory(folderPath);
-                if (SelectedFormat.FormatString == "pdf")
-                    CreatePDF(result, text);
-                else
-                    System.IO.File.WriteAllText(result, text);
+                try
+                {
+                    if (!System.IO.Directory.Exists(folderPath))
+                        System.IO.Directory.CreateDirectory(folderPath);
+                    if (SelectedFormat.FormatString == "pdf")
+                        CreatePDF(result, text);
+                    else
+                        System.IO.File.WriteAllText(result, text);
+                }
+                catch (Exception ex)
+                {
+                    App.LogService.Print(ex);
+                    RequestSended = false;
+                    MB.ShowAsync(ex.Message, App.StringResourcesService["error"], MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
 
                 if (IncludeIcons)
                 {
