@@ -864,12 +864,23 @@ namespace ArmCross.ViewModels
 				if (result != null)
 				{
 					var folderPath = result.Replace(Path.GetFileName(result), "");
-					if (!System.IO.Directory.Exists(folderPath))
-						System.IO.Directory.CreateDirectory(folderPath);
+					try
+					{
+						if (!System.IO.Directory.Exists(folderPath))
+							System.IO.Directory.CreateDirectory(folderPath);
 
-					if (SelectedFormat.FormatString == "pdf")
-						CreatePDF(result, text);
-					else File.WriteAllText(result, text);
+						if (SelectedFormat.FormatString == "pdf")
+							CreatePDF(result, text);
+						else File.WriteAllText(result, text);
+					}
+					catch (Exception ex)
+					{
+						App.LogService.Print(ex);
+						(UserControl as InputElement).Cursor = new Cursor(StandardCursorType.Arrow);
+						CanCreateReport = true;
+						MessageBoxControl.MB.ShowAsync(ex.Message, App.StringResourcesService["error"], MessageBoxButton.OK, MessageBoxImage.Error);
+						return;
+					}
 					
 					(UserControl as InputElement).Cursor = new Cursor(StandardCursorType.Arrow);
 					CanCreateReport = true;
@@ -893,6 +904,11 @@ namespace ArmCross.ViewModels
 						}
 					}
 					Close();
+				}
+				else
+				{
+					(UserControl as InputElement).Cursor = new Cursor(StandardCursorType.Arrow);
+					CanCreateReport = true;
 				}
 			});
 		}
