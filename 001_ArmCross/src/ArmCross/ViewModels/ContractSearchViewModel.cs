@@ -138,6 +138,7 @@ namespace ArmCross.ViewModels
             ResultText = App.StringResourcesService["searching"];
             GridVisible = false;
             SearchText ??= "";
+            if (AvailableContracts == null) return;
 
             if (ContractNumberChecked) Contracts = new ObservableCollection<ContractModel>(AvailableContracts.Where(c => c.Number.ToLower().Contains(SearchText.ToLower())));
             if (ContractDateChecked) Contracts = new ObservableCollection<ContractModel>(AvailableContracts.Where(c => c.DateStr.ToString().Contains(SearchText.ToLower())));
