@@ -98,6 +98,7 @@ namespace ArmCross.Tests
             var creator = (SiteCreatorViewModel)(await Opened<SiteCreatorWindow>()).DataContext;
             creator.Site.Name = "Гараж";
             creator.Site.AddressText = "ул. Ленина, 12";
+            creator.AdditionalInfo = "Ключ у охраны";
             creator.Save();
             Assert.Contains(App.StringResourcesService["siteAdded"], await Message());
             await WaitFor(() => tree.SitesTree.Any(i => ((SiteModel)i.BindedObject).Name == "Гараж"));
@@ -110,9 +111,12 @@ namespace ArmCross.Tests
             Run(tree.EditSiteCommand);
             var editor = (SiteCreatorViewModel)(await Opened<SiteCreatorWindow>()).DataContext;
             editor.Site.Name = "Гараж №2";
+            Assert.Equal("Ключ у охраны", editor.AdditionalInfo);
+            editor.AdditionalInfo = "";
             editor.Save();
             Assert.Contains(App.StringResourcesService["siteEdited"], await Message());
             await WaitFor(() => Site("Гараж №2") != null && Site("Гараж") == null);
+            Assert.True(string.IsNullOrEmpty(Site("Гараж №2").ExtraModel?.AdditionalInfo));
 
             tree.SelectedItem = Site("Гараж №2");
             Run(tree.ViewSiteCommand);
