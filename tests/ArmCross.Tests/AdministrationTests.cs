@@ -361,6 +361,7 @@ namespace ArmCross.Tests
             Assert.Equal(S("contragentEdited"), await Answer());
             await Until(() => contragent.OffName == "ООО «Уют и Ко»");
 
+            new ContragentSearchViewModel { SearchText = "уют" }.Search();
             contragents.Search();
             var search = (ContragentSearchViewModel)(await Opened<ContragentSearchWindow>()).DataContext;
             await Until(() => search.AvailableContragets != null);
