@@ -243,6 +243,31 @@ namespace ArmCross.Tests
         }
 
         [AvaloniaFact]
+        public async Task Window_dragged_onto_another_wall_leaves_its_first_wall()
+        {
+            using var app = await AppHarness.LoginAs("engineer");
+            var (window, scheme) = await OpenScheme(app);
+            await AddPage(window, "Этаж 1");
+            scheme.BuildingToolSelected = true;
+            Outline(window, (100, 100), (400, 100), (400, 300), (100, 300));
+            scheme.AperturesToolSelected = true;
+            Settings<WallUnitToolSettingsView>(window).GetLogicalDescendants().OfType<ComboBox>().Single().SelectedIndex = 0;
+            Click(window, 175, 100);
+            scheme.SelectionToolSelected = true;
+            Render();
+            var building = scheme.SelectedPage.ObjectsLayers[1].Objects.OfType<BuildingObject>().Single();
+            var unit = building.Walls.SelectMany(w => w.Children).Single();
+
+            Click(window, 175, 100);
+            Assert.Same(unit, scheme.SelectedPage.SelectedObject);
+            window.MouseDown(At(window, 175, 100), MouseButton.Left);
+            window.MouseMove(At(window, 250, 300));
+            window.MouseUp(At(window, 250, 300), MouseButton.Left);
+            Assert.Same(unit, building.Walls.SelectMany(w => w.Children).Single());
+            Assert.Equal(300, unit.Parent.StartPoint.Y);
+        }
+
+        [AvaloniaFact]
         public async Task Pages_are_named_renamed_deleted_renewed_and_cleared()
         {
             using var app = await AppHarness.LoginAs("engineer");
