@@ -195,6 +195,28 @@ namespace ArmCross.Tests
         }
 
         [AvaloniaFact]
+        public async Task Communication_loss_report_whose_save_dialog_gives_no_file_can_be_created_again()
+        {
+            using var app = await AppHarness.LoginAs("operator");
+            app.Main.ComunicationLossReportCommandHandler();
+            var window = await Opened<CommunicationLossReportWindow>();
+            var vm = (CommunicationLossReportViewModel)window.DataContext;
+            await Select(window, "Склад ООО «Вектор»");
+            App.ConfigurationService.Report_ShowSaveDialog = true;
+            try
+            {
+                Press(window, "createReport");
+                // no file chosen (the headless save dialog gives none): the report window stays and offers "create report" again
+                await WaitFor(() => vm.CanCreateReport);
+                Assert.Contains(window, UI.Windows());
+            }
+            finally
+            {
+                App.ConfigurationService.Report_ShowSaveDialog = false;
+            }
+        }
+
+        [AvaloniaFact]
         public async Task Channel_status_report_lists_each_device_with_its_channels()
         {
             using var app = await AppHarness.LoginAs("operator");
