@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using ArmCross.Models;
 using ArmCross.Services.NetService;
@@ -32,6 +34,27 @@ namespace ArmCross.Tests
             App.DataService.tempAffects = null;
             App.RequestService.AffectsRequest();
             await WaitFor(() => App.DataService.tempAffects != null);
+        }
+
+        [AvaloniaFact]
+        public async Task Login_preloads_every_page_of_the_recent_events()
+        {
+            // more recent events than one EVENTS page of the stand-in (500): the preloader asks for the next page
+            var seed = JsonNode.Parse(File.ReadAllText("seed.json"));
+            var events = seed["events"].AsArray();
+            var template = events.First(e => (int)e["id"] == 4);
+            for (int id = 1000; id < 1600; id++)
+            {
+                var e = template.DeepClone();
+                e["id"] = id;
+                e["time"] = id - 4000;
+                e["localtime"] = id - 4000;
+                events.Add(e);
+            }
+            using var app = await AppHarness.LoginAs("operator", store: new DozorServer.Store(seed.ToJsonString()));
+
+            Assert.True(App.PreloaderService.HasLoaded);
+            Assert.Contains(App.DataService.Events, e => e.Id == 1599);
         }
 
         [AvaloniaTheory]
