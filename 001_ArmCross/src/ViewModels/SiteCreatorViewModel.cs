@@ -390,8 +390,8 @@ public class SiteCreatorViewModel : ViewModelBase, IDisposable
 			OwnerPhone = site.ExtraModel.OwnerPhone;
 			AdditionalInfo = site.ExtraModel.AdditionalInfo;
 			CardHeader = site.ExtraModel.CardHeader;
-			Responsibles = site.ExtraModel.Responsibles;
-			RtspLink = site.ExtraModel.RtspLink;
+			Responsibles = Site.ExtraModel.Responsibles;
+			RtspLink = Site.ExtraModel.RtspLink;
 		}
 		if (newSite)
 		{
