@@ -131,6 +131,21 @@ namespace ArmCross.Tests
         }
 
         [AvaloniaFact]
+        public async Task Responsible_removed_in_the_site_editor_stays_with_the_site_when_not_saved()
+        {
+            using var app = await AppHarness.LoginAs("engineer");
+            var (_, tree) = Tree(app);
+            tree.SelectedItem = Site("Магазин «Берёзка»");
+            Run(tree.EditSiteCommand);
+            var window = await Opened<SiteCreatorWindow>();
+            var editor = (SiteCreatorViewModel)window.DataContext;
+            editor.DelResponsible(editor.Responsibles.Single());
+            window.Close();
+
+            Assert.Equal(new[] { "Орлов А.В." }, Site("Магазин «Берёзка»").ExtraModel.Responsibles.Select(r => r.Name));
+        }
+
+        [AvaloniaFact]
         public async Task Card_shows_the_site_structure_users_schedule_periods_and_info()
         {
             using var app = await AppHarness.LoginAs("operator");
