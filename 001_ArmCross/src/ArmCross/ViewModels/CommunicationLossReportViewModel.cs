@@ -558,7 +558,7 @@ namespace ArmCross.ViewModels
 
                 lossPeriods = lossPeriods.OrderBy(lp => lp.StartOfLoss).ThenBy(lp => lp.EndOfLoss).ToList();
 
-                string KDShitkodInformation = "";
+                string htmlReport = "";
                 HtmlStyle style = new HtmlStyle();
                 style.ElementsStyles.Add("th", "background-color: lightgray; word-break: break-word; padding: 3pt;");
                 style.ElementsStyles.Add("td", "padding: 3pt;");
@@ -570,7 +570,7 @@ namespace ArmCross.ViewModels
                 style.ClassesStyles.Add("diagram-inside", "display:flex;border-radius: 5px;height: 6;overflow: hidden;");
                 style.ClassesStyles.Add("diagram-outside", "padding: 1px;border: 1px solid lightgray;border-radius: 5px;");
                 style.ElementsStyles.Add("mark", "background-color: lightgray;");
-                KDShitkodInformation += HtmlGenerator.InitHtml(App.StringResourcesService[StringResources.COMMUNICATION_LOSS_REPORT], style.GetHtmlStyle());
+                htmlReport += HtmlGenerator.InitHtml(App.StringResourcesService[StringResources.COMMUNICATION_LOSS_REPORT], style.GetHtmlStyle());
                 HtmlTable table = new HtmlTable($"<strong>{App.StringResourcesService[StringResources.COMMUNICATION_LOSS_REPORT]} {string.Format(App.StringResourcesService[StringResources.FROM_DATE_TO_DATE], StartDate.ToShortDateString() + " " + StartDate.ToShortTimeString(), EndDate.ToShortDateString() + " " + EndDate.ToShortTimeString())}</strong>", 1);
                 HtmlTableRow headerRow = new HtmlTableRow(true);
                 headerRow.Cells.Add(new HtmlTableCell(App.StringResourcesService[StringResources.SEQUENTIAL_NUMBER_SHORT], false, 0, ""));
@@ -713,12 +713,12 @@ namespace ArmCross.ViewModels
                     table.AddRow(new List<HtmlTableCell>() { new HtmlTableCell(App.StringResourcesService[StringResources.AVERAGE_DURATION_ALL_OFFLINE_LOSSES], 6, "total"), new HtmlTableCell(GetTimeFormat(offlineLossAvgTotalD), false, 0, "total") });
                 }
                 table.Style = "border-collapse: collapse; width: 100%;";
-                KDShitkodInformation += table.GetHtmlTable();
-                KDShitkodInformation += HtmlGenerator.CloseHtml();
+                htmlReport += table.GetHtmlTable();
+                htmlReport += HtmlGenerator.CloseHtml();
 
                 ((InputElement)UserControl).Cursor = new Cursor(StandardCursorType.Arrow);
 
-                SaveFileAsync(KDShitkodInformation);
+                SaveFileAsync(htmlReport);
 
             }
             catch (Exception ex)
