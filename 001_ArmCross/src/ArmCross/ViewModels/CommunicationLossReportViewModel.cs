@@ -680,7 +680,7 @@ namespace ArmCross.ViewModels
                         table.AddRow(new List<HtmlTableCell>() { new HtmlTableCell($"{App.StringResourcesService[StringResources.AVERAGE_DURATION_GSM_LOSSES]} ({site.Item.Name} - {deviceIndNum})", 6, "total"), new HtmlTableCell(GetTimeFormat(gsmLossAvgD), false, 0, "total") });
                         table.AddRow(new List<HtmlTableCell>() { new HtmlTableCell($"{App.StringResourcesService[StringResources.AVERAGE_DURATION_OFFLINE_LOSSES]} ({site.Item.Name} - {deviceIndNum})", 6, "total"), new HtmlTableCell(GetTimeFormat(offlineLossAvgD), false, 0, "total") });
 
-                        var siteLanLossPeriods = lossPeriods.Where(lp => lp.LossType == 0 && lp.SiteId == site.Item.Id && lp.DeviceId == dev);
+                        var siteLanLossPeriods = lossPeriods.Where(lp => lp.LossType == LossType.LAN && lp.SiteId == site.Item.Id && lp.DeviceId == dev);
                         var siteGsmLossPeriods = lossPeriods.Where(lp => lp.LossType == LossType.GSM && lp.SiteId == site.Item.Id && lp.DeviceId == dev);
                         var siteOfflineLossPeriods = lossPeriods.Where(lp => lp.LossType == LossType.OFFLINE && lp.SiteId == site.Item.Id && lp.DeviceId == dev);
 
