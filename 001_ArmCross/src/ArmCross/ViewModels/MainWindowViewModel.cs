@@ -456,8 +456,8 @@ public class MainWindowViewModel : ViewModelBase, IScreen
             var malfunctionControl = (wrapper.Content as MalfunctionHandlerControl)?.DataContext as MalfunctionHandlerViewModel;
             if (malfunctionControl?.Malfunction.Id != null)
             {
-                var malfunctionId = (wrapper.Content as MalfunctionHandlerControl).DataContext as MalfunctionHandlerViewModel;
-                App.RequestService.MalfunctionClose(malfunctionId.Malfunction.Id, MalfunctionActionEnum.Cancel);
+                var malfunctionHandler = (wrapper.Content as MalfunctionHandlerControl).DataContext as MalfunctionHandlerViewModel;
+                App.RequestService.MalfunctionClose(malfunctionHandler.Malfunction.Id, MalfunctionActionEnum.Cancel);
             }
         }
     }
