@@ -849,17 +849,17 @@ public class MainWindowViewModel : ViewModelBase, IScreen
     }
     public int CloseAllPannedControls<TypeTypeControl>() where TypeTypeControl : Avalonia.Controls.UserControl
     {
-        int a = 0;
+        int result = 0;
         var deleted1 = closePannedControlByType<TypeTypeControl>(TabLocation.Left);
         if (deleted1.Count > 0)
-            a = 1;
+            result = 1;
         var deleted2 = closePannedControlByType<TypeTypeControl>(TabLocation.Right);
         if (deleted2.Count > 0)
-            a = 1;
+            result = 1;
         var deleted3 = closePannedControlByType<TypeTypeControl>(TabLocation.Bottom);
         if (deleted3.Count > 0)
-            a = 1;
-        return a;
+            result = 1;
+        return result;
     }
     private void DisposeTab(TabLocation location)
     {
