@@ -377,7 +377,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         var tabs = ui.FindControl<TabControl>(tabName);
         if (tabs == null)
             return false;
-        var listItems = tabs.Items as ItemCollection;
+        var listItems = tabs.Items;
         if (listItems == null)
             return false;
         var list = listItems.Where(t => (t as ContentControl)?.Content is NewAlarmHandlingControl)?.Select(t2 => (Content: t2 as ContentControl, Alarm: (t2 as ContentControl).Content as NewAlarmHandlingControl)).ToList();
@@ -487,28 +487,28 @@ public class MainWindowViewModel : ViewModelBase, IScreen
 
         var rightUserControl = (rightTabControl?.SelectedItem as ContentControl);
 
-        var rightContentControl = rightUserControl as ContentControl;
+        var rightContentControl = rightUserControl;
         if (rightContentControl != null)
         {
             rightContentControl.Width = rightTabControl.Width;
         }
 
         var leftUserControl = (left?.SelectedItem as ContentControl);
-        var leftContetnControl = leftUserControl as ContentControl;
+        var leftContetnControl = leftUserControl;
         if (leftContetnControl != null)
         {
             leftContetnControl.Width = rightTabControl.Width;
         }
 
         var botUserControl = (bot?.SelectedItem as ContentControl);
-        var botContentControl = botUserControl as ContentControl;
+        var botContentControl = botUserControl;
         if (botContentControl != null)
         {
             botContentControl.Width = rightTabControl.Width;
         }
 
         var topUserControl = (topTabControl?.SelectedItem as ContentControl);
-        var topContentControl = (topUserControl as ContentControl);
+        var topContentControl = topUserControl;
         if (topContentControl != null)
         {
             topContentControl.Width = topTabControl.Width;
@@ -527,7 +527,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         if (tabs == null || tabs.Items is not ItemCollection tabsList)
                                 return 0;
 
-        var found = tabsList?.FirstOrDefault(t => (t as ContentControl).Content == (control as TypeTypeControl));
+        var found = tabsList?.FirstOrDefault(t => (t as ContentControl).Content == control);
 
         int findedIndex = tabsList.IndexOf(found);
         if (findedIndex != -1)
@@ -826,7 +826,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         if (tabs == null)
             return foundedIndexes;
 
-        var tabsList = tabs.Items as ItemCollection;
+        var tabsList = tabs.Items;
         if (tabsList == null)
             return foundedIndexes;
         var list = tabsList.Where(t => (t as ContentControl).Content is TypeTypeControl).Select(t => t as ContentControl).ToList();
@@ -872,7 +872,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         var tabs = ui.FindControl<TabControl>(tabNamePanel);
         if (tabs != null)
         {
-            var tabsList = tabs.Items as ItemCollection;
+            var tabsList = tabs.Items;
             var list = tabsList.Where(t => ((t as ContentControl).Content as ContentControl).DataContext is IDisposable).ToList();
 
             foreach (var fi in list)
@@ -947,7 +947,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
             return new Tuple<ControlType, ViewModelType>(cTop, vmTop);
 
 
-        var tabsList = tabs.Items as ItemCollection;
+        var tabsList = tabs.Items;
         if (tabsList == null)
             return new Tuple<ControlType, ViewModelType>(default(ControlType), default(ViewModelType));
 
@@ -956,11 +956,11 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         ControlType controlFile = new();
         controlFile.DataContext = viewModel;
 
-        ControlType control = (ControlType)controlFile;
+        ControlType control = controlFile;
         (control.DataContext as ViewModelBase).UserControl = control;
         var newTab = new TabItem();
         newTab.Header = header;
-        newTab.Content = (ControlType)control;
+        newTab.Content = control;
         tabsList.Add(newTab);
         tabs.SelectedItem = newTab;
         control.Focus();
@@ -993,7 +993,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
                 return new Tuple<TypeTypeControl, TypeViewModel>(ctrl, vm);
             }
         }
-        var tabsList = tabs.Items as ItemCollection;
+        var tabsList = tabs.Items;
         if (tabsList == null)
             return new Tuple<TypeTypeControl, TypeViewModel>(default(TypeTypeControl), default(TypeViewModel));
 
@@ -1002,11 +1002,11 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         TypeTypeControl controlFile = new TypeTypeControl();
         controlFile.DataContext = viewModel;
 
-        TypeTypeControl control = (TypeTypeControl)controlFile;
+        TypeTypeControl control = controlFile;
         ((ViewModelBase)control.DataContext).UserControl = control;
         var newTab = new TabItem();
         newTab.Header = header;
-        newTab.Content = (TypeTypeControl)control;
+        newTab.Content = control;
         tabsList.Add(newTab);
         tabs.SelectedItem = newTab;
         control.Focus();
@@ -1037,7 +1037,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
                 return new Tuple<TypeTypeControl, TypeViewModel>(ctrl, vm);
             }
         }
-        var tabsList = tabs.Items as ItemCollection;
+        var tabsList = tabs.Items;
         if (tabsList == null)
             return new Tuple<TypeTypeControl, TypeViewModel>(default(TypeTypeControl), default(TypeViewModel));
 
@@ -1046,7 +1046,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         TypeTypeControl controlFile = new TypeTypeControl();
         controlFile.DataContext = viewModel;
 
-        TypeTypeControl control = (TypeTypeControl)controlFile;
+        TypeTypeControl control = controlFile;
         ((ViewModelBase)control.DataContext).UserControl = control;
         control.VerticalAlignment = VerticalAlignment.Top;
         var newTab = new TabItem();
@@ -1055,7 +1055,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
             newTab.Classes.Add("globalTab");
         }
         newTab.Header = header;
-        newTab.Content = (TypeTypeControl)control;
+        newTab.Content = control;
         control.VerticalAlignment = VerticalAlignment.Top;
         tabsList.Add(newTab);
         tabs.SelectedItem = newTab;
@@ -1107,7 +1107,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         TypeTypeControl controlFile = new TypeTypeControl();
         controlFile.DataContext = viewModel;
 
-        TypeTypeControl control = (TypeTypeControl)controlFile;
+        TypeTypeControl control = controlFile;
 
         (control.DataContext as ViewModelBase).UserControl = control;
         control.VerticalAlignment = VerticalAlignment.Top;
