@@ -701,7 +701,7 @@ namespace ArmCross.ViewModels
             App.LogService.Print("SiteCard: EventsSybscriptions", canPrint: canLoggingSiteCard);
 
             InitImages();
-            var ic = ((ImagesControl)card.FindControl<ImagesControl>("ImagesCtrl"));
+            var ic = card.FindControl<ImagesControl>("ImagesCtrl");
             if (ic != null)
             {
                 ic.AttachedToVisualTree += Card_Initialized;
