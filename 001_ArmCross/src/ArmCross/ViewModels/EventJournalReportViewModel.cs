@@ -1307,9 +1307,9 @@ namespace ArmCross.ViewModels
                         if (existsReasons.Count() > 0)
                         {
                             if (existsReasons.Count() == c.Reasons.Where(r => r.Description != null).Count())
-                                classReasons.Add(new Tuple<int, int[]>((int)c.Id, new int[] { -1 }));
+                                classReasons.Add(new Tuple<int, int[]>(c.Id, new int[] { -1 }));
                             else
-                                classReasons.Add(new Tuple<int, int[]>((int)c.Id, existsReasons.ToArray()));
+                                classReasons.Add(new Tuple<int, int[]>(c.Id, existsReasons.ToArray()));
                         }
                     }
                 }
