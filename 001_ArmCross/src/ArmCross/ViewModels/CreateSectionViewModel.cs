@@ -280,7 +280,7 @@ namespace ArmCross.ViewModels
 						}
 						var commandParams = new Dictionary<string, object>();
 
-						int type = SelectedType != null ? (int)SelectedType.Id : (byte)1;
+						int type = SelectedType != null ? SelectedType.Id : (byte)1;
 						SectionName ??= "";
 						if (SectionNumber != 0) commandParams.Add("index", SectionNumber);
 						commandParams.Add("name", SectionName);
