@@ -163,12 +163,12 @@ namespace ArmCross.ViewModels.MalfunctionsManager
 
         private void GridInControl_CellPointerPressed(object sender, DataGridCellPointerPressedEventArgs e)
         {
-            ((UserControl as IWithGrid).GridInControl as DataGrid).SelectedItem = (e.Row as DataGridRow).DataContext;
+            (UserControl as IWithGrid).GridInControl.SelectedItem = e.Row.DataContext;
         }
 
         private void ContextMenu_ContextMenuOpening(object sender, CancelEventArgs e)
         {
-            if ((((UserControl as MalfunctionsManagerControl).GridInControl as DataGrid).ContextMenu as ContextMenu).IsOpen)
+            if ((UserControl as MalfunctionsManagerControl).GridInControl.ContextMenu.IsOpen)
             {
                 e.Cancel = true;
             }
