@@ -39,8 +39,7 @@ namespace ArmCross.ViewModels
                 var endPick = (UserControl as ScheduleAddView).FindControl<TimePicker>("EndPick");
                 var endTimeStr = endPick?.Result;
 
-                var time = timeByStr(endTimeStr);
-                return time;
+                return timeByStr(endTimeStr);
             }
         }
 
@@ -73,8 +72,7 @@ namespace ArmCross.ViewModels
                 var startPick = (UserControl as ScheduleAddView).FindControl<TimePicker>("StartPick");
                 var startTimeStr = startPick?.Result;
 
-                var time = timeByStr(startTimeStr);
-                return time;
+                return timeByStr(startTimeStr);
             }
         }
 
