@@ -107,8 +107,7 @@ namespace ArmCross.ViewModels
             {
                 if (Site != null)
                 {
-                    ObservableCollection<SiteModel> sites = new ObservableCollection<SiteModel>() { Site };
-                    return sites;
+                    return new ObservableCollection<SiteModel>() { Site };
                 }
                 else
                     return new ObservableCollection<SiteModel>();
