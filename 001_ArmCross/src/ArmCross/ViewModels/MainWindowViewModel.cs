@@ -636,8 +636,8 @@ public class MainWindowViewModel : ViewModelBase, IScreen
 
             if (IsDutyOfficer)
             {
-                var alldom = usersForSearch.Where((u) => u.Roles.HasFlag(Models.RolesEnum.PoliceSquad));
-                CheckCollection(alldom.OfType<ISearchable>(), text);
+                var policeSquads = usersForSearch.Where((u) => u.Roles.HasFlag(Models.RolesEnum.PoliceSquad));
+                CheckCollection(policeSquads.OfType<ISearchable>(), text);
             }
 
             if (IsEngineer || IsOperatorBks)
