@@ -25,7 +25,7 @@ namespace ArmCross.Utils.CacheController
             {
                 structArray[i] = Marshal.PtrToStructure<T>(currentPtr);
                 Marshal.DestroyStructure(currentPtr, typeof(T));
-                currentPtr += (int)Marshal.SizeOf<T>(); 
+                currentPtr += Marshal.SizeOf<T>(); 
             }
             if (isNeedToFree) Marshal.FreeCoTaskMem(arrayPtr);
             return structArray;
@@ -63,7 +63,7 @@ namespace ArmCross.Utils.CacheController
             return new OrganizationModel()                  {
                                                                 Id = organization.id, 
                                                                 Inn = organization.inn, 
-                                                                LocaleId = (uint)(organization.locale != null ? organization.locale.id : 0), 
+                                                                LocaleId = organization.locale != null ? organization.locale.id : 0, 
                                                                 OffName = organization.officialName,
                                                                 ShortName = organization.shortName,
                                                                 Kpp = organization.kpp,
@@ -81,8 +81,8 @@ namespace ArmCross.Utils.CacheController
                                                             Id = domain.id, 
                                                             Name = domain.name,
                                                             Locale = ToLocaleModel(domain.locale),
-                                                            OrgId = (uint)(domain.orgId.HasValue ? domain.orgId.Value : 0),
-                                                            LocaleId = (uint)(domain.locale != null ? domain.locale.id : 0)
+                                                            OrgId = domain.orgId.HasValue ? domain.orgId.Value : 0,
+                                                            LocaleId = domain.locale != null ? domain.locale.id : 0
                                                         };
         }
 
@@ -96,9 +96,9 @@ namespace ArmCross.Utils.CacheController
                                                         Login = user.login,
                                                         Contacts = user.contacts,
                                                         Active = user.isActive.GetValueOrDefault(),
-                                                        DomainId = (uint)(user.domain != null ? user.domain.id : 0),
+                                                        DomainId = user.domain != null ? user.domain.id : 0,
                                                         Roles = (RolesEnum)(user.roles.HasValue? user.roles.Value : 0),
-                                                        OrgId = (uint)(user.orgId.HasValue ? user.orgId.Value : 0),
+                                                        OrgId = user.orgId.HasValue ? user.orgId.Value : 0,
                                                         Phone = user.phone.GetValueOrDefault(),
                                                         Domain = ToDomainModel(user.domain)
                                                     };
@@ -150,12 +150,12 @@ namespace ArmCross.Utils.CacheController
             return new ContractModel() {   Id = contract.id,
                                             Number = contract.number,
                                             Contractor = (contract.contractor != null? contract.contractor.name : null),
-                                            ContractorId = (uint)(contract.contractor != null ? contract.contractor.id : 0),
+                                            ContractorId = contract.contractor != null ? contract.contractor.id : 0,
                                             StatusId = contract.status,
                                             DateUnix = contract.date.GetValueOrDefault(),
                                             Description = contract.description,
                                             Extra = contract.extra,
-                                            UserId = (uint)(contract.user != null ? contract.user.id : 0)
+                                            UserId = contract.user != null ? contract.user.id : 0
                                         };
         }
 
@@ -221,7 +221,7 @@ namespace ArmCross.Utils.CacheController
             return new DeviceModel()    {
                                             Id = device.id,
                                             Account = device.account.GetValueOrDefault(),
-                                            DomainId = (uint)(device.domain != null ? device.domain.id : 0),
+                                            DomainId = device.domain != null ? device.domain.id : 0,
                                             ConfigVersion = device.configVersion.GetValueOrDefault(),
                                             Sections = sections,
                                             DeviceUsers = deviceUsers,
