@@ -42,7 +42,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
             if (ManagedObj == null)
                 return default(DataLayout);
 
-            Zone zone = (Zone)(ManagedObj as Zone);
+            Zone zone = ManagedObj as Zone;
             DataLayout output = new DataLayout
             {
                 id = zone.id,
@@ -175,7 +175,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
 
         protected override IntPtr ToNextElement(IntPtr current)
         {
-            IntPtr next = (IntPtr)((Int64)((Int64)current) + ZoneMarshaler.dataSize);
+            IntPtr next = (IntPtr)((Int64)current + ZoneMarshaler.dataSize);
             return next;
         }
 
