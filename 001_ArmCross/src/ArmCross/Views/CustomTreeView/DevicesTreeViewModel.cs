@@ -509,7 +509,7 @@ namespace ArmCross.Views.CustomTreeView
             SectionModel? section = SelectedItem as SectionModel;
             if(section != null)
             {
-                DeviceModel? dev = section?.Parent as DeviceModel;
+                DeviceModel? dev = section?.Parent;
                 if (section != null && dev != null && section.Affects.Any(item => item.Class >= 0 && item.Class <= 3))
                 {
                     App.RequestService.CancelFire(dev.Id, section.Id);
@@ -524,8 +524,8 @@ namespace ArmCross.Views.CustomTreeView
                 ZoneModel? zone = SelectedItem as ZoneModel;
                 if(zone != null)
                 {
-                    SectionModel? sec = zone?.Parent as SectionModel;
-                    DeviceModel? dev = sec?.Parent as DeviceModel;
+                    SectionModel? sec = zone?.Parent;
+                    DeviceModel? dev = sec?.Parent;
                     if (sec != null && dev != null && zone != null && zone.Affects.Any(item => item.Class >= 0 && item.Class <= 3))
                     {
                         App.RequestService.CancelFire(dev.Id, sec.Id, zone.Id);
