@@ -161,8 +161,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
 
         protected override IntPtr ToNextElement(IntPtr current)
         {
-            IntPtr next = current + dataSize;
-            return next;
+            return current + dataSize;
         }
 
         static readonly int dataSize = Marshal.SizeOf(typeof(DataLayout));
