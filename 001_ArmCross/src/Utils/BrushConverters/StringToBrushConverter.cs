@@ -12,8 +12,7 @@ namespace ArmCross.Utils.BrushConverters
             if (value == null)
                 return Brushes.Transparent;
             var color = System.Drawing.ColorTranslator.FromHtml(value.ToString());
-            Brush brush = new SolidColorBrush((uint)color.ToArgb());
-            return brush;
+            return new SolidColorBrush((uint)color.ToArgb());
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
