@@ -241,8 +241,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
         public Structures.Event[] GetArray(IntPtr pNativeData, uint arraySize)
         {
             object[] objects = PtrToArray(pNativeData, arraySize);
-            Structures.Event[] events = Array.ConvertAll(objects, @event => (Structures.Event)@event);
-            return events;
+            return Array.ConvertAll(objects, @event => (Structures.Event)@event);
         }
 
         public override Result FreeArray(IntPtr arrayPtr, uint arraySize)
