@@ -108,8 +108,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
         public Structures.Location[] GetArray(IntPtr pNativeData, uint arraySize)
         {
             object[] objects = PtrToArray(pNativeData, arraySize);
-            Structures.Location[] loc = Array.ConvertAll(objects, loc => (Structures.Location)loc);
-            return loc;
+            return Array.ConvertAll(objects, loc => (Structures.Location)loc);
         }
 
         public override Result FreeArray(IntPtr arrayPtr, uint arraySize)
