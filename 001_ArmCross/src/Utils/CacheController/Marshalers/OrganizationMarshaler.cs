@@ -101,8 +101,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
         public Structures.Organization[] GetArray(IntPtr pNativeData, uint arraySize)
         {
             object[] objects = PtrToArray(pNativeData, arraySize);
-            Structures.Organization[] org = Array.ConvertAll(objects, org => (Structures.Organization)org);
-            return org;
+            return Array.ConvertAll(objects, org => (Structures.Organization)org);
         }
 
         public override Result FreeArray(IntPtr arrayPtr, uint arraySize)
