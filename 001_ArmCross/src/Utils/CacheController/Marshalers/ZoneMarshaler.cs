@@ -175,8 +175,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
 
         protected override IntPtr ToNextElement(IntPtr current)
         {
-            IntPtr next = (IntPtr)((Int64)current + ZoneMarshaler.dataSize);
-            return next;
+            return (IntPtr)((Int64)current + ZoneMarshaler.dataSize);
         }
 
         static ZoneMarshaler staticInstance;
