@@ -275,8 +275,7 @@ namespace ArmCross.Utils.CacheController
         {
             if (array == null || array.Length == 0) return Array.Empty<ModelType>();
             ToModelVisitior<ModelType> visitor = new ToModelVisitior<ModelType>();
-            ModelType[] models = Array.ConvertAll<StructType, ModelType>(array, s => { return s.Accept(visitor); });
-            return models;
+            return Array.ConvertAll<StructType, ModelType>(array, s => { return s.Accept(visitor); });
         }
     }  
 
