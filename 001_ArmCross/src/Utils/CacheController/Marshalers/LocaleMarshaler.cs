@@ -27,8 +27,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
         {
             if (ManagedObj == null) return default;
             Structures.Locale obj = ManagedObj as Structures.Locale;
-            DataLayout data = new DataLayout { id = obj!.id, iso = obj.iso, description = obj.description };
-            return data;
+            return new DataLayout { id = obj!.id, iso = obj.iso, description = obj.description };
         }
         static IntPtr StructToPtr(object ManagedObj)
         {
@@ -67,8 +66,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
         public Structures.Locale[] GetArray(IntPtr pNativeData, uint arraySize)
         {
             object[] objects = PtrToArray(pNativeData, arraySize);
-            Structures.Locale[] loc = Array.ConvertAll(objects, org => (Structures.Locale)org);
-            return loc;
+            return Array.ConvertAll(objects, org => (Structures.Locale)org);
         }
 
         public override Result FreeArray(IntPtr arrayPtr, uint arraySize)
