@@ -68,7 +68,7 @@ namespace ArmCross.Views.CustomTreeView
         public bool IsOperator => App.DataService.Roles.Roles.HasFlag(RolesEnum.Operator);
 
         public bool StopFireAlarmVisible => (SelectedItem is ZoneModel zone && (zone.Detector & 255) == 1)
-                                            || (SelectedItem is SectionModel section && (section.Detector == 3 || section.Detector == 4));
+                                            || (SelectedItem is SectionModel section && (section.Detector == (uint)SectionDetector.Fire || section.Detector == (uint)SectionDetector.FireDoubleRun));
 
         private bool _DelegationGetVisible;
         public bool DelegationGetVisible { get => _DelegationGetVisible; set => this.RaiseAndSetIfChanged(ref _DelegationGetVisible, value); }
