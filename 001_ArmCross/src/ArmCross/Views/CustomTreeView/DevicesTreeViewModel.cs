@@ -287,7 +287,7 @@ namespace ArmCross.Views.CustomTreeView
 
         public bool StopFireAlarmVisible
         {
-            get { return (SelectedItem is ZoneModel && ((SelectedItem as ZoneModel).Detector & 255) == 1) || (SelectedItem is SectionModel && ((SelectedItem as SectionModel).Detector == 3 || (SelectedItem as SectionModel).Detector == 4)); }
+            get { return (SelectedItem is ZoneModel && ((SelectedItem as ZoneModel).Detector & 255) == 1) || (SelectedItem is SectionModel && ((SelectedItem as SectionModel).Detector == (uint)SectionDetector.Fire || (SelectedItem as SectionModel).Detector == (uint)SectionDetector.FireDoubleRun)); }
         }
 
         public bool IsSwitchVisible
