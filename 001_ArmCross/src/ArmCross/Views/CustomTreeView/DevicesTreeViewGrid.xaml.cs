@@ -527,9 +527,9 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
 
     private ScrollBar GetScrollBar(DataGrid mainGrid)
     {
-        var toColR = mainGrid.GetVisualChildren().GetEnumerator();
-        toColR.MoveNext();
-        var rootGrid = toColR.Current;
+        var dataGridChildren = mainGrid.GetVisualChildren().GetEnumerator();
+        dataGridChildren.MoveNext();
+        var rootGrid = dataGridChildren.Current;
 
         if (rootGrid == null)
             return null;
@@ -557,9 +557,9 @@ public partial class DevicesTreeViewGrid : UserControl, IWithGrid
 
     private DataGridRowsPresenter? GetRowsPresenter(DataGrid mainGrid)
     {
-        var toColR = mainGrid.GetVisualChildren().GetEnumerator();
-        toColR.MoveNext();
-        var rootGrid = toColR.Current;
+        var dataGridChildren = mainGrid.GetVisualChildren().GetEnumerator();
+        dataGridChildren.MoveNext();
+        var rootGrid = dataGridChildren.Current;
 
         if (rootGrid == null)
             return null;
