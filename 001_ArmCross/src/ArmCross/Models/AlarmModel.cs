@@ -330,8 +330,7 @@ namespace ArmCross.Models
         {
             get
             {
-                var result = EventStarter?.Color ?? "";
-                return result;
+                return EventStarter?.Color ?? "";
             }
         }
         
@@ -343,8 +342,7 @@ namespace ArmCross.Models
                 {
                     try
                     {
-                        var extra = JsonConvert.DeserializeObject<AlarmExtra>(Extra);
-                        return extra;
+                        return JsonConvert.DeserializeObject<AlarmExtra>(Extra);
                     }
                     catch (Exception)
                     {
