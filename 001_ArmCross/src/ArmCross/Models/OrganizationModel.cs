@@ -158,15 +158,13 @@ namespace ArmCross.Models.OrganizationModel
         public static OrganizationModel ParseModel(string packet)
         {
             var responseData = JsonConvert.DeserializeObject<VallalinResponseModel<OrganizationModel>>(packet);
-            var obj = responseData.Data;
-            return obj;
+            return responseData.Data;
         }
 
         public static List<OrganizationModel> ParseModels(string packet)
         {
             var responseData = JsonConvert.DeserializeObject<VallalinResponseModel<VallalinDataItems<OrganizationModel>>>(packet);
-            var elements = responseData.Data.Items;
-            return elements;
+            return responseData.Data.Items;
         }
 
         public void Update(IUpdateable updateable)
@@ -206,8 +204,7 @@ namespace ArmCross.Models.OrganizationModel
         public static OrganizationRmvModel ParseModel(string packet)
         {
             var responseData = JsonConvert.DeserializeObject<VallalinResponseModel<OrganizationRmvModel>>(packet);
-            var obj = responseData.Data;
-            return obj;
+            return responseData.Data;
         }
     }
 }
