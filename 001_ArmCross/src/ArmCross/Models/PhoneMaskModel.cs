@@ -29,8 +29,7 @@ namespace ArmCross.Models.PhoneMaskModel
 
         public static PhoneMasksCollectionModel ParseModels(string packet)
         {
-            var responseData = JsonConvert.DeserializeObject<PhoneMasksCollectionModel>(packet);
-            return responseData;
+            return JsonConvert.DeserializeObject<PhoneMasksCollectionModel>(packet);
         }
     }
 }
