@@ -61,8 +61,7 @@ namespace ArmCross.Models.ScheduleEntryModel
             {
                 get
                 {
-                    var val = $"{DTime.Value.Hour}";
-                    return val;
+                    return $"{DTime.Value.Hour}";
                 }
             }
             public ScheduleWeekHour()
@@ -179,15 +178,13 @@ namespace ArmCross.Models.ScheduleEntryModel
             public static Schedule ParseModel(string packet)
             {
                 var responseData = JsonConvert.DeserializeObject<VallalinResponseModel<Schedule>>(packet);
-                var obj = responseData?.Data;
-                return obj;
+                return responseData?.Data;
             }
 
             public static List<Schedule> ParseModels(string packet)
             {
                 var responseData = JsonConvert.DeserializeObject<VallalinResponseModel<VallalinDataItems<Schedule>>>(packet);
-                var elements = responseData?.Data?.Items;
-                return elements;
+                return responseData?.Data?.Items;
             }
 
             public override string ToString()
