@@ -236,8 +236,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
 
     protected override IntPtr ToNextElement (IntPtr current)
     {
-			IntPtr result = (IntPtr)((long)current + dataSize);
-			return result;
+			return (IntPtr)((long)current + dataSize);
 		}
 
 		#endregion ICustomMarshaler_Extended_Members
@@ -263,8 +262,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
 		public Section[] GetArray (IntPtr pNativeData, uint arraySize)
 		{
 			object[] zoneObjArray = PtrToArray (pNativeData, arraySize);
-			Section[] zoneArray = Array.ConvertAll (zoneObjArray, sctn => (Section)sctn);
-			return zoneArray;
+			return Array.ConvertAll (zoneObjArray, sctn => (Section)sctn);
 		}
 
 		public override Result FreeArray (IntPtr arrayPtr, uint arraySize)
