@@ -278,8 +278,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
 
     protected override IntPtr ToNextElement (IntPtr current)
     {
-			IntPtr result = (IntPtr)((long)current + dataSize);
-			return result;
+			return (IntPtr)((long)current + dataSize);
 		}
 
 		#endregion ICustomMarshaler_Extended_Members
@@ -305,8 +304,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
 		public Site[] GetArray (IntPtr pNativeData, uint arraySize)
 		{
 			object[] siteObjArray = PtrToArray (pNativeData, arraySize);
-			Site[] siteArray = Array.ConvertAll (siteObjArray, site => (Site)site);
-			return siteArray;
+			return Array.ConvertAll (siteObjArray, site => (Site)site);
 		}
 
 		public override Result FreeArray (IntPtr arrayPtr, uint arraySize)
