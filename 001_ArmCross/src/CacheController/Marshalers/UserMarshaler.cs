@@ -196,8 +196,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
 
     protected override IntPtr ToNextElement (IntPtr current)
     {
-			IntPtr result = (IntPtr)((long)current + dataSize);
-			return result;
+			return (IntPtr)((long)current + dataSize);
 		}
 
 		#endregion ICustomMarshaler_Extended_Members
@@ -223,8 +222,7 @@ namespace ArmCross.Utils.CacheController.Marshalers
 		public User[] GetArray(IntPtr pNativeData, uint arraySize)
 		{
 			object[] userObjArray = PtrToArray (pNativeData, arraySize);
-			User[] userArray = Array.ConvertAll (userObjArray, usr => (User)usr);
-			return userArray;
+			return Array.ConvertAll (userObjArray, usr => (User)usr);
 		}
 
 		public override Result FreeArray (IntPtr arrayPtr, uint arraySize)
