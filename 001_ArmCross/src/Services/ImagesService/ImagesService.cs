@@ -256,8 +256,7 @@ public class ImagesService
 		{
 			var data = Convert.FromBase64String(file.FileData);
 			using var ms = new System.IO.MemoryStream(data);
-			var bitmap = new Bitmap(ms);
-			return bitmap;
+			return new Bitmap(ms);
 		}
 		catch (Exception e)
 		{
