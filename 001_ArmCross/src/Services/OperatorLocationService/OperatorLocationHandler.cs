@@ -61,8 +61,7 @@ public class LocationOperator
     public static System.Collections.Generic.List<LocationOperator> ParseModels(string packet)
     {
         var response = JsonConvert.DeserializeObject<VallalinResponseModel<VallalinDataItems<LocationOperator>>>(packet);
-        var models = response.Data.Items;
-        return models;
+        return response.Data.Items;
 
     }
 }
