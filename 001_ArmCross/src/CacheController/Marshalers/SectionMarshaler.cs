@@ -261,8 +261,8 @@ namespace ArmCross.Utils.CacheController.Marshalers
 
 		public Section[] GetArray (IntPtr pNativeData, uint arraySize)
 		{
-			object[] zoneObjArray = PtrToArray (pNativeData, arraySize);
-			return Array.ConvertAll (zoneObjArray, sctn => (Section)sctn);
+			object[] sectionObjArray = PtrToArray (pNativeData, arraySize);
+			return Array.ConvertAll (sectionObjArray, sctn => (Section)sctn);
 		}
 
 		public override Result FreeArray (IntPtr arrayPtr, uint arraySize)
