@@ -53,7 +53,7 @@ namespace ArmCross.Models.ScheduleEntryModel
             {
 
                 var daySchedule = ScheduleHour.FirstOrDefault(Item => Item.DayWeekNumber == dayWeekNumber);
-                var out1 = daySchedule.CheckBusy(minuteStart, minuteEnd);
+                var busyIndex = daySchedule.CheckBusy(minuteStart, minuteEnd);
                 daySchedule.ScheduleTimeSpan.Add(new ScheduleTimeSpan { MinuteStart = minuteStart, MinuteEnd = minuteEnd });
             }
             public ObservableCollection<ScheduleDay> ScheduleHour { set; get; }
