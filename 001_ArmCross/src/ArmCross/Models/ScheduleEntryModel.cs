@@ -405,8 +405,8 @@ namespace ArmCross.Models.ScheduleEntryModel
 
                             TypeName = "";
                             if (WeekDays.ToString() == "0") return "";
-                            var t1 = WeekDays.ToString().Split(new string[] { " ", "," }, StringSplitOptions.RemoveEmptyEntries);
-                            foreach (string str in t1)
+                            var dayNames = WeekDays.ToString().Split(new string[] { " ", "," }, StringSplitOptions.RemoveEmptyEntries);
+                            foreach (string str in dayNames)
                             {
 
                                 Type genericEnumType = typeof(WeekDays);
