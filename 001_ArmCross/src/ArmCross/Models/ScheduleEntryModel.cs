@@ -241,11 +241,11 @@ namespace ArmCross.Models.ScheduleEntryModel
                         {
                             if (TimeEndServer == otherSchedule.TimeEndServer)
                             {
-                                var t = otherSchedule.SelectedDays;
-                                var t2 = SelectedDays;
-                                if (t == null && t2 == null) return true;
-                                else if (t == null || t2 == null) return false;
-                                else if (t.All(a => t2.Contains(a)) && t2.All(b => t.Contains(b))) return true;
+                                var otherDays = otherSchedule.SelectedDays;
+                                var ownDays = SelectedDays;
+                                if (otherDays == null && ownDays == null) return true;
+                                else if (otherDays == null || ownDays == null) return false;
+                                else if (otherDays.All(a => ownDays.Contains(a)) && ownDays.All(b => otherDays.Contains(b))) return true;
 
                             }
                         }
