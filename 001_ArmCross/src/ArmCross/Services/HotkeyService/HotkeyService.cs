@@ -91,9 +91,9 @@ namespace ArmCross.Services.HotkeyService
             }
             if (e is ContentControl && (e as ContentControl).DataContext is IHotkeyWrap)
             {
-                if (e is ContentControl il)
+                if (e is ContentControl wrap)
                 {
-                    e = il.Content as Visual;
+                    e = wrap.Content as Visual;
                 }
             }
             while (!stop && e is not null)
