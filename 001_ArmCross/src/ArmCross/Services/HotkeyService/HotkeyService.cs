@@ -98,9 +98,9 @@ namespace ArmCross.Services.HotkeyService
             }
             while (!stop && e is not null)
             {
-                if (e is ContentControl il1)
+                if (e is ContentControl contentControl)
                 {
-                    if (il1.DataContext is IHotkeyRoot hr)
+                    if (contentControl.DataContext is IHotkeyRoot hr)
                     {
                         controlViewModel = hr;
                         stop = true;
