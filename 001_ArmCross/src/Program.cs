@@ -159,12 +159,12 @@ namespace ArmCross
 			const string ASSETS_DIR = "Assets/Images";
 			DirectoryInfo di = new DirectoryInfo(ASSETS_DIR);
 
-			var a = di.EnumerateFiles().GetEnumerator();
+			var files = di.EnumerateFiles().GetEnumerator();
 
 			ResourceDictionary rd = new ResourceDictionary();
-			while (a.MoveNext())
+			while (files.MoveNext())
 			{
-				FileInfo fi = a.Current;
+				FileInfo fi = files.Current;
 				var pic = new Bitmap(fi.FullName);
 				rd.Add(fi.Name, pic);
 			}
