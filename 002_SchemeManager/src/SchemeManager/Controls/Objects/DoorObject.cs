@@ -49,8 +49,8 @@ namespace SchemeManager.Controls.Objects
 				this.Set(ref absolutePosition, value);
 				if (Parent != null)
 				{
-                    Vector vvv = new Vector(value.X - Parent.EndPoint.X, value.Y - Parent.EndPoint.Y);
-					PositionOnWall = vvv.Length / Parent.Length;
+                    Vector vector = new Vector(value.X - Parent.EndPoint.X, value.Y - Parent.EndPoint.Y);
+					PositionOnWall = vector.Length / Parent.Length;
 				}
 			}
 		}
@@ -80,8 +80,8 @@ namespace SchemeManager.Controls.Objects
 				this.Set(ref parent, value);
 				if (AbsolutePosition != null && value != null)
 				{
-                    Vector vvv = new Vector(AbsolutePosition.X - value.EndPoint.X, AbsolutePosition.Y - value.EndPoint.Y);
-					PositionOnWall = vvv.Length / Parent.Length;
+                    Vector vector = new Vector(AbsolutePosition.X - value.EndPoint.X, AbsolutePosition.Y - value.EndPoint.Y);
+					PositionOnWall = vector.Length / Parent.Length;
 				}
 			}
 		}
