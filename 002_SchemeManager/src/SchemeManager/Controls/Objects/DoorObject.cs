@@ -95,8 +95,8 @@ namespace SchemeManager.Controls.Objects
 				{
 					if (wall != this)
 					{
-                        Vector bbb = new Vector(wall.Position.X - Position.X, wall.Position.Y - Position.Y);
-						if (bbb.Length < 50 && wall.IsVisible)
+                        Vector vector = new Vector(wall.Position.X - Position.X, wall.Position.Y - Position.Y);
+						if (vector.Length < 50 && wall.IsVisible)
 						{
 							IsVisible = false;
 							return false;
