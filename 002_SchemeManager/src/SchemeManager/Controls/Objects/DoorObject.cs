@@ -103,9 +103,9 @@ namespace SchemeManager.Controls.Objects
 						}
 					}
 				}
-                Vector aaa = new Vector(Position.X - Parent.StartPoint.X, Position.Y - Parent.StartPoint.Y);
+                Vector vector1 = new Vector(Position.X - Parent.StartPoint.X, Position.Y - Parent.StartPoint.Y);
                 Vector bbb2 = new Vector(Position.X - Parent.EndPoint.X, Position.Y - Parent.EndPoint.Y);
-				IsVisible = aaa.Length > 25 && bbb2.Length > 25;
+				IsVisible = vector1.Length > 25 && bbb2.Length > 25;
 				return IsVisible;
 			}
 		}
