@@ -104,8 +104,8 @@ namespace SchemeManager.Controls.Objects
 					}
 				}
                 Vector vector1 = new Vector(Position.X - Parent.StartPoint.X, Position.Y - Parent.StartPoint.Y);
-                Vector bbb2 = new Vector(Position.X - Parent.EndPoint.X, Position.Y - Parent.EndPoint.Y);
-				IsVisible = vector1.Length > 25 && bbb2.Length > 25;
+                Vector vector2 = new Vector(Position.X - Parent.EndPoint.X, Position.Y - Parent.EndPoint.Y);
+				IsVisible = vector1.Length > 25 && vector2.Length > 25;
 				return IsVisible;
 			}
 		}
