@@ -91,12 +91,12 @@ namespace SchemeManager.Controls.Objects
 		{
 			get
 			{
-				foreach (IWallUnit wall in Parent.Children)
+				foreach (IWallUnit unit in Parent.Children)
 				{
-					if (wall != this)
+					if (unit != this)
 					{
-                        Vector vector = new Vector(wall.Position.X - Position.X, wall.Position.Y - Position.Y);
-						if (vector.Length < 50 && wall.IsVisible)
+                        Vector vector = new Vector(unit.Position.X - Position.X, unit.Position.Y - Position.Y);
+						if (vector.Length < 50 && unit.IsVisible)
 						{
 							IsVisible = false;
 							return false;
