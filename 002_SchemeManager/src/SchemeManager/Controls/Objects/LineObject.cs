@@ -57,9 +57,9 @@ namespace SchemeManager.Controls.Objects
             {
                 Vector a = new Vector(points[i - 1].X - point.X, points[i - 1].Y - point.Y);
                 Vector b = new Vector(points[i].X - point.X, points[i].Y - point.Y);
-                var eee = new Matrix(a.X, a.Y, b.X, b.Y, 0, 0);
+                var matrix = new Matrix(a.X, a.Y, b.X, b.Y, 0, 0);
 
-                double ang = Math.Acos(a * b / (a.Length * b.Length)) * Math.Sign(eee.GetDeterminant());
+                double ang = Math.Acos(a * b / (a.Length * b.Length)) * Math.Sign(matrix.GetDeterminant());
                 angle = angle + ang;
             }
             angle = Math.Round(angle);
