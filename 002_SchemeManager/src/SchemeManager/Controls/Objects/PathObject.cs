@@ -216,7 +216,7 @@ namespace SchemeManager.Controls.Objects
                 Vector a = new Vector(l[i - 1].X - point.X, l[i - 1].Y - point.Y);
                 Vector b = new Vector(l[i % l.Count].X - point.X, l[i % l.Count].Y - point.Y);
                 var matrix = new Matrix(a.X, a.Y, b.X, b.Y, 0, 0);
-                var ant = matrix.GetDeterminant();
+                var determinant = matrix.GetDeterminant();
 
                 double ang = Math.Acos(a * b / (a.Length * b.Length)) * Math.Sign(matrix.GetDeterminant());
                 angle = angle + ang;
