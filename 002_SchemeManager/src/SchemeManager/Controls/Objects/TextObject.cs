@@ -113,8 +113,7 @@ namespace SchemeManager.Controls.Objects
         }
         public Typeface GetTypeface()
         {
-            var typeface = this.typeface;
-            return typeface;
+            return this.typeface;
         }
 
         public override bool CheckContains(PointObject point)
