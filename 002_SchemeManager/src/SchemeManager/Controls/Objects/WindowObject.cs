@@ -36,8 +36,7 @@ namespace SchemeManager.Controls.Objects
                 }
                 var wallVector = new Avalonia.Vector(Parent.EndPoint.X - Parent.StartPoint.X, Parent.EndPoint.Y - Parent.StartPoint.Y);
                 var realWallVector = new PointObject(wallVector.X - wallVector.X * positionOnWall, wallVector.Y - wallVector.Y * positionOnWall);
-                var position = new PointObject(Parent.StartPoint.X + realWallVector.X, Parent.StartPoint.Y + realWallVector.Y);
-                return position;
+                return new PointObject(Parent.StartPoint.X + realWallVector.X, Parent.StartPoint.Y + realWallVector.Y);
             }
         }
 
