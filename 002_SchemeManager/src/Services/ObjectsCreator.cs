@@ -23,7 +23,7 @@ namespace SchemeManager.Services{
       return CreateRectangle(x, y, x, y, style, isGrid);
     }
     public RectangleObject CreateRectangle(double x1, double y1, double x2, double y2, StyleBase style, bool isGrid = false){
-      var element = new RectangleObject{
+      return new RectangleObject{
         Id = isCounter++,
         Transform = new Matrix(1,0,0,1,0,0),
         Style = style,
@@ -31,7 +31,6 @@ namespace SchemeManager.Services{
         BottomRight = new PointObject(x2,y2),
         IsGrid = isGrid
       };
-      return element;
     }
     public TextObject CreateTextObject(double x, double y, string text, double fontSize = 12, bool sizeByDisplay = true){
       var element = CreateTextObject(x, y, x, y, text, fontSize, sizeByDisplay);
@@ -42,7 +41,7 @@ namespace SchemeManager.Services{
     }
 
     public TextObject CreateTextObject(double x1, double y1, double x2, double y2, string text, double fontSize = 12, bool sizeByDisplay = true){
-      var element = new TextObject{
+      return new TextObject{
         Id = isCounter++,
         Transform = new Matrix(1,0,0,1,0,0),
         TopLeft = new PointObject(x1,y1),
@@ -51,10 +50,9 @@ namespace SchemeManager.Services{
         FontSize = fontSize,
         SizeByDisplay = sizeByDisplay
       };
-      return element;
     }
     public TipObject CreateTipObject(double x, double y, StyleBase frameStyle, string text, double textSize){
-      var element = new TipObject{
+      return new TipObject{
         Id = isCounter++,
         Transform = new Matrix(1,0,0,1,0,0),
         Position = new PointObject(x,y),
@@ -62,13 +60,12 @@ namespace SchemeManager.Services{
         Text = CreateTextObject(x, y, text, textSize),
         Type = ObjectTypesEnum.Tip
       };
-      return element;
     }
     public ImageObject CreateSubstrate(double leftX, double srartY, double rightX, double endY, Bitmap bitmap, string fileName, string path){
       var style = new StyleBase{Fill = ArgbColorModel.FromUInt32(uint.MaxValue),
                                 Stroke = ArgbColorModel.FromUInt32(0xFFD3D3D3),
                                 Thickness = 1.0};
-      var element = new ImageObject{
+      return new ImageObject{
         Transform = new Matrix(1,0,0,1,0,0),
         TopLeft = new PointObject(leftX,srartY),
         BottomRight = new PointObject(rightX,endY),
@@ -78,10 +75,9 @@ namespace SchemeManager.Services{
         IsSubstrate = true,
         Image = new Image{Source = bitmap}
       };
-      return element;
     }
     public PathObject CreatePathObject(StyleBase style, IPathGeometry geometry, bool isFilled = true, bool isStroked = true){
-      var element = new PathObject()
+      return new PathObject()
       {
         Id = isCounter++,
         Style = style,
@@ -91,13 +87,12 @@ namespace SchemeManager.Services{
         IsFilled = isFilled,
         DefaultColor = style.Fill
       };
-      return element;
     }
     public WallObject CreateWall(double x, double y, double width, StyleBase style){
       return CreateWall(x, y, x, y, width, style);
     }
     public WallObject CreateWall(double x1, double y1, double x2, double y2, double width, StyleBase style){
-      var element = new WallObject()
+      return new WallObject()
       {
         Id = isCounter++,
         Transform = new Matrix(1,0,0,1,0,0),
@@ -107,10 +102,9 @@ namespace SchemeManager.Services{
         EndPoint = new PointObject(x2, y2),
         Width = width
       };
-      return element;
     }
     public RoomObject CreateRoom(double x, double y, StyleBase style, double wallWidth){
-      var element = new RoomObject(this)
+      return new RoomObject(this)
       {
         Id = isCounter++,
         Type = ObjectTypesEnum.Room,
@@ -120,10 +114,9 @@ namespace SchemeManager.Services{
         Walls = new List<WallObject>(),
         WallWidth = wallWidth
       };
-      return element;
     }
     public BuildingObject CreateBuilding(StyleBase style, StyleBase sectionsStyle){
-      var element = new BuildingObject(this){
+      return new BuildingObject(this){
         Id = isCounter++,
         Type = ObjectTypesEnum.Building,
         Transform = new Matrix(1,0,0,1,0,0),
@@ -131,7 +124,6 @@ namespace SchemeManager.Services{
         Style = style,
         SectionsStyle = sectionsStyle
       };
-      return element;
 
     }
     public WindowObject CreateWindow(WallObject wall, StyleBase style){
@@ -155,7 +147,7 @@ namespace SchemeManager.Services{
       return new LineSegment(point, isStroked);
     }
     public ArcSegment CreateArcSegment(PointObject point, double width, double height, double rotationalAngle, bool isLargeArc, bool isStroked = true){
-      var element = new ArcSegment()
+      return new ArcSegment()
       {
         Point = point,
         Width = width,
@@ -164,35 +156,31 @@ namespace SchemeManager.Services{
         IsLargeArc = isLargeArc,
         IsStroked = isStroked
       };
-      return element;
     }
     public IPathGeometry CreatePathGeometry(ObservableCollection<IPathFigure> figures, FillRule fillRule = FillRule.EvenOdd){
-      var element = new PathGeometry()
+      return new PathGeometry()
       {
         Figures = figures,
         FillRule = fillRule
       };
-      return element;
     }
     public IPathFigure CreatePathFigure(PointObject startPoint, bool isFilled = false, bool isClosed = false){
-      var element = new PathFigure()
+      return new PathFigure()
       {
         StartPoint = startPoint,
         Segments = new ObservableCollection<IPathSegment>(),
         IsFilled = isFilled,
         IsClosed = isClosed
       };
-      return element;
     }
 
     public PathGeometryContext CreateGeometryContext(IPathGeometry geometry){
-      var element = new PathGeometryContext(this, geometry);
-      return element;
+      return new PathGeometryContext(this, geometry);
 
     }
     public DeviceObject CreateDeviceObject(PointObject posistion, ZoneModel model){
       var imagePath = "Assets/sensor.png";
-      var element = new DeviceObject()
+      return new DeviceObject()
       {
         Transform = new Matrix(1,0,0,1,0,0),
         Position = posistion,
@@ -200,10 +188,9 @@ namespace SchemeManager.Services{
         NameLabel = CreateTextObject( posistion.X-20, posistion.Y-30, posistion.X+20, posistion.Y-10, model.Name),
         Model = model
       };
-      return element;
     }
     public DeviceObject CreateDeviceObject(PointObject posistion, ZoneModel model, RectangleObject frame, PathObject path, float size){
-      var element = new DeviceObject()
+      return new DeviceObject()
       {
         Transform = new Matrix(1,0,0,1,0,0),
         Position = posistion,
@@ -213,7 +200,6 @@ namespace SchemeManager.Services{
         Model = model,
         Size = size
       };
-      return element;
     }
   }
 }
