@@ -95,7 +95,7 @@ namespace SchemeManager.Models.StyleModels
                 tmp += $"font-size:{FontSize.ToString().Replace(",", ".")};";
             }
 
-            if (FontStyle !=0)
+            if (FontStyle !=FontStyle.Normal)
             {
                 tmp += $"font-style:{FontStyle.ToString().ToLower()};";
             }
