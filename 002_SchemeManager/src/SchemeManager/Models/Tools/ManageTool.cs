@@ -72,9 +72,9 @@ namespace SchemeManager.Models.Tools
 
             if (manager.CurrentPage != null)
             {
-                foreach (var device in objects.Where(o => o is BuildingObject && o.CheckContains(pointerObject)))
+                foreach (var building in objects.Where(o => o is BuildingObject && o.CheckContains(pointerObject)))
                 {
-                    deltaPath = ((BuildingObject)device).Sections.FirstOrDefault(s => s.CheckContains(pointerObject));
+                    deltaPath = ((BuildingObject)building).Sections.FirstOrDefault(s => s.CheckContains(pointerObject));
                     if (deltaPath != null)
                     {
                         var sectionDevice = deltaPath.ShowedZones.FirstOrDefault(d => d.ZoneObject.CheckContains(pointerObject))?.ZoneObject;
