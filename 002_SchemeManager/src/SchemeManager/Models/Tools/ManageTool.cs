@@ -211,10 +211,10 @@ namespace SchemeManager.Models.Tools
 
             clickedObject = null;
 
-            var foundObject = args;
+            var clickPosition = args;
 
-            double x = foundObject.X;
-            double y = foundObject.Y;
+            double x = clickPosition.X;
+            double y = clickPosition.Y;
 
             foreach (var o in manager.CurrentPage.ObjectsLayers.Select(f => f.Objects.Select(t => t)))
             {
