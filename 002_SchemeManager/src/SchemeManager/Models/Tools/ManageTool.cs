@@ -237,8 +237,8 @@ namespace SchemeManager.Models.Tools
                 IObject? building = visibleObjects.FirstOrDefault(o => o is BuildingObject && o.CheckContains(new PointObject(x, y)));
                 if (building != null)
                 {
-                    PathObject? sections = ((BuildingObject)building).Sections.FirstOrDefault(s => s.CheckContains(new PointObject(x, y)));
-                    manager.ObjectToManage = sections;
+                    PathObject? section = ((BuildingObject)building).Sections.FirstOrDefault(s => s.CheckContains(new PointObject(x, y)));
+                    manager.ObjectToManage = section;
                 }
 
                 //Потом выделяем раздел
