@@ -35,14 +35,14 @@ namespace SchemeManager.Models.Tools
             set
             {
                 size = value;
-                var szAfterSize = 7.5f * value;
+                var halfSize = 7.5f * value;
 
                 if (device != null)
-                    device.Path = CreateStandartDevicePath(device.Position.X - szAfterSize, device.Position.Y - szAfterSize);
+                    device.Path = CreateStandartDevicePath(device.Position.X - halfSize, device.Position.Y - halfSize);
 
                 if (device != null)
-                    device.Frame = manager.ObjectsCreator.CreateRectangle(device.Position.X - szAfterSize, device.Position.Y - szAfterSize,
-                        device.Position.X + szAfterSize, device.Position.Y + szAfterSize, deviceFrameStyle, false);
+                    device.Frame = manager.ObjectsCreator.CreateRectangle(device.Position.X - halfSize, device.Position.Y - halfSize,
+                        device.Position.X + halfSize, device.Position.Y + halfSize, deviceFrameStyle, false);
 
                 manager?.Invalidate?.Invoke();
             }
