@@ -99,9 +99,9 @@ namespace SchemeManager.Models.Tools
                     var halfSize = 7.5f * Size;
                     var frame = manager.ObjectsCreator.CreateRectangle(sx - halfSize, sy - halfSize, sx + halfSize, sy + halfSize, deviceFrameStyle, false);
 
-                    var pt = CreateStandartDevicePath(sx - halfSize, sy - halfSize);
+                    var path = CreateStandartDevicePath(sx - halfSize, sy - halfSize);
 
-                    device = manager.ObjectsCreator.CreateDeviceObject(new PointObject(sx, sy), CurrentZone, frame, pt, Size);
+                    device = manager.ObjectsCreator.CreateDeviceObject(new PointObject(sx, sy), CurrentZone, frame, path, Size);
                     device.manager = manager;
 
                     if (manager.CurrentPage != null)
