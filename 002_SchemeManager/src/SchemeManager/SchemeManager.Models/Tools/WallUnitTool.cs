@@ -91,7 +91,7 @@ namespace SchemeManager.Models.Tools
 
         public void Move(InputArgs args)
         {
-            (WallObject tempWall, PointObject dist) = manager.SnapToWall(args);
+            (WallObject tempWall, PointObject wallPoint) = manager.SnapToWall(args);
             if (UnitType == WallUnitTypesEnum.Door && tempWall != null)
             {
                 PointObject p = new PointObject(args.X, args.Y);
@@ -108,16 +108,16 @@ namespace SchemeManager.Models.Tools
                         wall.Children.Remove(unit);
                     }
                     unit.Parent = tempWall;
-                    if (dist != null && !(double.IsNaN(dist.X) && double.IsNaN(dist.Y)))
+                    if (wallPoint != null && !(double.IsNaN(wallPoint.X) && double.IsNaN(wallPoint.Y)))
                     {
                         tempWall.Children.Add(unit);
                         manager.CurrentPage.SelectedObject = unit as IObject;
                     }
                     wall = tempWall;
                 }
-                if (dist != null && !(double.IsNaN(dist.X) && double.IsNaN(dist.Y)))
+                if (wallPoint != null && !(double.IsNaN(wallPoint.X) && double.IsNaN(wallPoint.Y)))
                 {
-                    unit.PositionOnWall = Math.Sqrt(Math.Pow(tempWall.EndPoint.X - dist.X, 2) + Math.Pow(tempWall.EndPoint.Y - dist.Y, 2)) / tempWall.Length;
+                    unit.PositionOnWall = Math.Sqrt(Math.Pow(tempWall.EndPoint.X - wallPoint.X, 2) + Math.Pow(tempWall.EndPoint.Y - wallPoint.Y, 2)) / tempWall.Length;
                 }
             }
             else
