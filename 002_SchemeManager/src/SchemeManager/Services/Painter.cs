@@ -352,9 +352,9 @@ namespace SchemeManager.Services
         {
             PointObject result = null;
             double best = double.NaN;
-            var konts = Manager.CurrentPage.ObjectsLayers[1].Objects.Where(o => o is BuildingObject).ToList();
+            var buildings = Manager.CurrentPage.ObjectsLayers[1].Objects.Where(o => o is BuildingObject).ToList();
 
-            foreach (BuildingObject building in konts)
+            foreach (BuildingObject building in buildings)
             {
                 if (building.Vertices == null || building.Vertices.Count() <= 0)
                     continue;
@@ -390,7 +390,7 @@ namespace SchemeManager.Services
                 .Objects
                 .Where(o => o is RoomObject)
                 .ToList();
-            var konts = Manager.CurrentPage
+            var buildings = Manager.CurrentPage
                 .ObjectsLayers[1]
                 .Objects
                 .Where(o => o is BuildingObject)
@@ -400,7 +400,7 @@ namespace SchemeManager.Services
             {
                 walls.AddRange(room.Walls);
             }
-            foreach (BuildingObject building in konts)
+            foreach (BuildingObject building in buildings)
             {
                 walls.AddRange(building.Walls);
             }
