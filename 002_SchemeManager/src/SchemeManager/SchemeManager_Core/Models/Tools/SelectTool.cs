@@ -203,9 +203,9 @@ namespace SchemeManager.Models.Tools
                                 // если здание, то выбор стены или проема/ворот
                                 if (clickedObject is BuildingObject)
                                 {
-                                    foreach (var bObject in (clickedObject as BuildingObject).Walls)
+                                    foreach (var buildingWall in (clickedObject as BuildingObject).Walls)
                                     {
-                                        IWallUnit childObject = bObject.Children.FirstOrDefault(c => (c as IObject).CheckContains(new PointObject(x, y)));
+                                        IWallUnit childObject = buildingWall.Children.FirstOrDefault(c => (c as IObject).CheckContains(new PointObject(x, y)));
                                         if (childObject != null)
                                         {
                                             clickedObject = childObject as IObject;
