@@ -357,7 +357,7 @@ namespace SchemeManager.Models.Tools
 
                                                     if (inserted)
                                                     {
-                                                        var neightBourPoints = building.Walls.Where(w => w != wallf && (v == w.EndPoint && section.GetPoints().Contains(w.StartPoint) || (v == w.StartPoint && section.GetPoints().Contains(w.EndPoint))));
+                                                        var neightBourWalls = building.Walls.Where(w => w != wallf && (v == w.EndPoint && section.GetPoints().Contains(w.StartPoint) || (v == w.StartPoint && section.GetPoints().Contains(w.EndPoint))));
                                                         var first = crossingWall.StartPoint;
 
                                                         StyleBase sectionStyle = new StyleBase()
@@ -377,8 +377,8 @@ namespace SchemeManager.Models.Tools
                                                             geometryContext.LineTo(nextPoint);
                                                         }
 
-                                                        WallObject nextWall = neightBourPoints.First();
-                                                        nextPoint = neightBourPoints.First().GetPoints().FirstOrDefault(p => p != nextPoint);
+                                                        WallObject nextWall = neightBourWalls.First();
+                                                        nextPoint = neightBourWalls.First().GetPoints().FirstOrDefault(p => p != nextPoint);
                                                         var sectionPoints = section.GetPoints().ToList();
 
                                                         while (nextPoint != first)
@@ -405,7 +405,7 @@ namespace SchemeManager.Models.Tools
                                                             geometryContext.LineTo(nextPoint);
                                                         }
 
-                                                        nextWall = neightBourPoints.Last();
+                                                        nextWall = neightBourWalls.Last();
                                                         nextPoint = nextWall.GetPoints().FirstOrDefault(p => p != nextPoint);
 
                                                         while (nextPoint != first)
@@ -421,7 +421,7 @@ namespace SchemeManager.Models.Tools
                                                     }
                                                     else
                                                     {
-                                                        var neightBourPoints = building.Walls.Where(w => w != crossingWall && (crossingWall.StartPoint == w.EndPoint && section.GetPoints().Contains(w.StartPoint) || (crossingWall.StartPoint == w.StartPoint && section.GetPoints().Contains(w.EndPoint))));
+                                                        var neightBourWalls = building.Walls.Where(w => w != crossingWall && (crossingWall.StartPoint == w.EndPoint && section.GetPoints().Contains(w.StartPoint) || (crossingWall.StartPoint == w.StartPoint && section.GetPoints().Contains(w.EndPoint))));
 
                                                         foreach (var s in building.Sections.Where(sec => sec.GetPoints().Contains(cWall.Item1.StartPoint) && sec.GetPoints().Contains(newWall.EndPoint)))
                                                         {
@@ -466,7 +466,7 @@ namespace SchemeManager.Models.Tools
 
                                                             WallObject nextWall;
 
-                                                            nextWall = neightBourPoints.FirstOrDefault();
+                                                            nextWall = neightBourWalls.FirstOrDefault();
 
                                                             if (nextWall == null) break;
 
@@ -492,7 +492,7 @@ namespace SchemeManager.Models.Tools
                                                             nextPoint = crossingWall.StartPoint;
                                                             geometryContext.LineTo(nextPoint);
 
-                                                            nextWall = neightBourPoints.LastOrDefault();
+                                                            nextWall = neightBourWalls.LastOrDefault();
                                                             nextPoint = nextPoint == nextWall.StartPoint ? nextWall.EndPoint : nextWall.StartPoint;
                                                             sectionPoints = section.GetPoints().ToList();
 
@@ -655,7 +655,7 @@ namespace SchemeManager.Models.Tools
                                                         }
                                                         else
                                                         {
-                                                            var neightBourPoints = building.Walls.Where(w => w != crossingWall && (crossingWall.StartPoint == w.EndPoint && section.GetPoints().Contains(w.StartPoint) || (crossingWall.StartPoint == w.StartPoint && section.GetPoints().Contains(w.EndPoint))));
+                                                            var neightBourWalls = building.Walls.Where(w => w != crossingWall && (crossingWall.StartPoint == w.EndPoint && section.GetPoints().Contains(w.StartPoint) || (crossingWall.StartPoint == w.StartPoint && section.GetPoints().Contains(w.EndPoint))));
 
                                                             var first = crossingWall.EndPoint;
 
@@ -671,7 +671,7 @@ namespace SchemeManager.Models.Tools
                                                             PointObject nextPoint = crossingWall.StartPoint;
                                                             geometryContext.LineTo(nextPoint);
 
-                                                            WallObject nextWall = neightBourPoints.First();
+                                                            WallObject nextWall = neightBourWalls.First();
                                                             nextPoint = nextPoint == nextWall.StartPoint ? nextWall.EndPoint : nextWall.StartPoint;
                                                             var sectionPoints = section.GetPoints().ToList();
 
@@ -694,7 +694,7 @@ namespace SchemeManager.Models.Tools
                                                             nextPoint = crossingWall.StartPoint;
                                                             geometryContext.LineTo(nextPoint);
 
-                                                            nextWall = neightBourPoints.Last();
+                                                            nextWall = neightBourWalls.Last();
                                                             nextPoint = nextPoint == nextWall.StartPoint ? nextWall.EndPoint : nextWall.StartPoint;
 
                                                             while (nextPoint != first)
