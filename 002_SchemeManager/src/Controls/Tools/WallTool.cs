@@ -130,8 +130,8 @@ namespace SchemeManager.Models.Tools
                                     continue;
                                 }
 
-                                var stt = section.Geometry.Figures[0].Segments.FirstOrDefault(s => s.GetPoints().Contains(secPoint2));
-                                var index = section.Geometry.Figures[0].Segments.IndexOf(stt);
+                                var segment = section.Geometry.Figures[0].Segments.FirstOrDefault(s => s.GetPoints().Contains(secPoint2));
+                                var index = section.Geometry.Figures[0].Segments.IndexOf(segment);
                                 section.Geometry.Figures[0].Segments.Insert(index, lineSegment);
                             }
 
@@ -444,8 +444,8 @@ namespace SchemeManager.Models.Tools
                                                                 continue;
                                                             }
 
-                                                            var stt = s.Geometry.Figures[0].Segments.FirstOrDefault(seg => seg.GetPoints().Contains(secPoint2));
-                                                            var index = s.Geometry.Figures[0].Segments.IndexOf(stt);
+                                                            var segment = s.Geometry.Figures[0].Segments.FirstOrDefault(seg => seg.GetPoints().Contains(secPoint2));
+                                                            var index = s.Geometry.Figures[0].Segments.IndexOf(segment);
                                                             s.Geometry.Figures[0].Segments.Insert(index, lineSegment);
                                                         }
                                                         {
@@ -753,8 +753,8 @@ namespace SchemeManager.Models.Tools
                                                             continue;
                                                         }
 
-                                                        var stt = s.Geometry.Figures[0].Segments.FirstOrDefault(seg => seg.GetPoints().Contains(secPoint2));
-                                                        var index = s.Geometry.Figures[0].Segments.IndexOf(stt);
+                                                        var segment = s.Geometry.Figures[0].Segments.FirstOrDefault(seg => seg.GetPoints().Contains(secPoint2));
+                                                        var index = s.Geometry.Figures[0].Segments.IndexOf(segment);
                                                         s.Geometry.Figures[0].Segments.Insert(index, lineSegment);
                                                     }
 
@@ -963,8 +963,8 @@ namespace SchemeManager.Models.Tools
                                                             continue;
                                                         }
 
-                                                        var stt = s.Geometry.Figures[0].Segments.FirstOrDefault(seg => seg.GetPoints().Contains(secPoint2));
-                                                        var index = s.Geometry.Figures[0].Segments.IndexOf(stt);
+                                                        var segment = s.Geometry.Figures[0].Segments.FirstOrDefault(seg => seg.GetPoints().Contains(secPoint2));
+                                                        var index = s.Geometry.Figures[0].Segments.IndexOf(segment);
                                                         s.Geometry.Figures[0].Segments.Insert(index, lineSegment);
                                                     }
 
