@@ -1317,10 +1317,10 @@ namespace SchemeManager.Models.Tools
             {
                 if (b != 0)
                 {
-                    var kk = e - Math.Round(d * b / a, 4);
-                    if (Math.Round(kk, 1) == 0) return null;
+                    var denominator = e - Math.Round(d * b / a, 4);
+                    if (Math.Round(denominator, 1) == 0) return null;
 
-                    y = (d * c / a - f) / kk;
+                    y = (d * c / a - f) / denominator;
                     x = y * (-b / a) - c / a;
                 }
                 else
