@@ -182,7 +182,7 @@ namespace ArmCross.ViewModels
                 if (thisZone != null)
                     sheduleId = thisZone.SheduleId;
                 else
-                    sheduleId = (uint)(thisSection == null ? 0 : thisSection.ScheduleId);
+                    sheduleId = thisSection == null ? 0 : thisSection.ScheduleId;
                 if (sheduleId != 0)
                 {
                     requestId = App.RequestService.RequestSchedulePeriods((int)sheduleId);
