@@ -227,7 +227,7 @@ namespace ArmCross.ViewModels
 
         private void DataGrid_CellPointerPressed(object sender, DataGridCellPointerPressedEventArgs e)
         {
-            dataGrid.SelectedItem = (e.Row as DataGridRow).DataContext;
+            dataGrid.SelectedItem = e.Row.DataContext;
         }
 
         private void ContextMenu_ContextMenuOpening(object sender, CancelEventArgs e)
