@@ -682,7 +682,7 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
                     arrive = true;
                     command = 3;
                     var alarmManager = (((App.MainWindow as MainWindow)?.DataContext) as MainWindowViewModel)?.FindDock<AlarmManagerControl, AlarmManagerControlViewModel>();
-                    var viewModel = alarmManager?.Item2 as AlarmManagerControlViewModel;
+                    var viewModel = alarmManager?.Item2;
                     if (viewModel != null)
                         viewModel.showArrive = AlarmId.Value;
                 }
