@@ -157,8 +157,8 @@ namespace ArmCross.ViewModels
 
                 if (_treeItem.Item2 != null)
                 {
-                    SiteModel _site = ((SiteTreeViewModel)_treeItem.Item2).Sites.FirstOrDefault(s => s.Id == site.Id);
-                    ((SiteTreeViewModel)_treeItem.Item2).SelectFinded(_site);
+                    SiteModel _site = _treeItem.Item2.Sites.FirstOrDefault(s => s.Id == site.Id);
+                    _treeItem.Item2.SelectFinded(_site);
 
                     if (UserControl is Window)
                     {
