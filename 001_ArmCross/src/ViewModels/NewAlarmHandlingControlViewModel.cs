@@ -264,26 +264,26 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
 
     public bool CanSelectSite => Sites != null && Sites.Count > 1;
 
-    public bool CanChooseCrime => (IsPoliceSquad || IsDispatcher || IsOfficer) && ReviewState != null && (ReviewState.Value == 6 || ReviewState.Value == 8 || ReviewState.Value == 9);
+    public bool CanChooseCrime => (IsPoliceSquad || IsDispatcher || IsOfficer) && ReviewState != null && (ReviewState.Value == (int)ReviewProcessingState.ProcessedByPoliceTroop || ReviewState.Value == (int)ReviewProcessingState.ProcessingByOfficerAfterReturn || ReviewState.Value == (int)ReviewProcessingState.PoliceTroopAction);
 
-    public bool IsClosingButtonsVisible => (ReviewState != null) && (IsPoliceSquad || IsDispatcher) && (ReviewState.Value == 6 || (IsOfficer && ReviewState.Value == 21));
+    public bool IsClosingButtonsVisible => (ReviewState != null) && (IsPoliceSquad || IsDispatcher) && (ReviewState.Value == (int)ReviewProcessingState.ProcessedByPoliceTroop || (IsOfficer && ReviewState.Value == (int)ReviewProcessingState.ClosedByOfficer));
 
-    public bool IsArrivedVisible => (IsPoliceSquad || IsDispatcher) && (ReviewState.Value == 5 || ReviewState.Value == 10);
+    public bool IsArrivedVisible => (IsPoliceSquad || IsDispatcher) && (ReviewState.Value == (int)ReviewProcessingState.ProcessingByPoliceTroop || ReviewState.Value == (int)ReviewProcessingState.ProcessingBySquadDispatcher);
 
     public bool IsPoliceFaultButtonVisible => IsClosingButtonsVisible && !IsOperator;
 
     public bool IsDeclineVisible => (IsOperator || IsOfficer) || IsPoliceSquad;
 
-    public bool IsSendVisible => ReviewState.Value != 7 && !(ReviewState.Value == 6 && IsDispatcher) && ReviewState.Value != 8 && ReviewState.Value != 9 && ReviewState.Value != 6;
+    public bool IsSendVisible => ReviewState.Value != (int)ReviewProcessingState.ReturnedToOfficer && !(ReviewState.Value == (int)ReviewProcessingState.ProcessedByPoliceTroop && IsDispatcher) && ReviewState.Value != (int)ReviewProcessingState.ProcessingByOfficerAfterReturn && ReviewState.Value != (int)ReviewProcessingState.PoliceTroopAction && ReviewState.Value != (int)ReviewProcessingState.ProcessedByPoliceTroop;
 
     public bool IsNeedHelpBtnVisible => false;
 
-    public bool IsCancelVisible => ReviewState.Value != 6 && ReviewState.Value != 9;
+    public bool IsCancelVisible => ReviewState.Value != (int)ReviewProcessingState.ProcessedByPoliceTroop && ReviewState.Value != (int)ReviewProcessingState.PoliceTroopAction;
 
-    public bool IsCloseVisible => (App.DataService.Roles.Roles.HasFlag(RolesEnum.Operator) && ReviewState.Value == 1)
-        || (App.DataService.Roles.Roles.HasFlag(RolesEnum.Officer) && (ReviewState.Value == 3 || ReviewState.Value == 8))
-        || (App.DataService.Roles.Roles.HasFlag(RolesEnum.PoliceSquad) && (ReviewState.Value == 6 || ReviewState.Value == 9))
-        || (App.DataService.Roles.Roles.HasFlag(RolesEnum.SquadDispatcher) && (ReviewState.Value == 6 || ReviewState.Value == 9));
+    public bool IsCloseVisible => (App.DataService.Roles.Roles.HasFlag(RolesEnum.Operator) && ReviewState.Value == (int)ReviewProcessingState.InProcessingByOperator)
+        || (App.DataService.Roles.Roles.HasFlag(RolesEnum.Officer) && (ReviewState.Value == (int)ReviewProcessingState.InProcessingByOfficer || ReviewState.Value == (int)ReviewProcessingState.ProcessingByOfficerAfterReturn))
+        || (App.DataService.Roles.Roles.HasFlag(RolesEnum.PoliceSquad) && (ReviewState.Value == (int)ReviewProcessingState.ProcessedByPoliceTroop || ReviewState.Value == (int)ReviewProcessingState.PoliceTroopAction))
+        || (App.DataService.Roles.Roles.HasFlag(RolesEnum.SquadDispatcher) && (ReviewState.Value == (int)ReviewProcessingState.ProcessedByPoliceTroop || ReviewState.Value == (int)ReviewProcessingState.PoliceTroopAction));
 
     public bool IsOnlyOperator => IsOperator && !IsOfficer && !IsPoliceSquad;
 
@@ -410,7 +410,7 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
             (user, state) =>
             {
                 var roles = App.DataService.Roles.Roles;
-                if (user == null && ((roles.HasFlag(RolesEnum.Officer) && (state == 3 || state == 1)))) return false;
+                if (user == null && ((roles.HasFlag(RolesEnum.Officer) && (state == (int)ReviewProcessingState.InProcessingByOfficer || state == (int)ReviewProcessingState.InProcessingByOperator)))) return false;
                 return true;
             });
 
