@@ -348,14 +348,14 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
     public void InitReasons()
     {
         Reasons.Clear();
-        Reasons.Add(new AlarmReasonModel() { Id = 11, Description = App.StringResourcesService["falseAlarm"] });
-        Reasons.Add(new AlarmReasonModel() { Id = 12, Description = App.StringResourcesService["userGuilty"] });
-        Reasons.Add(new AlarmReasonModel() { Id = 15, Description = App.StringResourcesService["ktsCheck"] });
-        Reasons.Add(new AlarmReasonModel() { Id = 16, Description = App.StringResourcesService["deviceBroken"] });
+        Reasons.Add(new AlarmReasonModel() { Id = (int)AlarmCloseReason.ClosedByReasonFalseAlarm, Description = App.StringResourcesService["falseAlarm"] });
+        Reasons.Add(new AlarmReasonModel() { Id = (int)AlarmCloseReason.ClosedByReasonUserGuilty, Description = App.StringResourcesService["userGuilty"] });
+        Reasons.Add(new AlarmReasonModel() { Id = (int)AlarmCloseReason.ClosedByReasonKTS, Description = App.StringResourcesService["ktsCheck"] });
+        Reasons.Add(new AlarmReasonModel() { Id = (int)AlarmCloseReason.ClosedByReasonDeviceBroken, Description = App.StringResourcesService["deviceBroken"] });
         if (CanChooseCrime)
         {
-            Reasons.Add(new AlarmReasonModel() { Id = 13, Description = App.StringResourcesService["arrest"] });
-            Reasons.Add(new AlarmReasonModel() { Id = 14, Description = App.StringResourcesService["theft"] });
+            Reasons.Add(new AlarmReasonModel() { Id = (int)AlarmCloseReason.ClosedByReasonArrest, Description = App.StringResourcesService["arrest"] });
+            Reasons.Add(new AlarmReasonModel() { Id = (int)AlarmCloseReason.ClosedByReasonStolen, Description = App.StringResourcesService["theft"] });
         }
 
         IEnumerable<AlarmReasonModel> filteredReasons = App.DataService.Reasons.Where(r => r.Actual);
@@ -642,7 +642,7 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
         {
             if (AlarmId != null && ReviewState != null)
             {
-                App.RequestService.AlarmClose(AlarmId.Value, 20, Comment, -1, "");
+                App.RequestService.AlarmClose(AlarmId.Value, (int)AlarmCloseReason.ClosedByReasonNo, Comment, -1, "");
                 commandSent = true;
             }
             else
@@ -657,7 +657,7 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
         if (AlarmId != null && ReviewState != null && !commandSent)
         {
             needHelp = true;
-            App.RequestService.AlarmClose(AlarmId.Value, 4, Comment, -1, "");
+            App.RequestService.AlarmClose(AlarmId.Value, (int)AlarmCloseReason.NeedHelp, Comment, -1, "");
             commandSent = true;
         }
     }
@@ -672,7 +672,7 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
             if (AlarmId != null && ReviewState != null)
             {
                 int nexttreatment = -1;
-                int command = 1;
+                int command = (int)AlarmCloseReason.Pass;
                 if (SelectedUser != null)
                     nexttreatment = (int)SelectedUser.Id;
 
@@ -680,7 +680,7 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
                 if (Alarm.State == ReviewProcessingState.ProcessingByPoliceTroop || Alarm.State == ReviewProcessingState.ProcessingBySquadDispatcher)
                 {
                     arrive = true;
-                    command = 3;
+                    command = (int)AlarmCloseReason.ArrManual;
                     var alarmManager = (((App.MainWindow as MainWindow)?.DataContext) as MainWindowViewModel)?.FindDock<AlarmManagerControl, AlarmManagerControlViewModel>();
                     var viewModel = alarmManager?.Item2;
                     if (viewModel != null)
@@ -688,7 +688,7 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
                 }
                 App.RequestService.AlarmClose(AlarmId.Value, command, Comment, nexttreatment, "");
                 commandSent = true;
-                if (command == 3)
+                if (command == (int)AlarmCloseReason.ArrManual)
                     commandSent = false;
                 if (App.AccountService.Roles.HasFlag(RolesEnum.SquadDispatcher))
                 {
@@ -739,26 +739,26 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
 
     void SelectFault()
     {
-        var f = Reasons.FirstOrDefault(t => t.Id == 11);
+        var f = Reasons.FirstOrDefault(t => t.Id == (int)AlarmCloseReason.ClosedByReasonFalseAlarm);
         int indFalse = Reasons.IndexOf(f);
         SelectedReasonInt = indFalse;
     }
 
     void SelectUserGuilty()
     {
-        var f = Reasons.FirstOrDefault(t => t.Id == 12);
+        var f = Reasons.FirstOrDefault(t => t.Id == (int)AlarmCloseReason.ClosedByReasonUserGuilty);
         SelectedReasonInt = Reasons.IndexOf(f);
     }
 
     void SelectArrest()
     {
-        var f = Reasons.FirstOrDefault(t => t.Id == 13);
+        var f = Reasons.FirstOrDefault(t => t.Id == (int)AlarmCloseReason.ClosedByReasonArrest);
         SelectedReasonInt = Reasons.IndexOf(f);
     }
 
     void SelectStolen()
     {
-        var f = Reasons.FirstOrDefault(t => t.Id == 14);
+        var f = Reasons.FirstOrDefault(t => t.Id == (int)AlarmCloseReason.ClosedByReasonStolen);
         SelectedReasonInt = Reasons.IndexOf(f);
     }
 
