@@ -713,7 +713,7 @@ namespace ArmCross.ViewModels
                 {
                     if (!waitForReopening)
                     {
-                        closeOpenedAlarmForReopen = App.RequestService.AlarmClose(SelectedAlarm.AlarmId, 20);
+                        closeOpenedAlarmForReopen = App.RequestService.AlarmClose(SelectedAlarm.AlarmId, (int)AlarmCloseReason.ClosedByReasonNo);
                         ((App.MainWindow as MainWindow)?.DataContext as MainWindowViewModel)?.CloseAlarmHandlerControl(SelectedAlarm.AlarmId);
                         waitForReopening = true;
                     }
