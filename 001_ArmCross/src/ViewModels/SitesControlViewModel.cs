@@ -91,7 +91,7 @@ namespace ArmCross.ViewModels
                     && (((ZoneModel)SelectedItem).Detector & 0xFF) == 1;
                 visible =visible ?true
                     : SelectedItem is SectionModel
-                      && (((SectionModel)SelectedItem).Detector == 3 || ((SectionModel)SelectedItem).Detector == 4);
+                      && (((SectionModel)SelectedItem).Detector == (uint)SectionDetector.Fire || ((SectionModel)SelectedItem).Detector == (uint)SectionDetector.FireDoubleRun);
 
                 return visible;
             }
