@@ -199,7 +199,7 @@ public class SiteCreatorViewModel : ViewModelBase, IDisposable
 		}
 	}
 
-	public IEnumerable<DirectoryResourceModel> DirectoryTypes => App.DataService.Directories.Where((DirectoryResourceModel r) => r.Type == 2);
+	public IEnumerable<DirectoryResourceModel> DirectoryTypes => App.DataService.Directories.Where((DirectoryResourceModel r) => r.Type == Models.DirectoryTypes.SiteType);
 
 	public IEnumerable<DirectoryResourceModel> DirectoryCategories => App.DataService.Directories.Where((DirectoryResourceModel r) => r.CodeName.StartsWith("site_categories"));
 
