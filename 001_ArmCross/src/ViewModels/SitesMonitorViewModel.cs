@@ -183,9 +183,9 @@ namespace ArmCross.ViewModels
             {                
                 case NotifyCollectionChangedAction.Remove:
 					
-                    foreach (var siteId in e.OldItems)
+                    foreach (var site in e.OldItems)
                     {
-						DelSiteFromMonitor((siteId as SiteModel).Id);
+						DelSiteFromMonitor((site as SiteModel).Id);
                     }
                     break;
                 case NotifyCollectionChangedAction.Add:
