@@ -1457,9 +1457,9 @@ public class SiteSchemeViewModel : ViewModelBase
 
     public void SelectWallTool()
     {
-        var dev = SchemeManager.Tools.FirstOrDefault(t => t is WallTool);
-        if (dev != null)
-            SchemeManager.CurrentTool = dev;
+        var tool = SchemeManager.Tools.FirstOrDefault(t => t is WallTool);
+        if (tool != null)
+            SchemeManager.CurrentTool = tool;
     }
     public void SelectSelectionTool()
     {
@@ -1471,9 +1471,9 @@ public class SiteSchemeViewModel : ViewModelBase
         {
             if (SchemeManager.CurrentPage != null)
             {
-                var dev = SchemeManager.Tools.FirstOrDefault(t => t is SelectTool);
-                if (dev != null)
-                    SchemeManager.CurrentTool = dev;
+                var tool = SchemeManager.Tools.FirstOrDefault(t => t is SelectTool);
+                if (tool != null)
+                    SchemeManager.CurrentTool = tool;
             }
             else
                 ClearTool();
@@ -1482,16 +1482,16 @@ public class SiteSchemeViewModel : ViewModelBase
 
     public void SelectPathTool()
     {
-        var dev = SchemeManager.Tools.FirstOrDefault(t => t is PathTool);
-        if (dev != null)
-            SchemeManager.CurrentTool = dev;
+        var tool = SchemeManager.Tools.FirstOrDefault(t => t is PathTool);
+        if (tool != null)
+            SchemeManager.CurrentTool = tool;
     }
 
     public void SelectRoomTool()
     {
-        var dev = SchemeManager.Tools.FirstOrDefault(t => t is RoomTool);
-        if (dev != null)
-            SchemeManager.CurrentTool = dev;
+        var tool = SchemeManager.Tools.FirstOrDefault(t => t is RoomTool);
+        if (tool != null)
+            SchemeManager.CurrentTool = tool;
     }
     
     public void SelectDeviceTool()
@@ -1503,16 +1503,16 @@ public class SiteSchemeViewModel : ViewModelBase
     
     public void SelectAperureTool()
     {
-        var dev = SchemeManager.Tools.FirstOrDefault(t => t is WallUnitTool);
-        if (dev != null)
-            SchemeManager.CurrentTool = dev;
+        var tool = SchemeManager.Tools.FirstOrDefault(t => t is WallUnitTool);
+        if (tool != null)
+            SchemeManager.CurrentTool = tool;
     }
 
     public void SelectSectionTool()
     {
-        var dev = SchemeManager.Tools.FirstOrDefault(t => t is PathTool);
-        if (dev != null)
-            SchemeManager.CurrentTool = dev;
+        var tool = SchemeManager.Tools.FirstOrDefault(t => t is PathTool);
+        if (tool != null)
+            SchemeManager.CurrentTool = tool;
     }
 
     public void SelectBuildingTool()
