@@ -1524,9 +1524,9 @@ public class SiteSchemeViewModel : ViewModelBase
 
     public void SelectManageTool()
     {
-        var building = SchemeManager.Tools.FirstOrDefault(t => t is ManageTool);
-        if (building != null)
-            SchemeManager.CurrentTool = building;
+        var tool = SchemeManager.Tools.FirstOrDefault(t => t is ManageTool);
+        if (tool != null)
+            SchemeManager.CurrentTool = tool;
         IsMenuVisible = true;
     }
 
