@@ -226,7 +226,7 @@ namespace ArmCross.ViewModels
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => BlinkCounter--);
+            App.ShellService.AddAction(() => BlinkCounter--);
         }
 
 

@@ -235,7 +235,7 @@ namespace ArmCross.ViewModels
 
         #region Timer
 
-        private void Timer_Elapsed(object sender, ElapsedEventArgs e) => Avalonia.Threading.Dispatcher.UIThread.Post(() => BlinkCounter--);
+        private void Timer_Elapsed(object sender, ElapsedEventArgs e) => App.ShellService.AddAction(() => BlinkCounter--);
         #endregion
 
         #region Utils

@@ -8,7 +8,6 @@ using ArmCross.Views;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
-using Avalonia.Threading;
 using ReactiveUI;
 using System;
 using System.Collections.Generic;
@@ -53,7 +52,7 @@ namespace ArmCross.ViewModels
                 this.RaiseAndSetIfChanged(ref blinkCounter, value);
             } 
         }
-        private void Timer_Elapsed(object? sender, ElapsedEventArgs e) => Dispatcher.UIThread.Post(() => BlinkCounter--);
+        private void Timer_Elapsed(object? sender, ElapsedEventArgs e) => App.ShellService.AddAction(() => BlinkCounter--);
         private ISearchable toSearch = null;
         public string UsersCount => string.Format(App.StringResourcesService["totalX"], Users?.Count);
         public bool collectionLoaded = false;
