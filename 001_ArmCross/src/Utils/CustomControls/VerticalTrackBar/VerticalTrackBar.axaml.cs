@@ -65,8 +65,7 @@ namespace ArmCross.Utils.CustomControls.VerticalTrackBar
 			canvas.PropertyChanged += (s, e) =>
 			{
 				if (e.Property == BoundsProperty)
-					foreach (var b in hotPoints.GroupBy(h => h.Color.Color.ToUint32()).Select(g => g.First().Color).ToList())
-						RedrawHotPoints(b);
+					RedrawHotPoints();
 			};
 			track.PointerPressed += onPointerPressed;
 			track.PointerReleased += OnPointerReleased;
