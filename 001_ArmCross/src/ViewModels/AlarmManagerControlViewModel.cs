@@ -604,11 +604,11 @@ namespace ArmCross.ViewModels
         }
         private void GetLastAlarmType ()
         {
-            var lastAlarm = App.DataService.Alarms.FirstOrDefault(a => !mutedAlarms.Contains(a) && (a.State == ReviewProcessingState.New || a.State == ReviewProcessingState.ForwardedToOfficer || a.State == ReviewProcessingState.ReturnedToOfficer || a.State == ReviewProcessingState.ForwerdedToPoliceTroop) && a.MuteTimeRest == 0);
+            var listWithout = App.DataService.Alarms.Where(a => (a.State == ReviewProcessingState.New || a.State == ReviewProcessingState.ForwardedToOfficer || a.State == ReviewProcessingState.ReturnedToOfficer || a.State == ReviewProcessingState.ForwerdedToPoliceTroop) && a.MuteTimeRest == 0);
+            var lastAlarm = listWithout.FirstOrDefault(a => !mutedAlarms.Contains(a));
             if (lastAlarm is not null)
             {
                 var lastAlarmTime = lastAlarm.CreateTimeUnix;
-                var listWithout = App.DataService.Alarms.Where(a => (a.State == ReviewProcessingState.New || a.State == ReviewProcessingState.ForwardedToOfficer || a.State == ReviewProcessingState.ReturnedToOfficer || a.State == ReviewProcessingState.ForwerdedToPoliceTroop) && a.MuteTimeRest == 0);
                 if (listWithout.Count() > 1)
                 {
                     foreach (var alarm in listWithout)
