@@ -598,8 +598,7 @@ namespace SchemeManager.Services
                 if (!_typefaceState.TryGetValue(text, out var state) || state.Item1 != Zoom || state.Item2 != text.FontSize || state.Item3 != formattedText)
                 {
                     text.CreateTypeface(Zoom);
-                    _typefaceState.Remove(text);
-                    _typefaceState.Add(text, Tuple.Create(Zoom, text.FontSize, formattedText));
+                    _typefaceState.AddOrUpdate(text, Tuple.Create(Zoom, text.FontSize, formattedText));
                 }
 
             }
