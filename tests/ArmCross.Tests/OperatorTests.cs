@@ -77,6 +77,8 @@ namespace ArmCross.Tests
             Assert.All(handling.Events, e => Assert.Equal((101, "10001", "Магазин «Берёзка»"), (e.DeviceId, e.ControlNumber, e.SiteName)));
             Assert.Equal(handling.Reasons.Count, handling.Reasons.Select(r => r.Id).Distinct().Count());
             Assert.Equal(ReviewProcessingState.InProcessingByOperator, App.DataService.Alarms.First(a => a.AlarmId == 1).State);
+            // cancel and the site card have each their own function key
+            Assert.Equal(handling.GetHotkeys().Count, handling.GetHotkeys().Select(h => (h.Mod, h.Button)).Distinct().Count());
 
             Run(handling.CloseCommand);
             Assert.Contains(App.StringResourcesService["selectAlarmCloseReason"], await Message());
@@ -227,6 +229,7 @@ namespace ArmCross.Tests
             var handler = (MalfunctionHandlerViewModel)app.Main.FindMalfunctionControlFromDocking(malfunction.Id).Item2.DataContext;
             await WaitFor(() => handler.MalfEvents.Count > 0);
             Assert.All(handler.MalfEvents, e => Assert.Equal((103, "10003", "Склад ООО «Вектор»"), (e.DeviceId, e.ControlNumber, e.SiteName)));
+            Assert.Equal(handler.GetHotkeys().Count, handler.GetHotkeys().Select(h => (h.Mod, h.Button)).Distinct().Count());
 
             handler.Comment = "Связь восстановлена";
             handler.WriteMalfunctionIntoLog();

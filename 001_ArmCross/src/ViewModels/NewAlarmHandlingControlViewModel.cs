@@ -797,7 +797,7 @@ public class NewAlarmHandlingControlViewModel : ViewModelBase, IHotkeyRoot, IDis
         if (IsSendVisible)
             list.Add(new HotkeyService.HotkeyEntry(App.StringResourcesService["doSend"], send, HotkeyService.FButton.F2));
         if (IsCancelVisible)
-            list.Add(new HotkeyService.HotkeyEntry(App.StringResourcesService["doCancel"], cancel, HotkeyService.FButton.F9));
+            list.Add(new HotkeyService.HotkeyEntry(App.StringResourcesService["doCancel"], cancel, HotkeyService.FButton.F11));
         if (IsCloseVisible)
             list.Add(new HotkeyService.HotkeyEntry(App.StringResourcesService["doClose"], close, HotkeyService.FButton.F8));
         if (IsCloseVisible)

@@ -198,7 +198,7 @@ namespace ArmCross.ViewModels.MalfunctionsManager
         {
             var hotkeys = new List<HotkeyEntry>();
             hotkeys.Add(new HotkeyEntry(App.StringResourcesService["writeIntoLog"], WriteMalfunctionIntoLog, FButton.F2, FMod.None));
-            hotkeys.Add(new HotkeyEntry(App.StringResourcesService["doCancel"], CancelMalfunctionHandling, FButton.F9, FMod.None));
+            hotkeys.Add(new HotkeyEntry(App.StringResourcesService["doCancel"], CancelMalfunctionHandling, FButton.F11, FMod.None));
             hotkeys.Add(new HotkeyEntry(App.StringResourcesService["shutdown"], ShutdownMalfunction, FButton.F8, FMod.None));
             hotkeys.Add(new HotkeyEntry(App.StringResourcesService["siteCard"], ShowSiteCardAsync, FButton.F9, FMod.None));
             return hotkeys;
