@@ -155,6 +155,9 @@ namespace ArmCross.Tests
             app.Main.GuardTimeReportCommandHandler();
             var window = await Opened<GuardTimeReportWindow>();
             await Select(window, "Магазин «Берёзка»");
+            // eight days before the seeded events: no arming or disarming in them, so guarded all the 192 hours
+            ((GuardTimeReportViewModel)window.DataContext).StartDate = DateTime.Today.AddDays(-10);
+            ((GuardTimeReportViewModel)window.DataContext).EndDate = DateTime.Today.AddDays(-3);
             var text = await Build(window, "guardTimeReport");
 
             Assert.Contains("Магазин «Берёзка»", text);
@@ -162,6 +165,7 @@ namespace ArmCross.Tests
             // the seeded contract's hourly tariff (150) prices the hours of the section's schedule
             var cost = Assert.Single(((GuardTimeReportViewModel)window.DataContext).Costs);
             Assert.True(cost.ContractTime > 0);
+            Assert.Equal(8 * 24, cost.RealTime);
             Assert.Contains($"Подсобка {cost.ContractTime} {cost.RealTime} {cost.GuardTimeOverflow} {App.StringResourcesService["hourly"]} 150 {cost.ContractTime * 150}", text);
         }
 

@@ -807,7 +807,7 @@ namespace ArmCross.ViewModels
             List<EventModel> histories = Events.Where(e => e.Sites.Any(s => s.Id == siteId) && TimeUtils.UnixTimestampToDateTime(e.Time) >= startTime && TimeUtils.UnixTimestampToDateTime(e.Time) <= endTime).ToList();
             if (histories.Count == 0)
             {
-                totalTime +=(int)(endTime - endTime).TotalMinutes;
+                totalTime +=(int)(endTime - startTime).TotalMinutes;
                 return totalTime;
             }
 
