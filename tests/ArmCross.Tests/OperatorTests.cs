@@ -178,6 +178,17 @@ namespace ArmCross.Tests
             monitor.CurrentSite = monitor.DisplaySites.First(s => s.Devices.Any(d => d.Id == 103));
             monitor.Arm();
             await WaitFor(() => App.DataService.Events.Any(e => e.DeviceId == 103 && e.Class == 4 && e.Active == 1));
+
+            // device 10001 (parted) also serves the warehouse: arming the warehouse leaves the shop's sections alone
+            int commands = 0;
+            App.ResponseService.AfterResponseHandled += (response, packet) => commands += response.Query == "COMMAND_SET" ? 1 : 0;
+            App.RequestService.AssignDeviceToSite(101, monitor.CurrentSite.Id);
+            await WaitFor(() => App.DataService.Sites.Single(s => s.Id == monitor.CurrentSite.Id).Devices.Any(d => d.Id == 101));
+            monitor.CurrentSite = App.DataService.Sites.Single(s => s.Id == monitor.CurrentSite.Id);
+            monitor.Arm();
+            await WaitFor(() => commands > 0);
+            await Task.Delay(500);
+            Assert.Equal(1, commands);
         }
 
         [AvaloniaFact]

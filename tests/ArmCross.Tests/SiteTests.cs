@@ -252,6 +252,15 @@ namespace ArmCross.Tests
             Run(tree.DisarmCommand);
             await WaitFor(() => tree.DisarmCommandRes == 1);
             Assert.Equal(2, commands);
+
+            // device 10001 also serves the warehouse: its sections stay with the shop when the warehouse is disarmed
+            App.RequestService.AssignDeviceToSite(101, Site("Склад ООО «Вектор»").Id);
+            await WaitFor(() => Site("Склад ООО «Вектор»").Devices.Any(d => d.Id == 101));
+            (commands, tree.DisarmCommandRes) = (0, 0);
+            tree.SelectedItem = Site("Склад ООО «Вектор»");
+            Run(tree.DisarmCommand);
+            await WaitFor(() => tree.DisarmCommandRes == 1);
+            Assert.Equal(1, commands);
         }
 
         [AvaloniaFact]

@@ -899,7 +899,7 @@ namespace ArmCross.ViewModels
 
                         foreach (var devSite in App.DataService.DeviceSites)
                         {
-                            if (devSite.DeviceId != device.Id || devSite.Section == -1) continue;
+                            if (devSite.DeviceId != device.Id || devSite.Section == -1 || (long)devSite.Site != site.Id) continue;
                             sectionsIds.Add(devSite.Section);
                         }
 
@@ -956,7 +956,7 @@ namespace ArmCross.ViewModels
 
                         foreach (var devSite in App.DataService.DeviceSites)
                         {
-                            if (devSite.DeviceId != device.Id || devSite.Section == -1) continue;
+                            if (devSite.DeviceId != device.Id || devSite.Section == -1 || (long)devSite.Site != site.Id) continue;
                             sectionsIds.Add(devSite.Section);
                         }
 

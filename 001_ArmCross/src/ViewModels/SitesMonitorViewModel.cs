@@ -490,7 +490,7 @@ namespace ArmCross.ViewModels
 						List<int> sections = new List<int>();
                         foreach (var dSite in App.DataService.DeviceSites)
                         {
-							if(dSite.DeviceId == device.Id && dSite.Section != -1)
+							if(dSite.DeviceId == device.Id && dSite.Section != -1 && (long)dSite.Site == CurrentSite.Id)
                             {
 								sections.Add(dSite.Section);
                             }
@@ -517,7 +517,7 @@ namespace ArmCross.ViewModels
 						List<int> sections = new List<int>();
 						foreach (var dSite in App.DataService.DeviceSites)
 						{
-							if (dSite.DeviceId == device.Id && dSite.Section != -1)
+							if (dSite.DeviceId == device.Id && dSite.Section != -1 && (long)dSite.Site == CurrentSite.Id)
 							{
 								sections.Add(dSite.Section);
 							}

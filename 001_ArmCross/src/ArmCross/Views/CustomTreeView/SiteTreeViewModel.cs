@@ -1203,7 +1203,7 @@ namespace ArmCross.Views.CustomTreeView
                         List<int> sectionsIds = new List<int>();
                         foreach (var i in App.DataService.DeviceSites)
                         {
-                            if (i.DeviceId == dev.Id && i.Section != -1)
+                            if (i.DeviceId == dev.Id && i.Section != -1 && (long)i.Site == site.Id)
                                 sectionsIds.Add(i.Section);
                         }
                         foreach (var id in sectionsIds)
@@ -1252,7 +1252,7 @@ namespace ArmCross.Views.CustomTreeView
                         List<int> sectionsIds = new List<int>();
                         foreach (var i in App.DataService.DeviceSites)
                         {
-                            if (i.DeviceId == dev.Id && i.Section != -1)
+                            if (i.DeviceId == dev.Id && i.Section != -1 && (long)i.Site == site.Id)
                                 sectionsIds.Add(i.Section);
                         }
                         foreach (var id in sectionsIds)
