@@ -36,7 +36,7 @@ namespace ArmCross.ViewModels
                 }
                 else
                 {
-                    if (!LangDict.TryGetValue("ru", out selectedLanguage))
+                    if (LangDict.TryGetValue("ru", out selectedLanguage))
                         selectedLanguage = LangDict["ru"];
                     else
                         selectedLanguage = null;
