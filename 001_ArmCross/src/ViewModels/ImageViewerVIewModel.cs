@@ -490,7 +490,11 @@ namespace ArmCross.ViewModels
                 if (urlMode)
                 {
                     string? response = await App.ImagesService.SaveFile(res.Item2);
-                    if (response != null) App.ImagesService.AddPlanToSiteDB(_site!.Id, response, res.Item1);
+                    if (response != null)
+                    {
+                        if (_plans) App.ImagesService.AddPlanToSiteDB(_site!.Id, response, res.Item1);
+                        else App.ImagesService.AddImageToSiteDB(_site!.Id, response, res.Item1);
+                    }
                     else
                     {
                         MB.Show(App.StringResourcesService["imageNotRecieved"], App.StringResourcesService["error"], MessageBoxButton.OK, MessageBoxImage.Error);
