@@ -187,7 +187,7 @@ namespace SchemeManager.Controls.Objects
 
         public override void Move(double dx, double dy)
         {
-            Position.Move(dx, dy);
+            AbsolutePosition = new PointObject(Position.X + dx, Position.Y + dy);
         }
 
         public override string ToSvgString()
