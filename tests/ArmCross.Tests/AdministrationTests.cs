@@ -457,6 +457,16 @@ namespace ArmCross.Tests
             await Until(() => types.DirectoryTypesList.Any(t => t.CodeName == "districts_extra" && t.Value == "Районы"));
             Assert.Contains(App.DataService.DirectoryTypes, t => t.CodeName == "districts_extra" && t.Lang == 2 && t.Value == "Districts");
             Assert.DoesNotContain(typeWindow, Windows);
+            // "delete" pressed first with no value chosen, then on the English value: only that is deleted on save
+            types.SelectedDirectoryType = types.DirectoryTypesList.Single(t => t.CodeName == "districts_extra");
+            types.EditCommandHandler();
+            var typeEditWindow = await Opened<DirectoryResourceAddWindow>();
+            ((DirectoryTypesAddViewModel)typeEditWindow.DataContext).RemoveOtherLangValue();
+            typeEditWindow.FindControl<ListBox>("otherLangs").SelectedIndex = 0;
+            ((DirectoryTypesAddViewModel)typeEditWindow.DataContext).RemoveOtherLangValue();
+            ((DirectoryTypesAddViewModel)typeEditWindow.DataContext).SaveCommandHandler();
+            Assert.Equal(S("successfullyDone"), await Answer());
+            await Until(() => !App.DataService.DirectoryTypes.Any(t => t.CodeName == "districts_extra" && t.Lang == 2));
             typesWindow.Close();
 
             app.Main.DirectoryResourcesCommand();
@@ -483,6 +493,7 @@ namespace ArmCross.Tests
             var editWindow = await Opened<DirectoryResourceAddWindow>();
             var edit = (DirectoryResourceAddViewModel)editWindow.DataContext;
             Assert.Equal(new[] { "Sadovaya st." }, edit.OtherLangResources.Select(r => r.Item3));
+            edit.RemoveOtherLangValue(); // "delete" with no value chosen
             edit.SelectedLang = edit.Langs.Single(l => l.Iso == "en");
             edit.OtherLangValue = "Sadovaya street";
             edit.AddOtherLangValueCommandHandler();

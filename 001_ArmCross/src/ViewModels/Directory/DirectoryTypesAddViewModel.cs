@@ -252,6 +252,7 @@ namespace ArmCross.ViewModels.Directory
         }
         public void RemoveOtherLangValue()
         {
+            if (SelectedOtherLangResource == null) return;
             if (addedOtherLangResources.Contains(SelectedOtherLangResource))
                 addedOtherLangResources.Remove(SelectedOtherLangResource);
             else

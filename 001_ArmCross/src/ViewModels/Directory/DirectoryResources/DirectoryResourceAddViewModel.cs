@@ -230,6 +230,7 @@ public class DirectoryResourceAddViewModel : ViewModelBase
 
     public void RemoveOtherLangValue()
     {
+        if (SelectedOtherLangResource == null) return;
         if (addedOtherLangResources.Contains(SelectedOtherLangResource)) addedOtherLangResources.Remove(SelectedOtherLangResource);
         else removedOtherLangResources.Add(SelectedOtherLangResource);
 
