@@ -510,6 +510,10 @@ namespace ArmCross.Tests
             resources.SelectedDirectory = resources.Directories[0];
             resources.DirectoryResourceRemoveHandler();
             Assert.Equal(S("cantDeleteSystemResources"), await Answer());
+            // a Spanish client reading a domain's empty directory
+            App.ConfigurationService.Shell_LanguageCode = "es";
+            App.DataService.FillDirectory(new List<DirectoryResourceModel>());
+            Assert.Empty(App.DataService.Directories);
         }
 
         [AvaloniaFact]

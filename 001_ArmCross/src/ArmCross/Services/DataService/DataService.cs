@@ -1433,9 +1433,12 @@ namespace ArmCross.Services.DataService
             if (clearBefore) directory.Clear();
             if (App.ConfigurationService.Shell_LanguageCode == "es") // Для испанского языка справочник переводится на месте
             {
-                _directory[0].Value = "Instalación";
-                _directory[1].Value = "Apartamento";
-                _directory[2].Value = "Almacén";
+                if (clearBefore && _directory.Count > 2)
+                {
+                    _directory[0].Value = "Instalación";
+                    _directory[1].Value = "Apartamento";
+                    _directory[2].Value = "Almacén";
+                }
                 for (int i = 3; i < _directory.Count; i++)
                 {
                     if (!string.IsNullOrWhiteSpace(_directory[i].Value)) _directory[i].Value = StringHelper.Translit(_directory[i].Value);
