@@ -461,10 +461,11 @@ namespace ArmCross.Tests
             types.SelectedDirectoryType = types.DirectoryTypesList.Single(t => t.CodeName == "districts_extra");
             types.EditCommandHandler();
             var typeEditWindow = await Opened<DirectoryResourceAddWindow>();
-            ((DirectoryTypesAddViewModel)typeEditWindow.DataContext).RemoveOtherLangValue();
+            var typeEdit = (DirectoryTypesAddViewModel)typeEditWindow.DataContext;
+            typeEdit.RemoveOtherLangValue();
             typeEditWindow.FindControl<ListBox>("otherLangs").SelectedIndex = 0;
-            ((DirectoryTypesAddViewModel)typeEditWindow.DataContext).RemoveOtherLangValue();
-            ((DirectoryTypesAddViewModel)typeEditWindow.DataContext).SaveCommandHandler();
+            typeEdit.RemoveOtherLangValue();
+            typeEdit.SaveCommandHandler();
             Assert.Equal(S("successfullyDone"), await Answer());
             await Until(() => !App.DataService.DirectoryTypes.Any(t => t.CodeName == "districts_extra" && t.Lang == 2));
             typesWindow.Close();
